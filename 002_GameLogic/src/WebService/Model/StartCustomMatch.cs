@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace GameLogic.WebService.Model;
+
+public abstract class StartCustomMatch
+{
+    public class Request
+    {
+        /// <summary>
+        /// starts as an empty list rather than null, so callers can add to it directly
+        /// </summary>
+        public List<Player> players = new();
+    }
+
+    public class Response
+    {
+        public string placementId;
+    }
+}
