@@ -355,9 +355,10 @@ namespace GameLogic.Utility
 		
 		private bool WouldReadPastEnd( int bits )
 		{
-			// Bits counted here include the whole of every byte fetched, so a partly consumed byte
-			// counts as fully read.
-			return this.numBitsRead + bits > this.numBits;
+			// numBitsRead counts every byte fetched whole, so the unread rest of the current byte
+			// is taken off.
+			int unreadInCurrentByte = readPosInCurrentByte > 0 ? 8 - readPosInCurrentByte : 0;
+			return this.numBitsRead - unreadInCurrentByte + bits > this.numBits;
 		}
 		
 		private void ReadNextByte()
