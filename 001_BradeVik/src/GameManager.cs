@@ -231,6 +231,7 @@ public class GameManager : MonoBehaviour
       assetSystem = new AssetSystem();
       remoteNetworkManager = new RemoteNetworkManager();
       notificationManager = new NotificationManager();
+      voiceChatManager = new VoiceChatManager();
       loadingEventManager = new LoadingEventManager();
 
       // Platform client creation must come before the caches, which take it in their constructors.
@@ -364,7 +365,7 @@ public class GameManager : MonoBehaviour
       // worked.
       Action successCallback = () => LoginSuccess();
       Action errorCallback = () => LoginFailure();
-      StartCoroutine(platformClient.DoLoginFlow(true, successCallback, errorCallback, persistent: false));
+      StartCoroutine(platformClient.DoLoginFlow(true, successCallback, errorCallback, onlineServicePrompt: false));
     }
   }
 
@@ -384,6 +385,11 @@ public class GameManager : MonoBehaviour
   {
     platformClient.AddAuthHeaders(header);
     header[GameLogic.WebService.Model.Auth.versionHeader] = GetVersion();
+  }
+
+  public void Log(string message)
+  {
+    UnityEngine.Debug.Log(message);
   }
 
   public void QuitApplication()
@@ -511,7 +517,7 @@ public class GameManager : MonoBehaviour
               false,
               null,
               null,
-              progressUpdate: null
+              null
             );
             UIManager.Instance.IntroScene();
           };

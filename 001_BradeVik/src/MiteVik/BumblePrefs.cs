@@ -38,6 +38,14 @@ namespace MiteVik
             return _stringDictionary.ContainsKey(key) || _intDictionary.ContainsKey(key) || _floatDictionary.ContainsKey(key);
         }
 
+        /// <summary>
+        /// <para>Writes the PlayerPrefs to disk.</para>
+        /// </summary>
+        public static void Save()
+        {
+            PlayerPrefs.Save();
+        }
+
         #endregion
 
         #region STRING METHODS

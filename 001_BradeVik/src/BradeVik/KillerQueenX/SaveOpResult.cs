@@ -1,0 +1,12 @@
+namespace BradeVik.KillerQueenX
+{
+    public enum SaveOpResult
+    {
+        GenericFailure
+    }
+
+    public enum LoadOpResult
+    {
+        GenericFailure
+    }
+}

@@ -1,0 +1,8 @@
+namespace BradeVik.KillerQueenX
+{
+    public enum VoiceAccess
+    {
+        NotAvailable,
+        Available
+    }
+}
