@@ -45,5 +45,9 @@ namespace GameLogic
             { "Content-Type", "application/json" },
             { awsAPIKeyName, "YOUR_API_KEY" },
         };
+
+        // The matchmaker's paths
+        public static string getMatch = "/getmatch";
+        public static string cancelMatch = "/cancelmatch";
     }
 }

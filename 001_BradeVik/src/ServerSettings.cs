@@ -1,0 +1,12 @@
+using UnityEngine;
+
+/// <summary>
+/// Where a quick match goes when bypassGamelift is set: straight to the game server at ipAddress
+/// and port, with a connect token the client makes itself. Loaded from the ServerSettings resource.
+/// </summary>
+public class ServerSettings : ScriptableObject
+{
+    public bool bypassGamelift;
+    public string ipAddress;
+    public ushort port;
+}
