@@ -42,7 +42,8 @@ public class InputManager
     public event PlayerJoinedEvent OnPlayerJoined = (inputId) => { };
     public event PlayerLeftEvent OnPlayerLeft = (inputId) => { };
 
-    private const string GameCategory = "Default";
+    // The maps of the Default category (moving, accepting, cancelling) stay on in play and in menus.
+    private const string GameCategory = "Gameplay";
     private const string UICategory = "UI";
 
     /// <summary>

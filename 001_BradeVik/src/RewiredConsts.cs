@@ -4,14 +4,13 @@ global using GameInputActions = RewiredConsts.Action;
 global using GameInput = RewiredConsts.Action;
 
 /// <summary>
-/// The ids of the Rewired actions the client reads. The ids are those of the action list in the
-/// Rewired input data; the controller maps there bind keys and buttons to them.
+/// The ids of the Rewired actions the client reads, as in the Rewired input data
+/// (Resources/Rewired/InputData.json), which gives each action its category and binds keys to it.
 /// </summary>
 public static class RewiredConsts
 {
     public static class Action
     {
-        // Gameplay ("Default" maps)
         public const int Horizontal = 0;
         public const int Vertical = 1;
         public const int Accept = 2;
@@ -42,7 +41,6 @@ public static class RewiredConsts
         public const int GiveBerry = 27;
         public const int DropBerry = 28;
 
-        // Menus ("UI" maps)
         public const int Back = 30;
         public const int FriendsList = 31;
         public const int LeaveParty = 32;
