@@ -1,0 +1,18 @@
+using GameLogic;
+using UnityEngine;
+
+/// <summary>
+/// The scene object that names the backend environment this build talks to; the web service
+/// calls build their URLs from it.
+/// </summary>
+public class GameSparksCustomInitializer : MonoBehaviour
+{
+    public static GameSparksCustomInitializer Instance { get; private set; }
+
+    public Env environment = Env.Dev;
+
+    void Awake()
+    {
+        Instance = this;
+    }
+}
