@@ -1,4 +1,3 @@
-using GameLogic.Utility.Mathematics;
 
 namespace NetLib
 {

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using NetworkNext;
 using NetCode.IO;
 using Reliable.IO;
+using ConnectionState = NetCode.IO.Client.ClientState;
 
 namespace NetLib
 {

@@ -5,6 +5,16 @@ namespace NetworkNext
 {
     public static partial class Native
     {
+        // Opaque native objects, only ever handled by pointer.
+        public struct next_server { }
+        public struct next_client { }
+
+        // Modes for next_client_mode; an int, as next_client_mode takes one.
+        public static class next_client_mode_t
+        {
+            public const int next_client_mode_session = 0;
+        }
+
         #region reliable
         /// <summary>
         /// Returned by value from next_client_state. Values count up from Stopped = 0 in

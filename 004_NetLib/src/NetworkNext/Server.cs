@@ -22,6 +22,35 @@ namespace NetworkNext
 		GCHandle gcHandle;
 		Listener listener;
 
+		/// <summary>
+		/// Creates the native server bound to bindAddress ("ip:port"). It throws when the address
+		/// can't be bound, so a caller can try the next port.
+		/// </summary>
+		public Server(string bindAddress, NetLib.ServerConfig serverConfig, Listener listener)
+		{
+			this.listener = listener;
+			this.gcHandle = GCHandle.Alloc(this);
+			// The delegate is kept in the config field, so it lives as long as this object.
+			this.config.packet_received_callback = new Native.next_server_config.packet_received_callback_(NextPacketReceived);
+			this.config.context = (System.IntPtr)this.gcHandle;
+			this.config.max_sessions = serverConfig.maxClientCount;
+			this.config.session_timeout_seconds = serverConfig.connectionTimeout;
+			fixed (byte* publicKey = this.config.public_key)
+			fixed (byte* privateKey = this.config.private_key)
+			{
+				if (serverConfig.nextServerPublicKey != null)
+					Marshal.Copy(serverConfig.nextServerPublicKey, 0, (IntPtr)publicKey, Native.NEXT_PUBLIC_KEY_BYTES);
+				if (serverConfig.nextServerPrivateKey != null)
+					Marshal.Copy(serverConfig.nextServerPrivateKey, 0, (IntPtr)privateKey, Native.NEXT_PRIVATE_KEY_BYTES);
+			}
+			this.server_ = Native.next_server_create(ref this.config, bindAddress);
+			if (this.server_ == null)
+			{
+				gcHandle.Free();
+				throw new NetLib.NetLibException(0, "Could not create next server on " + bindAddress);
+			}
+		}
+
 		public void Update()
 		{
 			Native.next_server_update(server_);

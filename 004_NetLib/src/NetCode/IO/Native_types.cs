@@ -5,6 +5,10 @@ namespace NetCode.IO
 {
     public static partial class Native
     {
+        // Opaque native objects, only ever handled by pointer.
+        public struct netcode_server { }
+        public struct netcode_client { }
+
         #region netcode_server
 
         /// <summary>

@@ -129,6 +129,35 @@ namespace NetCode.IO
 		Listener listener;
 
 		/// <summary>
+		/// Creates the native client with send and receive overridden by the listener. The
+		/// delegates live in clientConfig, so they stay referenced as long as this object.
+		/// </summary>
+		public Client(ulong protocolId, string address, double time, NetLib.ServerConfig serverConfig, Listener listener)
+		{
+			this.listener = listener;
+			this.gcHandle = GCHandle.Alloc(this);
+			Native.netcode_default_client_config(ref clientConfig);
+			clientConfig.callback_context = (IntPtr)gcHandle;
+			clientConfig.override_send_and_receive = 1;
+			clientConfig.send_packet_override = new Native.netcode_client_config.send_packet_override_(NetCodeSendPacket);
+			clientConfig.receive_packet_override = new Native.netcode_client_config.receive_packet_override_(NetCodeReceivePacket);
+			client_ = Native.netcode_client_create(address, ref clientConfig, time);
+			if (client_ == null)
+			{
+				gcHandle.Free();
+				throw new NetLib.NetLibException(0, "Could not create netcode client on " + address);
+			}
+		}
+
+		void CheckCreated()
+		{
+			if (client_ == null)
+			{
+				throw new NetLib.NetLibException(0, "Client not created");
+			}
+		}
+
+		/// <summary>
 		/// Gets the current state of the client.
 		/// </summary>
 		public ClientState state { get { CheckCreated(); return (ClientState)Native.netcode_client_state(client_); } }
@@ -279,6 +308,40 @@ namespace NetCode.IO
 		Native.netcode_server_config serverConfig = new NetCode.IO.Native.netcode_server_config();
 		GCHandle gcHandle;
 		Listener listener;
+
+		/// <summary>
+		/// Creates the native server at address (the one connect tokens name) with send and receive
+		/// overridden by the listener; the delegates live in serverConfig.
+		/// </summary>
+		public Server(ulong protocolId, byte[] privateKey, string address, double time, Listener listener)
+		{
+			this.listener = listener;
+			this.gcHandle = GCHandle.Alloc(this);
+			Native.netcode_default_server_config(ref serverConfig);
+			serverConfig.protocol_id = protocolId;
+			fixed (byte* key = serverConfig.private_key)
+			{
+				Marshal.Copy(privateKey, 0, (IntPtr)key, Native.NETCODE_KEY_BYTES);
+			}
+			serverConfig.callback_context = (IntPtr)gcHandle;
+			serverConfig.override_send_and_receive = 1;
+			serverConfig.send_packet_override = new Native.netcode_server_config.send_packet_override_(NetCodeSendPacket);
+			serverConfig.receive_packet_override = new Native.netcode_server_config.receive_packet_override_(NetCodeReceivePacket);
+			server_ = Native.netcode_server_create(address, ref serverConfig, time);
+			if (server_ == null)
+			{
+				gcHandle.Free();
+				throw new NetLib.NetLibException(0, "Could not create netcode server on " + address);
+			}
+		}
+
+		void CheckCreated()
+		{
+			if (server_ == null)
+			{
+				throw new NetLib.NetLibException(0, "Server not created");
+			}
+		}
 
 		/// <summary>
 		/// Set the server running with the root listener passed in.

@@ -30,6 +30,29 @@ namespace Reliable.IO
 		GCHandle gcHandle;
 		Listener listener;
 
+		/// <summary>
+		/// Creates the native endpoint; index comes back in the callbacks, and the delegates live in
+		/// config so they stay referenced as long as this object.
+		/// </summary>
+		public Endpoint(int index, int maxPacketSize, int fragmentAbove, double time, Listener listener)
+		{
+			this.listener = listener;
+			this.gcHandle = GCHandle.Alloc(this);
+			Native.reliable_default_config(ref config);
+			config.context = (IntPtr)gcHandle;
+			config.index = index;
+			config.max_packet_size = maxPacketSize;
+			config.fragment_above = fragmentAbove;
+			config.transmit_packet_function = new Native.reliable_config.transmit_packet_function_(ReliableTransmitPacket);
+			config.process_packet_function = new Native.reliable_config.process_packet_function_(ReliableProcessPacket);
+			reliableEndpoint = Native.reliable_endpoint_create(ref config, time);
+			if (reliableEndpoint == null)
+			{
+				gcHandle.Free();
+				throw new NetLib.NetLibException(0, "Could not create reliable endpoint");
+			}
+		}
+
 		public void Update(double time)
 		{
 			Native.reliable_endpoint_update(reliableEndpoint, time);

@@ -5,6 +5,9 @@ namespace Reliable.IO
 {
     public static partial class Native
     {
+        // Opaque native object, only ever handled by pointer.
+        public struct reliable_endpoint { }
+
         #region Reliable Endpoint
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
