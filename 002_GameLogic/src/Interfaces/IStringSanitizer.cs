@@ -1,0 +1,10 @@
+namespace GameLogic.Interfaces
+{
+	/// <summary>
+	/// Cleans a player-given string, such as a nickname, before it is shown.
+	/// </summary>
+	public interface IStringSanitizer
+	{
+		string SanitizeString( string text );
+	}
+}
