@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GameLogic.Math;
+using GameLogic.Utility;
 
 namespace GameLogic
 {
