@@ -115,12 +115,12 @@ namespace GameLogic
 
             public static void Serialize(AttackSystemGeometryData data, string filePath)
             {
-                JsonSerializer.Serialize(data, filePath);
+                Utility.JsonSerializer.Serialize(data, filePath);
             }
 
             public static AttackSystemGeometryData DeserializeFromResource(IPlatform platform, string filePath)
             {
-                AttackSystemGeometryData data = JsonSerializer.DeserializeFromResource<AttackSystemGeometryData>(platform, filePath);
+                AttackSystemGeometryData data = Utility.JsonSerializer.DeserializeFromResource<AttackSystemGeometryData>(platform, filePath);
                 return data;
             }
             
@@ -428,8 +428,6 @@ namespace GameLogic
                     case Attack.Type.MorningStar:
                     case Attack.Type.Shield:
                     case Attack.Type.KFP3:
-                    case Attack.Type.CloakAndDaggerRun:
-                    case Attack.Type.CloakAndDaggerTeleport:
                     {
                         bSpawnAttackVolume = true;
                         UpdateHurtBoxes(game, entity, attack, bInAttackPhase, currentInputCommand.deltaTime);

@@ -142,7 +142,7 @@ namespace GameLogic
 
                     // the first two ticks are invalid due to some initialization sillyness (see game.cs in this function).
                     // we throw these away and return the rest of the index.
-                    uint idx = Math.Max( (uint)(tickDiff / loadedRecording.recordingHeader.snapshotRecordInterval), 2 ) - 2;
+                    uint idx = System.Math.Max( (uint)(tickDiff / loadedRecording.recordingHeader.snapshotRecordInterval), 2 ) - 2;
 
                     if( idx < loadedRecording.snapshotMetadata.Length )
                     {
@@ -215,7 +215,7 @@ namespace GameLogic
             metaDataBitStreamWriter.Flush();
 
             // go to the start
-            metaDataBitStreamWriter.Seek(0, SeekOrigin.Begin);
+            metaDataBitStreamWriter.Seek(0, 0);
 
             const float clientFixedTimeStep = 1 / 60.0f;
             // Frames are assumed to be at 60 per second, so duration is in whole seconds; e.g.
@@ -274,7 +274,7 @@ namespace GameLogic
 			// Leaves room for the header, which is only known when recording stops. This relies on
 			// the marshalled struct size matching the 5×32 bits that get written.
 			var headerSize = Marshal.SizeOf(recordingHeader);						
-            metaDataBitStreamWriter.Seek(headerSize, SeekOrigin.Begin);
+            metaDataBitStreamWriter.Seek(headerSize, 0);
 
             lastSimTickRecorded = 0;
             isRecording = true;

@@ -443,14 +443,14 @@ namespace GameLogic {
       var transformGate = new TransformGate (transformGateEntity.id, upgrades: entity.upgrades);
       gameState.gates [gameState.gateCount] = transformGate;
 
-      transformGateEntity.animationData [1].Initialize (animatorType : Animation.TransformGateAnimator.AnimatorTypeForUpgrade (transformGate.upgrades [0]), state : animationStates.idle);
+      transformGateEntity.animationData [1].Initialize (animatorType : Animation.TransformGateAnimator.AnimatorTypeForUpgrade (transformGate.upgrades [0]), animationState : animationStates.idle);
       Animation.AnimatorType animationSlot2;
       if (transformGate.upgrades [0].type == transformGate.upgrades [1].type) {
         animationSlot2 = Animation.AnimatorType.TransformGateNoUpgrade;
       } else {
         animationSlot2 = Animation.TransformGateAnimator.AnimatorTypeForUpgrade (transformGate.upgrades [1]);
       }
-      transformGateEntity.animationData[2].Initialize(animatorType: animationSlot2, state: animationStates.idle);
+      transformGateEntity.animationData[2].Initialize(animatorType: animationSlot2, animationState: animationStates.idle);
 
       gameState.gateCount++;
       return transformGateEntity;
@@ -525,7 +525,7 @@ namespace GameLogic {
       var attackVolumeEntity = AddEntity(parent.actorNr);
 
       attackVolumeEntity.entityType = Entity.EntityType.AttackVolume;
-      attackVolumeEntity.interactionLayer = parent.teamColor == Team.Red ? Entity.InteractionLayer.AttackVolumeRed : Entity.InteractionLayer.AttackVolumeBlue;
+      attackVolumeEntity.interactionLayer = parent.teamColor == Team.Red ? Entity.InteractionLayer.GoldHurtBox : Entity.InteractionLayer.BlueHurtBox;
       attackVolumeEntity.isPlayerControlled = true;
       attackVolumeEntity.ignoresParentCollisions = true;
       attackVolumeEntity.collides = false;
@@ -550,7 +550,7 @@ namespace GameLogic {
       hitBoxEntity.ignoresParentCollisions = true;
       hitBoxEntity.isTraceableChild = true;
       hitBoxEntity.noSerialize = true;
-      hitBoxEntity.interactionLayer = owner.teamColor == Team.Red ? Entity.InteractionLayer.HitBoxRed : Entity.InteractionLayer.HitBoxBlue;
+      hitBoxEntity.interactionLayer = owner.teamColor == Team.Red ? Entity.InteractionLayer.GoldHitBox : Entity.InteractionLayer.BlueHitBox;
 
       Simulation.SetEntityDim(this, hitBoxEntity, hitBoxDim);
       Simulation.ChangeLocalPosition(this, owner, hitBoxEntity, hitBoxColliderOffset);
@@ -768,7 +768,7 @@ namespace GameLogic {
       berryDepositEntity.canDeflect = false;
       berryDepositEntity.mass = 0.001f;
       berryDepositEntity.teamColor = teamColor;
-      berryDepositEntity.interactionLayer = teamColor == Team.Red ? Entity.InteractionLayer.BerryDepositRed : Entity.InteractionLayer.BerryDepositBlue;
+      berryDepositEntity.interactionLayer = teamColor == Team.Red ? Entity.InteractionLayer.GoldBerryDeposit : Entity.InteractionLayer.BlueBerryDeposit;
 
       var team = gameState.teams [teamColor.Index()];
       team.AddBerryDepositID(berryDepositEntity.id);
@@ -848,7 +848,7 @@ namespace GameLogic {
 
       var laserShotEntity = AddEntity();
       laserShotEntity.entityType = Entity.EntityType.LaserShot;
-      laserShotEntity.interactionLayer = shooter.teamColor == Team.Red ? Entity.InteractionLayer.LaserShotRed : Entity.InteractionLayer.LaserShotBlue;
+      laserShotEntity.interactionLayer = shooter.teamColor == Team.Red ? Entity.InteractionLayer.GoldLaserShot : Entity.InteractionLayer.BlueLaserShot;
       laserShotEntity.collides = true;
       laserShotEntity.canDie = true;
       laserShotEntity.colliderVolume.type = Entity.ColliderVolumeType.Box;
@@ -2075,7 +2075,7 @@ namespace GameLogic {
     void BerryDepositThink(Entity entity, float dT) {
       if (entity.serverTimeToEndBerryDepositInteraction != 0
         && gameState.serverTime >= entity.serverTimeToEndBerryDepositInteraction) {
-        MatchGameMode.EndBerryDepositInteraction(this, entity, early: false);
+        MatchGameMode.EndBerryDepositInteraction(this, entity, cancel: false);
       }
     }
 
@@ -2406,7 +2406,7 @@ namespace GameLogic {
         reservedPlayers.Add(reservedPlayer);
       }
 
-      var player = gameState.AddPlayer(actorNr, reservedPlayer.inputId, reservedPlayer.team);
+      var player = gameState.AddPlayer(actorNr, reservedPlayer.inputId, reservedPlayer.team, false, false);
       AssignNickname(player, nickname);
       
       player.playerId = reservedPlayer.playerId;

@@ -862,7 +862,7 @@ namespace GameLogic {
         float WaitForFrame(Stopwatch stopWatch, float frameTime) {
             // note: usually expect frameDuration to be slightly less than targetFrameTime,
             // because the time at end of the frame includes the overhead of flipping the buffers
-            const float targetSimFramePeriod = Game.simFramePeriod;
+            const float targetSimFramePeriod = Game.UpdateInterval;
             const float targetFrameTime = targetSimFramePeriod;
 
             int sleepTimeInMs;
@@ -875,7 +875,7 @@ namespace GameLogic {
                 timeToWaitInSeconds = targetFrameTime - frameTime;
                 var timeToSleepInMs = (int)(timeToWaitInSeconds * 1000);
                 sleepTimeInMs = timeToSleepInMs - wakeupTime;
-                sleepTimeInMs = Math.Max(sleepTimeInMs, 0);
+                sleepTimeInMs = System.Math.Max(sleepTimeInMs, 0);
             } else {
                 sleepTimeInMs = 0;
             }
@@ -1041,10 +1041,10 @@ namespace GameLogic {
             float leftOverNetworkTime = 0.0f;
             long ticksAtStartOfFrame = stopWatch.ElapsedTicks;
 
-            const float MinSimTime = Game.simFramePeriod;
+            const float MinSimTime = Game.UpdateInterval;
             // With a period p, the accumulator is kept in [p, 2p]. For example, a 3.5p stall
             // becomes 2p and yields two ticks.
-            const float MaxSimTime = 2 * Game.simFramePeriod;       // per frame
+            const float MaxSimTime = 2 * Game.UpdateInterval;       // per frame
 
             this.isRunning = true;
             while (this.isRunning) {
@@ -1152,7 +1152,7 @@ namespace GameLogic {
                     var commandBytes = this.clientCommandSerializer.SerializeToBytes(command);
 
                     // broadcast message when ActorNr is -1
-                    if (command.actorNr == GameLogic.ClientCommands.ClientCommand.AllPlayersID) {
+                    if (command.actorNr == GameLogic.ClientCommands.ClientCommand.EveryoneActorNr) {
                         SendMessageWithType(commandBytes, commandBytes.Length, NetChannel.CommandChannelReliable);
                     }
                     else {
@@ -1209,7 +1209,7 @@ namespace GameLogic {
                 this.gameLog.Debug(e.GetType() + " occured while processing commands. Exception: " + e.ToString());
                 this.LogException(e, game);
             }
-            this.game.Tick(Game.simFramePeriod);
+            this.game.Tick(Game.UpdateInterval);
 
             this.gameHistory.AddHistory(this.game.gameState);
 

@@ -274,7 +274,7 @@ public static class MatchGameMode
 		{
 			game.gameState.nearWinCondition = true;
 			// An actor number of -1 addresses the command to all clients.
-			var clientCommand = new ClientCommand(-1, ClientCommand.Type.NearWinCondition);
+			var clientCommand = new ClientCommand(-1, ClientCommand.Type.NearWinCondition, null);
 			game.gameState.AddClientCommand(clientCommand);
 		}
 	}
@@ -677,7 +677,7 @@ public static class MatchGameMode
 			if (cancel)
 			{
 				berryDeposit.interactionLayer = (Entity.InteractionLayer)(berryDeposit.teamColor == Team.Color.Red ? 
-					Entity.InteractionLayer.RedBerryDepositCancel : Entity.InteractionLayer.BlueBerryDepositCancel);
+					Entity.InteractionLayer.GoldBerryDeposit : Entity.InteractionLayer.BlueBerryDeposit);
 			}
 			else if (interactingRunner != null)
 			{
@@ -701,10 +701,10 @@ public static class MatchGameMode
 
 					if (type == Entity.BerryDepositInteractionType.Exit)
 					{
-						// After the exit, the deposit's layer is set to the cancel layer. The
+						// After the exit, the deposit's layer is set back to its team's. The
 						// runner is pushed out using the exit impulse, with x mirrored for red.
 						berryDeposit.interactionLayer = (Entity.InteractionLayer)(berryDeposit.teamColor == Team.Color.Red ? 
-							Entity.InteractionLayer.RedBerryDepositCancel : Entity.InteractionLayer.BlueBerryDepositCancel);
+							Entity.InteractionLayer.GoldBerryDeposit : Entity.InteractionLayer.BlueBerryDeposit);
 
 						Vector2 impulse = Game.gameConfiguration.runner.exitBerryImpulse;
 						if (interactingRunner.teamColor == Team.Color.Red)

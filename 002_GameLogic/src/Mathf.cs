@@ -32,7 +32,7 @@ namespace GameLogic
         {
             // The comparison is inclusive, so a difference exactly equal to epsilon counts as
             // equal. If either input is NaN the result is false.
-            return Math.Abs(f1 - f2) <= epsilon;
+            return System.Math.Abs(f1 - f2) <= epsilon;
         }
 
         /// <summary>
@@ -238,8 +238,8 @@ namespace GameLogic
             float speedDifference = endSpeed - startSpeed;
             // Time 0 to duration covers a quarter of a sine wave, from startSpeed to endSpeed.
             // Example: halfway gives 10 * sin(pi / 4), about 7.07.
-            return speedDifference * (float)Math.Sin((time / duration)
-                * ((float)Math.PI/2))  + startSpeed;
+            return speedDifference * (float)System.Math.Sin((time / duration)
+                * ((float)System.Math.PI/2))  + startSpeed;
         }
 
 	}//end Mathf

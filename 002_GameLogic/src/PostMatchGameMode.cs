@@ -238,7 +238,7 @@ namespace GameLogic {
         }
         // Ceiling makes the display count 3, 2, 1 and show 1 until the delay fully ends; for
         // example, 0.2s left shows 1.
-        game.gameState.startGameCountdown = (int)Math.Ceiling(game.gameState.resetDuration - game.gameState.resetDelay);
+        game.gameState.startGameCountdown = (int)System.Math.Ceiling(game.gameState.resetDuration - game.gameState.resetDelay);
       } else {
         // If no reset delay is running, the countdown counts as finished right away.
         didFinishResetCountdown = true;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GameLogic.Interfaces;
 using GameLogic.Ranking;
-using GameLogic.WebService.Model.UpdatePlayerStats;
+using static GameLogic.WebService.Model.UpdatePlayerStats;
 using Glicko2;
 
 namespace GameLogic

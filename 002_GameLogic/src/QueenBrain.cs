@@ -65,7 +65,7 @@ namespace GameLogic
             // diveSpeed is the third acceleration value, passed along for the dive case.
             var hAcceleration = BrainHelpers.GetHorizontalSpeed(entity, groundSpeed, airSpeed, diveSpeed);
             BrainHelpers.HandleHorizontalMovement(game, entity, currentInputCommand, hAcceleration, ref retMove);
-            AttackSystem.Update(game, entity, currentInputCommand, lastInputCommand, registerHits: true);
+            AttackSystem.Update(game, entity, currentInputCommand, lastInputCommand, checkForAttackTrigger: true);
 
             Simulation.MoveEntity(game, entity, deltaTime, inputFrame.simulateChildren, retMove, game.simulationMemory);
         }

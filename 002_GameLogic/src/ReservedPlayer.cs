@@ -1,4 +1,4 @@
-using GameLogic.Utility.GameStateSerializer;
+using static GameLogic.Utility.GameStateSerializer;
 using GameLogic.Utility.Extensions;
 using GameLogic.Math;
 using GameLogic.WebService.Model;

@@ -76,7 +76,7 @@ namespace GameLogic
                     }
                 }
                 AttackSystem.Update(game, entity, currentInputCommand, lastInputCommand,
-                    registerHits: true);
+                    checkForAttackTrigger: true);
             }
             else
             {
@@ -112,7 +112,7 @@ namespace GameLogic
                 }
 
                 AttackSystem.Update(game, entity, currentInputCommand, lastInputCommand,
-                    registerHits: true);
+                    checkForAttackTrigger: true);
 
                 // Apply movement and collision
                 Simulation.MoveEntity(game, entity, currentInputCommand.deltaTime,

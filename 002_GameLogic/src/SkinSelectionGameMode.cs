@@ -129,7 +129,7 @@ namespace GameLogic {
     // Returns true if the countdown has completed
     public static bool UpdateCountdown(Game game) {
       var didCompleteCountdown = false;
-      game.gameState.startGameCountdown = (int)Math.Ceiling(game.gameState.serverTimeToStartGame - game.gameState.serverTime);
+      game.gameState.startGameCountdown = (int)System.Math.Ceiling(game.gameState.serverTimeToStartGame - game.gameState.serverTime);
 
       if (game.gameState.serverTimeToStartGame <= game.gameState.serverTime) {
         didCompleteCountdown = true;

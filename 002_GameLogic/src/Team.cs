@@ -2,7 +2,7 @@ using GameLogic.Interfaces;
 using GameLogic.Math;
 using GameLogic.Utility;
 using GameLogic.Utility.Extensions;
-using GameLogic.Utility.GameStateSerializer;
+using static GameLogic.Utility.GameStateSerializer;
 using System;
 using System.Collections.Generic;
 
@@ -52,11 +52,11 @@ namespace GameLogic
 
         [GameStateSerializerField]
         public Color color = Color.None;
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public int berryCount = 0;
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public int queenKills = 0;
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public bool snailWin = false;
         [GameStateSerializerField]
         public bool blackTeam;
@@ -77,9 +77,9 @@ namespace GameLogic
 
         public List<uint> berryDepositIDs;
 
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public Vector2 basePos;
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public float lastAlertTime;
 
         /// <summary>

@@ -336,7 +336,7 @@ namespace GameLogic {
     public static bool UpdateCountdown(Game game) {
       var didCompleteCountdown = false;
       // For example, 2.3s left shows 3. The value drops to zero or below once the countdown ends.
-      game.gameState.startGameCountdown = (int)Math.Ceiling(game.gameState.serverTimeToStartGame - game.gameState.serverTime);
+      game.gameState.startGameCountdown = (int)System.Math.Ceiling(game.gameState.serverTimeToStartGame - game.gameState.serverTime);
 
       if (game.gameState.serverTimeToStartGame <= game.gameState.serverTime) {
         didCompleteCountdown = true;

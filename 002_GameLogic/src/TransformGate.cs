@@ -1,4 +1,4 @@
-using GameLogic.Utility.GameStateSerializer;
+using static GameLogic.Utility.GameStateSerializer;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -18,9 +18,9 @@ namespace GameLogic
         public int upgradeCount;
         public Upgrade[] upgrades;
         public bool selectionLocked;// goes back to false when neither runner is present
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public float timeBlessed;
-        [GameStateSerializerField(deltaEncoding: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public float timeHeld;
 
         public TransformGate()

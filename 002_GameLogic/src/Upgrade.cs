@@ -1,5 +1,5 @@
 using GameLogic.Utility;
-using GameLogic.Utility.GameStateSerializer;
+using static GameLogic.Utility.GameStateSerializer;
 using System.Text;
 using System.Collections.Generic;
 using GameLogic.Math;

@@ -61,7 +61,7 @@ namespace GameLogic
             }
 
             // Runs even when flight is locked, so the cooldown can progress.
-            AttackSystem.Update(game, entity, currentInputCommand, lastInputCommand, registerHits: true);
+            AttackSystem.Update(game, entity, currentInputCommand, lastInputCommand, checkForAttackTrigger: true);
 
             Simulation.MoveEntity(game, entity, deltaTime, inputFrame.simulateChildren, retMove, game.simulationMemory);
         }

@@ -12,7 +12,7 @@ namespace GameLogic
 		/// </summary>
 		static ZipUtility()
 		{
-			ZipConstants.DefaultCodePage = 0;
+			ZipStrings.CodePage = 0;
 		}
 
 		/// <summary>

@@ -4,8 +4,6 @@ using GameLogic.Interfaces;
 using GameLogic.Animation;
 using GameLogic.Utility;
 using Newtonsoft.Json;
-using GameStateSerializerObject = GameLogic.Utility.GameStateSerializer.ObjectAttribute;
-using GameStateSerializerField = GameLogic.Utility.GameStateSerializer.FieldAttribute;
 
 namespace GameLogic.Animation
 {
@@ -35,7 +33,7 @@ namespace GameLogic.Animation
 		/// </summary>
 		[GameStateSerializerField(deltaEncodingType = GameStateSerializer.DeltaEncodingType.QuantizedFloat)] public float animationCurrentTime;
 
-		public void Initialize(AnimatorType animatorType = AnimatorType.None, int animationState = Game.animationStates.initial, float animationCurrentTime = 0)
+		public void Initialize(AnimatorType animatorType = AnimatorType.None, int animationState = -1639184457, float animationCurrentTime = 0)
 		{
 			this.animatorType = animatorType;
 			this.animationState = animationState;

@@ -138,7 +138,7 @@ namespace GameLogic.Animation
         private static bool IsMoving(Entity entity)
         {
             // Only horizontal speed counts; any nonzero x velocity is movement.
-            return Math.Abs(entity.dP.x) > 0.0F;
+            return System.Math.Abs(entity.dP.x) > 0.0F;
         }
 	}
 }

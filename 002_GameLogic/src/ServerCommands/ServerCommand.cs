@@ -4,7 +4,6 @@ using System.IO.Compression;
 using Newtonsoft.Json;
 using GameLogic.Utility;
 using GameLogic.WebService.Model;
-using GameLogic.Actions;
 
 /// <summary>
 /// ServerCommand represents commands which are sent from client to game server

@@ -1,4 +1,3 @@
-using GameLogic.Message;
 using GameLogic.Utility.Extensions;
 
 namespace GameLogic.Utility

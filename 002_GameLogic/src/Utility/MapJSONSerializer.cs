@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using GameLogic.Entity;
-using GameLogic.Team;
+using static GameLogic.Entity;
+using static GameLogic.Team;
 using GameLogic.Tutorial;
 
 namespace GameLogic.Utility

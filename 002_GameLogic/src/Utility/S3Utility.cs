@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GameLogic;
-using GameLogic.Utility.Encryption;
 using GameLogic.Utility.Extensions;
 using GameLogic.Utility;
 

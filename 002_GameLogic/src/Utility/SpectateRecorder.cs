@@ -1,9 +1,7 @@
 using System.IO;
 using GameLogic.ClientCommands;
-using GameLogic.Message;
-using GameLogic.Structure.GameStates;
 using GameLogic.Utility.Extensions;
-using GameLogic.Upgrade;
+using static GameLogic.Upgrade;
 
 namespace GameLogic.Utility
 {
