@@ -751,7 +751,7 @@ namespace GameLogic
                         // queen using automatic dash must also release down.
                         if (entityAttack.canCancel)
                         {
-                            if (Game.gameConfiguration.dashControls == GameConfiguration.eDashControls.AutomaticDash && entity.isQueen)
+                            if (Game.gameConfiguration.dashControls == GameConfigurationSerializer.GameConfiguration.eDashControls.AutomaticDash && entity.isQueen)
                             {
                                 shouldEndAttack = !currentInputCommand.down && !currentInputCommand.secondaryAction;
                             }

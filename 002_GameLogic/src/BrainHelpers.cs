@@ -551,7 +551,7 @@ namespace GameLogic {
             if (entity.dashTime >= dashParams.duration) {
                 // End dash - always the case when dash duration has expired
                 checkIfDashComplete = true;
-            } else if (Game.gameConfiguration.dashControls == 2) {
+            } else if (Game.gameConfiguration.dashControls == GameConfigurationSerializer.GameConfiguration.eDashControls.AutomaticDash) {
                 // Dash ends if speed button is released or down is pressed
                 checkIfDashComplete = !currentInputCommand.secondaryAction && !currentInputCommand.down && entity.attack.canCancel;
             } else {
