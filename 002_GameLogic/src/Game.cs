@@ -2026,7 +2026,7 @@ namespace GameLogic {
       var canMorph = entity.serverTimeToTransform <= 0;
 
       // morph ourselves to the next form in availableTypes
-      if (morphingEnabled && canMorph && InputCommand.ButtonPressed (ButtonFlags.Morph, currentInputCommand, lastInputCommand)) {
+      if (morphingEnabled && canMorph && InputCommand.ButtonPressed (InputCommand.Flag.Morph, currentInputCommand, lastInputCommand)) {
         if (entity.isRidingSnail) {
           MatchGameMode.DisengageSnail (this, entity);
         }

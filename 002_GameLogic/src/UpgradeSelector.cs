@@ -42,12 +42,12 @@ namespace GameLogic
                 {
                     // A bumper counts only on the frame it is pressed, compared against the last
                     // command.
-                    if (InputCommand.ButtonPressed(Buttons.LeftBumper, currentInputCommand, lastInputCommand))
+                    if (InputCommand.ButtonPressed(InputCommand.Flag.LeftBumper, currentInputCommand, lastInputCommand))
                     {
                         index = LeftSelectionIndex;
                         didSelect = ValidSelection(gate, gateEntity, index);
                     }
-                    else if (InputCommand.ButtonPressed(Buttons.RightBumper, currentInputCommand, lastInputCommand))
+                    else if (InputCommand.ButtonPressed(InputCommand.Flag.RightBumper, currentInputCommand, lastInputCommand))
                     {
                         index = RightSelectionIndex;
                         didSelect = ValidSelection(gate, gateEntity, index);

@@ -254,7 +254,7 @@ namespace GameLogic.Animation
 				else if (data.animationState == Game.animationStates.flyDirectional) {
 					// Returns to flyIdle when either direction is released, even if the other is
 					// still held.
-					if (InputCommand.ButtonReleased(CommandButton.Left, currentInputCommand, lastInputCommand) || InputCommand.ButtonReleased(CommandButton.Right, currentInputCommand, lastInputCommand)) {
+					if (InputCommand.ButtonReleased(InputCommand.Flag.Left, currentInputCommand, lastInputCommand) || InputCommand.ButtonReleased(InputCommand.Flag.Right, currentInputCommand, lastInputCommand)) {
 						AnimatorHelper.TransitionToNewState(data, Game.animationStates.flyIdle);
 					}
 				}

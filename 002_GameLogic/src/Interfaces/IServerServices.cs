@@ -38,7 +38,7 @@ namespace GameLogic.Interfaces
 	{
 		void Init( GameServer gameServer, ushort port );
 		void ActivateGameSession();
-		void ProcessHandshake( GameServer gameServer, Actor actor, ConnectionHandshake handshake );
+		void ProcessHandshake( GameServer gameServer, GameServer.Actor actor, ConnectionHandshake handshake );
 		void RemovePlayerSession( string playerSessionId );
 		void RemovePlayerSessionByPlayerId( string gameSessionId, string playerId );
 		void CheckBackfilling( GameServer gameServer );

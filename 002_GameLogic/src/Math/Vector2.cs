@@ -131,6 +131,12 @@ public struct Vector2
         return new Vector2(a.x * s, a.y * s);
     }
 
+    // Component-wise, like Hadamard.
+    public static Vector2 operator *(Vector2 a, Vector2 b)
+    {
+        return Hadamard(a, b);
+    }
+
     public static bool operator ==(Vector2 a, Vector2 b)
     {
         return a.x == b.x && a.y == b.y;
