@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using GameLogic;
 using GameLogic.Tests;
-using GameLogic.WebService.Model.UpdatePlayerStats;
+using static GameLogic.WebService.Model.UpdatePlayerStats;
 using Xunit;
 
 namespace Tests.GameLogic
