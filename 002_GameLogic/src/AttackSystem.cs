@@ -115,12 +115,12 @@ namespace GameLogic
 
             public static void Serialize(AttackSystemGeometryData data, string filePath)
             {
-                JsonSerializer.Serialize(data, filePath);
+                Utility.JsonSerializer.Serialize(data, filePath);
             }
 
             public static AttackSystemGeometryData DeserializeFromResource(IPlatform platform, string filePath)
             {
-                AttackSystemGeometryData data = JsonSerializer.DeserializeFromResource<AttackSystemGeometryData>(platform, filePath);
+                AttackSystemGeometryData data = Utility.JsonSerializer.DeserializeFromResource<AttackSystemGeometryData>(platform, filePath);
                 return data;
             }
             
@@ -263,7 +263,7 @@ namespace GameLogic
             bool hasCommand = false;
 
             // make sure to query a an interval large enough to make the input window.
-            InputCommand? attackCommand = player.GetInputDown(game, PlayerCommandType.BASECONTROL, (float)Game.gameConfiguration.gameParams.attackWindowInSeconds);
+            InputCommand? attackCommand = player.GetInputDown(game, InputCommand.Flag.SecondaryAction, (float)Game.gameConfiguration.gameParams.attackWindowInSeconds);
             if( attackCommand.HasValue)
             {
                 InputCommand cmd = attackCommand.Value;
@@ -428,8 +428,6 @@ namespace GameLogic
                     case Attack.Type.MorningStar:
                     case Attack.Type.Shield:
                     case Attack.Type.KFP3:
-                    case Attack.Type.CloakAndDaggerRun:
-                    case Attack.Type.CloakAndDaggerTeleport:
                     {
                         bSpawnAttackVolume = true;
                         UpdateHurtBoxes(game, entity, attack, bInAttackPhase, currentInputCommand.deltaTime);
@@ -753,7 +751,7 @@ namespace GameLogic
                         // queen using automatic dash must also release down.
                         if (entityAttack.canCancel)
                         {
-                            if (Game.gameConfiguration.dashControls == GameConfiguration.eDashControls.AutomaticDash && entity.isQueen)
+                            if (Game.gameConfiguration.dashControls == GameConfigurationSerializer.GameConfiguration.eDashControls.AutomaticDash && entity.isQueen)
                             {
                                 shouldEndAttack = !currentInputCommand.down && !currentInputCommand.secondaryAction;
                             }
