@@ -26,7 +26,7 @@ public class CustomMatchSkinSelectUI : MonoBehaviour
     void Start()
     {
         blueSkinSelection = new SkinSelectionController(MatchManager.Instance, Team.Color.Blue, blueTeamContainer, queenPlayerGameObject, runnerPlayerGameObject, false);
-        goldSkinSelection = new SkinSelectionController(MatchManager.Instance, Team.Color.Gold, goldTeamContainer, queenPlayerGameObject, runnerPlayerGameObject, true);
+        goldSkinSelection = new SkinSelectionController(MatchManager.Instance, Team.Color.Red, goldTeamContainer, queenPlayerGameObject, runnerPlayerGameObject, true);
     }
 
     /// <summary>
