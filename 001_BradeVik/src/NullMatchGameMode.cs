@@ -2,22 +2,23 @@ using GameLogic;
 
 /// <summary>
 /// Used while no game is running, such as when waiting for connections: the level is shown and
-/// players move, but the mode adds no screen or commands of its own.
+/// players move, but the mode adds no screen or commands of its own. The other plain modes build
+/// on it.
 /// </summary>
 public class NullMatchGameMode : IMatchGameMode
 {
-    public void Start(MatchManager matchManager) { }
+    public virtual void Start(MatchManager matchManager) { }
 
-    public void Update(float dT) { }
+    public virtual void Update(float dT) { }
 
-    public void ReceiveGameState(GameManager gameManager, MatchManager matchManager, GameState currentGameState, GameState newGameState) { }
+    public virtual void ReceiveGameState(GameManager gameManager, MatchManager matchManager, GameState currentGameState, GameState newGameState) { }
 
-    public void ProcessLocalCommand(MatchManager matchManager, MatchManager.LocalCommand localCommand, int actorNr, int inputID) { }
+    public virtual void ProcessLocalCommand(MatchManager matchManager, MatchManager.LocalCommand localCommand, int actorNr, int inputID) { }
 
-    public ControllerScheme GetControllerScheme()
+    public virtual ControllerScheme GetControllerScheme()
     {
         return ControllerScheme.Game;
     }
 
-    public void OnDestroy() { }
+    public virtual void OnDestroy() { }
 }

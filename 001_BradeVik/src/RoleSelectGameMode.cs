@@ -1,4 +1,3 @@
-using GameLogic;
 using GameLogic.ServerCommands;
 using GameLogic.WebService.Model;
 using BradeVik.KillerQueenX;
@@ -8,18 +7,14 @@ using BradeVik.KillerQueenX;
 /// sent to the server, which keeps the choice on the player and starts the match once everyone is
 /// ready or its countdown runs out; the shown choice is read back from the game state.
 /// </summary>
-public class RoleSelectGameMode : IMatchGameMode
+public class RoleSelectGameMode : NullMatchGameMode
 {
-    public void Start(MatchManager matchManager)
+    public override void Start(MatchManager matchManager)
     {
         GameManager.GMInstance.inGameplay = false;
     }
 
-    public void Update(float dT) { }
-
-    public void ReceiveGameState(GameManager gameManager, MatchManager matchManager, GameState currentGameState, GameState newGameState) { }
-
-    public void ProcessLocalCommand(MatchManager matchManager, MatchManager.LocalCommand localCommand, int actorNr, int inputID)
+    public override void ProcessLocalCommand(MatchManager matchManager, MatchManager.LocalCommand localCommand, int actorNr, int inputID)
     {
         GameLogic.Player player = matchManager.currentClient.gameLogic.gameState.GetPlayer(actorNr, inputID);
         if (player == null)
@@ -61,10 +56,8 @@ public class RoleSelectGameMode : IMatchGameMode
         matchManager.currentClient.SendCommand(command.Pack(), SendCommandFlags.Reliable);
     }
 
-    public ControllerScheme GetControllerScheme()
+    public override ControllerScheme GetControllerScheme()
     {
         return ControllerScheme.UI;
     }
-
-    public void OnDestroy() { }
 }
