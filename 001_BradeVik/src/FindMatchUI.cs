@@ -4,13 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using DG.Tweening;
-using BradeVik.Common;
 using BradeVik.KillerQueenX;
-using BradeVik.KillerQueenX.Analytics;
 using BradeVik.KillerQueenX.Utility;
 using MatchManager;
 using Rewired;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,6 @@
 using BradeVik.KillerQueenX;
 using BradeVik.KillerQueenX.Utility;
 using TMPro;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using ColorUtility = BradeVik.KillerQueenX.ColorUtility;

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using GameLogic.AssetEvent;
 using GameLogic.WebService.Model;
 using GameLogic;
 using BradeVik.KillerQueenX;

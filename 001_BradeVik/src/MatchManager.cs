@@ -10,7 +10,6 @@ using BradeVik.KillerQueenX.Extensions;
 using BradeVik.KillerQueenX.Utility;
 using Rewired;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using MiteVik;

@@ -2,11 +2,9 @@ using DG.Tweening;
 using GameLogic;
 using UnityEngine;
 using UnityEngine.UI;
-using ZeroTransition.UI;
 using BradeVik.KillerQueenX;
 using TMPro;
 using System.Collections;
-using ZeroTransition;
 using ColorUtility = BradeVik.KillerQueenX.ColorUtility;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using BradeVik.KillerQueenX.Utility;
-using QueenNetLib;
 using Rewired;
 using Rewired.Platforms;
 using Rewired.UI;

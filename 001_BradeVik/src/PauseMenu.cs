@@ -1,11 +1,8 @@
-using FixMath.NET;
 using GameLogic;
 using GameSparks.Core;
 using BradeVik.KillerQueenX;
 using BradeVik.KillerQueenX.Utility;
-using QueenNetLib;
 using Rewired;
-using Rewired.ComponentControls.Effects;
 using System;
 using System.Collections;
 using System.Collections.Generic;

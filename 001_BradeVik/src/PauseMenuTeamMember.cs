@@ -1,7 +1,6 @@
 using GameSparks.Core;
 using BradeVik.KillerQueenX;
 using BradeVik.KillerQueenX.Utility;
-using QueenNetLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

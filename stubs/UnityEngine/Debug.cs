@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Debug: the engine's console, written to standard output here.
+// Stand-in for UnityEngine.Debug: the engine's console, written to standard output here and passed to
+// Application.logMessageReceived.
 using System;
 
 namespace UnityEngine
@@ -10,16 +11,24 @@ namespace UnityEngine
 		public static void Log( object message )
 		{
 			Console.WriteLine( message );
+			Application.Log( message, LogType.Log );
 		}
 
 		public static void LogWarning( object message )
 		{
 			Console.WriteLine( "Warning: " + message );
+			Application.Log( message, LogType.Warning );
+		}
+
+		// Nothing is drawn.
+		public static void DrawLine( Vector3 start, Vector3 end, Color color )
+		{
 		}
 
 		public static void LogError( object message )
 		{
 			Console.Error.WriteLine( "Error: " + message );
+			Application.Log( message, LogType.Error );
 		}
 	}
 }

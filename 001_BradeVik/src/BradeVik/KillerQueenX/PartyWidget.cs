@@ -1,7 +1,6 @@
 using TMPro;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using System;
 using GameLogic;

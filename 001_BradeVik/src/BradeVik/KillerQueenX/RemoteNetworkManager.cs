@@ -6,7 +6,6 @@ namespace BradeVik.KillerQueenX
     using GameLogic.ServerCommands;
     using GameLogic.Utility;
     using GameLogic.WebService.Model;
-    using GameLogic.WebService.Messages;
     using System.Collections.Generic;
     using System.IO;
     using GameLogic.WebService;

@@ -1,5 +1,4 @@
 using GameSparks.Core;
-using GameSparks.Platforms;
 using GameLogic;
 using GameLogic.WebService.Model;
 using Newtonsoft.Json;
