@@ -188,7 +188,7 @@ namespace GameLogic
           manager.targetLocations[entity.teamColor][entity.inputID] = stats.distanceToWarrior[teamColor][minTargetIndex];
         }
 
-        private void ExecuteQueen(Plan plan, Statistics stats, Entity entity, AIManager manager)
+        protected void ExecuteQueen(Plan plan, Statistics stats, Entity entity, AIManager manager)
         {
           Team.Color teamColor = entity.teamColor;
           if (plan.isOther) teamColor = GetOppositeColor(entity.teamColor);

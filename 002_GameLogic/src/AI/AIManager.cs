@@ -7,8 +7,6 @@ using GameLogic.Utility;
 
 namespace GameLogic.AI
 {
-    using Network;
-
     /// <summary>
     /// Owns the bot players: input ids, names, agents and per-team target bookkeeping. Each tick it
     /// gathers one InputCommand per bot and submits them as a single server batch.

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using AIManager;
+using static GameLogic.AI.AIManager;
 using GameLogic.Utility;
 using GameLogic.Math;
 

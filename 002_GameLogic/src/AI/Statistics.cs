@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GameLogic;
 using GameLogic.Math;
-using Team;
+using static GameLogic.Team;
 
 namespace GameLogic.AI
 {
@@ -127,9 +127,10 @@ namespace GameLogic.AI
         /// <summary>
         /// Rebuilds every table from scratch for one agent. Distances are measured from the
         /// bottom-centre of the agent's collider rect, and only the first 500 entity slots are
-        /// scanned. threshold is the radius used to count enemy warriors near a queen.
+        /// scanned. threshold is the radius used to count enemy warriors near a queen; by default
+        /// the 4 units that the fighters' plans take as near.
         /// </summary>
-        public void CalculateStatistics(Game game, Entity entity, double threshold)
+        public void CalculateStatistics(Game game, Entity entity, double threshold = 4.0)
         {
             distanceToWarrior[Color.Blue].Clear();
             distanceToWarrior[Color.Red].Clear();
@@ -385,7 +386,7 @@ namespace GameLogic.AI
             queenLives[Color.Red] = MatchGameMode.MaxQueenLives - game.gameState.blueTeam.queenKills;
 
             Color[] colors = new Color[] { Color.Red, Color.Blue };
-            Team.Team currentTeam = game.gameState.redTeam;
+            Team currentTeam = game.gameState.redTeam;
             // Remaining resources are the number of deposit slots minus berries already deposited.
             // For example, 12 slots with 5 berries leaves 7. Only free (unoccupied) slots are
             // added to distanceToBase.
@@ -729,9 +730,8 @@ namespace GameLogic.AI
 
         /// <summary>
         /// Min-heap sift-up with equal values moved above their parent. Insert does not check
-        /// capacity, so inserting more than capacity items throws IndexOutOfRangeException. No
-        /// removal method exists here; Clear only resets count and leaves the old references in the
-        /// array.
+        /// capacity, so inserting more than capacity items throws IndexOutOfRangeException. Clear
+        /// only resets count and leaves the old references in the array.
         /// </summary>
         public void Insert(T value)
         {
@@ -755,6 +755,33 @@ namespace GameLogic.AI
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Removes and returns the smallest value: the last leaf takes the root's place and sinks
+        /// below every child smaller than it. The queue must not be empty.
+        /// </summary>
+        public T Pop()
+        {
+            T top = array[0];
+            T value = array[--count];
+            int index = 0;
+            while (Left(index) < count)
+            {
+                int child = Left(index);
+                if (Right(index) < count && array[Right(index)].CompareTo(array[child]) < 0)
+                {
+                    child = Right(index);
+                }
+                if (array[child].CompareTo(value) >= 0)
+                {
+                    break;
+                }
+                array[index] = array[child];
+                index = child;
+            }
+            array[index] = value;
+            return top;
         }
 
         public void Clear()
@@ -851,7 +878,7 @@ namespace GameLogic.AI
 
         }
 
-        public GraphNode(Vector2 location, uint entityID, bool edgeNode)
+        public GraphNode(Vector2 location, uint entityID, bool edgeNode = false)
         {
             Set(location, entityID, edgeNode);
         }

@@ -47,7 +47,7 @@ namespace GameLogic.zzzAIOld
         {
             if (player == null)
             {
-                player = game.gameState.AddPlayer(Game.ServerActorNr, blackboard.aiPlayerCount, game.TeamToAssignPlayer(1), aiControlled: true, ready: true);
+                player = game.gameState.AddPlayer(Game.ServerActorNr, blackboard.aiPlayerCount, game.TeamToAssignPlayer(1), aiControlled: true, assignPlayerClass: false);
             }
             player.aiControlled = true;
             player.ready = true;

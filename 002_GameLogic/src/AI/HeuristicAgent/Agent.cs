@@ -653,11 +653,11 @@ namespace GameLogic.AI.HeuristicAgent
                                 }
                             }
                             break;
-                        case Entity.EntityType.Gate:
-                        case Entity.EntityType.Applebee:
-                        case Entity.EntityType.Worker:
-                        case Entity.EntityType.Cherry:
-                        case Entity.EntityType.WarriorTransform:
+                        case Entity.EntityType.BerryDeposit:
+                        case Entity.EntityType.BerryStack:
+                        case Entity.EntityType.Runner:
+                        case Entity.EntityType.Berry:
+                        case Entity.EntityType.TransformGate:
                             // let me added another node, indicating that the target should be reached, but with no entity
                             var targetNode = new GraphNode(target, 0, true);
                             path.nodes.Add(targetNode);
@@ -988,7 +988,7 @@ namespace GameLogic.AI.HeuristicAgent
         /// <param name="execute">How to execute the plan</param>
         /// <param name="isNear">Whether it has to be the closest entity</param>
         /// <param name="isOther">Whether it is viable even if another entity is near</param>
-        public Plan(string name, EvaluateCondition check, ExecutePlan execute, bool isNear, bool isOther)
+        public Plan(string name, EvaluateCondition check, ExecutePlan execute, bool isNear = false, bool isOther = false)
         {
             this.name = name;
             this.check = check;
