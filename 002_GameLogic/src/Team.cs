@@ -52,11 +52,11 @@ namespace GameLogic
 
         [GameStateSerializerField]
         public Color color = Color.None;
-        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
+        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
         public int berryCount = 0;
-        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
+        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
         public int queenKills = 0;
-        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
+        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
         public bool snailWin = false;
         [GameStateSerializerField]
         public bool blackTeam;
@@ -77,9 +77,9 @@ namespace GameLogic
 
         public List<uint> berryDepositIDs;
 
-        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
+        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
         public Vector2 basePos;
-        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
+        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
         public float lastAlertTime;
 
         /// <summary>
