@@ -238,16 +238,10 @@ namespace GameLogic
 		static WarpTraversal PlaceEntity(Game game, Entity entity, Vector2 pos)
 		{
 			WarpTraversal traversal = WarpBeyond(game, game.world.screenBounds.center, pos);
-			pos = TransformPointThroughWarpTraversal(pos, traversal);
-			if (game.world.cells != null)
-			{
-				game.world.ChangeEntityPosition(game, entity, pos);
-			}
-			else
-			{
-				entity.pos = pos;
-				CheckForWarp(game, entity, Vector2.zero);
-			}
+			// The world files the entity anew before its next trace.
+			entity.pos = TransformPointThroughWarpTraversal(pos, traversal);
+			game.world.MarkEntityDirty(entity);
+			CheckForWarp(game, entity, Vector2.zero);
 
 			// Attack volumes outside their attack phase are left where they are; a KFP3 shot
 			// flies on its own.
@@ -668,9 +662,6 @@ namespace GameLogic
 						x.isActivating = true;
 						x.serverTimeToTransform = serverTime + Animation.RunnerAnimator.berryOfferingConfigMap[Game.animationStates.offerBerry].duration;
 						y.isActivating = true;
-						y.actorNr = x.actorNr;
-						y.inputID = x.inputID;
-						y.isPlayerControlled = true;
 					}
 					return true;
 				}
