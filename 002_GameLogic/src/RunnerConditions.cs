@@ -149,9 +149,9 @@ namespace GameLogic
 
         private bool CheckLowWarriors(Plan plan, Statistics stats, Entity entity, AIManager manager)
         {
-          // Both counts are used as stored; if they are integers, the division truncates, e.g. 1/3
-          // gives 0 and passes the test, while 2/2 gives 1. A zero runner count would then throw.
-          return entity.isHoldingBerry && (stats.numWarrior[entity.teamColor] / stats.numRunner[entity.teamColor]) < 0.4 &&
+          // The ratio of the team's warriors to its runners, e.g. 1 warrior to 3 runners passes
+          // and 1 to 2 does not; the runner itself counts, so the runner count is not zero.
+          return entity.isHoldingBerry && ((double)stats.numWarrior[entity.teamColor] / stats.numRunner[entity.teamColor]) < 0.4 &&
                  stats.distanceToWarriorTransform[entity.teamColor].Count > 0;
         }
 
