@@ -36,6 +36,7 @@ namespace UnityEngine
 		// Opens a scene at once, as the editor opens the scene it plays, unloading the others.
 		public static void OpenScene( string sceneName )
 		{
+			mainThread = Environment.CurrentManagedThreadId;
 			SceneData scene = new SceneData( sceneName );
 			scenes.Add( scene );
 			ActivateScene( scene, LoadSceneMode.Single );
@@ -61,6 +62,7 @@ namespace UnityEngine
 		// Runs one frame that lasts deltaTime seconds (unscaled).
 		public static void RunFrame( float deltaTime )
 		{
+			mainThread = Environment.CurrentManagedThreadId;
 			Time.frameCount++;
 			Time.unscaledDeltaTime = Math.Max( 0f, deltaTime );
 			Time.unscaledTime += Time.unscaledDeltaTime;
@@ -131,7 +133,8 @@ namespace UnityEngine
 
 		[ThreadStatic] internal static GameObject constructingFor;
 		internal static int suspendAwake;
-		internal static readonly int mainThread = Environment.CurrentManagedThreadId;
+		// The host's thread, where it opens scenes and runs frames.
+		internal static int mainThread = Environment.CurrentManagedThreadId;
 
 		private static readonly Queue<(KeyCode key, bool down)> keyQueue = new Queue<(KeyCode, bool)>();
 		private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
