@@ -18,7 +18,8 @@ namespace NetLib
         {
             NotConnected,
             Connecting,
-            Connected
+            Connected,
+            Disconnected = NotConnected
         }
 
         public ulong protocolId;
@@ -142,6 +143,9 @@ namespace NetLib
                     {
                         state = State.NotConnected;
                         CloseSession();
+                        // A connect that failed is reported like any other disconnect.
+                        networkEvent.type = NetworkEvent.Type.Disconnect;
+                        return true;
                     }
                 }
                 else if (state != State.NotConnected)

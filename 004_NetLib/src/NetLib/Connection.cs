@@ -94,7 +94,7 @@ namespace NetLib
     /// Demultiplexes one packet into per-channel data. Channel types come from serverConfig, so
     /// both peers must use the same channel layout.
     /// </summary>
-    public class Connection
+    internal class Connection
     {
         private ServerConfig serverConfig;
         internal IChannel[] channels;

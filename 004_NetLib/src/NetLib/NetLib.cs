@@ -70,6 +70,11 @@ namespace NetLib
 			this.time = time;
 		}
 
+		public Server(ServerConfig serverConfig, string serverAddress, uint port, UInt64 protocolId, Byte[] privateKey)
+			: this(serverConfig, serverAddress, port, protocolId, privateKey, 0.0)
+		{
+		}
+
 		void CreateInternal()
 		{
 			// One client record, connection and endpoint per slot, indexed by client index from 0

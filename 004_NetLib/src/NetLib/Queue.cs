@@ -2,7 +2,7 @@ namespace NetLib
 {
     // simple Queue that keeps track of size and will not
     // allow modifications if it is full
-    public class Queue<T> where T : class
+    internal class Queue<T> where T : class
     {
         int startIndex;
 

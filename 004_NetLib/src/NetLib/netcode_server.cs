@@ -13,7 +13,12 @@ namespace NetLib
             None,
             Connect,
             Receive,
-            Disconnect
+            Disconnect,
+            // The names GameServer and the client's RemoteNetworkManager use.
+            ClientConnected = Connect,
+            ClientData = Receive,
+            ClientDisconnected = Disconnect,
+            Payload = Receive
         }
         /// <summary>
         /// Client slot index, matching the client_index arguments used by the netcode_server calls.
