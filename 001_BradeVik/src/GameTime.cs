@@ -3,5 +3,5 @@
 /// </summary>
 public static class GameTime
 {
-    public const float FrameInSec = GameLogic.Game.simFramePeriod;
+    public const float FrameInSec = GameLogic.Game.UpdateInterval;
 }

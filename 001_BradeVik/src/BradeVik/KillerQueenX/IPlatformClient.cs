@@ -19,7 +19,7 @@ namespace BradeVik.KillerQueenX
         event AuthenticationUpdateHandler OnAuthStatusUpdated;
         event EventHandler<FriendListUpdatedEventArgs> OnFriendListUpdated;
 
-        IEnumerator DoLoginFlow(bool isStartup, Action onSuccess, Action onFailure, bool onlineServicePrompt);
+        IEnumerator DoLoginFlow(bool isStartup, Action onSuccess, Action onFailure, bool onlineServicePrompt = false);
         void Update();
         void Dispose();
 
@@ -27,7 +27,7 @@ namespace BradeVik.KillerQueenX
         Account GetAccount();
         List<Account> GetFriends();
         Account FriendByUserId(string userId);
-        void RefreshFriendsList(Action<List<Account>> successCallback, Action errorCallback);
+        void RefreshFriendsList(Action<List<Account>> successCallback, Action errorCallback = null);
         void GetAvatar(string url, Action<Sprite> callback);
         void FetchProfiles(string idsKey, List<string> ids, bool includeRank, Action<Profile> processProfileCallback, Action<List<Profile>> successCallback, Action errorCallback);
 
