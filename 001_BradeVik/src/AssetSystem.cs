@@ -54,22 +54,7 @@ public class AssetSystem
     /// </summary>
     public AudioEvent LoadAudioEvent(AudioEventConfig.AudioEventAssetConfig assetConfig)
     {
-        if (assetConfig == null)
-        {
-            return null;
-        }
-
-        string key = assetConfig.fileName + ":" + typeof(AudioEvent).Name;
-        Object audioEvent;
-        if (!assets.TryGetValue(key, out audioEvent) || audioEvent == null)
-        {
-            SimpleAudioEvent silent = ScriptableObject.CreateInstance<SimpleAudioEvent>();
-            silent.name = assetConfig.fileName;
-            silent.clips = new AudioClip[0];
-            audioEvent = silent;
-            assets[key] = audioEvent;
-        }
-        return (AudioEvent)audioEvent;
+        return assetConfig == null ? null : LoadAsset<AudioEvent>(assetConfig.fileName);
     }
 
     public IEnumerator PrefetchAssetAsync<T>(string name) where T : Object
@@ -98,6 +83,14 @@ public class AssetSystem
             // Project paths start at the folder that holds the data folder.
             string file = Path.Combine(Application.dataPath, "..", path);
             return File.Exists(file) ? new TextAsset(File.ReadAllText(file)) : null;
+        }
+
+        if (typeof(AudioEvent).IsAssignableFrom(typeof(T)))
+        {
+            SimpleAudioEvent silent = ScriptableObject.CreateInstance<SimpleAudioEvent>();
+            silent.name = name;
+            silent.clips = new AudioClip[0];
+            return silent;
         }
 
         T asset = Resources.Load<T>(path);
