@@ -89,7 +89,6 @@ public class AssetSystem
         {
             SimpleAudioEvent silent = ScriptableObject.CreateInstance<SimpleAudioEvent>();
             silent.name = name;
-            silent.clips = new AudioClip[0];
             return silent;
         }
 
