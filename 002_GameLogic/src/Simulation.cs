@@ -108,6 +108,7 @@ namespace GameLogic
 				hurtBoxStatePool.Clear();
 			}
 		}
+
 		/// <summary>
 		/// Circles are filed in the world grid by their center alone, so the entities near a
 		/// trace are looked up over its bounds grown by this much.
@@ -206,26 +207,27 @@ namespace GameLogic
 					float right = other.max.x - mine.min.x;
 					float down = mine.max.y - other.min.y;
 					float up = other.max.y - mine.min.y;
-					float least = System.Math.Min(System.Math.Min(left, right), System.Math.Min(down, up)) + SimulationUtility.Epsilon;
+					float least = System.Math.Min(System.Math.Min(left, right), System.Math.Min(down, up));
+					float push = least + SimulationUtility.Epsilon;
 
-					Vector2 push;
-					if (least - SimulationUtility.Epsilon == up)
+					Vector2 offset;
+					if (least == up)
 					{
-						push = new Vector2(0, least);
+						offset = new Vector2(0, push);
 					}
-					else if (least - SimulationUtility.Epsilon == down)
+					else if (least == down)
 					{
-						push = new Vector2(0, -least);
+						offset = new Vector2(0, -push);
 					}
-					else if (least - SimulationUtility.Epsilon == left)
+					else if (least == left)
 					{
-						push = new Vector2(-least, 0);
+						offset = new Vector2(-push, 0);
 					}
 					else
 					{
-						push = new Vector2(least, 0);
+						offset = new Vector2(push, 0);
 					}
-					PlaceEntity(game, entity, entity.pos + push);
+					PlaceEntity(game, entity, entity.pos + offset);
 				}
 			}
 			game.world.ReleaseTraceContext(context);
