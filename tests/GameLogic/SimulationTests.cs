@@ -134,6 +134,22 @@ namespace Tests.GameLogic
         }
 
         [Fact]
+        public void RiddenSnailEatsOtherTeamsRunnerAndScoresAtRidersGate()
+        {
+            Entity rider = Put(1, -1.6f, FloorTop + 0.6f);
+            Step(10, InputCommand.Flag.Right);
+            Assert.True(rider.isRidingSnail);
+
+            Entity red = Put(2, -4, FloorTop + 0.6f);
+            Step(120, InputCommand.Flag.Left);
+            Assert.True(red.isBeingEatenBySnail);
+
+            Step(900, InputCommand.Flag.Left);
+            Assert.Equal(GameState.WinCondition.Snail, game.gameState.matchState.endGameState.winCondition);
+            Assert.Equal(Team.Color.Blue, game.gameState.matchState.endGameState.team);
+        }
+
+        [Fact]
         public void SwordKillsRunnerItsAttackVolumeReaches()
         {
             Entity warrior = Player(1);
