@@ -114,19 +114,19 @@ public class Berry : MonoBehaviour
 			{
 				if (didBump == false && entity.glanceType == Entity.GlanceType.Bump)
 				{
-					// Sounds play only on the frame the glance type changes to Bump or Glance, not
+					// Sounds play only on the frame the glance type changes to Bump or Regular, not
 					// while it holds.
 					SoundManager.PlaySFX(bumpEvent, BradeVik.KillerQueenX.Extensions.Vector2Extensions.ToUnityV2(entity.pos).x / 22f); // assumes level is 22 units wide
 				}
 
-				if (didGlance == false && entity.glanceType == Entity.GlanceType.Glance)
+				if (didGlance == false && entity.glanceType == Entity.GlanceType.Regular)
 				{
 					SoundManager.PlaySFX(bumpEvent, BradeVik.KillerQueenX.Extensions.Vector2Extensions.ToUnityV2(entity.pos).x / 22f); // assumes level is 22 units wide
 				}
 			}
 
 			didBump = Entity.GlanceType.Bump == entity.glanceType;
-			didGlance = Entity.GlanceType.Glance == entity.glanceType;
+			didGlance = Entity.GlanceType.Regular == entity.glanceType;
 			firstUpdateComplete = true;
 		}
 	}

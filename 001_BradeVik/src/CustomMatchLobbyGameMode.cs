@@ -17,7 +17,7 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
     /// Column order on screen from left to right. Relative moves step through this array, so Blue
     /// is index 0, the unassigned column is 1 and Gold is 2.
     /// </summary>
-    Team.Color[] teamColors = { Team.Color.Blue, Team.Color.None, Team.Color.Gold };
+    Team.Color[] teamColors = { Team.Color.Blue, Team.Color.None, Team.Color.Red };
     private bool initialized = false;
     GameManager gameManager;
     BradeVik.KillerQueenX.Utility.ProfileCache profileCache;
@@ -118,7 +118,7 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                 case GameState.GameMode.CustomMatchLobby:
                     this.customMatchUI.UpdateCustomMatchLobby(matchClient.gameLogic, true);
                     break;
-                case GameState.GameMode.SkinSelect:
+                case GameState.GameMode.SkinSelection:
                     if (this.state == State.Lobby)
                     {
                         StartSkinSelection();
@@ -182,7 +182,7 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                             case Team.Color.None:
                                 teamIndex = 1;
                                 break;
-                            case Team.Color.Gold:
+                            case Team.Color.Red:
                                 teamIndex = 2;
                                 break;
                             default:
@@ -197,7 +197,7 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                         
                         // slotIndex holds a SlotMovement value cast to an int, not an absolute
                         // slot number.
-                        slotIndex = (int)CustomMatchLobbyState.SlotMovement.MoveCurrentTeam;
+                        slotIndex = (int)CustomMatchLobbyState.SlotMovement.FirstOpen;
                         
                         if (team == lobbyPlayer.team)
                             return;
@@ -206,13 +206,13 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                     {
                         if (lobbyPlayer.team != Team.Color.None)
                         {
-                            CustomMatchLobbyState.SlotMovement slotMove = yDir > 0 ? CustomMatchLobbyState.SlotMovement.MoveUp : CustomMatchLobbyState.SlotMovement.MoveDown;
+                            CustomMatchLobbyState.SlotMovement slotMove = yDir > 0 ? CustomMatchLobbyState.SlotMovement.Up : CustomMatchLobbyState.SlotMovement.Down;
                             slotIndex = (int)slotMove;
 
                             // Slots 0 to 3 are the ends of a team. Moving up from 0 or down from 3
                             // is dropped here instead of being sent.
-                            if ((lobbyPlayer.slotIndex == 0 && slotMove == CustomMatchLobbyState.SlotMovement.MoveUp) ||
-                                (lobbyPlayer.slotIndex == 3 && slotMove == CustomMatchLobbyState.SlotMovement.MoveDown))
+                            if ((lobbyPlayer.slotIndex == 0 && slotMove == CustomMatchLobbyState.SlotMovement.Up) ||
+                                (lobbyPlayer.slotIndex == 3 && slotMove == CustomMatchLobbyState.SlotMovement.Down))
                                 return;
                         }
                         else
@@ -268,7 +268,7 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                         case Team.Color.None:
                             teamIndex = 1;
                             break;
-                        case Team.Color.Gold:
+                        case Team.Color.Red:
                             teamIndex = 2;
                             break;
                         default:
@@ -278,7 +278,7 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                     teamIndex = GameLogic.Mathf.Clamp(0, teamIndex, this.teamColors.Length - 1);
                     team = this.teamColors[teamIndex];
 
-                    slotIndex = (int)CustomMatchLobbyState.SlotMovement.MoveCurrentTeam;
+                    slotIndex = (int)CustomMatchLobbyState.SlotMovement.FirstOpen;
 
                     if (team == lobbyPlayer.team)
                         return;
@@ -287,11 +287,11 @@ public class CustomMatchLobbyGameMode : IMatchGameMode
                 {
                     if (lobbyPlayer.team != Team.Color.None)
                     {
-                        CustomMatchLobbyState.SlotMovement slotMove = yDir > 0 ? CustomMatchLobbyState.SlotMovement.MoveUp : CustomMatchLobbyState.SlotMovement.MoveDown;
+                        CustomMatchLobbyState.SlotMovement slotMove = yDir > 0 ? CustomMatchLobbyState.SlotMovement.Up : CustomMatchLobbyState.SlotMovement.Down;
                         slotIndex = (int)slotMove;
 
-                        if ((lobbyPlayer.slotIndex == 0 && slotMove == CustomMatchLobbyState.SlotMovement.MoveUp) ||
-                            (lobbyPlayer.slotIndex == 3 && slotMove == CustomMatchLobbyState.SlotMovement.MoveDown))
+                        if ((lobbyPlayer.slotIndex == 0 && slotMove == CustomMatchLobbyState.SlotMovement.Up) ||
+                            (lobbyPlayer.slotIndex == 3 && slotMove == CustomMatchLobbyState.SlotMovement.Down))
                             return;
                     }
                     else

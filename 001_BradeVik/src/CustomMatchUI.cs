@@ -11,7 +11,6 @@ using Rewired.Integration.UnityUI;
 using BradeVik.KillerQueenX;
 using GameLogic;
 using System;
-using Console = BradeVik.KillerQueenX.Console;
 
 public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
 {
@@ -200,7 +199,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
             index++;
         }
         for(int i = 0; i < goldSlots.Length; i++) {
-            goldSlots[i].Init(i, Team.Color.Gold);
+            goldSlots[i].Init(i, Team.Color.Red);
             totalSlots[index] = goldSlots[i];
             index++;
         }
@@ -257,7 +256,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
         if (customMatchState != null)
         {
             UpdateSlots(game, customMatchState, Team.Color.Blue, forceUpdateSlots);
-            UpdateSlots(game, customMatchState, Team.Color.Gold, forceUpdateSlots);
+            UpdateSlots(game, customMatchState, Team.Color.Red, forceUpdateSlots);
             UpdateSlots(game, customMatchState, Team.Color.None, forceUpdateSlots);
         }
 
@@ -315,7 +314,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
             case Team.Color.Blue:
                 slots = blueSlots;
                 break;
-            case Team.Color.Gold:
+            case Team.Color.Red:
                 slots = goldSlots;
                 break;
             case Team.Color.None:
@@ -932,7 +931,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
                     // the slot.
                     invite.state = PendingInvite.State.Authorizing;
                     invite.SetTimeout(30);
-                    partyManager.NotifyPartyStartedMatchmaking();
+                    partyManager.NotifyPartyStartedMatchmaking(0, 0, 0);
                     matchFinder.AddUserToCustomMatch(invite.friend.userId, success => {
                         if (success) 
                         {
@@ -969,7 +968,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
     /// </summary>
     void OnFriendPartyStatusChanged(Account friend)
     {
-        if (friend.profile.status == Profile.Status.InLobby)
+        if (friend.profile.status == Profile.Status.CustomMatchLobby)
         {
             PendingInvite pendingInvite;
             if ((pendingInvite = GetPendingInvite(friend.playerId))  != null)
@@ -990,7 +989,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
                 pendingInvite.state = PendingInvite.State.WaitingToAddOtherControllers;
             }
         }
-        else if (friend.profile.status == Profile.Status.NotOnline)
+        else if (friend.profile.status == Profile.Status.Offline)
         {
             CustomMatchLobbyState state = gameManager.currentClient.gameLogic.customMatchLobbyState;
             if (state != null)
@@ -1047,7 +1046,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
     /// </summary>
     public void RemoveFromParty(Account friend)
     {
-        friend.profile.status = Profile.Status.NotOnline;
+        friend.profile.status = Profile.Status.Offline;
         friend.profile.partyCount = 0;
         partyManager.DropPlayer(friend.userId, -1);
     }

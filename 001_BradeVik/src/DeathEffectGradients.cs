@@ -66,7 +66,7 @@ public class DeathEffectGradients : MonoBehaviour
           // Any colour other than Gold or Blue leaves the emitters with their prefab colours.
           switch (team.color)
           {
-            case GameLogic.Team.Color.Gold:
+            case GameLogic.Team.Color.Red:
             if (emitter.name == "BigEmitter")
             {
               main.startColor = new ParticleSystem.MinMaxGradient(gold1, gold2);

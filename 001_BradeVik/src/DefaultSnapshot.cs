@@ -25,7 +25,7 @@ public class DefaultSnapshot : MonoBehaviour, ISnapshot
         {
             switch (winningTeam.color)
             {
-                case Team.Color.Gold:
+                case Team.Color.Red:
                     backgroundSprite = GameManager.GMInstance.assetSystem.LoadAsset<Sprite>("Hex_GoldTeam_MatchVictoryBase", "Assets/Sprites/UI/MatchScore/Hex_GoldTeam_MatchVictoryBase.png");
                     break;
                 // Every color but gold falls back to the blue victory art.

@@ -22,7 +22,7 @@ public class EntityState_Cache
 
     public EntityState_Cache(int historyLength)
     {
-        this.entityHistory = new EntityHistory(historyLength);
+        this.entityHistory = new EntityHistory(historyLength, 0);
         this.predictionCheckEntity = new Entity();
         this.lastLerpedEntity = new Entity();
     }

@@ -13,9 +13,9 @@ public class FamilyPortrait : MonoBehaviour, ISnapshot
     {
         animator.SetTrigger("Intro");
 
-        // Only the cooldown victory snapshot is labelled Family Portrait; every other snapshot
+        // Only the FamilyPortrait snapshot is labelled Family Portrait; every other snapshot
         // gets Family Reunion.
-        if (snapshot == GameState.EndGameSnapshot.MatchEndCooldownVictory)
+        if (snapshot == GameState.EndGameSnapshot.FamilyPortrait)
         {
             text.SetText("Family Portrait");
         }

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using DG.Tweening;
 using BradeVik.KillerQueenX;
 using BradeVik.KillerQueenX.Utility;
-using MatchManager;
+using static MatchManager;
 using Rewired;
 using UnityEngine;
 using UnityEngine.UI;
@@ -193,11 +193,11 @@ public class FindMatchUI : MonoBehaviour {
         cancelContainer.ToggleInputType(ReInput.controllers.GetLastActiveControllerType());
 
 
-        // Game-side MatchFound takes over from the matchmaker states. It is checked every frame,
+        // Game-side WaitingForConnections takes over from the matchmaker states. It is checked every frame,
         // and SetState ignores repeats.
         if (gameManager.running && gameManager.currentClient != null)
         {
-            if (gameManager.currentClient.gameLogic.gameState.gameMode == GameLogic.GameState.GameMode.MatchFound)
+            if (gameManager.currentClient.gameLogic.gameState.gameMode == GameLogic.GameState.GameMode.WaitingForConnections)
             {
                 statsContainer.SetActive(false);
                 SetState(State.WaitingForConnections);

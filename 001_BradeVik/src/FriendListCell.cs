@@ -82,26 +82,26 @@ public class FriendListCell : MonoBehaviour {
                     nameText.top.color = Color.white;
                     hexBorder.color = Color.white;
                     break;
-                case GameLogic.Profile.Status.MatchFinder:
+                case GameLogic.Profile.Status.Searching:
                     hexBorder.color = Color.white;
                     // In Lobby does not set a status colour, so it keeps the last colour applied.
                     status.text = "In Lobby";
                     showAvatar = true;
                     nameText.top.color = Color.white;
                     break;
-                case GameLogic.Profile.Status.InviteSent:
+                case GameLogic.Profile.Status.Invited:
                     status.text = "Invite Sent";
                     status.color = new Color(0.2039216f, 0.9098039f, 1);
                     hexBorder.color = new Color(0.2039216f, 0.9098039f, 1);
                     nameText.top.color = Color.white;
                     break;
-                case GameLogic.Profile.Status.InviteReceived:
+                case GameLogic.Profile.Status.Member:
                     status.text = "In Party";
                     status.color = Color.white;
                     hexBorder.color = new Color(0.2039216f, 0.9098039f, 1);
                     nameText.top.color = Color.white;
                     break;
-                case GameLogic.Profile.Status.MatchFinderCustomLobby:
+                case GameLogic.Profile.Status.CustomMatchLobby:
                     status.text = "Custom Match Lobby";
                     status.color = new Color(0.9529412f, 0.7882353f, 0.945098f);
                     nameText.top.color = Color.white;

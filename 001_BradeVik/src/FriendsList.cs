@@ -373,9 +373,9 @@ public class FriendsList : UIView
 
         public void RemoveFromParty(Account friend)
         {
-            // The friend's local profile is reset to Idle right away, so the row and the submenu
+            // The friend's local profile is reset to Online right away, so the row and the submenu
             // show them as invitable before the party manager reports back.
-            friend.profile.status = GameLogic.Profile.Status.Idle;
+            friend.profile.status = GameLogic.Profile.Status.Online;
             friend.profile.partyCount = 0;
             partyManager.DropPlayer(friend.userId, -1);
             SoundManager.PlaySFX(GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.friendLeft));

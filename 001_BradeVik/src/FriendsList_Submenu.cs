@@ -95,8 +95,8 @@ public class FriendsList_Submenu : MonoBehaviour
     }
 
     /// <summary>
-    /// Which buttons appear depends on the friend's status: an Idle friend can be invited, an
-    /// InParty friend can be removed only when the active party is remote and includes them, and
+    /// Which buttons appear depends on the friend's status: an Online friend can be invited, a
+    /// Member friend can be removed only when the active party is remote and includes them, and
     /// any other listed status hides all online options.
     /// </summary>
     public void UpdateOnlineButtons()
@@ -105,23 +105,23 @@ public class FriendsList_Submenu : MonoBehaviour
         switch (friendsStatus)
         {
             // do not dislpay any buttomns
-            case GameLogic.Profile.Status.Queued:
-            case GameLogic.Profile.Status.InLobby:
+            case GameLogic.Profile.Status.Searching:
+            case GameLogic.Profile.Status.CustomMatchLobby:
             case GameLogic.Profile.Status.InGame:
             case GameLogic.Profile.Status.Hosting:
                 DeactiveOnlineButtons();
                 break;
 
-            case GameLogic.Profile.Status.Idle:
+            case GameLogic.Profile.Status.Online:
                 inviteButton.gameObject.SetActive(true);
                 removeButton.gameObject.SetActive(false);
                 inviteButton.Select();
                 break;
 
-            case GameLogic.Profile.Status.InParty:
+            case GameLogic.Profile.Status.Member:
                 inviteButton.gameObject.SetActive(false);
 
-                // Friend status is InParty, so the active party is read here to check whether that
+                // Friend status is Member, so the active party is read here to check whether that
                 // friend belongs to it.
                 Party party = partyManager.GetActiveParty();
                 bool isActivePlayerInRemoteParty = false;

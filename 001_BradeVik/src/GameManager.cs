@@ -1,5 +1,5 @@
 using BradeVik.KillerQueenX;
-using BradeVik.KillerQueenX.TestData;
+using static BradeVik.KillerQueenX.TestData;
 using BradeVik.KillerQueenX.Utility;
 using GameLogic;
 using GameLogic.ServerCommands;
@@ -15,6 +15,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 using Version = GameLogic.Utility.Version;
+using MatchType = GameLogic.MatchType;
 
 public class GameManager : MonoBehaviour
 {
@@ -400,7 +401,7 @@ public class GameManager : MonoBehaviour
   private GameLogic.Interfaces.IStringSanitizer CreateStringSanitizer()
   {
     UnityEngine.Debug.Log("---- CREATE PC STRING SANITIZER");
-    return new GameLogic.Utility.PassthroughStringSanitizer();
+    return new GameLogic.Base.PassthroughStringSanitizer();
   }
 
   private IPlatformClient CreatePlatformClient()
@@ -482,10 +483,10 @@ public class GameManager : MonoBehaviour
       {
         Action successCallback = null;
 
-        // A ranked host quitting while still searching online is treated as a rejoin: the party
+        // A ranked host quitting while still waiting for connections is treated as a rejoin: the party
         // leader restarts ranked search on return to the menu.
         if (currentClient.gameLogic.IsRankedMatch() && error == NetChannelError.HostQuit
-          && currentClient.gameLogic.gameState.gameMode == GameState.GameMode.searchingOnline)
+          && currentClient.gameLogic.gameState.gameMode == GameState.GameMode.WaitingForConnections)
         {
           // Assume this is a rejoined ranked match, and the other clients have been disconnected.
           // Return to the quickmatch UI to search again.
@@ -646,7 +647,7 @@ public class GameManager : MonoBehaviour
       var client = clients[clientIndex];
 
       var sendCommand = new GameLogic.ServerCommands.ServerCommand();
-      sendCommand.type = GameLogic.ServerCommands.ServerCommand.Type.LevelLoadComplete;
+      sendCommand.type = GameLogic.ServerCommands.ServerCommand.Type.ClientLoaded;
       client.networkManager.SendCommand(sendCommand, SendCommandFlags.Reliable);
     }
   }
@@ -1001,7 +1002,7 @@ public class GameManager : MonoBehaviour
     GameLogic.Level level = GameLogic.Level.GetLevelById(levelId);
     if (level != null && level.tiledLevel)
     {
-      platformClient.SetStatus(Profile.Status.Playing);
+      platformClient.SetStatus(Profile.Status.InGame);
     }
 
     if (loadingIntoDifferentScene && this.levelId != (int)LevelId.loader)
@@ -1163,10 +1164,10 @@ public class GameManager : MonoBehaviour
     {
       Profile.Status presenceStatus = Profile.Status.Online;
       Party party = partyManager.GetActiveParty();
-      // InParty is shown only for a remote party; a local one counts as Online.
+      // Member is shown only for a remote party; a local one counts as Online.
       if (party != null && party.isRemoteParty)
       {
-        presenceStatus = Profile.Status.InParty;
+        presenceStatus = Profile.Status.Member;
       }
       platformClient.SetStatus(presenceStatus);
     }
@@ -1237,13 +1238,13 @@ public class GameManager : MonoBehaviour
   public void SetInMatch(bool inMatch)
   {
     this.inMatch = inMatch;
-    // Entering a match drops any saved post-match captures and shows Playing; leaving also clears
+    // Entering a match drops any saved post-match captures and shows InGame; leaving also clears
     // inGameplay and restores online or in-party status.
     if (inMatch)
     {
       ClearNextLevelSprites();
 
-      platformClient.SetStatus(Profile.Status.Playing);
+      platformClient.SetStatus(Profile.Status.InGame);
     }
     else
     {
@@ -1400,7 +1401,7 @@ public class GameManager : MonoBehaviour
   {
     if (localGameServer != null)
     {
-      localGameServer.QueueEvent(GameServer.ServerEvent.Type.ShutdownGameServer, null);
+      localGameServer.QueueEvent(GameServer.ServerEvent.Type.Shutdown, null);
       if (wait)
       {
         while(localGameServer.isRunning);
@@ -1662,7 +1663,7 @@ public class GameManager : MonoBehaviour
     currentClient.networkManager.actorNr = testActorNr;
 
     var sendCommand = new GameLogic.ServerCommands.ServerCommand();
-    sendCommand.type = GameLogic.ServerCommands.ServerCommand.Type.DEBUGPostMatchData;
+    sendCommand.type = GameLogic.ServerCommands.ServerCommand.Type.DEBUGLoadPostMatchData;
     var bytes = tracker.Serialize();
     sendCommand.command = bytes;
     GMInstance.networkManager.SendCommand(sendCommand, SendCommandFlags.Reliable);
@@ -1684,7 +1685,7 @@ public class GameManager : MonoBehaviour
   {
     foreach (AudioEventConfig.AudioEventAssetConfig assetConfig in AudioEventConfig.Instance.audioEventAssets)
     {
-      if (assetConfig.assetType == AudioEventConfig.AudioEventAssetType.AudioEvent)
+      if (assetConfig.assetType == AudioEventConfig.AudioEventAssetType.Gameplay)
       {
         // Note: no unset pending-- these are not uncached, UnloadAssetBundles task is responsible for that
         yield return GameManager.GMInstance.assetSystem.PrefetchAssetAsync<AudioEvent>(assetConfig.fileName);

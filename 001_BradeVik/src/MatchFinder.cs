@@ -9,6 +9,7 @@ using NetCode.IO;
 using NetLib;
 using UnityEngine;
 using UnityEngine.Networking;
+using Player = GameLogic.WebService.Model.Player;
 
 /// <summary>
 /// Runs every way into a match: queued tickets through MatchmakerClient, direct findmatch, custom
@@ -247,8 +248,8 @@ public class MatchFinder : MonoBehaviour
             Debug.Log( "---- WEB SERVICE RECONNECT RESPONSE: " + unityWebRequest.downloadHandler.text );
             CheckForReconnect.Response response = JsonConvert.DeserializeObject<CheckForReconnect.Response>( unityWebRequest.downloadHandler.text );
 
-            // Any status other than HasReconnect counts as no match.
-            if ( response.status == CheckForReconnect.Status.HasReconnect ) {
+            // Any status other than GameAvailable counts as no match.
+            if ( response.status == CheckForReconnect.Status.GameAvailable ) {
                 matchAvailableCallback( response.connection );
             } else {
                 matchUnavailableCallback?.Invoke();

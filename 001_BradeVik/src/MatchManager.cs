@@ -14,6 +14,9 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using MiteVik;
 using System;
+using MatchType = GameLogic.MatchType;
+using Mathf = UnityEngine.Mathf;
+using Player = GameLogic.Player;
 
 public class MatchManager : MonoBehaviour
 {
@@ -192,7 +195,7 @@ public class MatchManager : MonoBehaviour
                     bytes = currentClient.gameLogic.platform.LoadFile("GameConfiguration.json");
                 }
                 ServerCommand command = new ServerCommand();
-                command.type = ServerCommand.Type.UpdateConfiguration;
+                command.type = ServerCommand.Type.DEBUGUpdateGameConfiguration;
                 command.command = bytes;
                 currentClient.networkManager.SendCommand(command, SendCommandFlags.Reliable);
 
@@ -230,7 +233,7 @@ public class MatchManager : MonoBehaviour
                     animationBytes = currentClient.gameLogic.platform.LoadFile("AnimationConfig.json");
                 }
                 ServerCommand command = new ServerCommand();
-                command.type = ServerCommand.Type.UpdateAnimation;
+                command.type = ServerCommand.Type.DEBUGUpdateAnimationConfig;
                 command.command = animationBytes;
                 Debug.Log("Loaded AnimationConfig");
                 currentClient.networkManager.SendCommand(command, SendCommandFlags.Reliable);
@@ -288,7 +291,7 @@ public class MatchManager : MonoBehaviour
                 if (currentTick >= interval) // Don't rewind below tick 0
                 {
                     var rewindCommand = new DEBUGRecordingCommand();
-                    rewindCommand.recordingType = DEBUGRecordingCommand.Type.Seek;
+                    rewindCommand.recordingType = DEBUGRecordingCommand.Type.StartPlayback;
                     rewindCommand.recordingName = currentRecordingName;
                     rewindCommand.startTick = currentTick - interval;
                     rewindCommand.endTick = 0;
@@ -302,7 +305,7 @@ public class MatchManager : MonoBehaviour
                 var currentRecordingName = gameManager.localSim.game.debugGameRecorder.loadedRecording.name;
 
                 var skipAheadCommand = new DEBUGRecordingCommand();
-                skipAheadCommand.recordingType = DEBUGRecordingCommand.Type.Seek;
+                skipAheadCommand.recordingType = DEBUGRecordingCommand.Type.StartPlayback;
                 skipAheadCommand.recordingName = currentRecordingName;
                 skipAheadCommand.startTick = currentTick + interval;
                 skipAheadCommand.endTick = 0;
@@ -397,24 +400,24 @@ public class MatchManager : MonoBehaviour
             {
                 switch (gameMode)
                 {
-                    case GameState.GameMode.NotInGame:
-                    case GameState.GameMode.Start:
+                    case GameState.GameMode.None:
+                    case GameState.GameMode.WaitingForConnections:
                         {
                             matchGameMode = new NullMatchGameMode();
                             break;
                         }
-                    case GameState.GameMode.TeamSelect:
+                    case GameState.GameMode.TeamSelectionGallery:
                         {
                             matchGameMode = new TeamSelectionGalleryGameMode();
                             break;
                         }
-                    case GameState.GameMode.DeathMatch:
+                    case GameState.GameMode.SkinSelection:
                         {
                             matchGameMode = new SkinSelectionGameMode();
                             break;
                         }
                     case GameState.GameMode.Match:
-                    case GameState.GameMode.Matchup:
+                    case GameState.GameMode.NextLevel:
                     case GameState.GameMode.Tutorial:
                         {
                             matchGameMode = new MatchGameMode(inMatchPingScreen);
@@ -435,7 +438,7 @@ public class MatchManager : MonoBehaviour
                             matchGameMode = new RoleSelectGameMode();
                             break;
                         }
-                    case GameState.GameMode.Lobby:
+                    case GameState.GameMode.CustomMatchLobby:
                         {
                             matchGameMode = new CustomMatchLobbyGameMode();
                             break;
@@ -448,9 +451,9 @@ public class MatchManager : MonoBehaviour
             if (level != null && level.tiledLevel)
             {
                 LoadTiledLevel(level);
-                // The cast relies on the switch above having created a MatchGameMode for Matchup
+                // The cast relies on the switch above having created a MatchGameMode for NextLevel
                 // and Tutorial.
-                if (currentClient.gameLogic.gameState.gameMode == GameState.GameMode.Matchup || currentClient.gameLogic.gameState.gameMode == GameState.GameMode.Tutorial)
+                if (currentClient.gameLogic.gameState.gameMode == GameState.GameMode.NextLevel || currentClient.gameLogic.gameState.gameMode == GameState.GameMode.Tutorial)
                     ((MatchGameMode)matchGameMode).InitNextLevel(this);
             }
 
@@ -485,9 +488,9 @@ public class MatchManager : MonoBehaviour
                 GameObject Controller = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("Controller", "Assets/Prefabs/Tutorial/Controller.prefab"));
                 GameObject unity = GameObject.Find("TiledMap/Controller");
                 TutorialControllerPlacement TCP = Controller.GetComponent<TutorialControllerPlacement>();
-                if (level.id == 101) TCP.role = Entity.EntityType.Player_Runner;
-                if (level.id == 102) TCP.role = Entity.EntityType.Player_Soldier;
-                if (level.id == 108) TCP.role = Entity.EntityType.Player_Queen;
+                if (level.id == 101) TCP.role = Entity.EntityType.Runner;
+                if (level.id == 102) TCP.role = Entity.EntityType.Warrior;
+                if (level.id == 108) TCP.role = Entity.EntityType.Queen;
                 TCP.transform.SetParent(unity.transform, false);
                 TCP.transform.localPosition = Vector3.zero;
                 TCP.transform.localScale = new Vector3(22, 22, 22);
@@ -538,7 +541,7 @@ public class MatchManager : MonoBehaviour
         {
             case MatchType.Client:
                 {
-                    if (currentClient.IsPartyLeader() && currentClient.gameLogic.gameState.gameMode != GameState.GameMode.Lobby && currentClient.gameLogic.gameState.gameMode != GameState.GameMode.DeathMatch)
+                    if (currentClient.IsPartyLeader() && currentClient.gameLogic.gameState.gameMode != GameState.GameMode.CustomMatchLobby && currentClient.gameLogic.gameState.gameMode != GameState.GameMode.SkinSelection)
                     {
                         currentClient.clientState.paused = false;
                         SendEndMatchCommand();
@@ -717,7 +720,7 @@ public class MatchManager : MonoBehaviour
 
             // Once the match has a result, pause is forced off and the Start toggle below is
             // ignored.
-            if (game.gameState.matchState.endGameState.winCondition != GameState.WinCondition.InProgress)
+            if (game.gameState.matchState.endGameState.winCondition != GameState.WinCondition.None)
             {
                 currentClient.clientState.paused = false;
             }
@@ -730,7 +733,7 @@ public class MatchManager : MonoBehaviour
 
                 // Only the player with inputId 0 can toggle pause, only while the match is in
                 // progress and never in PostMatch.
-                if (game.gameState.matchState.endGameState.winCondition == GameState.WinCondition.InProgress &&
+                if (game.gameState.matchState.endGameState.winCondition == GameState.WinCondition.None &&
                     inputManager.GetButtonUp(pm, InputButton.Start) &&
                     pm.inputId == 0 && game.gameState.gameMode != GameState.GameMode.PostMatch)
                 {
@@ -834,9 +837,9 @@ public class MatchManager : MonoBehaviour
                     matchGameMode.ProcessLocalCommand(this, LocalCommand.TertiaryAction, currentClient.actorNr, pm.inputId);
                 }
 
-                // In DeathMatch and Lobby, Cancel acts on press. In every other mode it must be
+                // In SkinSelection and CustomMatchLobby, Cancel acts on press. In every other mode it must be
                 // held for 2, or come from a UI click.
-                if (game.gameState.gameMode == GameState.GameMode.DeathMatch || game.gameState.gameMode == GameState.GameMode.Lobby)
+                if (game.gameState.gameMode == GameState.GameMode.SkinSelection || game.gameState.gameMode == GameState.GameMode.CustomMatchLobby)
                 {
                     if (inputManager.GetButtonDown(pm, InputButton.Cancel))
                     {
@@ -1194,13 +1197,13 @@ public class MatchManager : MonoBehaviour
                 GameObject go = null;
                 switch (entity.entityType)
                 {
-                    case Entity.EntityType.Player_Runner:
+                    case Entity.EntityType.Runner:
                         go = CreateRunnerPrefab(entity);
                         break;
-                    case Entity.EntityType.Player_Soldier:
+                    case Entity.EntityType.Warrior:
                         go = CreateWarriorPrefab(entity);
                         break;
-                    case Entity.EntityType.Player_Queen:
+                    case Entity.EntityType.Queen:
                         go = CreateQueenPrefab(entity);
                         break;
                     case Entity.EntityType.Berry:
@@ -1212,19 +1215,19 @@ public class MatchManager : MonoBehaviour
                     case Entity.EntityType.BerryDeposit:
                         go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("BerryDeposit"));
                         break;
-                    case Entity.EntityType.Gate:
+                    case Entity.EntityType.TransformGate:
                         go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("TransformGate", "Assets/Prefabs/TransformGate.prefab"));
                         break;
                     case Entity.EntityType.Snail:
                         go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("Snail", "Assets/Prefabs/Snail.prefab"));
                         break;
-                    case Entity.EntityType.SnailScoreGate:
+                    case Entity.EntityType.SnailGate:
                         go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("SnailGate", "Assets/Prefabs/SnailGate.prefab"));
                         // Snail gates are also collected here; the list is emptied only in
                         // ClearLocalGameState.
                         snailGates.Add(go.GetComponent<SnailGate>());
                         break;
-                    case Entity.EntityType.Base:
+                    case Entity.EntityType.BaseAlert:
                         {
                             go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("BaseAlert"));
                             break;
@@ -1234,19 +1237,19 @@ public class MatchManager : MonoBehaviour
                             go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("StartGate"));
                             break;
                         }
-                    case Entity.EntityType.Player_Soldier_Death:
+                    case Entity.EntityType.DeathAnimationWarrior:
                         {
                             go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("WarriorDeathAnimation", "Assets/Prefabs/WarriorDeathAnimation.prefab"));
                             go.transform.position = entity.pos.ToUnityV2();
                         }
                         break;
-                    case Entity.EntityType.Player_Runner_Death:
+                    case Entity.EntityType.DeathAnimationRunner:
                         {
                             go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("RunnerDeathAnimation", "Assets/Prefabs/RunnerDeathAnimation.prefab"));
                             go.transform.position = entity.pos.ToUnityV2();
                         }
                         break;
-                    case Entity.EntityType.Player_Queen_Death:
+                    case Entity.EntityType.DeathAnimationQueen:
                         {
                             go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("QueenDeathAnimation", "Assets/Prefabs/QueenDeathAnimation.prefab"));
                             go.transform.position = entity.pos.ToUnityV2();
@@ -1285,7 +1288,7 @@ public class MatchManager : MonoBehaviour
                     case Entity.EntityType.LaserMuzzleFlash:
                         go = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("LaserMuzzleFlash"));
                         break;
-                    case Entity.EntityType.GlanceEffect:
+                    case Entity.EntityType.GlanceEvent:
                         {
                             // The glance effect is not assigned to go, so it gets no entry in
                             // gameObjects and is never destroyed through entity removal.
@@ -1305,7 +1308,7 @@ public class MatchManager : MonoBehaviour
                         }
                     // A bump event only plays a sound; go stays null, so nothing is tracked for
                     // it.
-                    case Entity.EntityType.BumpEvent:
+                    case Entity.EntityType.HeadBounceEvent:
                     {
                         SoundManager.PlaySFX(
                             bumpEvent,
@@ -1451,17 +1454,17 @@ public class MatchManager : MonoBehaviour
         NonVerbalCommunication.Alert alertType = (NonVerbalCommunication.Alert)communication.value;
         switch(alertType)
         {
-            case NonVerbalCommunication.Alert.NeedSnailHelp:
+            case NonVerbalCommunication.Alert.Snail:
                 ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.Snail, Team.Color.None);
                 break;
-            case NonVerbalCommunication.Alert.NeedGateHelp:
-                ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.Gate, Team.Color.None);
+            case NonVerbalCommunication.Alert.Gate:
+                ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.TransformGate, Team.Color.None);
                 break;
-            case NonVerbalCommunication.Alert.DefendBaseLeft:
-                ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.Base, Team.Color.Blue);
+            case NonVerbalCommunication.Alert.BlueBase:
+                ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.BaseAlert, Team.Color.Blue);
                 break;
-            case NonVerbalCommunication.Alert.DefendBaseRight:
-                ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.Base, Team.Color.Red);
+            case NonVerbalCommunication.Alert.GoldBase:
+                ShowAlertsForEntityTypeAndTeamColor(Entity.EntityType.BaseAlert, Team.Color.Red);
                 break;
         }
     }

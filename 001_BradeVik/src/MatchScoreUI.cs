@@ -166,10 +166,10 @@ public class MatchScoreUI : MonoBehaviour
   
         victoryText.SetText( VictoryText() );
 
-        // Only Hat Trick mode plays the outro after the capture, and it hides both score rows.
-        playOutro = gameState.gameMode == GameState.GameMode.HatTrick;
+        // Only a Hat Trick ending plays the outro after the capture, and it hides both score rows.
+        playOutro = gameState.matchState.endGameState.endGameSnapshot == GameState.EndGameSnapshot.HatTrick;
 
-        if ( gameState.gameMode == GameState.GameMode.HatTrick )
+        if ( playOutro )
         {
             goldScore.parent.gameObject.SetActive(false);
             blueScore.parent.gameObject.SetActive(false);
@@ -232,7 +232,7 @@ public class MatchScoreUI : MonoBehaviour
                 GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.roundOverSpecial_hatTrick);
                 SoundManager.PlaySFX(GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.roundOverSpecial_hatTrick));
                 break;
-            case GameState.EndGameSnapshot.ABang:
+            case GameState.EndGameSnapshot.HeadShot:
                 newSnapshot = snapShotPrefabs.headShot;
                 GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.roundOverSpecial_headShot);
                 SoundManager.PlaySFX(GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.roundOverSpecial_headShot));
@@ -357,7 +357,7 @@ public class MatchScoreUI : MonoBehaviour
 
         switch (winCondition)
         {
-            case GameState.WinCondition.Eco:
+            case GameState.WinCondition.Economy:
                 text = "Economic Victory";
                 break;
             case GameState.WinCondition.Military:

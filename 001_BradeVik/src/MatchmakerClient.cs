@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
 using GameLogic;
+using Player = GameLogic.WebService.Model.Player;
 
 /// <summary>
 /// Not a MonoBehaviour, so its coroutines must be started by the owner. The constructor subscribes

@@ -1,6 +1,6 @@
 using UnityEngine;
 using TMPro;
-using GameLogic.League;
+using static GameLogic.League;
 using BradeVik.KillerQueenX.Utility;
 
 /// <summary>

@@ -1,4 +1,5 @@
 using BradeVik.KillerQueenX.Utility;
+using BradeVik.KillerQueenX;
 using Rewired;
 using Rewired.Platforms;
 using Rewired.UI;

@@ -349,7 +349,7 @@ public class PostMatchGameMode : IMatchGameMode {
         playerStats.Init(newGameState, stats, profile, winningTeam, isRanked);
 	    playerStats.transform.SetParent(teamContainer.transform, false);
 
-        if (stats.entityType == Entity.EntityType.Bot) {
+        if (stats.entityType == Entity.EntityType.Queen) {
             playerStats.transform.SetAsFirstSibling();
             playerStats.gameObject.GetComponent<RectTransform>().sizeDelta += new Vector2(0f, 40.22f);
         }
@@ -364,7 +364,7 @@ public class PostMatchGameMode : IMatchGameMode {
         playerStats.Init(newGameState, stats, profile, winningTeam);
 	    playerStats.transform.SetParent(teamContainer.transform, false);
 
-        if (stats.entityType == Entity.EntityType.Bot) {
+        if (stats.entityType == Entity.EntityType.Queen) {
             playerStats.transform.SetAsFirstSibling();
             playerStats.gameObject.GetComponent<RectTransform>().sizeDelta += new Vector2(0f, 40.22f);
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 using TMPro;
 using GameLogic.Utility;
+using BradeVik.KillerQueenX;
 
 public class RegionSelect : UIView
 {

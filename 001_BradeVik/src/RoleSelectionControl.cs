@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using GameLogic.WebService.Model;
-using GameLogic.Player;
+using static GameLogic.Player;
 using System;
 using DG.Tweening;
 using Rewired;
@@ -211,14 +211,14 @@ public class RoleSelectionControl
 			switch(currentRoleIndex)
 			{
 			case WorkerIndex:
-				return PreferredRole.worker;
+				return PreferredRole.Worker;
 			case EitherIndex:
-				return PreferredRole.either;
+				return PreferredRole.Either;
 			case QueenIndex:
-				return PreferredRole.queen;
+				return PreferredRole.Queen;
 			// Any unexpected index falls back to worker.
 			default:
-				return PreferredRole.worker;
+				return PreferredRole.Worker;
 			}
 		}
 	}

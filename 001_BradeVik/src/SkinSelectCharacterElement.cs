@@ -339,9 +339,9 @@ public class SkinSelectCharacterElement : MonoBehaviour
         // in place.
         if (gameState.SkinAvailableForPlayer(player, player.entitySkin))
         {
-            // Here the team is compared with Team.Color.Gold, unlike the Team.Red check used for
+            // Here the gold team is Team.Color.Red, the same team as the Team.Red check used for
             // sprites.
-            RuntimeAnimatorController[] controllers = (teamColor == Team.Color.Gold) ? goldControllers : blueControllers;
+            RuntimeAnimatorController[] controllers = (teamColor == Team.Color.Red) ? goldControllers : blueControllers;
             // entitySkin is used as an index, so each controller array needs an entry for every
             // outfit value.
             skinAnimator.runtimeAnimatorController = controllers[(int)player.entitySkin];

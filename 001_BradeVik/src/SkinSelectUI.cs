@@ -40,7 +40,7 @@ public class SkinSelectUI : MonoBehaviour
             false);
         goldSkinSelection = new SkinSelectionController(
             MatchManager.Instance,
-            Team.Color.Gold,
+            Team.Color.Red,
             goldTeamContainer,
             queenPlayerGameObject,
             runnerPlayerGameObject,

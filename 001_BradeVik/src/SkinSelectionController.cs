@@ -120,7 +120,7 @@ public class SkinSelectionController {
                     skinSelectCharacterElement.Init(gameState, player, isHere, avatarManager);
 
                     // Gold mirrors each sprite horizontally so the two teams face each other.
-                    if(teamColor == Team.Color.Gold) {
+                    if(teamColor == Team.Color.Red) {
                         skinSelectCharacterElement.sprite.transform.localScale = new Vector3(-1, 1, 1);
                     }
 

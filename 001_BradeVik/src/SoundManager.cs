@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 using System.Collections;
 using System.Collections.Generic;
 
-using static BradeVik.KillerQueenX.MatchManager;
+using static MatchManager;
 
 /// <summary>
 /// Used for all your audio needs.

@@ -204,7 +204,7 @@ public class UIManager : MonoBehaviour {
     }
 
 
-    public void IntroScene(UI_Overlay.OverlayTypes type) {
+    public void IntroScene(UI_Overlay.OverlayTypes type = UI_Overlay.OverlayTypes.None) {
         overlayUI.ShowOverlay(type);
         overlayUI.animator.SetTrigger("IntroScene");
     }

@@ -71,7 +71,7 @@ public class VolumeControl : MonoBehaviour
         voiceChatManager.volume = adjustedVolume;
     }
 
-    public void SaveVolumes(bool flush)
+    public void SaveVolumes(bool flush = false)
     {
         SoundManager.AdjustVolume(masterVolumeSlider.value, sfxVolumeSlider.value, musicVolumeSlider.value, flush);
     }

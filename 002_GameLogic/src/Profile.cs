@@ -6,7 +6,7 @@ namespace GameLogic
 {
     public class Profile
     {
-        public enum Status { Online, Offline, Invited, InGame, Member, CustomMatchLobby };
+        public enum Status { Online, Offline, Invited, InGame, Member, CustomMatchLobby, Searching, Hosting };
 
         public class RankingData
         {

@@ -272,7 +272,7 @@ namespace BradeVik.KillerQueenX
                             actorState.actorNr,
                             actorState.serverSimTick,
                             false,
-                            ref length
+                            out length
                             );
                         this.bitStreamWriter.Flush();
                         localSim.game.gameState = gameState;

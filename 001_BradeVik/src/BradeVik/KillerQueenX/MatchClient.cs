@@ -10,6 +10,7 @@ using GameLogic.ClientCommands;
 using GameLogic.ServerCommands;
 using BradeVik.KillerQueenX.Utility;
 using Logger = BradeVik.KillerQueenX.Utility.Logger;
+using PostMatchCommunicationCommand = GameLogic.ClientCommands.PostMatchCommunicationCommand;
 
 namespace BradeVik.KillerQueenX {
     public class ClientState {
@@ -249,7 +250,7 @@ namespace BradeVik.KillerQueenX {
                 bool levelIdChanged = gameLogic.gameState.levelId != gameManager.levelId; // HACK:  Status for tutorials is still broken.  I shouldn't actually use levelId.  Should check to see if it's a tutorial after the game state is received and that should handle level loading.
 
                 // If the level changed, let's reinitialize the game state.
-                if ((levelBreakChanged || levelIdChanged) && gameLogic.gameState.gameMode != GameState.GameMode.POST_MATCH_STATS) {
+                if ((levelBreakChanged || levelIdChanged) && gameLogic.gameState.gameMode != GameState.GameMode.WaitingForRankedScoreUpdate) {
                     gameLogic.LoadLevel(gameLogic.gameState.levelId);
 
                     if (isMasterClient) {
@@ -264,7 +265,7 @@ namespace BradeVik.KillerQueenX {
                     // HACK: We handle this here and not on the server since this allows the test matches to continue to work.
                     foreach (ClientCommand command in clientCommands) {
                         switch (command.type) {
-                            case ClientCommand.Type.MatchManager:
+                            case ClientCommand.Type.NonVerbalCommunication:
                                 DispatchMatchManagerCommand(command);
                                 break;
 
@@ -272,19 +273,19 @@ namespace BradeVik.KillerQueenX {
                                 clientState.postMatchStats = Tracker.Deserialize((byte[])command.command);
                                 break;
 
-                            case ClientCommand.Type.PostMatchCommunication:
+                            case ClientCommand.Type.PostMatchCommunicationCommand:
                                 PostMatchCommunicationCommand comms = (PostMatchCommunicationCommand)command.command;
                                 OnPostMatchCommmunicationRecieved(comms.inputID, comms.actorNr);
                                 break;
 
-                            case ClientCommand.Type.PostMatchCountInfo:
+                            case ClientCommand.Type.RematchCount:
                                 RematchCountCommand countInfo = (RematchCountCommand)command.command;
                                 clientState.rematchCount = countInfo.rematchCount;
                                 clientState.shuffleCount = countInfo.shuffleCount;
                                 clientState.playersAtPostMatchStart = countInfo.playerCountAtStart;
                                 break;
 
-                            case ClientCommand.Type.TeamChat:
+                            case ClientCommand.Type.TeamChatConnect:
                                 Logger.Log.Debug("----- RECEIVED TEAM CHAT COMMAND");
 
                                 if (!gameManager.isPlayingSpectateRecording && !gameLogic.gameState.inTutorial) {
@@ -295,7 +296,7 @@ namespace BradeVik.KillerQueenX {
                                 }
                                 break;
 
-                            case ClientCommand.Type.NearWinCodition:
+                            case ClientCommand.Type.NearWinCondition:
                                 Debug.Log(" --- NEAR WIN CONDITION --- ");
 
                                 SoundManager.PlayWarDrums();
@@ -375,7 +376,7 @@ namespace BradeVik.KillerQueenX {
             }
 
             switch (command.type) {
-                case ClientCommand.Type.MatchManager:
+                case ClientCommand.Type.NonVerbalCommunication:
                     ProcessNonVerbalCommunicationCommand(command);
                     break;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using GameLogic;
-using GameLogic.Profile;
+using Status = GameLogic.Profile.Status;
 using GameSparks.Api.Messages;
 using GameLogic.WebService.Model;
 using GameSparks.Api.Requests;
@@ -295,7 +295,7 @@ namespace BradeVik.KillerQueenX
         remoteParty.AddPartyLeader(account.userId, account.displayName, GetPreferredRole());
         NotifyPartyUpdated(remoteParty);
         gameManager.voiceChatManager.ConnectToPartyVoiceChannel(remoteParty);
-        platformClient.SetStatus(Status.InParty);
+        platformClient.SetStatus(Status.Member);
       }
     }
 
@@ -309,7 +309,7 @@ namespace BradeVik.KillerQueenX
         if(isPartyLeader && friend.online)
         {
           Debug.Log("Inviting friend to party: " + friend.displayName + " - " + friend.userId + " - discordPartyId: " + discordPartyId);
-          UpdateFriendPartyStatus(friend, Status.QueuedForMatch);
+          UpdateFriendPartyStatus(friend, Status.Invited);
 
           var evt = new LogEventRequest()
             .SetEventKey("invitePlayer")
@@ -1367,7 +1367,7 @@ namespace BradeVik.KillerQueenX
       gameManager.voiceChatManager.ConnectToPartyVoiceChannel(remoteParty);
 
       gameManager.notificationManager.ShowNotification("Party", "You have joined the party");
-      gameManager.platformClient.SetStatus(Status.InParty);
+      gameManager.platformClient.SetStatus(Status.Member);
     }
 
     void SendLeaveTeamRequest()
@@ -1416,7 +1416,7 @@ namespace BradeVik.KillerQueenX
           Account friend = platformClient.FriendByUserId(userId);
           if(friend != null)
           {
-            UpdateFriendPartyStatus(friend, Status.InParty);
+            UpdateFriendPartyStatus(friend, Status.Member);
           }
         }
   
@@ -1553,7 +1553,7 @@ namespace BradeVik.KillerQueenX
         {
           foreach (Account friend in platformClient.GetFriends())
           {
-            UpdateFriendPartyStatus(friend, Status.Available);
+            UpdateFriendPartyStatus(friend, Status.Online);
           }
         }
 

@@ -12,6 +12,7 @@ namespace BradeVik.KillerQueenX
     using BradeVik.KillerQueenX.Utility;
     using UnityEngine;
     using PlayerId = System.String;
+    using Player = GameLogic.WebService.Model.Player;
 
     /// <summary>
     /// Talks to the game server through the NetLib client, moving through connect, handshake and

@@ -1,3 +1,5 @@
+using System;
+using System.Collections;
 using GameSparks.Core;
 using GameLogic;
 using GameLogic.WebService.Model;
@@ -13,6 +15,18 @@ namespace BradeVik.KillerQueenX
         /// </summary>
         public override void Init()
         {
+        }
+
+        /// <summary>
+        /// The console's account service is not part of this build, so sign-in fails and the game
+        /// plays offline.
+        /// </summary>
+        public override IEnumerator DoLoginFlow(bool isStartup, Action onSuccess, Action onFailure, bool onlineServicePrompt)
+        {
+            UnsuccessfulLogin();
+            UpdateAuthStatus(AuthStatus.NotAuthed);
+            onFailure();
+            yield break;
         }
     }
 }

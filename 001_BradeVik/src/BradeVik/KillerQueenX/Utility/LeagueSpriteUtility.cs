@@ -35,7 +35,7 @@ namespace BradeVik.KillerQueenX.Utility
 		}
 
 		/// <summary>
-		/// Returns null for None and before LoadSprites has run; any league value not listed here
+		/// Returns null for Placement and before LoadSprites has run; any league value not listed here
 		/// falls through to the bot sprite.
 		/// </summary>
 		public static Sprite GetSmallSpriteForLeague( League.Type league )
@@ -43,7 +43,7 @@ namespace BradeVik.KillerQueenX.Utility
 			Sprite spriteForLeague = null;
 			switch( league )
 			{
-				case League.Type.None:
+				case League.Type.Placement:
 					break;
 				case League.Type.Bronze:
 					spriteForLeague = bronzeSmallSprite;

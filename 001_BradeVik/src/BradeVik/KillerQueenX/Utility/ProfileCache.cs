@@ -45,7 +45,7 @@ namespace BradeVik.KillerQueenX.Utility
 			GetProfiles( idsToLoad, null, null );
 		}
 
-		public void GetProfiles(ICollection<string> ids, Action<List<Profile>> successCallback, Action errorCallback)
+		public void GetProfiles(ICollection<string> ids, Action<List<Profile>> successCallback = null, Action errorCallback = null)
 		{
 			List<Profile> profiles = new List<Profile>();
 
