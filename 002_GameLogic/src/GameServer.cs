@@ -1135,13 +1135,13 @@ namespace GameLogic {
             this.bitStreamWriter.SetStream(this.memoryStream);
 
             int length;
-            // The snapshot length comes from the serializer's out parameter, not from
-            // GetBytesProcessed. The flush after it writes out any buffered tail bits.
+            // The serializer's length leaves out the buffered tail bits; the flush after it writes
+            // them out, so the length sent is taken after the flush.
             gameStateSerializer.GenerateSnapshotForActor(this.bitStreamWriter, this.game, this.gameHistory, actor.actorNr, actor.serverSimTick, false, out length);
 
             var netActor = this.GetActor(actor.actorNr);
             this.bitStreamWriter.Flush();
-            this.SendMessageWithType(netActor, memoryBuffer, length, NetChannel.StateChannelUnreliable);
+            this.SendMessageWithType(netActor, memoryBuffer, this.bitStreamWriter.GetBytesProcessed(), NetChannel.StateChannelUnreliable);
         }
 
         void SendClientCommands() {

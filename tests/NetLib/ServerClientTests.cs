@@ -10,6 +10,8 @@ using Token = NetCode.IO.Token;
 
 namespace Tests.NetLib
 {
+	using Server = global::NetLib.Server;
+
 	public class ServerClientTests
 	{
 		const byte Reliable = NetChannel.CommandChannelReliable;
@@ -25,7 +27,7 @@ namespace Tests.NetLib
 			Assert.True(Context.Initialize());
 		}
 
-		static uint FreePort()
+		internal static uint FreePort()
 		{
 			using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 			{
@@ -34,7 +36,7 @@ namespace Tests.NetLib
 			}
 		}
 
-		static Token NewToken(ulong clientId, int timeoutSeconds = 30, byte[] privateKey = null)
+		internal static Token NewToken(ulong clientId, int timeoutSeconds = 30, byte[] privateKey = null)
 		{
 			string[] addresses = { "127.0.0.1:40000" };
 			return Token.Generate(addresses, addresses, -1, timeoutSeconds, clientId, Constants.PROTOCOL_ID, 0, privateKey ?? Constants.NetCodeInsecurePrivateKey);
