@@ -2,6 +2,7 @@ using BradeVik.KillerQueenX;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Profile = ProfileView;
 
 /// <summary>
 /// One leaderboard row. Selecting it highlights it in the profile view, and clicking it opens that

@@ -11,6 +11,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using MiteVik;
 using GameLogic;
+using Profile = ProfileView;
 
 public class UIManager : MonoBehaviour {
 
