@@ -13,6 +13,9 @@ using Xunit;
 
 namespace Tests.GameLogic
 {
+    // The client (001) has a view mode of the same name in the global namespace.
+    using MatchGameMode = global::GameLogic.MatchGameMode;
+
     public class BotAndStatsTests
     {
         class JsonFormatter : ISplunkMessageFormatter

@@ -11,6 +11,7 @@ using Token = NetCode.IO.Token;
 namespace Tests.NetLib
 {
 	using Server = global::NetLib.Server;
+	using Client = global::NetLib.Client;
 
 	public class ServerClientTests
 	{

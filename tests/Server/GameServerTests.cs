@@ -18,6 +18,8 @@ using Version = GameLogic.Utility.Version;
 
 namespace Tests.Server
 {
+	using Client = global::NetLib.Client;
+
 	/// <summary>
 	/// A GameServer started as GameManager.StartLocalServer starts it (on a thread of its own, through
 	/// the server program's configuration), on 127.0.0.1 and a free port, and NetLib clients that speak
