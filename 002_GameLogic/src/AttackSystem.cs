@@ -425,6 +425,7 @@ namespace GameLogic
                 switch (attack.type)
                 {
                     case Attack.Type.Sword:
+                    case Attack.Type.QueenSword:
                     case Attack.Type.MorningStar:
                     case Attack.Type.Shield:
                     case Attack.Type.KFP3:

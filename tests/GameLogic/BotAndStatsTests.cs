@@ -18,7 +18,7 @@ namespace Tests.GameLogic
 
     public class BotAndStatsTests
     {
-        class JsonFormatter : ISplunkMessageFormatter
+        internal class JsonFormatter : ISplunkMessageFormatter
         {
             public string SerializeObject(object value)
             {
