@@ -429,6 +429,7 @@ namespace GameLogic
                     case Attack.Type.MorningStar:
                     case Attack.Type.Shield:
                     case Attack.Type.KFP3:
+                    case Attack.Type.Lance:
                     {
                         bSpawnAttackVolume = true;
                         UpdateHurtBoxes(game, entity, attack, bInAttackPhase, currentInputCommand.deltaTime);
