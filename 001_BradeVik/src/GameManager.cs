@@ -217,6 +217,7 @@ public class GameManager : MonoBehaviour
       ParseCommandLine();
 
       Game.staticPlatform = new GamePlatform();
+      Game.LoadGameConfiguration(Game.staticPlatform);
       Game.staticLogger = new BradeVik.KillerQueenX.Utility.Logger("");
       Game.splunkLogger = new GameLogic.Utility.SplunkLogger(new BradeVik.KillerQueenX.Utility.SplunkLogger(), new BradeVik.KillerQueenX.Utility.SplunkFormatter());
       Game.streamFactory = new DefaultStreamFactory();

@@ -85,7 +85,7 @@ public class LoadingBarScript : MonoBehaviour
         gameManager.loadingEventManager.QueueMessage("Connecting to Internet");
         // Shows one queued message every half second, starting at once.
         InvokeRepeating("DisplayMessage", 0.0f, 0.5f);
-        animator.SetTrigger("ToLoading");
+        if (animator != null) animator.SetTrigger("ToLoading");
         gameManager.LoadMainMenu(CheckIntoLaunchReady(), () =>
         {
             gameManager.CheckForRankedReconnectGame();
@@ -107,7 +107,7 @@ public class LoadingBarScript : MonoBehaviour
 
     private IEnumerator GoToMainMenu()
     {
-        animator.SetTrigger("ToGame");
+        if (animator != null) animator.SetTrigger("ToGame");
         SoundManager.PlaySFX( GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.menuSelect) );
         // Realtime wait gives the exit animation and sound one second before loading continues,
         // even if time is scaled.

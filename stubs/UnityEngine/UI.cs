@@ -148,7 +148,7 @@ namespace UnityEngine.UI
 
 		public virtual Material material
 		{
-			get { return m_Material; }
+			get { return m_Material ?? ( m_Material = new Material() ); }
 			set { m_Material = value; }
 		}
 

@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.Linq;
+using BradeVik.KillerQueenX.Extensions;
+using GameLogic;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Client
+{
+    public class HostTests
+    {
+        static IEnumerable<Entity> Bots(Game game)
+        {
+            return game.gameState.entities.Where(e => e.inUse && e.isAIControlled);
+        }
+
+        [Fact]
+        public void TheBootReachesTheMainMenuAfterTheOfflineSignInAndAKeyPress()
+        {
+            Host.Open(new string[0]);
+            try
+            {
+                // The loader waits for its loading events, then for any key.
+                for (int frame = 0; frame < 600 && UIManager.Instance == null; frame++)
+                {
+                    if (frame % 30 == 29)
+                    {
+                        Engine.QueueKeyDown(KeyCode.Return);
+                        Engine.QueueKeyUp(KeyCode.Return);
+                    }
+                    Host.RunFrame();
+                }
+                Host.RunFrame();
+
+                GameManager gameManager = GameManager.GMInstance;
+                Assert.Equal(GameManager.SceneNameMainMenu, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.False(gameManager.loadingScene);
+                Assert.Equal(BradeVik.KillerQueenX.AuthStatus.NotAuthed, gameManager.platformClient.authStatus);
+                Assert.True(UIManager.Instance.OnMainMenu);
+                Assert.NotNull(UIManager.Instance.navMenu);
+            }
+            finally
+            {
+                Engine.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void StartedInTiledSceneTheClientFollowsTheLocalMatchAndTheBotsMove()
+        {
+            Host.Open(new[] { "TiledScene", "--level", "2" });
+            try
+            {
+                GameManager gameManager = GameManager.GMInstance;
+                // The level loads through the Loading scene into a new TiledScene, whose MatchManager builds the view,
+                // and the bots spawn when the game's countdown ends.
+                for (int frame = 0; frame < 900 && (MatchManager.Instance == null || !MatchManager.Instance.gameObject.activeSelf || Bots(gameManager.currentClient.gameLogic).Count() < 7); frame++)
+                {
+                    Host.RunFrame();
+                }
+                Game client = gameManager.currentClient.gameLogic;
+                Game server = gameManager.localSim.game;
+                Assert.True(gameManager.isLocalMatch);
+                Assert.Equal(GameState.GameMode.Match, client.gameState.gameMode);
+                Dictionary<uint, Vector2> start = Bots(client).ToDictionary(e => e.id, e => e.pos.ToUnityV2());
+                Assert.Equal(7, start.Count);
+
+                for (int frame = 0; frame < 300; frame++)
+                {
+                    Host.RunFrame();
+                }
+
+                Assert.Equal(server.GetServerActor().simTick, client.GetServerActor().simTick);
+                foreach (Entity bot in Bots(server))
+                {
+                    Entity seen = client.gameState.GetEntityByEntityID(bot.id);
+                    Assert.Equal(bot.entityType, seen.entityType);
+                    Assert.True((bot.pos.ToUnityV2() - seen.pos.ToUnityV2()).magnitude < 0.05f);
+                    Assert.True(MatchManager.Instance.gameObjects.ContainsKey(bot.id));
+                }
+                Assert.True(Bots(client).Count(e => start.ContainsKey(e.id) && (start[e.id] - e.pos.ToUnityV2()).magnitude > 1f) >= 4);
+            }
+            finally
+            {
+                Engine.Shutdown();
+            }
+        }
+    }
+}
