@@ -27,7 +27,7 @@ public static class Host
 	// A part is a path and the script it gets (or null). The path's "/" steps are children, made when missing;
 	// its "." steps are serialized fields of the scripts there ("*": every serialized reference), each set when
 	// empty to a blank of the field's type (a child named after the field, or a blank prefab for a field named
-	// *Prefab); a number after a list is its element. A list left blank is empty.
+	// *Prefab or that the prefabs table names); a number after a list is its element. A list left blank is empty.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("EventSystem", typeof(EventSystem)),
@@ -37,7 +37,13 @@ public static class Host
 		("MatchManager.runnerPrefab", null),
 		("MatchManager.warriorPrefab", null),
 		("MatchManager.queenPrefab", null),
-		("MatchManager.rankedWarningForReconnectAlertPrefab", null),
+		("MatchManager.rankedWarningForReconnectAlertPrefab.bodyText.*", null),
+	};
+
+	// A character slot of the skin selection, which the scene's SkinSelectUI holds as a prefab.
+	private static readonly (string, Type)[] skinSelectElement =
+	{
+		("", typeof(SkinSelectCharacterElement)), ("", typeof(Animator)), (".*", null), (".nameText.*", null), (".controller", typeof(ControllerUI)), (".controller.*", null),
 	};
 
 	// The objects the code looks up in each scene, by name or as a singleton, with the scripts it names there.
@@ -92,6 +98,11 @@ public static class Host
 			("NextGameInCountdownText", typeof(DropShadowText)),
 		}).ToArray() },
 		{ GameManager.SceneNameRoleSelect, matchScene },
+		{ GameManager.SceneNameSkinSelect, matchScene.Concat(new (string, Type)[]
+		{
+			("SkinSelection", typeof(SkinSelectUI)),
+			("SkinSelection.*", null),
+		}).ToArray() },
 	};
 
 	// The parts of blank prefabs, by the path they are loaded by, that the code reaches into at once.
@@ -112,6 +123,14 @@ public static class Host
 			(".snapShotPrefabs.headShot", typeof(BasicSnapshot)), (".snapShotPrefabs.headShot.*", null),
 			(".snapShotPrefabs.hatTrick", typeof(BasicSnapshot)), (".snapShotPrefabs.hatTrick.*", null),
 		} },
+		{ "queenPlayerGameObject", skinSelectElement },
+		{ "runnerPlayerGameObject", skinSelectElement },
+		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new (string, Type)[]
+		{
+			("", typeof(GenericPopupPrompt)), (".*", null), (".titleText.*", null), (".bodyText.*", null),
+			(".confirmButton", typeof(DropShadowText)), (".cancelButton", typeof(DropShadowText)),
+		} },
+		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 	};
 
@@ -275,7 +294,7 @@ public static class Host
 		}
 		else if (value == null || value.Equals(null))
 		{
-			bool prefab = field.Name.EndsWith("Prefab");
+			bool prefab = field.Name.EndsWith("Prefab") || prefabs.ContainsKey(field.Name);
 			GameObject blank = prefab ? Resources.Load<GameObject>(field.Name) : new GameObject(field.Name);
 			if (!prefab)
 			{

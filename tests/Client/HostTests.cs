@@ -14,23 +14,28 @@ namespace Tests.Client
             return game.gameState.entities.Where(e => e.inUse && e.isAIControlled);
         }
 
+        // The loader waits for its loading events, then for any key.
+        internal static void RunToMainMenu()
+        {
+            for (int frame = 0; frame < 600 && UIManager.Instance == null; frame++)
+            {
+                if (frame % 30 == 29)
+                {
+                    Engine.QueueKeyDown(KeyCode.Return);
+                    Engine.QueueKeyUp(KeyCode.Return);
+                }
+                Host.RunFrame();
+            }
+            Host.RunFrame();
+        }
+
         [Fact]
         public void TheBootReachesTheMainMenuAfterTheOfflineSignInAndAKeyPress()
         {
             Host.Open(new string[0]);
             try
             {
-                // The loader waits for its loading events, then for any key.
-                for (int frame = 0; frame < 600 && UIManager.Instance == null; frame++)
-                {
-                    if (frame % 30 == 29)
-                    {
-                        Engine.QueueKeyDown(KeyCode.Return);
-                        Engine.QueueKeyUp(KeyCode.Return);
-                    }
-                    Host.RunFrame();
-                }
-                Host.RunFrame();
+                RunToMainMenu();
 
                 GameManager gameManager = GameManager.GMInstance;
                 Assert.Equal(GameManager.SceneNameMainMenu, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);

@@ -38,10 +38,19 @@ namespace Tests.Server
 		{
 			Assert.True(Context.Initialize(new Logger()));
 			port = (ushort)ServerClientTests.FreePort();
+			serverThread = Start(port, out gameServer);
+		}
+
+		/// <summary>
+		/// Starts a GameServer as StartLocalServer does, on its own thread, at 127.0.0.1 and the port.
+		/// </summary>
+		internal static Thread Start(ushort port, out GameServer gameServer)
+		{
 			GameServer.StartupConfig config;
-			gameServer = Program.Create("127.0.0.1", port, new Logger(), out config);
-			serverThread = new Thread(() => gameServer.Start(config, Program.ServerConfig()));
-			serverThread.Start();
+			GameServer server = gameServer = Program.Create("127.0.0.1", port, new Logger(), out config);
+			var thread = new Thread(() => server.Start(config, Program.ServerConfig()));
+			thread.Start();
+			return thread;
 		}
 
 		public void Dispose()
