@@ -36,6 +36,21 @@ namespace Tests.GameLogic
         }
 
         [Fact]
+        public void OwnRankingSimulationRuns()
+        {
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Null);
+            try
+            {
+                RankingTests.Run();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
         public void GameLoadsEveryShippedLevel()
         {
             var game = new Game(new Logger(), DotNetGamePlatform.Instance, new PassthroughStringSanitizer());
