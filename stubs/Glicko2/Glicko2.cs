@@ -22,12 +22,12 @@ namespace Glicko2
         /// </summary>
         readonly double tau;
 
-        public RatingCalculator(double defaultVolatility = 0.06, double tau = 0.5)
+        public RatingCalculator()
         {
             defaultRating = 1500;
             defaultRatingDeviation = 350;
-            this.defaultVolatility = defaultVolatility;
-            this.tau = tau;
+            defaultVolatility = 0.06;
+            tau = 0.5;
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening.Core;
-using DG.Tweening.Plugins.Options;
 using UnityEngine;
 
 namespace DG.Tweening
@@ -19,11 +18,6 @@ namespace DG.Tweening
 		Linear = 1,
 		OutQuad = 6,
 		OutBounce = 27
-	}
-
-	public enum RotateMode
-	{
-		Fast = 0
 	}
 
 	public abstract class Tween
@@ -106,13 +100,6 @@ namespace DG.Tweening
 		}
 	}
 
-	public abstract class Tweener : Tween
-	{
-		internal Tweener( float duration ) : base( duration )
-		{
-		}
-	}
-
 	public sealed class Sequence : Tween
 	{
 		private readonly List<(float at, Tween tween)> children = new List<(float, Tween)>();
@@ -136,14 +123,6 @@ namespace DG.Tweening
 				{
 					tween.Goto( elapsed - at );
 				}
-			}
-		}
-
-		internal void KillChildren()
-		{
-			foreach ( (float at, Tween tween) child in children )
-			{
-				child.tween.killed = true;
 			}
 		}
 	}
@@ -194,9 +173,9 @@ namespace DG.Tweening
 			return new Sequence();
 		}
 
-		public static TweenerCore<Vector2, Vector2, VectorOptions> To( DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration )
+		public static TweenerCore<Vector2, Vector2> To( DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration )
 		{
-			return new TweenerCore<Vector2, Vector2, VectorOptions>( getter, setter, endValue, duration,
+			return new TweenerCore<Vector2, Vector2>( getter, setter, endValue, duration,
 				( a, b, t ) => new Vector2( a.x + ( b.x - a.x ) * t, a.y + ( b.y - a.y ) * t ),
 				( a, b ) => ( b - a ).magnitude );
 		}
@@ -225,14 +204,9 @@ namespace DG.Tweening
 			return t;
 		}
 
-		public static void Kill( this Tween t, bool complete = false )
+		public static void Kill( this Tween t )
 		{
-			if ( complete )
-			{
-				t.Goto( t.duration );
-			}
 			t.killed = true;
-			( t as Sequence )?.KillChildren();
 		}
 
 		// Done when the tween completes or is killed.
@@ -284,24 +258,24 @@ namespace DG.Tweening
 
 	public static class ShortcutExtensions
 	{
-		public static TweenerCore<Vector3, Vector3, VectorOptions> DOLocalMoveX( this Transform target, float endValue, float duration, bool snapping = false )
+		public static TweenerCore<Vector3, Vector3> DOLocalMoveX( this Transform target, float endValue, float duration )
 		{
-			return new TweenerCore<Vector3, Vector3, VectorOptions>( () => target.localPosition, x => target.localPosition = x, new Vector3( endValue, 0f, 0f ), duration,
+			return new TweenerCore<Vector3, Vector3>( () => target.localPosition, x => target.localPosition = x, new Vector3( endValue, 0f, 0f ), duration,
 				( a, b, t ) => new Vector3( a.x + ( b.x - a.x ) * t, target.localPosition.y, target.localPosition.z ),
 				( a, b ) => Math.Abs( b.x - a.x ) );
 		}
 
-		public static TweenerCore<Vector3, Vector3, VectorOptions> DOScale( this Transform target, Vector3 endValue, float duration )
+		public static TweenerCore<Vector3, Vector3> DOScale( this Transform target, Vector3 endValue, float duration )
 		{
-			return new TweenerCore<Vector3, Vector3, VectorOptions>( () => target.localScale, x => target.localScale = x, endValue, duration,
+			return new TweenerCore<Vector3, Vector3>( () => target.localScale, x => target.localScale = x, endValue, duration,
 				( a, b, t ) => new Vector3( a.x + ( b.x - a.x ) * t, a.y + ( b.y - a.y ) * t, a.z + ( b.z - a.z ) * t ),
 				( a, b ) => (float)Math.Sqrt( ( b.x - a.x ) * ( b.x - a.x ) + ( b.y - a.y ) * ( b.y - a.y ) + ( b.z - a.z ) * ( b.z - a.z ) ) );
 		}
 
 		// Turns by the shortest way to the rotation of the given euler angles.
-		public static TweenerCore<Quaternion, Vector3, QuaternionOptions> DORotate( this Transform target, Vector3 endValue, float duration, RotateMode mode = RotateMode.Fast )
+		public static TweenerCore<Quaternion, Vector3> DORotate( this Transform target, Vector3 endValue, float duration )
 		{
-			return new TweenerCore<Quaternion, Vector3, QuaternionOptions>( () => target.rotation, x => target.rotation = x, endValue, duration,
+			return new TweenerCore<Quaternion, Vector3>( () => target.rotation, x => target.rotation = x, endValue, duration,
 				( a, b, t ) => Nlerp( a, Quaternion.Euler( b.x, b.y, b.z ), t ),
 				( a, b ) => 0f );
 		}
@@ -323,7 +297,7 @@ namespace DG.Tweening.Core
 	public delegate void DOSetter<in T>( T pNewValue );
 
 	// A tween of a value of type T1 towards an end value of type T2.
-	public sealed class TweenerCore<T1, T2, TPlugOptions> : Tweener
+	public sealed class TweenerCore<T1, T2> : Tween
 	{
 		private readonly DOGetter<T1> getter;
 		private readonly DOSetter<T1> setter;
@@ -354,16 +328,5 @@ namespace DG.Tweening.Core
 		{
 			setter( interpolate( startValue, endValue, easedPosition ) );
 		}
-	}
-}
-
-namespace DG.Tweening.Plugins.Options
-{
-	public struct VectorOptions
-	{
-	}
-
-	public struct QuaternionOptions
-	{
 	}
 }

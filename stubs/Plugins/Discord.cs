@@ -13,8 +13,7 @@ namespace Discord
 
 	public enum CreateFlags
 	{
-		Default = 0,
-		NoRequireDiscord = 1
+		Default = 0
 	}
 
 	public enum RelationshipType
@@ -26,17 +25,13 @@ namespace Discord
 	public enum ActivityJoinRequestReply
 	{
 		No,
-		Yes,
-		Ignore
+		Yes
 	}
 
 	public class ResultException : Exception
 	{
-		public readonly Result Result;
-
 		public ResultException( Result result ) : base( "Discord result: " + result )
 		{
-			Result = result;
 		}
 	}
 

@@ -232,11 +232,6 @@ namespace GameSparks.Core
 		{
 			get { return response.JSON; }
 		}
-
-		public bool HasErrors
-		{
-			get { return response.BaseData.ContainsKey( "error" ); }
-		}
 	}
 
 	public abstract class GSTypedRequest<TRequest, TResponse> where TRequest : GSTypedRequest<TRequest, TResponse> where TResponse : GSTypedResponse, new()
@@ -274,7 +269,7 @@ namespace GameSparks.Core
 		{
 			TResponse response = new TResponse();
 			response.response.BaseData["error"] = new Dictionary<string, object> { { "error", "unavailable" } };
-			GS.Deliver( () => ( response.HasErrors ? errorCallback : successCallback )?.Invoke( response ) );
+			GS.Deliver( () => errorCallback?.Invoke( response ) );
 		}
 	}
 }
@@ -344,17 +339,7 @@ namespace GameSparks.Api.Responses
 	{
 		public sealed class _Player
 		{
-			private readonly GSData data;
-
-			internal _Player( GSData data )
-			{
-				this.data = data;
-			}
-
-			public string Id
-			{
-				get { return data.GetString( "id" ); }
-			}
+			public string Id { get; }
 		}
 	}
 }

@@ -151,16 +151,13 @@ namespace Rewired
 
 	public sealed class Player
 	{
-		internal Player( int id, string name )
+		internal Player( int id )
 		{
 			this.id = id;
-			this.name = name;
 			controllers = new ControllerHelper( this );
 		}
 
 		public int id { get; }
-
-		public string name { get; }
 
 		public ControllerHelper controllers { get; }
 
@@ -353,8 +350,8 @@ namespace Rewired
 			{
 				if ( allPlayers == null )
 				{
-					allPlayers = Enumerable.Range( 0, Data.players ).Select( i => new Player( i, "Player" + i ) ).ToList();
-					allPlayers.Add( new Player( SystemPlayerId, "System" ) );
+					allPlayers = Enumerable.Range( 0, Data.players ).Select( i => new Player( i ) ).ToList();
+					allPlayers.Add( new Player( SystemPlayerId ) );
 					allPlayers[0].controllers.AddController( keyboard, true );
 				}
 				return allPlayers;

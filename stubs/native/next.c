@@ -40,7 +40,6 @@ struct next_client_t
 	next_client_config_t config;
 	int socket;
 	int state;
-	int mode;
 	stub_address_t server_address;
 	uint8_t buffer[STUB_MAX_DATAGRAM];
 };
@@ -145,7 +144,8 @@ STUB_EXPORT void next_client_destroy(next_client_t *client)
 
 STUB_EXPORT void *next_client_mode(next_client_t *client, int mode)
 {
-	client->mode = mode;
+	(void)client;
+	(void)mode;
 	return NULL;
 }
 
@@ -184,8 +184,6 @@ STUB_EXPORT void next_client_update(next_client_t *client)
 {
 	stub_address_t from;
 	int bytes;
-	if (client->state != NEXT_CLIENT_DIRECT)
-		return;
 	while (client->state == NEXT_CLIENT_DIRECT &&
 		(bytes = stub_udp_receive(client->socket, &from, client->buffer, sizeof(client->buffer))) >= 0)
 	{

@@ -79,17 +79,10 @@ STUB_EXPORT void reliable_default_config(reliable_config_t *config)
 {
 	memset(config, 0, sizeof(*config));
 	config->max_packet_size = 16 * 1024;
-	config->fragment_above = 1024;
-	config->max_fragments = 16;
-	config->fragment_size = 1024;
 	config->ack_buffer_size = 256;
 	config->sent_packets_buffer_size = 256;
 	config->received_packets_buffer_size = 256;
-	config->fragment_reassembly_buffer_size = 64;
 	config->rtt_smoothing_factor = 0.1f;
-	config->packet_loss_smoothing_factor = 0.1f;
-	config->bandwidth_smoothing_factor = 0.1f;
-	config->packet_header_size = RELIABLE_HEADER_BYTES;
 }
 
 /* Buffers are indexed by sequence % size; a power of two keeps that consistent across the wrap. */
