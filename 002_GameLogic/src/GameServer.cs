@@ -259,7 +259,7 @@ namespace GameLogic {
         private ServerCommandSerializer serverCommandSerializer = new ServerCommandSerializer();
 
         private ObjectPool<List<ServerCommand>> serverCommandPool = ObjectPoolFactory.Create<List<ServerCommand>>();
-        private System.Collections.Generic.Queue<ServerEvent> serverEventQueue = new System.Collections.Generic.Queue<ServerEvent>();
+        private Queue<ServerEvent> serverEventQueue = new Queue<ServerEvent>();
 
         public StartupConfig startupConfig;
 
@@ -317,7 +317,7 @@ namespace GameLogic {
             while (this.server == null && port <= portEnd) {
                 try {
                     const ulong PROTOCOL_ID = 0x1122334455667788L;
-                    this.server = new NetLib.Server(serverConfig, ipAddress, port, PROTOCOL_ID, serverConfig.netcodePrivateKey, this.totalTimeElapsed);
+                    this.server = new NetLib.Server(serverConfig, ipAddress, port, PROTOCOL_ID, serverConfig.netcodePrivateKey);
                     this.server.Start();
                 } catch {
                     // If the constructor succeeded but Start threw, the server object exists and
@@ -842,13 +842,13 @@ namespace GameLogic {
             NetLib.NetworkEvent evt;
             while (this.server.GetEvent(out evt)) {
                 switch (evt.type) {
-                    case NetworkEvent.Type.Connect:
+                    case NetworkEvent.Type.ClientConnected:
                         this.ClientConnected(evt.clientIndex);
                         break;
-                    case NetworkEvent.Type.Receive:
+                    case NetworkEvent.Type.ClientData:
                         this.ClientReceivedData(evt.clientIndex, evt.message.data, evt.message.channel);
                         break;
-                    case NetworkEvent.Type.Disconnect:
+                    case NetworkEvent.Type.ClientDisconnected:
                         var allowReconnect = this.AllowReconnect();
                         gameLog.Debug(string.Format("---- NetworkUpdate: Disconnecting client - allowReconnect: {0}", allowReconnect));
                         this.ClientDisconnected(evt.clientIndex, allowReconnect);

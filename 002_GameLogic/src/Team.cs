@@ -52,11 +52,11 @@ namespace GameLogic
 
         [GameStateSerializerField]
         public Color color = Color.None;
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public int berryCount = 0;
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public int queenKills = 0;
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public bool snailWin = false;
         [GameStateSerializerField]
         public bool blackTeam;
@@ -77,9 +77,9 @@ namespace GameLogic
 
         public List<uint> berryDepositIDs;
 
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public Vector2 basePos;
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public float lastAlertTime;
 
         /// <summary>

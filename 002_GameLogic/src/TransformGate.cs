@@ -18,9 +18,9 @@ namespace GameLogic
         public int upgradeCount;
         public Upgrade[] upgrades;
         public bool selectionLocked;// goes back to false when neither runner is present
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public float timeBlessed;
-        [GameStateSerializerField(false, deltaEncodingType: DeltaEncodingType.Normal)]
+        [GameStateSerializerField(deltaEncodingType = DeltaEncodingType.Normal)]
         public float timeHeld;
 
         public TransformGate()

@@ -355,10 +355,8 @@ namespace GameLogic.Utility
 		
 		private bool WouldReadPastEnd( int bits )
 		{
-			// numBitsRead counts every byte fetched whole, so the unread rest of the current byte
-			// is taken off.
-			int unreadInCurrentByte = readPosInCurrentByte > 0 ? 8 - readPosInCurrentByte : 0;
-			return this.numBitsRead - unreadInCurrentByte + bits > this.numBits;
+			// numBitsRead counts every byte fetched whole, so the unread rest of the current byte is taken off.
+			return this.numBitsRead - ( readPosInCurrentByte > 0 ? 8 - readPosInCurrentByte : 0 ) + bits > this.numBits;
 		}
 		
 		private void ReadNextByte()
