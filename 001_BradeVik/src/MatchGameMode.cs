@@ -3,7 +3,7 @@ using GameLogic.ServerCommands;
 using BradeVik.KillerQueenX;
 
 /// <summary>
-/// The in-match view, for a game, the level before it (Matchup) and tutorials. It tells the server
+/// The in-match view, for a game, the level before it (NextLevel) and tutorials. It tells the server
 /// when this client is ready to play, sends alerts and emotes, toggles the ping screen and shows the
 /// score screen when a game is won. Gameplay input itself goes to the server as input commands.
 /// </summary>
@@ -43,7 +43,7 @@ public class MatchGameMode : IMatchGameMode
 
     public void ReceiveGameState(GameManager gameManager, MatchManager matchManager, GameState currentGameState, GameState newGameState)
     {
-        // The server marks everyone unready again when the game itself starts after its Matchup.
+        // The server marks everyone unready again when the game itself starts after its NextLevel.
         if (newGameState.gameMode == GameState.GameMode.Match && currentGameState.gameMode != GameState.GameMode.Match)
         {
             gameManager.SendClientLoadedCommand();
