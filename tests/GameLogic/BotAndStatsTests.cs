@@ -4,12 +4,11 @@ using GameLogic;
 using GameLogic.AI;
 using GameLogic.AI.HeuristicAgent;
 using GameLogic.Base;
-using GameLogic.Interfaces;
 using GameLogic.Tests;
 using GameLogic.Tutorial;
 using GameLogic.Utility;
-using Newtonsoft.Json;
 using Xunit;
+using SplunkFormatter = BradeVik.KillerQueenX.Utility.SplunkFormatter;
 
 namespace Tests.GameLogic
 {
@@ -18,14 +17,6 @@ namespace Tests.GameLogic
 
     public class BotAndStatsTests
     {
-        internal class JsonFormatter : ISplunkMessageFormatter
-        {
-            public string SerializeObject(object value)
-            {
-                return JsonConvert.SerializeObject(value);
-            }
-        }
-
         static Game MatchOnPod()
         {
             var game = new Game(new Logger(), DotNetGamePlatform.Instance, new PassthroughStringSanitizer());
@@ -81,7 +72,7 @@ namespace Tests.GameLogic
         public void GameStatsCountTheKillsAndDeathsOfTheMatchIntoTheMatchTotals()
         {
             var game = MatchOnPod();
-            Game.splunkLogger = new SplunkLogger(new Logger(), new JsonFormatter());
+            Game.splunkLogger = new SplunkLogger(new Logger(), new SplunkFormatter());
             var warrior = Add(game, (a, i, t) => game.AddWarriorEntity(a, i, t, Upgrade.Type.Sword), 0, Team.Color.Red);
             var runnerA = Add(game, game.AddRunnerEntity, 1, Team.Color.Blue);
             var runnerB = Add(game, game.AddRunnerEntity, 2, Team.Color.Blue);

@@ -6,6 +6,7 @@ using GameLogic.Math;
 using GameLogic.Tests;
 using GameLogic.Utility;
 using Xunit;
+using SplunkFormatter = BradeVik.KillerQueenX.Utility.SplunkFormatter;
 
 namespace Tests.GameLogic
 {
@@ -24,7 +25,7 @@ namespace Tests.GameLogic
 
         public BotMatchTests()
         {
-            Game.splunkLogger = new SplunkLogger(new Logger(), new BotAndStatsTests.JsonFormatter());
+            Game.splunkLogger = new SplunkLogger(new Logger(), new SplunkFormatter());
             game = new Game(new Logger(), DotNetGamePlatform.Instance, new PassthroughStringSanitizer());
             // Fixed seeds, so that the bots play the same match on every run.
             game.random = new Random(1);

@@ -1,12 +1,12 @@
 using System.Linq;
 using GameLogic;
 using GameLogic.Base;
-using GameLogic.Interfaces;
 using GameLogic.Math;
 using GameLogic.ServerCommands;
 using GameLogic.Tests;
 using GameLogic.Utility;
 using Xunit;
+using SplunkFormatter = BradeVik.KillerQueenX.Utility.SplunkFormatter;
 
 namespace Tests.GameLogic
 {
@@ -17,11 +17,6 @@ namespace Tests.GameLogic
     /// </summary>
     public class SimulationTests
     {
-        class SilentFormatter : ISplunkMessageFormatter
-        {
-            public string SerializeObject(object value) { return ""; }
-        }
-
         const float FloorTop = -11.27f;
 
         readonly Game game;
@@ -29,7 +24,7 @@ namespace Tests.GameLogic
 
         public SimulationTests()
         {
-            Game.splunkLogger = new SplunkLogger(new Logger(), new SilentFormatter());
+            Game.splunkLogger = new SplunkLogger(new Logger(), new SplunkFormatter());
             game = new Game(new Logger(), DotNetGamePlatform.Instance, new PassthroughStringSanitizer());
             Game.gameConfiguration.ai.enabled = false;
             Game.gameConfiguration.debugParams.instantSpawn = true;
