@@ -73,11 +73,6 @@ namespace UnityEngine
 		public int height { get; set; }
 
 		public int refreshRate { get; set; }
-
-		public override string ToString()
-		{
-			return width + " x " + height + " @ " + refreshRate + "Hz";
-		}
 	}
 
 	// No display: the resolution and full-screen mode are only recorded.
@@ -208,10 +203,6 @@ namespace UnityEngine
 	public class TextAsset : Object
 	{
 		private readonly byte[] data;
-
-		public TextAsset() : this( "" )
-		{
-		}
 
 		public TextAsset( string text ) : this( Encoding.UTF8.GetBytes( text ) )
 		{

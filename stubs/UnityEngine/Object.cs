@@ -355,11 +355,6 @@ namespace UnityEngine
 			return owner.GetComponentInChildren<T>();
 		}
 
-		public T[] GetComponentsInChildren<T>()
-		{
-			return owner.GetComponentsInChildren<T>();
-		}
-
 		public T GetComponentInParent<T>()
 		{
 			return owner.GetComponentInParent<T>();
@@ -377,7 +372,6 @@ namespace UnityEngine
 		public Transform parent
 		{
 			get { return parentTransform; }
-			set { SetParent( value ); }
 		}
 
 		internal Transform root
@@ -446,11 +440,6 @@ namespace UnityEngine
 				roots.Remove( gameObject );
 				roots.Insert( first ? 0 : roots.Count, gameObject );
 			}
-		}
-
-		public void SetParent( Transform p )
-		{
-			SetParent( p, true );
 		}
 
 		public void SetParent( Transform p, bool worldPositionStays )
@@ -591,13 +580,8 @@ namespace UnityEngine
 	{
 		public static T CreateInstance<T>() where T : ScriptableObject
 		{
-			return (T)CreateInstance( typeof( T ) );
-		}
-
-		public static ScriptableObject CreateInstance( Type type )
-		{
-			ScriptableObject instance = (ScriptableObject)Activator.CreateInstance( type, true );
-			instance.name = type.Name;
+			T instance = (T)Activator.CreateInstance( typeof( T ), true );
+			instance.name = typeof( T ).Name;
 			return instance;
 		}
 	}

@@ -1,7 +1,7 @@
 // Stand-in for the engine's UI packages: UnityEngine.Events (UnityAction, UnityEvent),
 // UnityEngine.EventSystems (EventSystem with the selected object and the select/deselect handlers)
 // and UnityEngine.UI (Graphic, Image, Selectable, Button, Toggle, Slider, Navigation, layout). Nothing is
-// drawn; the values are kept, selection calls the handlers, Button.onClick.Invoke() clicks.
+// drawn; the values are kept and selection calls the handlers.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -15,29 +15,18 @@ namespace UnityEngine.Events
 
 	public delegate void UnityAction<T0, T1>( T0 arg0, T1 arg1 );
 
-	public abstract class UnityEventBase
+	public class UnityEvent
 	{
-		internal readonly List<UnityAction> listeners = new List<UnityAction>();
+		private readonly List<UnityAction> listeners = new List<UnityAction>();
 
-		public void RemoveAllListeners()
-		{
-			listeners.Clear();
-		}
-	}
-
-	public class UnityEvent : UnityEventBase
-	{
 		public void AddListener( UnityAction call )
 		{
 			listeners.Add( call );
 		}
 
-		public void Invoke()
+		public void RemoveAllListeners()
 		{
-			foreach ( UnityAction listener in listeners.ToArray() )
-			{
-				listener();
-			}
+			listeners.Clear();
 		}
 	}
 }
