@@ -421,7 +421,6 @@ namespace UnityEngine
 	{
 		private static readonly System.Random random = new System.Random();
 
-		// Both ends included.
 		public static float Range( float min, float max )
 		{
 			lock ( random )
