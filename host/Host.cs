@@ -27,10 +27,10 @@ public static class Host
 	// A part is a path and the script it gets (or null). The path's "/" steps are children, made when missing;
 	// its "." steps are serialized fields of the scripts there ("*": every serialized reference), each set when
 	// empty to a blank of the field's type (a child named after the field, or a blank prefab for a field named
-	// *Prefab or that the prefabs table names); a number after a list is its element. A list left blank is empty.
+	// *Prefab or that the prefabs table names); a number after a list is its element (an array grows to hold it, the
+	// element left null). A list left blank is empty.
 	private static readonly (string, Type)[] matchScene =
 	{
-		("EventSystem", typeof(EventSystem)),
 		("Canvas/Container/Content", null),
 		("Canvas/Container/Overlay", null),
 		("MatchManager", typeof(MatchManager)),
@@ -40,10 +40,12 @@ public static class Host
 		("MatchManager.rankedWarningForReconnectAlertPrefab.bodyText.*", null),
 	};
 
-	// A character slot of the skin selection, which the scene's SkinSelectUI holds as a prefab.
+	// A character slot of the skin selection, which the scene's SkinSelectUI holds as a prefab; its animator controllers
+	// are indexed by skin (the last is 4).
 	private static readonly (string, Type)[] skinSelectElement =
 	{
 		("", typeof(SkinSelectCharacterElement)), ("", typeof(Animator)), (".*", null), (".nameText.*", null), (".controller", typeof(ControllerUI)), (".controller.*", null),
+		(".blueControllers.4", null), (".goldControllers.4", null), (".arrowsContainer/RightArrow", typeof(Image)), (".arrowsContainer/LeftArrow", typeof(Image)),
 	};
 
 	// The objects the code looks up in each scene, by name or as a singleton, with the scripts it names there.
@@ -53,7 +55,6 @@ public static class Host
 		{
 			("LoadingBar", typeof(LoadingBarScript)),
 			("LoadingBar.sliderBar", null),
-			("LoadingBar.mainText", null),
 			("LoadingBar.minorText", null),
 		} },
 		{ GameManager.SceneNameMainMenu, new (string, Type)[]
@@ -82,7 +83,6 @@ public static class Host
 			("LoadingOverlay", typeof(LoadingOverlay)),
 			("LoadingOverlay.postMatchOverlay", null),
 			("LoadingOverlay.nextLevelBG", null),
-			("LoadingOverlay.animator", null),
 		} },
 		{ GameManager.SceneNameTiledScene, matchScene.Append(("Main Camera", typeof(Camera))).ToArray() },
 		{ GameManager.SceneNamePostMatch, matchScene.Concat(new (string, Type)[]
@@ -241,11 +241,17 @@ public static class Host
 				go = child.gameObject;
 			}
 			object owner = go;
+			object ownerScript = null;
+			FieldInfo ownerField = null;
 			for (int i = 1; i < names.Length; i++)
 			{
 				int index;
 				if (owner is IList && int.TryParse(names[i], out index))
 				{
+					if (owner is Array && ((Array)owner).Length <= index)
+					{
+						ownerField.SetValue(ownerScript, owner = Array.CreateInstance(owner.GetType().GetElementType(), index + 1));
+					}
 					IList list = (IList)owner;
 					while (list.Count <= index)
 					{
@@ -265,6 +271,8 @@ public static class Host
 							if (field.Name == names[i] || names[i] == "*" && IsSerializedReference(field))
 							{
 								owner = SetBlank(go, behaviour, field);
+								ownerScript = behaviour;
+								ownerField = field;
 							}
 						}
 					}
