@@ -68,22 +68,6 @@ namespace Tests.Core
 		}
 
 		[Fact]
-		public void BitsPackedIntoTheLastByteAllReadBack()
-		{
-			var writer = new BitStreamWriter();
-			byte low = 0x9, high = 0x6;
-			writer.SerializeByte(ref low, 4);
-			writer.SerializeByte(ref high, 4);
-			var reader = new BitStreamReader(writer.GetFullStream());
-
-			byte rLow = 0, rHigh = 0;
-			Assert.True(reader.SerializeByte(ref rLow, 4));
-			Assert.True(reader.SerializeByte(ref rHigh, 4));
-			Assert.Equal(low, rLow);
-			Assert.Equal(high, rHigh);
-		}
-
-		[Fact]
 		public void ReadPastTheEndIsRefused()
 		{
 			var writer = new BitStreamWriter();

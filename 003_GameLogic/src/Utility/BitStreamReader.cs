@@ -355,8 +355,9 @@ namespace GameLogic.Utility
 		
 		private bool WouldReadPastEnd( int bits )
 		{
-			// numBitsRead counts every byte fetched whole, so the unread rest of the current byte is taken off.
-			return this.numBitsRead - ( readPosInCurrentByte > 0 ? 8 - readPosInCurrentByte : 0 ) + bits > this.numBits;
+			// Bits counted here include the whole of every byte fetched, so a partly consumed byte
+			// counts as fully read.
+			return this.numBitsRead + bits > this.numBits;
 		}
 		
 		private void ReadNextByte()
