@@ -125,7 +125,7 @@ public class LoadingBarScript : MonoBehaviour
         eventCompletionStatus[LoadingEventManager.LoadEvent.VoiceSetupComplete] = false;
     }
 
-    private void OnDestroy()
+    private void Destroy()
     {
         gameManager.loadingEventManager.OnLoadEvent -= OnLoadEvent;
         gameManager.loadingEventManager.Disable();
