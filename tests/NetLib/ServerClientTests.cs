@@ -131,16 +131,16 @@ namespace Tests.NetLib
 		}
 
 		[Fact]
-		public void ATokenSignedWithAnotherKeyIsRefusedAndTheClientHearsOfItWhenItsTimeoutRunsOut()
+		public void ATokenSignedWithAnotherKeyIsRefusedAndTheClientIsNotConnectedWhenItsTimeoutRunsOut()
 		{
 			WithServerAndClient((server, client, address) =>
 			{
 				var otherKey = new byte[32];
 				otherKey[0] = 1;
 				client.Connect(address, NewToken(3, 1, otherKey), null);
-				Pump(server, client, () => clientEvents.Contains("Disconnect 0"));
+				Pump(server, client, () => client.state == Client.State.NotConnected);
 				Assert.Empty(serverEvents);
-				Assert.Equal(Client.State.NotConnected, client.state);
+				Assert.Empty(clientEvents);
 			});
 		}
 

@@ -143,9 +143,6 @@ namespace NetLib
                     {
                         state = State.NotConnected;
                         CloseSession();
-                        // A connect that failed is reported like any other disconnect.
-                        networkEvent.type = NetworkEvent.Type.Disconnect;
-                        return true;
                     }
                 }
                 else if (state != State.NotConnected)
