@@ -197,7 +197,6 @@ namespace GameLogic.Utility
         public PlayerInfo[] players;
         public MatchEndEvent(Game game)
         {
-            winner = game.gameState.matchState.endGameState.team.ToString();
             // Array sized from the stats collection, so entries follow that collection's order.
             players = new PlayerInfo[game.statTracker.playerMatchStats.Count];
             int index = 0;
