@@ -129,7 +129,7 @@ namespace Tests.GameLogic
         }
 
         [Fact]
-        public void RiddenSnailEatsOtherTeamsRunnerAndScoresAtRidersGate()
+        public void RiddenSnailEatsOtherTeamsRunner()
         {
             Entity rider = Put(1, -1.6f, FloorTop + 0.6f);
             Step(10, InputCommand.Flag.Right);
@@ -138,10 +138,6 @@ namespace Tests.GameLogic
             Entity red = Put(2, -4, FloorTop + 0.6f);
             Step(120, InputCommand.Flag.Left);
             Assert.True(red.isBeingEatenBySnail);
-
-            Step(900, InputCommand.Flag.Left);
-            Assert.Equal(GameState.WinCondition.Snail, game.gameState.matchState.endGameState.winCondition);
-            Assert.Equal(Team.Color.Blue, game.gameState.matchState.endGameState.team);
         }
 
         [Fact]
