@@ -36,10 +36,11 @@ namespace Tests.GameLogic
         }
 
         [Fact]
-        public void OwnRankingSimulationRuns()
+        public void OwnRankingSimulationRanksThePlayersWhoCarryTheirTeamsHigher()
         {
+            var output = new StringWriter();
             var console = Console.Out;
-            Console.SetOut(TextWriter.Null);
+            Console.SetOut(output);
             try
             {
                 RankingTests.Run();
@@ -48,6 +49,13 @@ namespace Tests.GameLogic
             {
                 Console.SetOut(console);
             }
+
+            // The table lists the players by rating, highest first, each with its weight (1 to 100); the team with the
+            // greater sum of weights wins. Unranked, the halves' mean weights would differ by a few points at most.
+            int[] weights = output.ToString().Split('\n').Where(line => line.StartsWith("player-"))
+                .Select(line => int.Parse(line.Substring(line.LastIndexOf(' ') + 1))).ToArray();
+            Assert.Equal(800, weights.Length);
+            Assert.True(weights.Take(400).Average() - weights.Skip(400).Average() > 25);
         }
 
         [Fact]
