@@ -6,5 +6,4 @@ using GameLogic;
 public interface ISnapshot
 {
     void Intro(GameState.EndGameSnapshot snapshot, Team winningTeam);
-    void Outro();
 }

@@ -18,7 +18,6 @@ namespace Discord
 
 	public enum RelationshipType
 	{
-		None,
 		Friend
 	}
 

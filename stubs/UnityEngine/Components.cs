@@ -154,8 +154,6 @@ namespace UnityEngine
 
 	public enum RigidbodyType2D
 	{
-		Dynamic = 0,
-		Kinematic = 1,
 		Static = 2
 	}
 

@@ -363,12 +363,6 @@ namespace UnityEngine
 	{
 		private Vector3 extents;
 
-		public Bounds( Vector3 center, Vector3 size )
-		{
-			this.center = center;
-			extents = new Vector3( size.x / 2f, size.y / 2f, size.z / 2f );
-		}
-
 		public Vector3 center { get; set; }
 
 		public Vector3 min

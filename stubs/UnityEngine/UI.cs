@@ -44,11 +44,8 @@ namespace UnityEngine.EventSystems
 		}
 	}
 
-	public class PointerEventData : BaseEventData
+	public class PointerEventData
 	{
-		public PointerEventData( EventSystem eventSystem ) : base( eventSystem )
-		{
-		}
 	}
 
 	public interface IEventSystemHandler
