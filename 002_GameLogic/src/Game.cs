@@ -617,10 +617,21 @@ namespace GameLogic {
       return gameState.GetEntityReferenceOfType (parent, Entity.EntityType.Warp);
     }
 
-    internal void ChangeEntityPosition(Entity entity, Vector2 pos) { Simulation.ChangeEntityPosition (this, entity, pos); }
-    internal void ChangeLocalPosition(Entity parent, Entity child, Vector2 localPos, bool setPositionEvenIfWarpTraversal) { Simulation.ChangeLocalPosition (this, parent, child, localPos, setPositionEvenIfWarpTraversal); }
-    internal void GroundEntity(Entity entity, Vector2 pos) { Simulation.GroundEntity (this, entity, pos); }
-    internal void SafePlaceEntity(Entity entity, Vector2 pos) { Simulation.SafePlaceEntity (this, entity, pos); }
+    internal void ChangeEntityPosition(Entity entity, Vector2 pos) {
+      Simulation.ChangeEntityPosition (this, entity, pos);
+    }
+
+    internal void ChangeLocalPosition(Entity parent, Entity child, Vector2 localPos, bool setPositionEvenIfWarpTraversal) {
+      Simulation.ChangeLocalPosition (this, parent, child, localPos, setPositionEvenIfWarpTraversal);
+    }
+
+    internal void GroundEntity(Entity entity, Vector2 pos) {
+      Simulation.GroundEntity (this, entity, pos);
+    }
+
+    internal void SafePlaceEntity(Entity entity, Vector2 pos) {
+      Simulation.SafePlaceEntity (this, entity, pos);
+    }
 
     public Entity GetParent(Entity entity) {
       Entity parent = null;
