@@ -48,6 +48,12 @@ public static class Host
 		(".blueControllers.4", null), (".goldControllers.4", null), (".arrowsContainer/RightArrow", typeof(Image)), (".arrowsContainer/LeftArrow", typeof(Image)),
 	};
 
+	// An alert as UIManager shows it, with the button it adds from its prefab.
+	private static readonly (string, Type)[] alert =
+	{
+		("", typeof(AlertUI)), (".*", null), (".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
+	};
+
 	// The objects the code looks up in each scene, by name or as a singleton, with the scripts it names there.
 	private static readonly Dictionary<string, (string, Type)[]> scenes = new Dictionary<string, (string, Type)[]>
 	{
@@ -132,6 +138,15 @@ public static class Host
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
+		{ "alertPrefab", alert },
+		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
+		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
+		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new (string, Type)[] { ("", typeof(PartyInvitationPrompt)), (".*", null) } },
+		// Its regions' buttons follow the container's first child.
+		{ "Assets/Prefabs/UI/RegionSelect.prefab", new (string, Type)[]
+		{
+			("", typeof(RegionSelect)), (".*", null), (".regionsContainer/Cancel", typeof(Button)), (".inviteButtonPrefab", typeof(Button)), (".inviteButtonPrefab", typeof(DropShadowText)),
+		} },
 	};
 
 	private static readonly Logger log = new Logger("Host");

@@ -2,11 +2,13 @@ using UnityEngine;
 
 /// <summary>
 /// Where a quick match goes when bypassGamelift is set: straight to the game server at ipAddress
-/// and port, with a connect token the client makes itself. Loaded from the ServerSettings resource.
+/// and port, with a connect token the client makes itself; and regionPingAddress, which the region
+/// pings reach in place of each GameLift region's host. Loaded from the ServerSettings resource.
 /// </summary>
 public class ServerSettings : ScriptableObject
 {
     public bool bypassGamelift;
     public string ipAddress;
     public ushort port;
+    public string regionPingAddress;
 }

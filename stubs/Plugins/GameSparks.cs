@@ -1,12 +1,18 @@
-// Stand-in for the GameSparks backend SDK (GameSparks.Core, GameSparks.Api.Requests/Responses/Messages).
-// The backend is not there: GS is never available nor authenticated, no message ever arrives, and every
-// request answers with an error ({"error": {"error": "unavailable"}}) through its callback, on a later
-// frame, from a hidden "[GameSparks]" object. GSData and GSRequestData are working JSON documents.
+// Stand-in for the GameSparks backend SDK (GameSparks.Core, GameSparks.Api.Requests/Responses/Messages), over the
+// backend stand-in (stubs/Backend) that the GameSparksSettings resource names (Assets/Resources/GameSparksSettings.json).
+// Each request is posted to it as JSON, to /gs/<request class>, and answered through its callback on a later frame,
+// from a hidden "[GameSparks]" object; an answer with an "error" goes to the error callback. When the backend doesn't
+// answer, the request answers with an error ({"error": {"error": "unavailable"}}). Once signed in, the session's
+// messages are fetched by a long poll of /gs/messages and handed to the static listeners of their classes on the frame
+// they arrive. GSData and GSRequestData are working JSON documents.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using GameSparks.Api.Messages;
 using GameSparks.Api.Responses;
 using GameSparks.Core;
@@ -14,9 +20,16 @@ using UnityEngine;
 
 namespace GameSparks.Core
 {
+	// Where the backend is.
+	public class GameSparksSettings : ScriptableObject
+	{
+		public string ipAddress;
+		public ushort port;
+	}
+
 	public sealed class GSInstance
 	{
-		// The backend stays unreachable, so availability never changes.
+		// Each request reaches the backend on its own, so there is no connection to renew.
 		public void Reconnect()
 		{
 		}
@@ -28,24 +41,34 @@ namespace GameSparks.Core
 
 	public static class GS
 	{
-		private static readonly List<Action> pending = new List<Action>();
+		internal const int DefaultTimeoutMillis = 10000;
+		private const int PollTimeoutMillis = 30000;
+		private static readonly HttpClient http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+		private static readonly List<(Task<GSData>, Action<GSData>)> pending = new List<(Task<GSData>, Action<GSData>)>();
 		private static GSPump pump;
+		private static string authToken;
+		private static bool available;
+		private static Task<GSData> poll;
 
 		public static GSInstance Instance { get; } = new GSInstance();
 
-		// Raised when availability changes; it never does here.
+		// Raised when the backend starts or stops answering.
 		public static Action<bool> GameSparksAvailable { get; set; }
 
 		public static bool Authenticated
 		{
-			get { return false; }
+			get { return authToken != null; }
 		}
 
+		// Ends the session: no more messages, and the backend counts as gone until it answers again.
 		public static void Disconnect()
 		{
+			authToken = null;
+			poll = null;
+			SetAvailable( false );
 		}
 
-		internal static void Deliver( Action callback )
+		internal static void Send( string requestClass, IDictionary<string, object> data, int timeoutMillis, Action<GSData> callback )
 		{
 			if ( pump == null )
 			{
@@ -53,17 +76,119 @@ namespace GameSparks.Core
 				UnityEngine.Object.DontDestroyOnLoad( host );
 				pump = host.AddComponent<GSPump>();
 			}
-			pending.Add( callback );
+			pending.Add( (Post( requestClass, JsonSerializer.Serialize( data ), timeoutMillis ), callback) );
 		}
 
+		// The backend's answer, or null when none came.
+		private static async Task<GSData> Post( string path, string body, int timeoutMillis )
+		{
+			GameSparksSettings settings = Resources.Load<GameSparksSettings>( "GameSparksSettings" );
+			using HttpRequestMessage request = new HttpRequestMessage( HttpMethod.Post, "http://" + settings.ipAddress + ":" + settings.port + "/gs/" + path );
+			request.Content = new StringContent( body );
+			if ( authToken != null )
+			{
+				request.Headers.Add( "X-GS-Auth-Token", authToken );
+			}
+			try
+			{
+				using CancellationTokenSource cancel = new CancellationTokenSource( timeoutMillis );
+				using HttpResponseMessage response = await http.SendAsync( request, cancel.Token ).ConfigureAwait( false );
+				response.EnsureSuccessStatusCode();
+				string json = await response.Content.ReadAsStringAsync( cancel.Token ).ConfigureAwait( false );
+				return new GSData( (IDictionary<string, object>)GSData.FromJson( JsonDocument.Parse( json ).RootElement ) );
+			}
+			catch ( Exception )
+			{
+				return null;
+			}
+		}
+
+		private static void SetAvailable( bool state )
+		{
+			if ( state != available )
+			{
+				available = state;
+				GameSparksAvailable?.Invoke( state );
+			}
+		}
+
+		// Each frame: the answers that have come, in the order of their requests, then the messages.
 		internal static void RunPending()
 		{
-			List<Action> ready = pending.ToList();
-			pending.Clear();
-			foreach ( Action callback in ready )
+			foreach ( (Task<GSData> answer, Action<GSData> callback) request in pending.Where( p => p.Item1.IsCompleted ).ToList() )
 			{
-				callback();
+				pending.Remove( request );
+				GSData answer = request.answer.Result;
+				SetAvailable( answer != null );
+				answer = answer ?? new GSData( new Dictionary<string, object> { { "error", new Dictionary<string, object> { { "error", "unavailable" } } } } );
+				if ( answer.GetString( "authToken" ) != null )
+				{
+					authToken = answer.GetString( "authToken" );
+					poll = Post( "messages", "{}", PollTimeoutMillis );
+				}
+				request.callback( answer );
 			}
+			if ( poll != null && poll.IsCompleted )
+			{
+				List<GSData> messages = poll.Result?.GetGSDataList( "messages" );
+				poll = null;
+				if ( messages == null )
+				{
+					// The backend is gone, or holds no such session any more.
+					Disconnect();
+					return;
+				}
+				foreach ( GSData message in messages )
+				{
+					Dispatch( message );
+				}
+				if ( Authenticated && poll == null )
+				{
+					poll = Post( "messages", "{}", PollTimeoutMillis );
+				}
+			}
+		}
+
+		private static void Dispatch( GSData message )
+		{
+			switch ( message.GetString( "@class" ) )
+			{
+				case ".ChallengeIssuedMessage":
+					ChallengeIssuedMessage.Listener?.Invoke( new ChallengeIssuedMessage { data = message } );
+					break;
+				case ".ChallengeExpiredMessage":
+					ChallengeExpiredMessage.Listener?.Invoke( new ChallengeExpiredMessage { data = message } );
+					break;
+				case ".ChallengeDeclinedMessage":
+					ChallengeDeclinedMessage.Listener?.Invoke( new ChallengeDeclinedMessage { data = message } );
+					break;
+				case ".ChallengeWithdrawnMessage":
+					ChallengeWithdrawnMessage.Listener?.Invoke( new ChallengeWithdrawnMessage { data = message } );
+					break;
+				case ".TeamChatMessage":
+					TeamChatMessage.Listener?.Invoke( new TeamChatMessage { data = message } );
+					break;
+				case ".ScriptMessage":
+					ScriptMessage.Listener?.Invoke( new ScriptMessage { data = message } );
+					break;
+			}
+		}
+
+		// The application's end ends the SDK's run: its session, what is pending, and the handlers set on it (a start
+		// after it begins afresh, as a new process does).
+		internal static void Quit()
+		{
+			pending.Clear();
+			authToken = null;
+			poll = null;
+			available = false;
+			GameSparksAvailable = null;
+			ChallengeIssuedMessage.Listener = null;
+			ChallengeExpiredMessage.Listener = null;
+			ChallengeDeclinedMessage.Listener = null;
+			ChallengeWithdrawnMessage.Listener = null;
+			TeamChatMessage.Listener = null;
+			ScriptMessage.Listener = null;
 		}
 	}
 
@@ -72,6 +197,11 @@ namespace GameSparks.Core
 		private void Update()
 		{
 			GS.RunPending();
+		}
+
+		private void OnApplicationQuit()
+		{
+			GS.Quit();
 		}
 	}
 
@@ -251,8 +381,11 @@ namespace GameSparks.Core
 
 		public TRequest SetMaxResponseTimeInMillis( long maxResponseTime )
 		{
+			timeoutMillis = (int)maxResponseTime;
 			return (TRequest)this;
 		}
+
+		private int timeoutMillis = GS.DefaultTimeoutMillis;
 
 		// The one callback gets the response, error or not.
 		public void Send( Action<TResponse> callback )
@@ -262,14 +395,18 @@ namespace GameSparks.Core
 
 		public void Send( Action<TResponse> callback, int timeoutMillis )
 		{
+			this.timeoutMillis = timeoutMillis;
 			Send( callback, callback );
 		}
 
 		public void Send( Action<TResponse> successCallback, Action<TResponse> errorCallback )
 		{
-			TResponse response = new TResponse();
-			response.response.BaseData["error"] = new Dictionary<string, object> { { "error", "unavailable" } };
-			GS.Deliver( () => errorCallback?.Invoke( response ) );
+			GS.Send( typeof( TRequest ).Name, JSONData, timeoutMillis, answer =>
+			{
+				TResponse response = new TResponse();
+				response.response = answer;
+				( answer.BaseData.ContainsKey( "error" ) ? errorCallback : successCallback )?.Invoke( response );
+			} );
 		}
 	}
 }
@@ -400,13 +537,18 @@ namespace GameSparks.Api.Requests
 		}
 	}
 
-	// Signs in by this machine as the device.
+	// Signs in by this machine as the device, unless the request names another.
 	public class DeviceAuthenticationRequest : GSTypedRequest<DeviceAuthenticationRequest, AuthenticationResponse>
 	{
 		public DeviceAuthenticationRequest()
 		{
 			Set( "deviceId", SystemInfo.deviceName );
 			Set( "deviceOS", Environment.OSVersion.Platform.ToString() );
+		}
+
+		public DeviceAuthenticationRequest SetDeviceId( string deviceId )
+		{
+			return Set( "deviceId", deviceId );
 		}
 
 		public DeviceAuthenticationRequest SetDisplayName( string displayName )
@@ -496,7 +638,7 @@ namespace GameSparks.Api.Requests
 
 namespace GameSparks.Api.Messages
 {
-	// The backend's pushed messages: the client sets their static listeners; none arrives here.
+	// The backend's pushed messages, handed to the static listeners that the client sets.
 	public abstract class GSMessage
 	{
 		internal GSData data = new GSData();

@@ -14,10 +14,11 @@ namespace Tests.Client
             return game.gameState.entities.Where(e => e.inUse && e.isAIControlled);
         }
 
-        // The loader waits for its loading events, then for any key.
+        // The loader waits for its loading events, the sign-in's among them, then for any key.
         internal static void RunToMainMenu()
         {
-            for (int frame = 0; frame < 600 && UIManager.Instance == null; frame++)
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int frame = 0; clock.ElapsedMilliseconds < 20000 && UIManager.Instance == null; frame++)
             {
                 if (frame % 30 == 29)
                 {
@@ -32,6 +33,8 @@ namespace Tests.Client
         [Fact]
         public void TheBootReachesTheMainMenuAfterTheOfflineSignInAndAKeyPress()
         {
+            // No backend answers where the GameSparks settings point.
+            Resources.Load<GameSparks.Core.GameSparksSettings>("GameSparksSettings").port = (ushort)Tests.NetLib.ServerClientTests.FreePort();
             Host.Open(new string[0]);
             try
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Reflection;
 using System.Threading;
 using BradeVik.KillerQueenX;
 using GameLogic;
@@ -22,7 +21,7 @@ namespace Tests.Client
     {
         // Frames in real time, as the host runs them, so the client's clock keeps to the server's: until done, or all of
         // them without one.
-        static void Run(int frames, Func<bool> done = null)
+        internal static void Run(int frames, Func<bool> done = null)
         {
             var clock = Stopwatch.StartNew();
             for (int frame = 1; frame <= frames && (done == null || !done()); frame++)
@@ -43,6 +42,7 @@ namespace Tests.Client
             ushort port = (ushort)ServerClientTests.FreePort();
             GameServer gameServer;
             Thread serverThread = GameServerTests.Start(port, out gameServer);
+            Backend.BackendServer backend = BackendTests.Start();
             Host.Open(new string[0]);
             try
             {
@@ -51,10 +51,8 @@ namespace Tests.Client
                 HostTests.RunToMainMenu();
                 GameManager gameManager = GameManager.GMInstance;
 
-                // Online play needs a signed-in player, and the backend's stand-in refuses every sign-in: the player
-                // that the offline boot made signs in here, as the platform client does on the backend's answer.
-                typeof(GameSparksBasePlatformClient).GetMethod("UpdateAuthStatus", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(gameManager.platformClient, new object[] { AuthStatus.Authed });
+                // Online play needs a signed-in player: the boot signed in on the backend.
+                Assert.Equal(AuthStatus.Authed, gameManager.platformClient.authStatus);
                 Game.gameConfiguration.gameParams.playLocalMatch = false;
                 Game.gameConfiguration.gameParams.playLegacyQuickmatch = true;
                 UIMenuManager menu = UIManager.Instance.navMenu.GetComponent<UIMenuManager>();
@@ -92,6 +90,7 @@ namespace Tests.Client
             finally
             {
                 Engine.Shutdown();
+                backend.Stop();
                 gameServer.QueueEvent(GameServer.ServerEvent.Type.Shutdown);
                 Assert.True(serverThread.Join(10000));
             }

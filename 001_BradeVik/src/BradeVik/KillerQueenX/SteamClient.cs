@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using GameLogic;
 using GameSparks.Api.Requests;
 using GameSparks.Core;
@@ -9,9 +10,10 @@ namespace BradeVik.KillerQueenX
 {
     /// <summary>
     /// The desktop platform client. The Steam API is not part of this build, so the steam manager
-    /// prefab is not used and sign-in goes to the backend as a device authentication. When the
-    /// backend does not answer, the client is left with a placeholder account and NotAuthed, and
-    /// the game plays offline.
+    /// prefab is not used and sign-in goes to the backend as a device authentication: the device is
+    /// this machine's user, or the account that --account-name names on it, so two clients on one
+    /// machine can be two players. When the backend does not answer, the client is left with a
+    /// placeholder account and NotAuthed, and the game plays offline.
     /// </summary>
     public class SteamClient : GameSparksBasePlatformClient
     {
@@ -32,6 +34,7 @@ namespace BradeVik.KillerQueenX
             // Null while the request is out; each callback sets it, so the wait below always ends.
             bool? loginSuccess = null;
             new DeviceAuthenticationRequest()
+                .SetDeviceId(SystemInfo.deviceName + "/" + GetUsername())
                 .SetDisplayName(GetUsername())
                 .SetMaxResponseTimeInMillis(5000)
                 .Send((success) =>
@@ -57,6 +60,35 @@ namespace BradeVik.KillerQueenX
                 UpdateAuthStatus(AuthStatus.NotAuthed);
                 onFailure();
             }
+        }
+
+        /// <summary>
+        /// Steam's persona name isn't here: the account that --account-name names, else the user
+        /// signed in to this machine.
+        /// </summary>
+        protected override string GetUsername()
+        {
+            string accountName = GameManager.GMInstance.cvars.testAccountName;
+            return string.IsNullOrWhiteSpace(accountName) ? Environment.UserName : accountName;
+        }
+
+        /// <summary>
+        /// Steam's friends aren't here: the list holds the friends the client has (none), as
+        /// MockClient answers with its own.
+        /// </summary>
+        public override void RefreshFriendsList(Action<List<Account>> successCallback, Action errorCallback)
+        {
+            FriendListUpdated(new FriendListUpdatedEventArgs(friends));
+            successCallback?.Invoke(friends);
+        }
+
+        /// <summary>
+        /// Ownership is Steam's to show, and Steam isn't here: it is refused.
+        /// </summary>
+        public override IEnumerator ValidateOwnership(Action valid, Action invalid)
+        {
+            invalid();
+            yield break;
         }
     }
 }

@@ -35,10 +35,13 @@ namespace BradeVik.KillerQueenX.Utility
         public PingUtility()
         {
             pingEntries = new List<PingEntry>();
+            // ServerSettings' regionPingAddress, where it is set, is pinged in place of every region's
+            // host, which is then not looked up.
+            string pingAddress = Resources.Load<ServerSettings>("ServerSettings").regionPingAddress;
             var endpoints = RegionEndpoints.GetEndpoints();
             foreach(var info in endpoints)
             {
-                AddPingEntry(info.region, info.endpoint);
+                AddPingEntry(info.region, info.endpoint).ipAddress = pingAddress;
             }
         }
 
