@@ -92,7 +92,7 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void AnInvitationAcceptedAtThePromptMakesOneTeamOnTheBackendAndOnePartyOnBothSides()
+        public void AnInvitationAcceptedAtThePromptMakesOneTeamAndOnePartyOnBothSidesUntilTheLeaderLeaves()
         {
             BackendServer backend = Start();
             Host.Open(new string[0]);
@@ -138,6 +138,12 @@ namespace Tests.Client
                 Assert.Equal(teamId, active.teamId);
                 Assert.Equal(leaderId, active.partyLeader.userId);
                 Assert.Equal(global::GameLogic.Profile.Status.Member, backend.gameSparks.players[userId].profile.status);
+
+                // The leader leaves, as its PartyManager.LeaveParty does (its team anew): this one hears LEFT_TEAM and is on its own again.
+                Post("LogEventRequest", token, new JObject { { "eventKey", "initializeGroupTeamRequest" }, { "challengeIds", new JArray() }, { "setStatusToOnline", 1 } });
+                QuickMatchTests.Run(120, () => !gameManager.partyManager.InRemoteParty());
+                Assert.True(gameManager.partyManager.isPartyLeader);
+                Assert.Equal(new[] { leaderId }, backend.gameSparks.teams[teamId].members.Select(p => p.profile.playerId));
             }
             finally
             {
