@@ -48,12 +48,6 @@ public static class Host
 		(".blueControllers.4", null), (".goldControllers.4", null), (".arrowsContainer/RightArrow", typeof(Image)), (".arrowsContainer/LeftArrow", typeof(Image)),
 	};
 
-	// An alert as UIManager shows it, with the button it adds from its prefab.
-	private static readonly (string, Type)[] alert =
-	{
-		("", typeof(AlertUI)), (".*", null), (".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
-	};
-
 	// The objects the code looks up in each scene, by name or as a singleton, with the scripts it names there.
 	private static readonly Dictionary<string, (string, Type)[]> scenes = new Dictionary<string, (string, Type)[]>
 	{
@@ -138,7 +132,8 @@ public static class Host
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
-		{ "alertPrefab", alert },
+		// UIManager's alert, with the button it adds.
+		{ "alertPrefab", new (string, Type)[] { ("", typeof(AlertUI)), (".*", null), (".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new (string, Type)[] { ("", typeof(PartyInvitationPrompt)), (".*", null) } },

@@ -63,6 +63,7 @@ namespace Tests.Client
                 GameSparksService.Player player = backend.gameSparks.players[client.GetAccount().userId];
                 Assert.Equal(SystemInfo.deviceName + "/" + Environment.UserName, player.deviceId);
                 Assert.Equal(Environment.UserName, client.GetAccount().displayName);
+                QuickMatchTests.Run(60, () => backend.gameSparks.teams.ContainsKey(player.profile.playerId + "-group"));
                 Assert.Equal(new[] { player }, backend.gameSparks.teams[player.profile.playerId + "-group"].members);
 
                 // The friends key: Steam's friends aren't here.
@@ -132,12 +133,13 @@ namespace Tests.Client
                 var update = new JObject { { "messageType", "PARTY_UPDATED" }, { "party", party.ToString() } };
                 Post("SendTeamChatMessageRequest", token, new JObject { { "teamId", teamId }, { "message", update.ToString() } });
 
-                QuickMatchTests.Run(120, () => gameManager.partyManager.GetActiveParty().partyCount == 2);
+                GameSparksService.Player joining = backend.gameSparks.players[userId];
+                QuickMatchTests.Run(120, () => gameManager.partyManager.GetActiveParty().partyCount == 2 && joining.profile.status == global::GameLogic.Profile.Status.Member);
                 Party active = gameManager.partyManager.GetActiveParty();
                 Assert.False(gameManager.partyManager.isPartyLeader);
                 Assert.Equal(teamId, active.teamId);
                 Assert.Equal(leaderId, active.partyLeader.userId);
-                Assert.Equal(global::GameLogic.Profile.Status.Member, backend.gameSparks.players[userId].profile.status);
+                Assert.Equal(global::GameLogic.Profile.Status.Member, joining.profile.status);
 
                 // The leader leaves, as its PartyManager.LeaveParty does (its team anew): this one hears LEFT_TEAM and is on its own again.
                 Post("LogEventRequest", token, new JObject { { "eventKey", "initializeGroupTeamRequest" }, { "challengeIds", new JArray() }, { "setStatusToOnline", 1 } });
