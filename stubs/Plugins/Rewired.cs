@@ -2,7 +2,8 @@
 // Rewired.Platforms.Custom). The input data that Rewired's editor keeps (players, action categories,
 // actions and the keyboard map) is read once from Application.dataPath + "/Resources/Rewired/InputData.json";
 // player 0 holds the keyboard, whose buttons are read from the engine's Input. No joystick is ever
-// connected; the remapping UI (ControlMapper) is blank.
+// connected; the remapping UI (ControlMapper) is blank. The UI input module moves and presses the
+// engine's selectables.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +11,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace Rewired
 {
@@ -402,6 +405,12 @@ namespace Rewired
 				get { return new List<Joystick>().AsReadOnly(); }
 			}
 
+			// The keyboard and the joysticks; there is no mouse.
+			public int controllerCount
+			{
+				get { return 1 + Joysticks.Count; }
+			}
+
 			public Controller GetLastActiveController()
 			{
 				return keyboard;
@@ -445,11 +454,19 @@ namespace Rewired
 
 namespace Rewired.Integration.UnityUI
 {
-	// The UI input module: which Rewired players drive the menus. Navigation isn't simulated.
+	// The UI input module on the EventSystem's GameObject: each frame, the Rewired players it uses move the selection
+	// along the selected Selectable's navigation links with their horizontal and vertical actions, one step a press
+	// (Left and Right step a Slider by a tenth of its range when it has no link that way), and their submit action
+	// clicks a Button or flips a Toggle; a selectable that isn't interactable is not pressed. The actions are those
+	// the client's scenes set: its input data has no UIHorizontal, UIVertical or UISubmit. The client cancels
+	// through its own actions, so the module sends no cancel.
 	public class RewiredStandaloneInputModule : MonoBehaviour
 	{
 		[SerializeField] private bool useAllRewiredGamePlayers;
 		[SerializeField] private int[] rewiredPlayerIds = { 0 };
+		[SerializeField] private string horizontalAxis = "Horizontal";
+		[SerializeField] private string verticalAxis = "Vertical";
+		[SerializeField] private string submitButton = "Accept";
 
 		public bool UseAllRewiredGamePlayers
 		{
@@ -461,6 +478,73 @@ namespace Rewired.Integration.UnityUI
 		{
 			get { return (int[])rewiredPlayerIds.Clone(); }
 			set { rewiredPlayerIds = (int[])value.Clone(); }
+		}
+
+		private void Update()
+		{
+			GameObject selected = GetComponent<EventSystem>().currentSelectedGameObject;
+			Selectable selectable = selected != null && selected.activeInHierarchy ? selected.GetComponent<Selectable>() : null;
+			if ( selectable == null || !selectable.enabled )
+			{
+				return;
+			}
+			foreach ( Player player in useAllRewiredGamePlayers ? ReInput.players.Players : rewiredPlayerIds.Select( ReInput.players.GetPlayer ) )
+			{
+				int horizontal = Direction( player, horizontalAxis );
+				int vertical = Direction( player, verticalAxis );
+				if ( horizontal != 0 || vertical != 0 )
+				{
+					Move( selectable, horizontal, vertical );
+					return;
+				}
+				if ( player.GetButtonDown( ActionId( submitButton ) ) )
+				{
+					Submit( selectable );
+					return;
+				}
+			}
+		}
+
+		private static int ActionId( string actionName )
+		{
+			return ReInput.Data.actions.FirstOrDefault( a => a.name == actionName )?.id ?? -1;
+		}
+
+		// 1 when the axis was pushed positive this frame, -1 negative, else 0.
+		private static int Direction( Player player, string axis )
+		{
+			int actionId = ActionId( axis );
+			return player.GetButtonDown( actionId ) ? 1 : player.GetNegativeButtonDown( actionId ) ? -1 : 0;
+		}
+
+		private static void Move( Selectable selectable, int horizontal, int vertical )
+		{
+			Navigation navigation = selectable.navigation;
+			Selectable next = vertical > 0 ? navigation.selectOnUp : vertical < 0 ? navigation.selectOnDown : horizontal > 0 ? navigation.selectOnRight : navigation.selectOnLeft;
+			if ( next == null && vertical == 0 && selectable is Slider slider && selectable.IsInteractable() )
+			{
+				slider.value += horizontal * ( slider.maxValue - slider.minValue ) * 0.1f;
+			}
+			else if ( next != null && next.enabled && next.gameObject.activeInHierarchy )
+			{
+				next.Select();
+			}
+		}
+
+		private static void Submit( Selectable selectable )
+		{
+			if ( !selectable.IsInteractable() )
+			{
+				return;
+			}
+			if ( selectable is Button button )
+			{
+				button.onClick.Invoke();
+			}
+			else if ( selectable is Toggle toggle )
+			{
+				toggle.isOn = !toggle.isOn;
+			}
 		}
 	}
 }

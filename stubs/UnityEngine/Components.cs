@@ -1,7 +1,8 @@
 // Stand-in for the engine's Animator, audio (AudioSource, AudioClip, UnityEngine.Audio's mixer) and 2D
 // physics components. No animation, sound or physics runs: an Animator records its parameters and the
-// state last played, an AudioSource plays for its clip's length (0 for the blank clips), a mixer keeps its
-// exposed values.
+// state last played, and sends the events of the clips that its triggers and bool parameters start (the
+// host gives them: Engine.AddAnimationEvent); an AudioSource plays for its clip's length (0 for the blank
+// clips), a mixer keeps its exposed values.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -33,6 +34,8 @@ namespace UnityEngine
 		private readonly HashSet<string> triggers = new HashSet<string>();
 		private int stateHash;
 		private string stateName = "";
+		// The events of its clips: the trigger (or "bool=value") that starts the clip, and the method it calls.
+		internal List<(string trigger, string method)> events = new List<(string, string)>();
 
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
@@ -59,12 +62,14 @@ namespace UnityEngine
 		public void SetBool( string name, bool value )
 		{
 			bools[name] = value;
+			Engine.StartClip( this, name + "=" + ( value ? "true" : "false" ) );
 		}
 
 		// No state machine consumes it: the trigger stays set until reset.
 		public void SetTrigger( string name )
 		{
 			triggers.Add( name );
+			Engine.StartClip( this, name );
 		}
 
 		public void ResetTrigger( string name )
@@ -110,7 +115,8 @@ namespace UnityEngine
 
 		public AudioClip clip { get; set; }
 
-		public AudioMixerGroup outputAudioMixerGroup { get; set; }
+		// A field, as the scene data sets it.
+		public AudioMixerGroup outputAudioMixerGroup;
 
 		public bool loop { get; set; }
 

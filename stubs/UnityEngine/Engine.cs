@@ -1,9 +1,13 @@
 // Stand-in for the engine's player loop, which the host program drives (the real engine has no such
 // class): Engine.OpenScene opens the first scene, Engine.SceneBuilder creates a scene's objects when it
 // loads, Engine.RunFrame runs one frame, Engine.QueueKeyDown/QueueKeyUp feed Input, Engine.Shutdown quits.
+// What the scene and prefab data hold beyond objects and fields, the host adds as it builds them:
+// Engine.AddPersistentListener, an event's listener from the Inspector (a method of a target object), and
+// Engine.AddAnimationEvent, an event that an Animator's clip sends (a method called by name on the scripts of
+// the Animator's GameObject, a frame after the trigger or bool parameter that starts the clip is set).
 // Messages go to MonoBehaviours by reflection in the engine's order: Awake and OnEnable on creation, Start
-// before the first update, FixedUpdate per fixed step, Update, coroutines, LateUpdate, then OnDisable and
-// OnDestroy. An exception in a script's message or coroutine is logged and the frame goes on.
+// before the first update, FixedUpdate per fixed step, Update, coroutines, animation events, LateUpdate,
+// then OnDisable and OnDestroy. An exception in a script's message or coroutine is logged and the frame goes on.
 // Also UnityEngine.Time, whose clock is the deltas the host passes to RunFrame.
 using System;
 using System.Collections;
@@ -12,6 +16,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -59,6 +64,32 @@ namespace UnityEngine
 			}
 		}
 
+		// A listener that the scene or prefab data give an event (a Button's onClick, a Toggle's or a Slider's
+		// onValueChanged): the target's method, which takes no argument or the event's. Given twice, it is kept once.
+		public static void AddPersistentListener( UnityEventBase unityEvent, Object target, string methodName )
+		{
+			PersistentCall call = new PersistentCall { target = target, methodName = methodName };
+			if ( call.Method( unityEvent.ArgumentType ) == null )
+			{
+				throw new ArgumentException( target.GetType().Name + " has no method " + methodName + " for the event" );
+			}
+			if ( !unityEvent.persistentCalls.Any( c => c.target == target && c.methodName == methodName ) )
+			{
+				unityEvent.persistentCalls.Add( call );
+			}
+		}
+
+		// An event of an Animator's clip: the clip starts when the trigger is set (or, for a bool parameter, when it
+		// is set to the value: "Active=false"), and a frame later calls the method on the scripts of the Animator's
+		// GameObject. Given twice, it is kept once.
+		public static void AddAnimationEvent( Animator animator, string trigger, string methodName )
+		{
+			if ( !animator.events.Contains( (trigger, methodName) ) )
+			{
+				animator.events.Add( (trigger, methodName) );
+			}
+		}
+
 		// Runs one frame that lasts deltaTime seconds (unscaled).
 		public static void RunFrame( float deltaTime )
 		{
@@ -84,6 +115,7 @@ namespace UnityEngine
 			SendToAll( m => m.Update );
 			ResumeCoroutines( WaitPoint.Update );
 			RunInvokes();
+			SendAnimationEvents();
 			SendToAll( m => m.LateUpdate );
 			RunDestroys();
 			ResumeCoroutines( WaitPoint.EndOfFrame );
@@ -114,6 +146,7 @@ namespace UnityEngine
 			coroutines.Clear();
 			pendingDestroy.Clear();
 			invocations.Clear();
+			animationEvents.Clear();
 			pendingLoads.Clear();
 			keyQueue.Clear();
 			Input.keysHeld.Clear();
@@ -143,6 +176,7 @@ namespace UnityEngine
 		private static readonly List<(Object obj, float time)> pendingDestroy = new List<(Object, float)>();
 		private static readonly List<Invocation> invocations = new List<Invocation>();
 		private static readonly List<AsyncOperation> pendingLoads = new List<AsyncOperation>();
+		private static readonly List<(Animator animator, string method, int frame)> animationEvents = new List<(Animator, string, int)>();
 		internal static readonly List<SceneData> scenes = new List<SceneData>();
 		private static readonly SceneData keptScene = new SceneData( "DontDestroyOnLoad" ) { loaded = true };
 		internal static SceneData activeScene;
@@ -496,6 +530,42 @@ namespace UnityEngine
 			}
 		}
 
+		// ---- animation events ----
+
+		internal static void StartClip( Animator animator, string trigger )
+		{
+			foreach ( (string clipTrigger, string method) in animator.events )
+			{
+				if ( clipTrigger == trigger )
+				{
+					animationEvents.Add( (animator, method, Time.frameCount) );
+				}
+			}
+		}
+
+		// The events of clips started on an earlier frame, as SendMessage sends them: to every script of the
+		// Animator's GameObject that has the method. An Animator that is gone or inactive by then sends nothing.
+		private static void SendAnimationEvents()
+		{
+			foreach ( (Animator animator, string method, int frame) in animationEvents.Where( e => e.frame < Time.frameCount ).ToList() )
+			{
+				animationEvents.Remove( (animator, method, frame) );
+				if ( Object.IsNull( animator ) || !animator.enabled || !animator.gameObject.activeInHierarchy || animator.gameObject.IsAsset )
+				{
+					continue;
+				}
+				MonoBehaviour[] receivers = animator.gameObject.GetComponents<MonoBehaviour>().Where( b => FindMethod( b.GetType(), method ) != null ).ToArray();
+				if ( receivers.Length == 0 )
+				{
+					Debug.LogError( "AnimationEvent '" + method + "' on '" + animator.name + "' has no receiver!" );
+				}
+				foreach ( MonoBehaviour b in receivers )
+				{
+					Send( b, FindMethod( b.GetType(), method ) );
+				}
+			}
+		}
+
 		// ---- creation, lookup and destruction ----
 
 		internal static SceneData CreationScene
@@ -684,6 +754,11 @@ namespace UnityEngine
 			return type.IsValueType || type.IsDefined( typeof( SerializableAttribute ), false ) && !( value is Delegate ) && !( type.Namespace ?? "" ).StartsWith( "System" );
 		}
 
+		private static bool HoldsObjects( Type type )
+		{
+			return type.GetFields( BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic ).Any( f => typeof( Object ).IsAssignableFrom( f.FieldType ) );
+		}
+
 		private static object NewInstance( Type type )
 		{
 			return type.GetConstructor( BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null ) != null
@@ -693,6 +768,13 @@ namespace UnityEngine
 
 		private static object CopyValue( object value, Dictionary<Object, Object> map, int depth, bool copyObject )
 		{
+			if ( value != null && value.GetType().IsValueType && HoldsObjects( value.GetType() ) )
+			{
+				// A struct that holds references (a selectable's navigation): a copy pointing into the copied hierarchy.
+				object copy = Activator.CreateInstance( value.GetType() );
+				CopyFields( value, copy, map, depth + 1 );
+				return copy;
+			}
 			if ( value == null || value.GetType().IsValueType || value is string )
 			{
 				return value;

@@ -1,9 +1,13 @@
 // Stand-in for the engine's UI packages: UnityEngine.Events (UnityAction, UnityEvent),
 // UnityEngine.EventSystems (EventSystem with the selected object and the select/deselect handlers)
 // and UnityEngine.UI (Graphic, Image, Selectable, Button, Toggle, Slider, Navigation, layout). Nothing is
-// drawn; the values are kept and selection calls the handlers.
+// drawn; the values are kept and selection calls the handlers. An event calls its persistent listeners (the
+// ones the scene and prefab data give it, which the host adds through Engine.AddPersistentListener), then
+// those the code adds; Button.onClick.Invoke() clicks, and a Toggle's or a Slider's value raises its
+// onValueChanged when it changes. The UI input module that presses them is Rewired's (stubs/Plugins).
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -15,7 +19,45 @@ namespace UnityEngine.Events
 
 	public delegate void UnityAction<T0, T1>( T0 arg0, T1 arg1 );
 
-	public class UnityEvent
+	// A listener that the scene or prefab data give an event: a method of a target object, called with the event's
+	// argument when it takes one. It is copied with the object that holds the event, its target mapped to the copy.
+	[Serializable]
+	internal sealed class PersistentCall
+	{
+		internal Object target;
+		internal string methodName;
+
+		internal MethodInfo Method( Type argumentType )
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			Type type = target.GetType();
+			return ( argumentType != null ? type.GetMethod( methodName, flags, null, new[] { argumentType }, null ) : null )
+				?? type.GetMethod( methodName, flags, null, Type.EmptyTypes, null );
+		}
+	}
+
+	public abstract class UnityEventBase
+	{
+		internal List<PersistentCall> persistentCalls = new List<PersistentCall>();
+
+		// The type of the event's argument, or null.
+		internal abstract Type ArgumentType { get; }
+
+		// The persistent listeners, skipping those whose target is destroyed.
+		protected void InvokePersistentCalls( object argument )
+		{
+			foreach ( PersistentCall call in persistentCalls.ToArray() )
+			{
+				if ( !Object.IsNull( call.target ) )
+				{
+					MethodInfo method = call.Method( ArgumentType );
+					method.Invoke( call.target, method.GetParameters().Length == 0 ? null : new[] { argument } );
+				}
+			}
+		}
+	}
+
+	public class UnityEvent : UnityEventBase
 	{
 		private readonly List<UnityAction> listeners = new List<UnityAction>();
 
@@ -24,9 +66,37 @@ namespace UnityEngine.Events
 			listeners.Add( call );
 		}
 
+		// The listeners the code added; the persistent ones stay.
 		public void RemoveAllListeners()
 		{
 			listeners.Clear();
+		}
+
+		internal override Type ArgumentType
+		{
+			get { return null; }
+		}
+
+		public void Invoke()
+		{
+			InvokePersistentCalls( null );
+			foreach ( UnityAction listener in listeners.ToArray() )
+			{
+				listener();
+			}
+		}
+	}
+
+	public class UnityEvent<T0> : UnityEventBase
+	{
+		internal override Type ArgumentType
+		{
+			get { return typeof( T0 ); }
+		}
+
+		public void Invoke( T0 arg0 )
+		{
+			InvokePersistentCalls( arg0 );
 		}
 	}
 }
@@ -170,14 +240,11 @@ namespace UnityEngine.UI
 	{
 	}
 
+	// The input module follows the links whatever the mode: there is no layout to navigate by.
 	public struct Navigation
 	{
 		public enum Mode
 		{
-			None = 0,
-			Horizontal = 1,
-			Vertical = 2,
-			Automatic = 3,
 			Explicit = 4
 		}
 
@@ -194,7 +261,7 @@ namespace UnityEngine.UI
 
 	public class Selectable : UIBehaviour, IPointerEnterHandler, ISelectHandler, IDeselectHandler
 	{
-		[SerializeField] private Navigation m_Navigation = new Navigation { mode = Navigation.Mode.Automatic };
+		[SerializeField] private Navigation m_Navigation;
 		[SerializeField] private ColorBlock m_Colors;
 		[SerializeField] private Graphic m_TargetGraphic;
 		[SerializeField] private bool m_Interactable = true;
@@ -221,6 +288,20 @@ namespace UnityEngine.UI
 		{
 			get { return m_Interactable; }
 			set { m_Interactable = value; }
+		}
+
+		// Interactable, and under no CanvasGroup that isn't.
+		public bool IsInteractable()
+		{
+			for ( Transform t = transform; m_Interactable && t != null; t = t.parent )
+			{
+				CanvasGroup group = t.GetComponent<CanvasGroup>();
+				if ( group != null && !group.interactable )
+				{
+					return false;
+				}
+			}
+			return m_Interactable;
 		}
 
 		public virtual void Select()
@@ -250,6 +331,7 @@ namespace UnityEngine.UI
 
 	public class Button : Selectable
 	{
+		[Serializable]
 		public class ButtonClickedEvent : UnityEvent
 		{
 		}
@@ -265,22 +347,51 @@ namespace UnityEngine.UI
 
 	public class Toggle : Selectable
 	{
+		[Serializable]
+		public class ToggleEvent : UnityEvent<bool>
+		{
+		}
+
 		[SerializeField] private bool m_IsOn;
+		private ToggleEvent m_OnValueChanged = new ToggleEvent();
 
 		public Graphic graphic;
+
+		public ToggleEvent onValueChanged
+		{
+			get { return m_OnValueChanged; }
+		}
 
 		public bool isOn
 		{
 			get { return m_IsOn; }
-			set { m_IsOn = value; }
+			set
+			{
+				if ( m_IsOn != value )
+				{
+					m_IsOn = value;
+					m_OnValueChanged.Invoke( value );
+				}
+			}
 		}
 	}
 
 	public class Slider : Selectable
 	{
+		[Serializable]
+		public class SliderEvent : UnityEvent<float>
+		{
+		}
+
 		[SerializeField] private float m_MinValue;
 		[SerializeField] private float m_MaxValue = 1f;
 		[SerializeField] private float m_Value;
+		private SliderEvent m_OnValueChanged = new SliderEvent();
+
+		public SliderEvent onValueChanged
+		{
+			get { return m_OnValueChanged; }
+		}
 
 		public float minValue
 		{
@@ -298,7 +409,15 @@ namespace UnityEngine.UI
 		public float value
 		{
 			get { return m_Value; }
-			set { m_Value = Math.Clamp( value, Math.Min( m_MinValue, m_MaxValue ), Math.Max( m_MinValue, m_MaxValue ) ); }
+			set
+			{
+				float clamped = Math.Clamp( value, Math.Min( m_MinValue, m_MaxValue ), Math.Max( m_MinValue, m_MaxValue ) );
+				if ( m_Value != clamped )
+				{
+					m_Value = clamped;
+					m_OnValueChanged.Invoke( clamped );
+				}
+			}
 		}
 	}
 
