@@ -14,7 +14,9 @@ using System.Reflection;
 using System.Threading;
 using BradeVik.KillerQueenX;
 using GameLogic;
+using Rewired.Integration.UnityUI;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -25,10 +27,11 @@ public static class Host
 	public const float FrameTime = 1f / 60f;
 
 	// A part is a path and the script it gets (or null). The path's "/" steps are children, made when missing;
-	// its "." steps are serialized fields of the scripts there ("*": every serialized reference), each set when
-	// empty to a blank of the field's type (a child named after the field, or a blank prefab for a field named
-	// *Prefab or that the prefabs table names); a number after a list is its element (an array grows to hold it, the
-	// element left null). A list left blank is empty.
+	// its "." steps are serialized fields of the components there ("*": every serialized reference), each set when
+	// empty to a blank of the field's type (a child named after the field, a blank prefab for a field named *Prefab
+	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the object's
+	// own component of its type instead; a number after a list is its element (an array grows to hold it, the
+	// element left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("Canvas/Container/Content", null),
@@ -60,6 +63,10 @@ public static class Host
 		{ GameManager.SceneNameMainMenu, new (string, Type)[]
 		{
 			("EventSystem", typeof(EventSystem)),
+			("EventSystem", typeof(RewiredStandaloneInputModule)),
+			("SoundManager", typeof(AudioSource)),
+			("SoundManager", typeof(SoundManager)),
+			("SoundManager.outputAudioMixerGroup", null),
 			("UIManager", typeof(UIManager)),
 			("UIManager.*", null),
 			("UIManager.overlayUI.*", null),
@@ -108,8 +115,9 @@ public static class Host
 	// The parts of blank prefabs, by the path they are loaded by, that the code reaches into at once.
 	private static readonly Dictionary<string, (string, Type)[]> prefabs = new Dictionary<string, (string, Type)[]>
 	{
-		{ "Assets/Prefabs/UI/NavMenu.prefab", new (string, Type)[] { ("", typeof(UIMenuManager)), ("", typeof(CanvasGroup)), (".*", null) }
-			.Concat(Enumerable.Range(1, 5).SelectMany(i => new (string, Type)[] { ("Buttons/Btn_" + i, typeof(Button)), ("Buttons/Btn_" + i, typeof(DropShadowText)), ("Buttons/Btn_" + i + ".*", null) })).ToArray() },
+		{ "Assets/Prefabs/UI/NavMenu.prefab", new (string, Type)[] { ("", typeof(UIMenuManager)), ("", typeof(CanvasGroup)), (".animator=", null), (".*", null) }
+			.Concat(Enumerable.Range(1, 5).SelectMany(i => new (string, Type)[] { ("Buttons/Btn_" + i, typeof(Button)), ("Buttons/Btn_" + i, typeof(DropShadowText)), ("Buttons/Btn_" + i + ".*", null) }))
+			.Append(("Buttons/Btn_1#FirstSelectable", null)).ToArray() },
 		{ "Assets/Tiled2Unity/Prefabs/TestScene.prefab", new (string, Type)[] { ("ThreeWaysToWinHive", null) } },
 		{ "Assets/Prefabs/UI/PostMatchPoints.prefab", new (string, Type)[]
 		{
@@ -127,16 +135,46 @@ public static class Host
 		{ "runnerPlayerGameObject", skinSelectElement },
 		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new (string, Type)[]
 		{
-			("", typeof(GenericPopupPrompt)), (".*", null), (".titleText.*", null), (".bodyText.*", null),
-			(".confirmButton", typeof(DropShadowText)), (".cancelButton", typeof(DropShadowText)),
+			("", typeof(GenericPopupPrompt)), ("", typeof(UIView)), (".titleText.*", null), (".bodyText.*", null),
+			(".confirmButton#FirstSelectable", typeof(DropShadowText)), (".cancelButton", typeof(DropShadowText)),
+		} },
+		{ "alertPrefab", new (string, Type)[]
+		{
+			("", typeof(AlertUI)), (".titleText.*", null), (".bodyText.*", null), (".buttonContainer", null),
+			(".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 	};
 
+	// The listeners that the prefabs and scenes give their selectables in the Inspector, by prefab path or scene name:
+	// the selectable's part, the script called (the nearest of its type at or above the part) and its method. A Button
+	// calls it when clicked, a Toggle or a Slider when its value changes (with the value, when the method takes one).
+	private static readonly Dictionary<string, (string, Type, string)[]> listeners = new Dictionary<string, (string, Type, string)[]>
+	{
+		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
+	};
+
+	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
+	// without a layout, by prefab path or scene name: the left part and the right part.
+	private static readonly Dictionary<string, (string, string)[]> neighbours = new Dictionary<string, (string, string)[]>
+	{
+		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new[] { (".confirmButton", ".cancelButton") } },
+	};
+
+	// The events that the prefabs' and scenes' animation clips send, by prefab path or scene name: the Animator's part
+	// (which gets one), the trigger that starts the clip (or a bool parameter and the value it is set to, "Active=false")
+	// and the method the clip calls on the scripts there.
+	private static readonly Dictionary<string, (string, string, string)[]> animationEvents = new Dictionary<string, (string, string, string)[]>
+	{
+		{ "Assets/Prefabs/UI/Main Menu.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Outro", "SetOutroComplete") } },
+		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete") } },
+	};
+
 	private static readonly Logger log = new Logger("Host");
 	private static bool prefabsBuilt;
 	private static string report;
+	private static string selection;
 
 	public static int Main(string[] args)
 	{
@@ -177,6 +215,7 @@ public static class Host
 		}
 		prefabsBuilt = false;
 		report = null;
+		selection = null;
 		Engine.SceneBuilder = Build;
 		SceneManager.sceneLoaded -= SceneLoaded;
 		SceneManager.sceneLoaded += SceneLoaded;
@@ -188,6 +227,7 @@ public static class Host
 	{
 		Engine.RunFrame(FrameTime);
 		ReportMatch();
+		ReportSelection();
 	}
 
 	private static void Build(Scene scene)
@@ -207,6 +247,10 @@ public static class Host
 					AddPart(Resources.Load<GameObject>(prefab.Key), path, script);
 				}
 			}
+			foreach (string prefab in listeners.Keys.Concat(neighbours.Keys).Concat(animationEvents.Keys).Where(k => !scenes.ContainsKey(k)).Distinct())
+			{
+				Wire(prefab, Resources.Load<GameObject>(prefab));
+			}
 		}
 		(string, Type)[] parts;
 		if (scenes.TryGetValue(scene.name, out parts))
@@ -215,6 +259,7 @@ public static class Host
 			{
 				AddPart(null, path, script);
 			}
+			Wire(scene.name, null);
 			Camera camera = UnityEngine.Object.FindObjectOfType<Camera>();
 			if (camera != null)
 			{
@@ -223,9 +268,44 @@ public static class Host
 		}
 	}
 
-	// A part of a prefab, or of the scene being built when root is null (its first step is then a root object).
-	private static void AddPart(GameObject root, string path, Type script)
+	// The listeners, neighbours and animation events of a prefab, or of the scene being built when root is null.
+	private static void Wire(string prefabOrScene, GameObject root)
 	{
+		foreach ((string path, Type script, string method) in listeners.GetValueOrDefault(prefabOrScene, new (string, Type, string)[0]))
+		{
+			GameObject go = AddPart(root, path, null);
+			Component target = null;
+			for (Transform t = go.transform; target == null && t != null; t = t.parent)
+			{
+				target = t.gameObject.GetComponent(script);
+			}
+			Selectable selectable = go.GetComponent<Selectable>();
+			UnityEventBase unityEvent = selectable is Button ? ((Button)selectable).onClick : selectable is Toggle ? ((Toggle)selectable).onValueChanged : ((Slider)selectable).onValueChanged;
+			Engine.AddPersistentListener(unityEvent, target, method);
+		}
+		foreach ((string left, string right) in neighbours.GetValueOrDefault(prefabOrScene, new (string, string)[0]))
+		{
+			Selectable leftSelectable = AddPart(root, left, null).GetComponent<Selectable>();
+			Selectable rightSelectable = AddPart(root, right, null).GetComponent<Selectable>();
+			Navigation navigation = leftSelectable.navigation;
+			navigation.selectOnRight = rightSelectable;
+			leftSelectable.navigation = navigation;
+			navigation = rightSelectable.navigation;
+			navigation.selectOnLeft = leftSelectable;
+			rightSelectable.navigation = navigation;
+		}
+		foreach ((string path, string trigger, string method) in animationEvents.GetValueOrDefault(prefabOrScene, new (string, string, string)[0]))
+		{
+			Engine.AddAnimationEvent(AddPart(root, path, typeof(Animator)).GetComponent<Animator>(), trigger, method);
+		}
+	}
+
+	// A part of a prefab, or of the scene being built when root is null (its first step is then a root object); the
+	// object it reaches.
+	private static GameObject AddPart(GameObject root, string path, Type script)
+	{
+		string tag = path.Contains('#') ? path.Substring(path.IndexOf('#') + 1) : null;
+		path = tag != null ? path.Remove(path.IndexOf('#')) : path;
 		GameObject go = root;
 		foreach (string step in path.Split('/'))
 		{
@@ -263,15 +343,15 @@ public static class Host
 				}
 				else
 				{
-					object[] owners = owner is GameObject ? go.GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.gameObject == go).ToArray() : new[] { owner };
-					foreach (object behaviour in owners)
+					object[] owners = owner is GameObject ? go.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == go).ToArray() : new[] { owner };
+					foreach (object component in owners)
 					{
-						foreach (FieldInfo field in behaviour.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+						foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
 						{
-							if (field.Name == names[i] || names[i] == "*" && IsSerializedReference(field))
+							if (field.Name == names[i].TrimEnd('=') || names[i] == "*" && IsSerializedReference(field))
 							{
-								owner = SetBlank(go, behaviour, field);
-								ownerScript = behaviour;
+								owner = SetBlank(go, component, field, names[i].EndsWith("="));
+								ownerScript = component;
 								ownerField = field;
 							}
 						}
@@ -284,6 +364,11 @@ public static class Host
 		{
 			go.AddComponent(script);
 		}
+		if (tag != null)
+		{
+			go.tag = tag;
+		}
+		return go;
 	}
 
 	private static bool IsSerializedReference(FieldInfo field)
@@ -292,12 +377,23 @@ public static class Host
 		return serialized && (field.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(field.FieldType) || typeof(IList).IsAssignableFrom(field.FieldType));
 	}
 
-	private static object SetBlank(GameObject go, object script, FieldInfo field)
+	private static object SetBlank(GameObject go, object script, FieldInfo field, bool own)
 	{
 		object value = field.GetValue(script);
 		if (value == null && typeof(IList).IsAssignableFrom(field.FieldType))
 		{
 			value = field.FieldType.IsArray ? Array.CreateInstance(field.FieldType.GetElementType(), 0) : Activator.CreateInstance(field.FieldType);
+			field.SetValue(script, value);
+		}
+		else if ((value == null || value.Equals(null)) && own)
+		{
+			value = go.GetComponent(field.FieldType) ?? go.AddComponent(field.FieldType);
+			field.SetValue(script, value);
+		}
+		else if (value == null && typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(GameObject) && !typeof(Component).IsAssignableFrom(field.FieldType))
+		{
+			value = Activator.CreateInstance(field.FieldType, true);
+			((UnityEngine.Object)value).name = field.Name;
 			field.SetValue(script, value);
 		}
 		else if (value == null || value.Equals(null))
@@ -343,14 +439,51 @@ public static class Host
 		}
 	}
 
-	// The console's keys, each a tap of its key.
+	// A line when the menus' selection moves or its label changes: the label of the selected button (its name when it
+	// has none), while it is shown.
+	private static void ReportSelection()
+	{
+		GameObject current = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+		current = current != null && current.activeInHierarchy ? current : null;
+		string label = current != null ? current.GetComponentInChildren<DropShadowText>(true)?.top?.text : null;
+		label = current != null && string.IsNullOrEmpty(label) ? current.name : label;
+		if (label != selection && label != null)
+		{
+			log.Info("selected " + label);
+		}
+		selection = label;
+	}
+
+	// The console's keys, each a tap of its key: from a terminal, key by key (the arrows and Backspace too); from
+	// redirected input, its characters, a line's end being Return.
 	private static void ReadKeys()
 	{
-		int c;
-		while ((c = Console.In.Read()) >= 0)
+		Dictionary<ConsoleKey, KeyCode> keys = new Dictionary<ConsoleKey, KeyCode>
 		{
-			KeyCode key = c == '\n' ? KeyCode.Return : (KeyCode)char.ToLowerInvariant((char)c);
-			if (c != '\r' && Enum.IsDefined(typeof(KeyCode), key))
+			{ ConsoleKey.LeftArrow, KeyCode.LeftArrow }, { ConsoleKey.UpArrow, KeyCode.UpArrow }, { ConsoleKey.RightArrow, KeyCode.RightArrow },
+			{ ConsoleKey.DownArrow, KeyCode.DownArrow }, { ConsoleKey.Backspace, KeyCode.Backspace },
+		};
+		while (true)
+		{
+			KeyCode key;
+			if (Console.IsInputRedirected)
+			{
+				int c = Console.In.Read();
+				if (c < 0)
+				{
+					return;
+				}
+				key = c == '\n' ? KeyCode.Return : c == '\r' ? KeyCode.None : (KeyCode)char.ToLowerInvariant((char)c);
+			}
+			else
+			{
+				ConsoleKeyInfo info = Console.ReadKey(true);
+				if (!keys.TryGetValue(info.Key, out key))
+				{
+					key = (KeyCode)char.ToLowerInvariant(info.KeyChar);
+				}
+			}
+			if (key != KeyCode.None && Enum.IsDefined(typeof(KeyCode), key))
 			{
 				Engine.QueueKeyDown(key);
 				Engine.QueueKeyUp(key);

@@ -355,9 +355,12 @@ public class InputManager
         }
     }
 
+    /// <summary>
+    /// The controllers that can move through the menus: the keyboard and the joysticks.
+    /// </summary>
     public int ControllersConnected()
     {
-        return ReInput.controllers.Joysticks.Count;
+        return ReInput.controllers.controllerCount;
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace Tests.Client
 {
     public class HostTests
     {
-        static IEnumerable<Entity> Bots(Game game)
+        internal static IEnumerable<Entity> Bots(Game game)
         {
             return game.gameState.entities.Where(e => e.inUse && e.isAIControlled);
         }

@@ -14,9 +14,10 @@ using GameServer = GameLogic.GameServer;
 namespace Tests.Client
 {
     /// <summary>
-    /// The quick match as the main menu's Play starts it with gameParams.playLegacyQuickmatch: UIManager.StartQuickMatch,
-    /// MatchFinder.FindMatch to ServerSettings' address with a token of its own, RemoteNetworkManager over NetLib, and the
-    /// client's MatchClient following a GameServer started as the server program's, on 127.0.0.1 and a free port.
+    /// The quick match as the main menu's Play, Play (Return, Return) starts it with gameParams.playLegacyQuickmatch:
+    /// UIManager.StartQuickMatch, MatchFinder.FindMatch to ServerSettings' address with a token of its own,
+    /// RemoteNetworkManager over NetLib, and the client's MatchClient following a GameServer started as the server
+    /// program's, on 127.0.0.1 and a free port.
     /// </summary>
     public class QuickMatchTests
     {
@@ -48,7 +49,7 @@ namespace Tests.Client
             {
                 // ServerSettings names 127.0.0.1; this server listens on the test's own port.
                 Resources.Load<ServerSettings>("ServerSettings").port = port;
-                HostTests.RunToMainMenu();
+                UIMenuManager menu = MenuTests.BootToMenu();
                 GameManager gameManager = GameManager.GMInstance;
 
                 // Online play needs a signed-in player, and the backend's stand-in refuses every sign-in: the player
@@ -57,10 +58,9 @@ namespace Tests.Client
                     .Invoke(gameManager.platformClient, new object[] { AuthStatus.Authed });
                 Game.gameConfiguration.gameParams.playLocalMatch = false;
                 Game.gameConfiguration.gameParams.playLegacyQuickmatch = true;
-                UIMenuManager menu = UIManager.Instance.navMenu.GetComponent<UIMenuManager>();
-                menu.RouteMenu("Btn_1");
-                Run(30, () => UIManager.Instance.CanInteract);
-                menu.RouteMenu("Btn_1");
+                MenuTests.Tap(KeyCode.Return, () => menu.MenuStateString == UIManager.Online && MenuTests.Selected() == "Quick Play");
+                Engine.QueueKeyDown(KeyCode.Return);
+                Engine.QueueKeyUp(KeyCode.Return);
 
                 // The handshake makes the client the actor that the server reserved its party's leader for.
                 Run(300, () => gameManager.currentClient != null);
