@@ -69,9 +69,9 @@ namespace UnityEngine
 		public static void AddPersistentListener( UnityEventBase unityEvent, Object target, string methodName )
 		{
 			PersistentCall call = new PersistentCall { target = target, methodName = methodName };
-			if ( call.Method( unityEvent.ArgumentType ) == null )
+			if ( Object.IsNull( target ) || call.Method( unityEvent.ArgumentType ) == null )
 			{
-				throw new ArgumentException( target.GetType().Name + " has no method " + methodName + " for the event" );
+				throw new ArgumentException( "No target with a method " + methodName + " for the event" );
 			}
 			if ( !unityEvent.persistentCalls.Any( c => c.target == target && c.methodName == methodName ) )
 			{
