@@ -145,8 +145,6 @@ public static class Host
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
-		// UIManager's alert, with the button it adds.
-		{ "alertPrefab", new (string, Type)[] { ("", typeof(AlertUI)), (".*", null), (".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new (string, Type)[] { ("", typeof(PartyInvitationPrompt)), (".*", null) } },
