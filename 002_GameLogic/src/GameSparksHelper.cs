@@ -34,6 +34,9 @@ namespace GameLogic {
 
                 public string stage;
 
+                // Where set, the backend's address (host:port), reached over plain HTTP in place of the service's own host.
+                public string address;
+
                 public Credential server;
 
                 public Credential player;              
@@ -110,14 +113,15 @@ namespace GameLogic {
             var stage = environment.stage;
             // The credential and secret travel in the URL path, which is why the logged copy below
             // masks the secret with ***.
-            string uriBase = $"https://{apiKey}.{stage}.gamesparks.net/rs/{credential.credential}/{credential.secret}/{requestClass}";
+            string host = environment.address != null ? $"http://{environment.address}" : $"https://{apiKey}.{stage}.gamesparks.net";
+            string uriBase = $"{host}/rs/{credential.credential}/{credential.secret}/{requestClass}";
             // The backend picks the request type from "@class", which is the request class name
             // with a leading dot, e.g. ".LogEventRequest".
             body["@class"] = $".{requestClass}";
             body["playerId"] = credential.playerId;
 
             var json = JsonConvert.SerializeObject(body);
-            logger.Debug("---- REQUEST URI: " + $"https://{apiKey}.{stage}.gamesparks.net/rs/{credential.credential}/***/{requestClass}");
+            logger.Debug("---- REQUEST URI: " + $"{host}/rs/{credential.credential}/***/{requestClass}");
             logger.Debug("---- REQUEST BODY: " + json);
 
             using (var client = new HttpClient())
