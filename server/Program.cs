@@ -13,8 +13,9 @@ namespace GameServerHost
 	/// The game server as a program of its own: the real GameServer, configured as the client's
 	/// GameManager.StartLocalServer configures it, on DotNetGamePlatform over the data copied beside
 	/// the program. It listens on the address and port of its command line and runs until Ctrl+C or
-	/// until its standard input closes, either of which queues the server's Shutdown event. Its error,
-	/// recording and stats services are stand-ins that do nothing.
+	/// until its standard input closes, either of which queues the server's Shutdown event. Its error
+	/// service is a stand-in that does nothing; so are its recording and stats services, unless the
+	/// command line names the backend (--backend address:port), whose services they then use.
 	/// </summary>
 	public static class Program
 	{
@@ -66,6 +67,21 @@ namespace GameServerHost
 			return platform.gameServer;
 		}
 
+		/// <summary>
+		/// The backend's services for a matchmade server: the match's result updates its players'
+		/// profiles on the backend's GameSparks (the dev environment, at the backend's address), and
+		/// matches are recorded and uploaded as the backend's web service and recordings store say.
+		/// </summary>
+		public static void UseBackend(GameServer gameServer, GameServer.StartupConfig config, string backend)
+		{
+			var platform = (DotNetGamePlatform)config.platform;
+			platform.backendServices = true;
+			gameServer.gamesparksEnv = GameSparksHelper.LoadConfig(platform, "dev", config.logger);
+			gameServer.gamesparksEnv.address = backend;
+			config.playerStatsUpdater = new PlayerStatsUpdater(config.logger);
+			config.spectateManager = new ServerSpectateManager(config.logger, "http://" + backend + "/");
+		}
+
 		public static NetLib.ServerConfig ServerConfig()
 		{
 			NetLib.ServerConfig serverConfig = NetLib.Constants.GetServerConfig();
@@ -77,13 +93,17 @@ namespace GameServerHost
 
 		public static int Main(string[] args)
 		{
-			if (args.Length != 2)
+			if (args.Length != 2 && (args.Length != 4 || args[2] != "--backend"))
 			{
-				Console.Error.WriteLine("usage: Server <address> <port>");
+				Console.Error.WriteLine("usage: Server <address> <port> [--backend <address>:<port>]");
 				return 2;
 			}
 			GameServer.StartupConfig config;
 			var gameServer = Create(args[0], ushort.Parse(args[1]), new ConsoleLogger(), out config);
+			if (args.Length == 4)
+			{
+				UseBackend(gameServer, config, args[3]);
+			}
 			NetLib.Context.Initialize(config.logger);
 
 			Console.CancelKeyPress += (sender, e) => {

@@ -8,7 +8,8 @@ namespace GameLogic.Base
 	/// <summary>
 	/// The platform of a plain .NET program (the tests, a server of its own): resources are files
 	/// under dataDir in Unity's Resources layout, and the server's services go to the GameServer it
-	/// is handed, as that server's own queued events. It has no stats or recording service.
+	/// is handed, as that server's own queued events. Its stats and recording services are the
+	/// GameServer's, which it uses only with backendServices set (a server given the backend).
 	/// </summary>
 	public class DotNetGamePlatform : IPlatform
 	{
@@ -20,6 +21,7 @@ namespace GameLogic.Base
 		public string dataDir = "Assets";
 		public GameServer gameServer;
 		public Game game;
+		public bool backendServices;
 
 		string DataPath( string path )
 		{
@@ -113,7 +115,7 @@ namespace GameLogic.Base
 
 		public bool CanUpdatePlayerStats()
 		{
-			return false;
+			return backendServices;
 		}
 
 		public void UpdatePlayerStats( Tracker tracker )
@@ -123,7 +125,7 @@ namespace GameLogic.Base
 
 		public bool CanRecordMatches()
 		{
-			return false;
+			return backendServices;
 		}
 
 		public void UploadRandomSpectateRecording( string recordingId, string recordingFileName, Tracker tracker )
