@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GameLogic;
+using Glicko2;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -10,7 +11,8 @@ namespace Backend
 {
 	/// <summary>
 	/// The game's backend on GameSparks, as the client's code uses it: device sign-in, the players' profiles and statuses,
-	/// party teams, challenges (invitations), team chat, and the messages pushed to each signed-in session. A request is
+	/// party teams, challenges (invitations), team chat, and the messages pushed to each signed-in session; and as the
+	/// game server's REST calls use it: profiles by player id, and the stats of a match's end saved to them. A request is
 	/// named by its SDK class (LogEventRequest by its eventKey); the answer is the response's JSON, or {"error": {...}}
 	/// when the request can't be met. A party team is "&lt;owner's player id&gt;-group", as the client's Party names it.
 	/// </summary>
@@ -106,6 +108,26 @@ namespace Backend
 		}
 
 		/// <summary>
+		/// A request of the game's servers, which act as no player.
+		/// </summary>
+		public JObject HandleServer(string requestClass, JObject request)
+		{
+			lock (gate)
+			{
+				if (requestClass != "LogEventRequest")
+					return Error("@class", "UNKNOWN");
+				switch (request.Value<string>("eventKey"))
+				{
+					case "getProfiles":
+						return GetProfiles(request);
+					case "updatePlayerStats":
+						return UpdatePlayerStats(request);
+				}
+				return Error("eventKey", "UNKNOWN");
+			}
+		}
+
+		/// <summary>
 		/// The messages pushed to the session since its last call; when there are none yet, the call waits for one, up
 		/// to PollMilliseconds.
 		/// </summary>
@@ -142,7 +164,11 @@ namespace Backend
 			bool newPlayer = player == null;
 			if (newPlayer)
 			{
+				// A new player's ratings are Glicko-2's starting ones.
+				var calculator = new RatingCalculator();
 				player = new Player { deviceId = deviceId, profile = new Profile { playerId = NewId(), displayName = request.Value<string>("displayName") } };
+				player.profile.rankedRankingData = new Profile.RankingData(new Rating(calculator));
+				player.profile.unrankedRankingData = new Profile.RankingData(new Rating(calculator));
 				players[player.profile.playerId] = player;
 			}
 			player.profile.status = Profile.Status.Online;
@@ -211,6 +237,31 @@ namespace Backend
 				if (request.Value<int>("includeRank") == 1)
 					json["rankInLeague"] = 1 + players.Values.Count(p => p.profile.currentLeague == profile.currentLeague && Rating(p.profile) > Rating(profile));
 				profiles.Add(json);
+			}
+			return Answer(new JObject { { "profiles", profiles } });
+		}
+
+		/// <summary>
+		/// The profiles as a match's end leaves them (the game server's ProfileUpdater): each held player's ratings,
+		/// records and stats become the request's. The answer is the profiles held now.
+		/// </summary>
+		JObject UpdatePlayerStats(JObject request)
+		{
+			var profiles = new JArray();
+			foreach (Profile updated in request["stats"].ToObject<List<Profile>>())
+			{
+				Player player;
+				if (updated.playerId == null || !players.TryGetValue(updated.playerId, out player))
+					continue;
+				Profile profile = player.profile;
+				profile.rankedRankingData = updated.rankedRankingData;
+				profile.unrankedRankingData = updated.unrankedRankingData;
+				profile.highestRankingRating = updated.highestRankingRating;
+				profile.rankingAdjustment = updated.rankingAdjustment;
+				profile.rankedRecord = updated.rankedRecord;
+				profile.unrankedRecord = updated.unrankedRecord;
+				profile.stats = updated.stats;
+				profiles.Add(JObject.FromObject(profile));
 			}
 			return Answer(new JObject { { "profiles", profiles } });
 		}

@@ -1,13 +1,17 @@
 // The backend stand-in: the game's online services, which can't be had here, as one program on this machine. It serves
 // HTTP on the address and port of its command line, with JSON bodies, and keeps what it is told in memory for its run.
 // Today it is the game's backend on GameSparks (GameSparksService): the client's SDK stand-in (stubs/Plugins/GameSparks.cs)
-// posts each request to /gs/<request class> and long-polls /gs/messages for what the backend pushes to its session.
+// posts each request to /gs/<request class> and long-polls /gs/messages for what the backend pushes to its session, and the
+// game server's REST calls (GameSparksHelper) post to /rs/<credential>/<secret>/<request class>; and the recordings store
+// (RecordingStore), with the web service's /recordmatch and /spectaterandom.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using GameLogic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -23,6 +27,7 @@ namespace Backend
 		readonly HttpListener listener = new HttpListener();
 
 		public readonly GameSparksService gameSparks = new GameSparksService();
+		public readonly RecordingStore recordings = new RecordingStore();
 
 		public void Start(string address, int port)
 		{
@@ -59,21 +64,29 @@ namespace Backend
 			{
 				string path = context.Request.Url.AbsolutePath;
 				string token = context.Request.Headers[AuthTokenHeader];
-				string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-				JObject request = body.Length > 0 ? JObject.Parse(body) : new JObject();
+				var body = new MemoryStream();
+				context.Request.InputStream.CopyTo(body);
+				string recordingId = RecordingStore.Id(path);
+				if (recordingId != null)
+				{
+					AnswerRecording(context, recordingId, body.ToArray());
+					return;
+				}
+				JObject request = body.Length > 0 ? JObject.Parse(Encoding.UTF8.GetString(body.ToArray())) : new JObject();
 				JObject answer = null;
 				if (path == "/gs/messages")
 					answer = await gameSparks.NextMessages(token);
 				else if (path.StartsWith("/gs/"))
-				{
 					answer = gameSparks.Handle(path.Substring("/gs/".Length), token, request);
+				else if (path.StartsWith("/rs/"))
+					answer = gameSparks.HandleServer(path.Substring(path.LastIndexOf('/') + 1), request);
+				else if (path == "/recordmatch")
+					answer = recordings.RecordMatch(request);
+				else if (path == "/spectaterandom")
+					answer = recordings.SpectateRandom(context.Request.Url.GetLeftPart(UriPartial.Authority) + "/");
+				if (answer != null && path != "/gs/messages")
 					Console.WriteLine("Backend: " + path + " " + request.Value<string>("eventKey") + (answer["error"] != null ? " " + answer["error"].ToString(Formatting.None) : ""));
-				}
-				context.Response.StatusCode = answer != null ? 200 : 404;
-				byte[] bytes = Encoding.UTF8.GetBytes(answer != null ? answer.ToString(Formatting.None) : "{}");
-				context.Response.ContentType = "application/json";
-				context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-				context.Response.Close();
+				Write(context, answer != null ? 200 : 404, "application/json", Encoding.UTF8.GetBytes(answer != null ? answer.ToString(Formatting.None) : "{}"));
 			}
 			catch (Exception e)
 			{
@@ -87,6 +100,31 @@ namespace Backend
 				{
 				}
 			}
+		}
+
+		// A recording put with its metadata, or got with it.
+		void AnswerRecording(HttpListenerContext context, string id, byte[] body)
+		{
+			Console.WriteLine("Backend: " + context.Request.HttpMethod + " " + id);
+			if (context.Request.HttpMethod == "PUT")
+			{
+				var metadata = context.Request.Headers.AllKeys.Where(k => k.StartsWith(ServerSpectateManager.MetadataHeaderPrefix, StringComparison.OrdinalIgnoreCase)).ToDictionary(k => k, k => context.Request.Headers[k]);
+				Write(context, recordings.Put(id, body, metadata) ? 200 : 404, "application/json", new byte[0]);
+				return;
+			}
+			RecordingStore.Recording recording = recordings.Get(id);
+			if (recording != null)
+				foreach (var entry in recording.metadata)
+					context.Response.Headers[entry.Key] = entry.Value;
+			Write(context, recording != null ? 200 : 404, "application/octet-stream", recording != null ? recording.data : new byte[0]);
+		}
+
+		static void Write(HttpListenerContext context, int status, string contentType, byte[] bytes)
+		{
+			context.Response.StatusCode = status;
+			context.Response.ContentType = contentType;
+			context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+			context.Response.Close();
 		}
 	}
 
