@@ -144,6 +144,7 @@ public static class Host
 			(".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
+		{ "Assets/Prefabs/UI/SpectatePause.prefab", new (string, Type)[] { ("", typeof(Spectate_PauseMenu)) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
