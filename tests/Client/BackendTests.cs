@@ -31,7 +31,7 @@ namespace Tests.Client
         }
 
         // A request as the SDK posts it, for the session of the token.
-        static JObject Post(string requestClass, string authToken, JObject body)
+        internal static JObject Post(string requestClass, string authToken, JObject body)
         {
             GameSparksSettings settings = Resources.Load<GameSparksSettings>("GameSparksSettings");
             var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + settings.port + "/gs/" + requestClass) { Content = new StringContent(body.ToString()) };
