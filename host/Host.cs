@@ -145,11 +145,12 @@ public static class Host
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
-		// UIManager's alert, with the button it adds.
-		{ "alertPrefab", new (string, Type)[] { ("", typeof(AlertUI)), (".*", null), (".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
-		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new (string, Type)[] { ("", typeof(PartyInvitationPrompt)), (".*", null) } },
+		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new (string, Type)[]
+		{
+			("", typeof(PartyInvitationPrompt)), ("", typeof(UIView)), (".*", null), ("Accept#FirstSelectable", typeof(Button)), ("Decline", typeof(Button)),
+		} },
 		// Its regions' buttons follow the container's first child.
 		{ "Assets/Prefabs/UI/RegionSelect.prefab", new (string, Type)[]
 		{
@@ -163,6 +164,7 @@ public static class Host
 	private static readonly Dictionary<string, (string, Type, string)[]> listeners = new Dictionary<string, (string, Type, string)[]>
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
+		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
 	};
 
 	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
@@ -170,6 +172,7 @@ public static class Host
 	private static readonly Dictionary<string, (string, string)[]> neighbours = new Dictionary<string, (string, string)[]>
 	{
 		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new[] { (".confirmButton", ".cancelButton") } },
+		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", "Decline") } },
 	};
 
 	// The events that the prefabs' and scenes' animation clips send, by prefab path or scene name: the Animator's part

@@ -42,6 +42,13 @@ namespace Tests.Client
             return JObject.Parse(http.Send(request).Content.ReadAsStringAsync().Result);
         }
 
+        static void Tap(KeyCode key)
+        {
+            Engine.QueueKeyDown(key);
+            Engine.QueueKeyUp(key);
+            QuickMatchTests.Run(2);
+        }
+
         static T Find<T>() where T : UnityEngine.Object
         {
             return UnityEngine.Object.FindObjectOfType<T>();
@@ -67,14 +74,19 @@ namespace Tests.Client
                 Assert.Equal(new[] { player }, backend.gameSparks.teams[player.profile.playerId + "-group"].members);
 
                 // The friends key: Steam's friends aren't here.
-                Engine.QueueKeyDown(KeyCode.F);
-                Engine.QueueKeyUp(KeyCode.F);
+                QuickMatchTests.Run(120, () => UIManager.Instance.CanInteract && MenuTests.Selected() == "Play");
+                Tap(KeyCode.F);
                 QuickMatchTests.Run(60, () => Find<AlertUI>() != null);
                 Assert.Equal("No Friends Found", Find<AlertUI>().titleText.GetText());
+                Tap(KeyCode.Backspace);
+                QuickMatchTests.Run(60, () => Find<AlertUI>() == null && UIManager.Instance.CanInteract);
 
                 // The Profile button's screen, with the profile as the backend holds it now.
                 player.profile.rankedRecord.win = 3;
-                UIManager.Instance.Push(UIManager.Profile);
+                Tap(KeyCode.S);
+                Tap(KeyCode.S);
+                Assert.Equal("Profile", MenuTests.Selected());
+                Tap(KeyCode.Return);
                 QuickMatchTests.Run(120, () => Find<ProfileView>() != null);
                 Assert.Equal(player.profile.playerId, Find<ProfileView>().profile.playerId);
                 Assert.Equal(3, Find<ProfileView>().profile.rankedRecord.win);
@@ -109,11 +121,12 @@ namespace Tests.Client
                 string leaderId = leader.Value<string>("userId");
                 Post("LogEventRequest", token, new JObject { { "eventKey", "invitePlayer" }, { "playerIdToInvite", userId }, { "discordPartyId", null } });
 
-                // The invitation reaches the listener and its prompt; the prompt's Accept joins the leader's team.
+                // The invitation reaches the listener and its prompt; Return on the prompt's Accept joins the leader's team.
                 QuickMatchTests.Run(120, () => Find<PartyInvitationPrompt>() != null);
                 PartyInvitationPrompt prompt = Find<PartyInvitationPrompt>();
                 Assert.Equal("Leader", prompt.GetComponentInChildren<DropShadowText>().GetText());
-                prompt.Accept();
+                Assert.Equal("Accept", MenuTests.Selected());
+                Tap(KeyCode.Return);
                 QuickMatchTests.Run(120, () => gameManager.partyManager.InRemoteParty());
                 Assert.Null(Find<PartyInvitationPrompt>());
                 string teamId = leaderId + "-group";
