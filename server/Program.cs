@@ -79,7 +79,7 @@ namespace GameServerHost
 			gameServer.gamesparksEnv = GameSparksHelper.LoadConfig(platform, "dev", config.logger);
 			gameServer.gamesparksEnv.address = backend;
 			config.playerStatsUpdater = new PlayerStatsUpdater(config.logger);
-			config.spectateManager = new ServerSpectateManager(config.logger, "http://" + backend + "/");
+			config.spectateManager = new ServerSpectateManager(config.logger, "http://" + backend);
 		}
 
 		public static NetLib.ServerConfig ServerConfig()

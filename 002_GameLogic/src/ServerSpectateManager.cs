@@ -19,7 +19,7 @@ namespace GameLogic
     /// </summary>
     public class ServerSpectateManager : ISpectateManager
     {
-        public const string RecordMatchPath = "recordmatch";
+        public const string RecordMatchPath = "/recordmatch";
         public const string MetadataHeaderPrefix = "x-amz-meta-";
 
         readonly ILogger logger;
@@ -76,7 +76,7 @@ namespace GameLogic
                     {
                         content.Headers.Add(MetadataHeaderPrefix + entry.Key, entry.Value);
                     }
-                    Send(HttpMethod.Put, SpectateRecorder.PathWithExtension(recordingId), content);
+                    Send(HttpMethod.Put, "/" + SpectateRecorder.PathWithExtension(recordingId), content);
                     File.Delete(path);
                     logger.Debug("Uploaded recording " + recordingId);
                 }
