@@ -296,7 +296,14 @@ namespace UnityEngine
 
 	public sealed class CanvasGroup : Behaviour
 	{
-		public float alpha { get; set; } = 1f;
+		private float m_Alpha = 1f;
+
+		// Kept between 0 and 1.
+		public float alpha
+		{
+			get { return m_Alpha; }
+			set { m_Alpha = Math.Clamp( value, 0f, 1f ); }
+		}
 
 		public bool interactable { get; set; } = true;
 
