@@ -96,10 +96,6 @@ public class PauseMenu : MonoBehaviour
 			muteSelfToggle.isOn = voiceChatManager.muteSelfPreference;
 			UpdateMuteIcon();
 
-			// When not connected to team chat, the old member entries and navigation are kept and
-			// FadeIn is skipped, so the menu stays at whatever alpha it last had.
-			if (!voiceChatManager.ConnectedToTeamChat()) return;
-
 			// Clean up any old entries from last game
 			for (var i = 0; i < teamMembersContainer.transform.childCount; i++)
 			{
