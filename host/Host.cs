@@ -41,7 +41,24 @@ public static class Host
 		("MatchManager.warriorPrefab", null),
 		("MatchManager.queenPrefab", null),
 		("MatchManager.rankedWarningForReconnectAlertPrefab.bodyText.*", null),
+		// The pause menu's and the post match's buttons answer keys; the exit from the pause menu stops the level's sounds.
+		("EventSystem", typeof(EventSystem)),
+		("EventSystem", typeof(RewiredStandaloneInputModule)),
+		("SoundManager", typeof(AudioSource)),
+		("SoundManager", typeof(SoundManager)),
+		("SoundManager.outputAudioMixerGroup", null),
+		// The players' views, with the bubble that plays their alerts and emotes; the list that Tab shows.
+		("MatchManager.runnerPrefab", typeof(PlayerVisuals)),
+		("MatchManager.runnerPrefab.emote.animator=", null),
+		("MatchManager.warriorPrefab", typeof(PlayerVisuals)),
+		("MatchManager.warriorPrefab.emote.animator=", null),
+		("MatchManager.queenPrefab", typeof(PlayerVisuals)),
+		("MatchManager.queenPrefab.emote.animator=", null),
+		("MatchManager.inMatchPingScreen.pingText", null),
 	};
+
+	// The marker of a snail, gate or base view that flashes on an alert.
+	private static readonly (string, Type)[] alertMarker = { ("Alert", typeof(Alert)), ("Alert.animator=", null) };
 
 	// A character slot of the skin selection, which the scene's SkinSelectUI holds as a prefab; its animator controllers
 	// are indexed by skin (the last is 4).
@@ -151,6 +168,13 @@ public static class Host
 		{
 			("", typeof(PartyInvitationPrompt)), ("", typeof(UIView)), (".*", null), ("Accept#FirstSelectable", typeof(Button)), ("Decline", typeof(Button)),
 		} },
+		{ "Assets/Prefabs/TransformGate.prefab", alertMarker },
+		{ "Assets/Prefabs/Snail.prefab", alertMarker },
+		{ "BaseAlert", alertMarker },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new (string, Type)[]
+		{
+			("", typeof(PauseMenu)), ("", typeof(CanvasGroup)), (".*", null), (".volumeControl.*", null), (".rankedMatchQuitAlert.animator=", null), (".tipKeyboard.*", null),
+		} },
 		// Its regions' buttons follow the container's first child.
 		{ "Assets/Prefabs/UI/RegionSelect.prefab", new (string, Type)[]
 		{
@@ -165,6 +189,12 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[]
+		{
+			(".volumeControl.masterVolumeSlider", typeof(VolumeControl), "AdjustVolumeMaster"), (".volumeControl.musicVolumeSlider", typeof(VolumeControl), "AdjustVolumeMusic"),
+			(".volumeControl.sfxVolumeSlider", typeof(VolumeControl), "AdjustVolumeSFX"), (".volumeControl.chatVolumeSlider", typeof(VolumeControl), "AdjustChatVolume"),
+			(".muteSelfToggle", typeof(PauseMenu), "OnMuteSelfChanged"), (".exitMatchButton", typeof(PauseMenu), "ExitMatchClicked"),
+		} },
 	};
 
 	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
@@ -173,6 +203,19 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new[] { (".confirmButton", ".cancelButton") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", "Decline") } },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".muteSelfToggle", ".exitMatchButton") } },
+		{ GameManager.SceneNamePostMatch, new[] { ("PostMatch.rematchSelectableKeyboard", "PostMatch.shuffleSelectableKeyboard"), ("PostMatch.rematchSelectableController", "PostMatch.shuffleSelectableController") } },
+	};
+
+	// The navigation that the prefabs' layouts give selectables one above the other, likewise: the upper part and the
+	// lower part.
+	private static readonly Dictionary<string, (string, string)[]> columns = new Dictionary<string, (string, string)[]>
+	{
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[]
+		{
+			(".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider"), (".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider"),
+			(".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider"), (".volumeControl.chatVolumeSlider", ".muteSelfToggle"),
+		} },
 	};
 
 	// The events that the prefabs' and scenes' animation clips send, by prefab path or scene name: the Animator's part
@@ -260,7 +303,7 @@ public static class Host
 					AddPart(Resources.Load<GameObject>(prefab.Key), path, script);
 				}
 			}
-			foreach (string prefab in listeners.Keys.Concat(neighbours.Keys).Concat(animationEvents.Keys).Where(k => !scenes.ContainsKey(k)).Distinct())
+			foreach (string prefab in listeners.Keys.Concat(neighbours.Keys).Concat(columns.Keys).Concat(animationEvents.Keys).Where(k => !scenes.ContainsKey(k)).Distinct())
 			{
 				Wire(prefab, Resources.Load<GameObject>(prefab));
 			}
@@ -298,19 +341,29 @@ public static class Host
 		}
 		foreach ((string left, string right) in neighbours.GetValueOrDefault(prefabOrScene, new (string, string)[0]))
 		{
-			Selectable leftSelectable = AddPart(root, left, null).GetComponent<Selectable>();
-			Selectable rightSelectable = AddPart(root, right, null).GetComponent<Selectable>();
-			Navigation navigation = leftSelectable.navigation;
-			navigation.selectOnRight = rightSelectable;
-			leftSelectable.navigation = navigation;
-			navigation = rightSelectable.navigation;
-			navigation.selectOnLeft = leftSelectable;
-			rightSelectable.navigation = navigation;
+			Link(AddPart(root, left, null).GetComponent<Selectable>(), AddPart(root, right, null).GetComponent<Selectable>(), true);
+		}
+		foreach ((string upper, string lower) in columns.GetValueOrDefault(prefabOrScene, new (string, string)[0]))
+		{
+			Link(AddPart(root, upper, null).GetComponent<Selectable>(), AddPart(root, lower, null).GetComponent<Selectable>(), false);
 		}
 		foreach ((string path, string trigger, string method) in animationEvents.GetValueOrDefault(prefabOrScene, new (string, string, string)[0]))
 		{
 			Engine.AddAnimationEvent(AddPart(root, path, typeof(Animator)).GetComponent<Animator>(), trigger, method);
 		}
+	}
+
+	// Links the first selectable to the second, right of it (sideways) or below it, and back.
+	private static void Link(Selectable first, Selectable second, bool sideways)
+	{
+		Navigation navigation = first.navigation;
+		navigation.selectOnRight = sideways ? second : navigation.selectOnRight;
+		navigation.selectOnDown = sideways ? navigation.selectOnDown : second;
+		first.navigation = navigation;
+		navigation = second.navigation;
+		navigation.selectOnLeft = sideways ? first : navigation.selectOnLeft;
+		navigation.selectOnUp = sideways ? navigation.selectOnUp : first;
+		second.navigation = navigation;
 	}
 
 	// A part of a prefab, or of the scene being built when root is null (its first step is then a root object); the
