@@ -460,6 +460,10 @@ namespace Rewired.Integration.UnityUI
 	// clicks a Button or flips a Toggle; a selectable that isn't interactable is not pressed. The actions are those
 	// the client's scenes set: its input data has no UIHorizontal, UIVertical or UISubmit. The client cancels
 	// through its own actions, so the module sends no cancel.
+	// It reads the keys before the game's scripts in a frame (the engine leaves the order of scripts without one
+	// open), so a button pressed by a key answers before the game takes the same key as its input: a post match's
+	// vote reaches the server before the key that pressed it readies the player.
+	[DefaultExecutionOrder( -100 )]
 	public class RewiredStandaloneInputModule : MonoBehaviour
 	{
 		[SerializeField] private bool useAllRewiredGamePlayers;

@@ -1,6 +1,6 @@
 // Stand-in for the engine's script attributes: the inspector ones have no effect here; SerializeField
-// marks a private field that Instantiate copies, and RequireComponent makes AddComponent add the
-// component it names first.
+// marks a private field that Instantiate copies, RequireComponent makes AddComponent add the
+// component it names first, and DefaultExecutionOrder orders a script's messages among the others'.
 using System;
 using System.Runtime.CompilerServices;
 
@@ -52,5 +52,17 @@ namespace UnityEngine
 	[AttributeUsage( AttributeTargets.Class )]
 	public sealed class ExecuteInEditMode : Attribute
 	{
+	}
+
+	// The place of a script's messages among the others' in a frame: lower first, 0 without one.
+	[AttributeUsage( AttributeTargets.Class )]
+	public sealed class DefaultExecutionOrder : Attribute
+	{
+		public int order { get; }
+
+		public DefaultExecutionOrder( int order )
+		{
+			this.order = order;
+		}
 	}
 }

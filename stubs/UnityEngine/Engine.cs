@@ -196,6 +196,7 @@ namespace UnityEngine
 			private static readonly Dictionary<Type, Messages> cache = new Dictionary<Type, Messages>();
 
 			internal MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit;
+			internal int order;
 
 			internal static Messages Of( MonoBehaviour b )
 			{
@@ -203,10 +204,11 @@ namespace UnityEngine
 				if ( !cache.TryGetValue( type, out Messages m ) )
 				{
 					m = new Messages();
-					foreach ( FieldInfo field in typeof( Messages ).GetFields( BindingFlags.Instance | BindingFlags.NonPublic ) )
+					foreach ( FieldInfo field in typeof( Messages ).GetFields( BindingFlags.Instance | BindingFlags.NonPublic ).Where( f => f.FieldType == typeof( MethodInfo ) ) )
 					{
 						field.SetValue( m, FindMethod( type, field.Name ) );
 					}
+					m.order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 					cache[type] = m;
 				}
 				return m;
@@ -279,7 +281,9 @@ namespace UnityEngine
 				return;
 			}
 			b.awoken = true;
-			behaviours.Add( b );
+			// In the order of their DefaultExecutionOrder, then of waking.
+			int at = behaviours.FindIndex( o => Messages.Of( o ).order > Messages.Of( b ).order );
+			behaviours.Insert( at < 0 ? behaviours.Count : at, b );
 			pendingStart.Add( b );
 			Send( b, Messages.Of( b ).Awake );
 			if ( !b.destroyed && b.enabled && !b.enableSent && IsLive( b ) )
