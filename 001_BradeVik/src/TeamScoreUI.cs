@@ -154,7 +154,8 @@ public class TeamScoreUI : MonoBehaviour
     }
 
     /// <summary>
-    /// Shows the choices for the device the leader used last.
+    /// Shows the choices for the device the leader used last, and selects the first of them (the
+    /// rematch, or the ready of a custom match) for the device's buttons to press.
     /// </summary>
     public void UpdateControllerType(Rewired.Player player, Controller controller)
     {
@@ -166,6 +167,14 @@ public class TeamScoreUI : MonoBehaviour
         shuffleSelectableController.gameObject.SetActive(!mouse);
         readySelectableController.gameObject.SetActive(!mouse);
         cancelContainer.ToggleInputType(controller != null ? controller.type : ControllerType.Keyboard);
+        if (rematchOptions.gameObject.activeSelf)
+        {
+            (mouse ? rematchSelectableKeyboard : rematchSelectableController).Select();
+        }
+        else if (readyOptions.gameObject.activeSelf)
+        {
+            (mouse ? readySelectableKeyboard : readySelectableController).Select();
+        }
     }
 
     public void Outro()

@@ -99,5 +99,38 @@ namespace Tests.Client
                 Engine.Shutdown();
             }
         }
+
+        [Fact]
+        public void InThePostMatchReturnVotesForTheRematchWhichTheServerCountsBeforeItStartsTheNextGame()
+        {
+            GameManager gameManager = StartMatch();
+            try
+            {
+                // The bots play the match out; the post match shows the party leader the votes, the rematch selected.
+                MenuTests.RunUntil(() => SceneManager.GetActiveScene().name == GameManager.SceneNamePostMatch && MenuTests.Selected() == "rematchSelectableKeyboard", 15000);
+                Game server = gameManager.localSim.game;
+                global::GameLogic.Player player = server.gameState.GetPlayer(gameManager.currentClient.actorNr, 0);
+                Assert.False(player.ready);
+                MenuTests.Tap(KeyCode.D, () => MenuTests.Selected() == "shuffleSelectableKeyboard");
+                MenuTests.Tap(KeyCode.A, () => MenuTests.Selected() == "rematchSelectableKeyboard");
+
+                // Return votes for the rematch, which the server counts and the screen shows.
+                MenuTests.Tap(KeyCode.Return, () => gameManager.currentClient.clientState.rematchCount == 1);
+                Assert.True(player.ready && player.wantsRematch);
+                Assert.Equal(0, gameManager.currentClient.clientState.shuffleCount);
+                Assert.Equal("1/1", GameObject.Find("PostMatch").transform.Find("rematchCountText").GetComponent<DropShadowText>().GetText());
+
+                // The local match is an unranked one: when the countdown ends, a majority for the rematch keeps the teams and
+                // goes on to skin selection (without one, they would be shuffled and roles chosen again).
+                MenuTests.RunUntil(() => server.gameState.gameMode != GameState.GameMode.PostMatch, 3000);
+                Assert.Equal(MatchType.Unranked, server.gameState.matchType);
+                Assert.Equal(GameState.GameMode.SkinSelection, server.gameState.gameMode);
+                MenuTests.RunUntil(() => SceneManager.GetActiveScene().name == GameManager.SceneNameSkinSelect, 600);
+            }
+            finally
+            {
+                Engine.Shutdown();
+            }
+        }
     }
 }
