@@ -613,6 +613,8 @@ namespace UnityEngine
 			return scenes.Where( s => s.loaded ).Append( keptScene ).SelectMany( s => s.roots.ToList() );
 		}
 
+		// An active object by name, or by a path of names that starts at any object (at a root object when it starts
+		// with "/").
 		internal static GameObject FindGameObject( string name )
 		{
 			string[] path = name.TrimStart( '/' ).Split( '/' );
@@ -620,10 +622,13 @@ namespace UnityEngine
 			{
 				if ( path.Length > 1 )
 				{
-					Transform found = root.name == path[0] ? root.transform.Find( string.Join( "/", path.Skip( 1 ) ) ) : null;
-					if ( found != null && found.gameObject.activeInHierarchy )
+					foreach ( GameObject start in ( name.StartsWith( "/" ) ? new[] { root } : Subtree( root ) ).Where( g => g.name == path[0] ).ToList() )
 					{
-						return found.gameObject;
+						Transform found = start.transform.Find( string.Join( "/", path.Skip( 1 ) ) );
+						if ( found != null && found.gameObject.activeInHierarchy )
+						{
+							return found.gameObject;
+						}
 					}
 					continue;
 				}
