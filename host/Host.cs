@@ -30,8 +30,10 @@ public static class Host
 	// its "." steps are serialized fields of the components there ("*": every serialized reference), each set when
 	// empty to a blank of the field's type (a child named after the field, a blank prefab for a field named *Prefab
 	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the object's
-	// own component of its type instead; a number after a list is its element (an array grows to hold it, the
-	// element left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches.
+	// own component of its type instead, and one ending in "=a/b" to the component (or the object) at that path below
+	// the object; a number after a list is its element (an array grows to hold it, the elements up to it that are
+	// empty get blanks named after the list, or, with "=a/b", the one at that path). A list left blank is empty. A
+	// path ending in "#Tag" tags the object it reaches.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("Canvas/Container/Content", null),
@@ -156,6 +158,21 @@ public static class Host
 		{
 			("", typeof(RegionSelect)), (".*", null), (".regionsContainer/Cancel", typeof(Button)), (".inviteButtonPrefab", typeof(Button)), (".inviteButtonPrefab", typeof(DropShadowText)),
 		} },
+		// Its tabs' contents are Settings, Voice, Controls and Credits; the volume sliders (Master as Music and SFX are)
+		// belong to its VolumeControl, the chat volume's to VoiceOptions too; the Controls tab shows the keyboard map.
+		{ "Assets/Prefabs/UI/Options.prefab", new (string, Type)[]
+		{
+			("", typeof(UIView)), ("", typeof(Options)), ("", typeof(VolumeControl)), (".uiView=", null),
+			(".contentGameObjects.0=Settings", null), (".contentGameObjects.1=Voice", null), (".contentGameObjects.2=Controls", typeof(CustomControlMapping)), (".contentGameObjects.3=Credits", null),
+			(".resolutionDropdown=Settings/resolutionDropdown", null), (".firstVideoSelectable=Settings/resolutionDropdown", null),
+			(".fullScreenToggle=Settings/fullScreenToggle", null), (".alwaysShowNamesToggle=Settings/alwaysShowNamesToggle", null),
+			(".masterVolumeSlider=Settings/MasterVolume/SliderContainer/Slider", typeof(ButtonUI)), (".musicVolumeSlider=Settings/MusicVolume/SliderContainer/Slider", typeof(ButtonUI)),
+			(".sfxVolumeSlider=Settings/SFXVolume/SliderContainer/Slider", typeof(ButtonUI)), (".lastSelectable=Settings/SFXVolume/SliderContainer/Slider", null),
+			(".voiceOptions=Voice", null), ("Voice.*", null), ("Voice.connectToVoiceToggle.*", null), ("Voice.pushToTalkToggle.*", null), ("Voice.inGameOverlayToggle.*", null),
+			(".chatVolumeSlider=Voice/chatVolumeSlider", null), (".credits=Credits", null), ("Credits.content", null), ("Controls.*", null), (".*", null), (".cancelContainer.*", null),
+		}
+			.Concat(Enumerable.Range(0, 4).Select(i => (".tabText." + i + ".*", (Type)null)))
+			.Concat(Enumerable.Range(0, 16).SelectMany(i => new (string, Type)[] { ("Controls.keyboardMap.controls." + i + ".*", null), ("Controls.keyboardMap.controls." + i + ".actionText.*", null) })).ToArray() },
 	};
 
 	// The listeners that the prefabs and scenes give their selectables in the Inspector, by prefab path or scene name:
@@ -165,6 +182,14 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
+		{ "Assets/Prefabs/UI/Options.prefab", new[]
+		{
+			("Settings/fullScreenToggle", typeof(Options), "SetFullScreen"), ("Settings/alwaysShowNamesToggle", typeof(Options), "ShowPlayerNamesChanged"),
+			("Settings/MasterVolume/SliderContainer/Slider", typeof(VolumeControl), "AdjustVolumeMaster"), ("Settings/MusicVolume/SliderContainer/Slider", typeof(VolumeControl), "AdjustVolumeMusic"),
+			("Settings/SFXVolume/SliderContainer/Slider", typeof(VolumeControl), "AdjustVolumeSFX"), ("Voice/chatVolumeSlider", typeof(VolumeControl), "AdjustChatVolume"),
+			("Voice/connectToVoiceToggle", typeof(VoiceOptions), "ConnectToChatChanged"), ("Voice/pushToTalkToggle", typeof(VoiceOptions), "PushToTalkChanged"),
+			("Voice/inGameOverlayToggle", typeof(VoiceOptions), "InGameOverlayChanged"),
+		} },
 	};
 
 	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
@@ -175,6 +200,17 @@ public static class Host
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", "Decline") } },
 	};
 
+	// The navigation that the prefabs' layouts give selectables one above another, by prefab path or scene name: columns
+	// of parts, top to bottom.
+	private static readonly Dictionary<string, string[][]> columns = new Dictionary<string, string[][]>
+	{
+		{ "Assets/Prefabs/UI/Options.prefab", new[]
+		{
+			new[] { "Settings/resolutionDropdown", "Settings/fullScreenToggle", "Settings/alwaysShowNamesToggle", "Settings/MasterVolume/SliderContainer/Slider", "Settings/MusicVolume/SliderContainer/Slider", "Settings/SFXVolume/SliderContainer/Slider" },
+			new[] { "Voice/connectToVoiceToggle", "Voice/pushToTalkToggle", "Voice/chatVolumeSlider", "Voice/inGameOverlayToggle" },
+		} },
+	};
+
 	// The events that the prefabs' and scenes' animation clips send, by prefab path or scene name: the Animator's part
 	// (which gets one), the trigger that starts the clip (or a bool parameter and the value it is set to, "Active=false")
 	// and the method the clip calls on the scripts there.
@@ -182,6 +218,7 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/Main Menu.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Outro", "SetOutroComplete") } },
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete") } },
+		{ "Assets/Prefabs/UI/Options.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Intro", "IntroCancelContainer"), ("", "Outro", "SetOutroComplete"), ("", "Outro", "OutroCancelContainer") } },
 	};
 
 	private static readonly Logger log = new Logger("Host");
@@ -260,7 +297,7 @@ public static class Host
 					AddPart(Resources.Load<GameObject>(prefab.Key), path, script);
 				}
 			}
-			foreach (string prefab in listeners.Keys.Concat(neighbours.Keys).Concat(animationEvents.Keys).Where(k => !scenes.ContainsKey(k)).Distinct())
+			foreach (string prefab in listeners.Keys.Concat(neighbours.Keys).Concat(columns.Keys).Concat(animationEvents.Keys).Where(k => !scenes.ContainsKey(k)).Distinct())
 			{
 				Wire(prefab, Resources.Load<GameObject>(prefab));
 			}
@@ -281,7 +318,7 @@ public static class Host
 		}
 	}
 
-	// The listeners, neighbours and animation events of a prefab, or of the scene being built when root is null.
+	// The listeners, neighbours, columns and animation events of a prefab, or of the scene being built when root is null.
 	private static void Wire(string prefabOrScene, GameObject root)
 	{
 		foreach ((string path, Type script, string method) in listeners.GetValueOrDefault(prefabOrScene, new (string, Type, string)[0]))
@@ -296,16 +333,20 @@ public static class Host
 			UnityEventBase unityEvent = selectable is Button ? ((Button)selectable).onClick : selectable is Toggle ? ((Toggle)selectable).onValueChanged : ((Slider)selectable).onValueChanged;
 			Engine.AddPersistentListener(unityEvent, target, method);
 		}
-		foreach ((string left, string right) in neighbours.GetValueOrDefault(prefabOrScene, new (string, string)[0]))
+		IEnumerable<(string, string, bool)> links = neighbours.GetValueOrDefault(prefabOrScene, new (string, string)[0]).Select(pair => (pair.Item1, pair.Item2, false))
+			.Concat(columns.GetValueOrDefault(prefabOrScene, new string[0][]).SelectMany(column => column.Skip(1).Select((lower, i) => (column[i], lower, true))));
+		foreach ((string first, string second, bool vertical) in links)
 		{
-			Selectable leftSelectable = AddPart(root, left, null).GetComponent<Selectable>();
-			Selectable rightSelectable = AddPart(root, right, null).GetComponent<Selectable>();
-			Navigation navigation = leftSelectable.navigation;
-			navigation.selectOnRight = rightSelectable;
-			leftSelectable.navigation = navigation;
-			navigation = rightSelectable.navigation;
-			navigation.selectOnLeft = leftSelectable;
-			rightSelectable.navigation = navigation;
+			Selectable firstSelectable = AddPart(root, first, null).GetComponent<Selectable>();
+			Selectable secondSelectable = AddPart(root, second, null).GetComponent<Selectable>();
+			Navigation navigation = firstSelectable.navigation;
+			navigation.selectOnRight = vertical ? navigation.selectOnRight : secondSelectable;
+			navigation.selectOnDown = vertical ? secondSelectable : navigation.selectOnDown;
+			firstSelectable.navigation = navigation;
+			navigation = secondSelectable.navigation;
+			navigation.selectOnLeft = vertical ? navigation.selectOnLeft : firstSelectable;
+			navigation.selectOnUp = vertical ? firstSelectable : navigation.selectOnUp;
+			secondSelectable.navigation = navigation;
 		}
 		foreach ((string path, string trigger, string method) in animationEvents.GetValueOrDefault(prefabOrScene, new (string, string, string)[0]))
 		{
@@ -319,6 +360,8 @@ public static class Host
 	{
 		string tag = path.Contains('#') ? path.Substring(path.IndexOf('#') + 1) : null;
 		path = tag != null ? path.Remove(path.IndexOf('#')) : path;
+		string target = path.Contains('=') ? path.Substring(path.IndexOf('=') + 1) : null;
+		path = target != null ? path.Remove(path.IndexOf('=') + 1) : path;
 		GameObject go = root;
 		foreach (string step in path.Split('/'))
 		{
@@ -339,18 +382,26 @@ public static class Host
 			for (int i = 1; i < names.Length; i++)
 			{
 				int index;
-				if (owner is IList && int.TryParse(names[i], out index))
+				if (owner is IList && int.TryParse(names[i].TrimEnd('='), out index))
 				{
+					Type elementType = owner is Array ? owner.GetType().GetElementType() : owner.GetType().GetGenericArguments()[0];
 					if (owner is Array && ((Array)owner).Length <= index)
 					{
-						ownerField.SetValue(ownerScript, owner = Array.CreateInstance(owner.GetType().GetElementType(), index + 1));
+						Array grown = Array.CreateInstance(elementType, index + 1);
+						((Array)owner).CopyTo(grown, 0);
+						ownerField.SetValue(ownerScript, owner = grown);
 					}
 					IList list = (IList)owner;
-					while (list.Count <= index)
+					for (int e = 0; e <= index; e++)
 					{
-						GameObject element = new GameObject(names[i - 1] + list.Count);
-						element.transform.SetParent(go.transform, false);
-						list.Add(element.AddComponent(list.GetType().GetGenericArguments()[0]));
+						if (e == list.Count)
+						{
+							list.Add(null);
+						}
+						if (list[e] == null || list[e].Equals(null))
+						{
+							list[e] = e == index && target != null ? Own(AddPart(go, target, null), elementType) : Blank(go, names[i - 1] + e, elementType);
+						}
 					}
 					owner = list[index];
 				}
@@ -359,11 +410,11 @@ public static class Host
 					object[] owners = owner is GameObject ? go.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == go).ToArray() : new[] { owner };
 					foreach (object component in owners)
 					{
-						foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+						foreach (FieldInfo field in Fields(component.GetType()))
 						{
 							if (field.Name == names[i].TrimEnd('=') || names[i] == "*" && IsSerializedReference(field))
 							{
-								owner = SetBlank(go, component, field, names[i].EndsWith("="));
+								owner = SetBlank(go, component, field, !names[i].EndsWith("=") ? null : target != "" ? AddPart(go, target, null) : go);
 								ownerScript = component;
 								ownerField = field;
 							}
@@ -384,13 +435,20 @@ public static class Host
 		return go;
 	}
 
+	// The fields of the type and of its base classes, private ones included.
+	private static IEnumerable<FieldInfo> Fields(Type type)
+	{
+		return type == null ? new FieldInfo[0] : type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Concat(Fields(type.BaseType));
+	}
+
 	private static bool IsSerializedReference(FieldInfo field)
 	{
 		bool serialized = field.IsPublic && !field.IsDefined(typeof(HideInInspector), false) || field.IsDefined(typeof(SerializeField), false);
 		return serialized && (field.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(field.FieldType) || typeof(IList).IsAssignableFrom(field.FieldType));
 	}
 
-	private static object SetBlank(GameObject go, object script, FieldInfo field, bool own)
+	// The field's value, set when empty to a blank, or to the object own (its component of the field's type) when given.
+	private static object SetBlank(GameObject go, object script, FieldInfo field, GameObject own)
 	{
 		object value = field.GetValue(script);
 		if (value == null && typeof(IList).IsAssignableFrom(field.FieldType))
@@ -398,29 +456,43 @@ public static class Host
 			value = field.FieldType.IsArray ? Array.CreateInstance(field.FieldType.GetElementType(), 0) : Activator.CreateInstance(field.FieldType);
 			field.SetValue(script, value);
 		}
-		else if ((value == null || value.Equals(null)) && own)
+		else if ((value == null || value.Equals(null)) && own != null)
 		{
-			value = go.GetComponent(field.FieldType) ?? go.AddComponent(field.FieldType);
-			field.SetValue(script, value);
-		}
-		else if (value == null && typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(GameObject) && !typeof(Component).IsAssignableFrom(field.FieldType))
-		{
-			value = Activator.CreateInstance(field.FieldType, true);
-			((UnityEngine.Object)value).name = field.Name;
+			value = Own(own, field.FieldType);
 			field.SetValue(script, value);
 		}
 		else if (value == null || value.Equals(null))
 		{
-			bool prefab = field.Name.EndsWith("Prefab") || prefabs.ContainsKey(field.Name);
-			GameObject blank = prefab ? Resources.Load<GameObject>(field.Name) : new GameObject(field.Name);
-			if (!prefab)
-			{
-				blank.transform.SetParent(go.transform, false);
-			}
-			value = field.FieldType == typeof(GameObject) ? blank : (object)(blank.GetComponent(field.FieldType) ?? blank.AddComponent(field.FieldType));
+			bool prefab = (field.Name.EndsWith("Prefab") || prefabs.ContainsKey(field.Name)) && !IsAsset(field.FieldType);
+			value = prefab ? Own(Resources.Load<GameObject>(field.Name), field.FieldType) : Blank(go, field.Name, field.FieldType);
 			field.SetValue(script, value);
 		}
 		return value;
+	}
+
+	private static bool IsAsset(Type type)
+	{
+		return typeof(UnityEngine.Object).IsAssignableFrom(type) && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type);
+	}
+
+	// The object, or its component of the type (added when missing).
+	private static object Own(GameObject go, Type type)
+	{
+		return type == typeof(GameObject) ? go : (object)(go.GetComponent(type) ?? go.AddComponent(type));
+	}
+
+	// A blank of the type, named so: an asset, or a child of the parent (its component of the type).
+	private static object Blank(GameObject parent, string name, Type type)
+	{
+		if (IsAsset(type))
+		{
+			UnityEngine.Object asset = (UnityEngine.Object)Activator.CreateInstance(type, true);
+			asset.name = name;
+			return asset;
+		}
+		GameObject blank = new GameObject(name);
+		blank.transform.SetParent(parent.transform, false);
+		return Own(blank, type);
 	}
 
 	private static void SceneLoaded(Scene scene, LoadSceneMode mode)
@@ -453,13 +525,19 @@ public static class Host
 	}
 
 	// A line when the menus' selection moves or its label changes: the label of the selected button (its name when it
-	// has none), while it is shown.
+	// has none; for a slider, its path below its screen and its value), while it is shown.
 	private static void ReportSelection()
 	{
 		GameObject current = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
 		current = current != null && current.activeInHierarchy ? current : null;
 		string label = current != null ? current.GetComponentInChildren<DropShadowText>(true)?.top?.text : null;
 		label = current != null && string.IsNullOrEmpty(label) ? current.name : label;
+		Slider slider = current != null ? current.GetComponent<Slider>() : null;
+		for (Transform t = slider != null ? current.transform.parent : null; t != null && t.GetComponent<UIView>() == null; t = t.parent)
+		{
+			label = t.name + "/" + label;
+		}
+		label = slider != null ? label + " " + slider.value.ToString("0.##") : label;
 		if (label != selection && label != null)
 		{
 			log.Info("selected " + label);
