@@ -457,9 +457,10 @@ namespace Rewired.Integration.UnityUI
 	// The UI input module on the EventSystem's GameObject: each frame, the Rewired players it uses move the selection
 	// along the selected Selectable's navigation links with their horizontal and vertical actions, one step a press
 	// (Left and Right step a Slider by a tenth of its range when it has no link that way), and their submit action
-	// clicks a Button or flips a Toggle; a selectable that isn't interactable is not pressed. The actions are those
-	// the client's scenes set: its input data has no UIHorizontal, UIVertical or UISubmit. The client cancels
-	// through its own actions, so the module sends no cancel.
+	// clicks a Button or flips a Toggle; from a selectable that isn't interactable (or sits under a CanvasGroup that
+	// isn't, as the main menu does while the developer console is open) nothing moves and nothing is pressed. The
+	// actions are those the client's scenes set: its input data has no UIHorizontal, UIVertical or UISubmit. The
+	// client cancels through its own actions, so the module sends no cancel.
 	public class RewiredStandaloneInputModule : MonoBehaviour
 	{
 		[SerializeField] private bool useAllRewiredGamePlayers;
@@ -484,7 +485,7 @@ namespace Rewired.Integration.UnityUI
 		{
 			GameObject selected = GetComponent<EventSystem>().currentSelectedGameObject;
 			Selectable selectable = selected != null && selected.activeInHierarchy ? selected.GetComponent<Selectable>() : null;
-			if ( selectable == null || !selectable.enabled )
+			if ( selectable == null || !selectable.enabled || !selectable.IsInteractable() )
 			{
 				return;
 			}
@@ -521,7 +522,7 @@ namespace Rewired.Integration.UnityUI
 		{
 			Navigation navigation = selectable.navigation;
 			Selectable next = vertical > 0 ? navigation.selectOnUp : vertical < 0 ? navigation.selectOnDown : horizontal > 0 ? navigation.selectOnRight : navigation.selectOnLeft;
-			if ( next == null && vertical == 0 && selectable is Slider slider && selectable.IsInteractable() )
+			if ( next == null && vertical == 0 && selectable is Slider slider )
 			{
 				slider.value += horizontal * ( slider.maxValue - slider.minValue ) * 0.1f;
 			}
@@ -533,10 +534,6 @@ namespace Rewired.Integration.UnityUI
 
 		private static void Submit( Selectable selectable )
 		{
-			if ( !selectable.IsInteractable() )
-			{
-				return;
-			}
 			if ( selectable is Button button )
 			{
 				button.onClick.Invoke();

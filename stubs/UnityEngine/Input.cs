@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Input and KeyCode: the keyboard is fed from the queue that the host fills
 // (Engine.QueueKeyDown / QueueKeyUp); each frame applies the queued changes before any script runs.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -106,6 +107,13 @@ namespace UnityEngine
 		public static bool GetKeyUp( KeyCode key )
 		{
 			return keysUp.Contains( key );
+		}
+
+		// The characters of the keys pressed this frame: a character key's own (letters in lower case, as no Shift
+		// is read), '\b' for Backspace and '\n' for Return.
+		public static string inputString
+		{
+			get { return new string( keysDown.Where( k => k == KeyCode.Backspace || k == KeyCode.Return || k >= KeyCode.Space && k < KeyCode.Delete ).Select( k => k == KeyCode.Return ? '\n' : (char)k ).ToArray() ); }
 		}
 	}
 }
