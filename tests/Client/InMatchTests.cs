@@ -74,7 +74,8 @@ namespace Tests.Client
                 Animator emote = view.GetComponent<PlayerVisuals>().emote.GetComponent<Animator>();
                 Assert.Same(view.transform, emote.transform.parent);
 
-                // 5 is the top emote: the server sends it back to every client, and the player's bubble plays it once.
+                // 5 is the top emote: the server sends it back to every client, the player's bubble plays it, and the server's
+                // command doesn't stay queued (as it did while the client's tick threw on it).
                 MenuTests.Tap(KeyCode.Alpha5, () => Triggers(emote).Count > 0);
                 Assert.Equal(new[] { NonVerbalCommunication.Emote.Confused.ToString() }, Triggers(emote));
                 Host.RunFrame();
