@@ -1,14 +1,20 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using GameLogic;
 using GameLogic.ServerCommands;
 using GameLogic.Utility;
+using GameLogic.WebService.Model;
+using Newtonsoft.Json;
 using BradeVik.KillerQueenX;
 using UnityEngine;
 
 /// <summary>
 /// Spectate random: plays a recorded match in the local simulation. The recordings are the files
-/// SpectateRecorder writes, looked for in recordingsDirectory; one is picked at random. When a
-/// recording ends, the next one starts.
+/// SpectateRecorder writes, looked for in recordingsDirectory, where a random one of the recordings
+/// store is fetched first (the web service's SpectateRandom names it); one is picked at random. When
+/// a recording ends, the next one starts.
 /// </summary>
 public static class SpectateManager
 {
@@ -34,6 +40,26 @@ public static class SpectateManager
             yield return null;
         }
 
+        SpectateRandom.Request request = new SpectateRandom.Request();
+        request.playerId = gameManager.platformClient.GetAccount().userId;
+        Dictionary<string, string> headers = new Dictionary<string, string>(AWS.defaultHeaders);
+        gameManager.AddAuthHeaders(headers);
+        using (WWW www = new WWW(AWS.CreateUrl(GameSparksCustomInitializer.Instance.environment, "/spectaterandom"), Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request)), headers))
+        {
+            yield return www;
+            SpectateRandom.Response response = www.error == null ? JsonConvert.DeserializeObject<SpectateRandom.Response>(www.text) : null;
+            if (response == null)
+            {
+                gameManager.SetClientError(GameManager.ClientError.SpectateUnableToReachServer);
+                gameManager.Quit();
+                yield break;
+            }
+            if (response.s3url != null)
+            {
+                yield return FetchRecording(response.s3url);
+            }
+        }
+
         string[] recordings = Directory.Exists(recordingsDirectory) ? Directory.GetFiles(recordingsDirectory, "*" + SpectateRecorder.PathWithExtension("")) : new string[0];
         if (recordings.Length == 0)
         {
@@ -46,6 +72,20 @@ public static class SpectateManager
         command.type = SpectateCommand.Type.StartPlayback;
         command.recordingPath = recordings[Random.Range(0, recordings.Length)];
         gameManager.networkManager.SendCommand(command.Pack(), SendCommandFlags.Reliable);
+    }
+
+    // Into recordingsDirectory, under its name in the store; one that can't be had is left out.
+    private static IEnumerator FetchRecording(string url)
+    {
+        using (WWW www = new WWW(url))
+        {
+            yield return www;
+            if (www.error == null)
+            {
+                Directory.CreateDirectory(recordingsDirectory);
+                File.WriteAllBytes(Path.Combine(recordingsDirectory, Path.GetFileName(new System.Uri(url).AbsolutePath)), www.bytes);
+            }
+        }
     }
 
     /// <summary>
