@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Threading;
 using BradeVik.KillerQueenX;
 using GameLogic;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -48,6 +49,17 @@ public static class Host
 		(".blueControllers.4", null), (".goldControllers.4", null), (".arrowsContainer/RightArrow", typeof(Image)), (".arrowsContainer/LeftArrow", typeof(Image)),
 	};
 
+	// The three choices of a role select layout, under the container at the path, as RoleSelectionControl finds them.
+	private static IEnumerable<(string, Type)> RoleChoices(string container)
+	{
+		return new[] { "Worker", "Either", "Queen" }.Select(role => container + "/" + role).SelectMany(role => new (string, Type)[]
+		{
+			(role, typeof(Role)), (role, typeof(Animator)), (role, typeof(Button)), (role + "/Selected/Icon/Highlight", typeof(Image)),
+			(role + "/Selected/NameControllerContainer/Controller", typeof(ControllerUI)), (role + "/Selected/NameControllerContainer/Controller.*", null),
+			(role + "/Selected/NameControllerContainer/Name", null), (role + "/Unselected", null), (role + "/Spotlight", null),
+		}).Append((container, typeof(CanvasGroup)));
+	}
+
 	// The objects the code looks up in each scene, by name or as a singleton, with the scripts it names there.
 	private static readonly Dictionary<string, (string, Type)[]> scenes = new Dictionary<string, (string, Type)[]>
 	{
@@ -56,6 +68,7 @@ public static class Host
 			("LoadingBar", typeof(LoadingBarScript)),
 			("LoadingBar.sliderBar", null),
 			("LoadingBar.minorText", null),
+			("GameSparksCustomInitializer", typeof(GameSparksCustomInitializer)),
 		} },
 		{ GameManager.SceneNameMainMenu, new (string, Type)[]
 		{
@@ -131,6 +144,17 @@ public static class Host
 			(".confirmButton", typeof(DropShadowText)), (".cancelButton", typeof(DropShadowText)),
 		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
+		// The single layout, and a row for each of up to four party members.
+		{ "Assets/Prefabs/UI/RoleSelect.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(RoleSelectUI)) }.Concat(RoleChoices(".roles"))
+			.Concat(Enumerable.Range(0, 4).Select(i => ".partyRows/" + i).SelectMany(row => RoleChoices(row + "/Roles").Concat(new (string, Type)[]
+			{
+				(row, typeof(Animator)), (row + "/Spotlight", typeof(Image)), (row + "/Name/Shadow", typeof(TextMeshProUGUI)), (row + "/Name/Shadow/Top", typeof(TextMeshProUGUI)),
+			}))).ToArray() },
+		// UIManager's ranked reconnect alert, with its two buttons.
+		{ "reconnectAlertPrefab", new (string, Type)[]
+		{
+			("", typeof(ReconnectAlert)), (".alertUI.*", null), (".alertUI.buttonContainer/Reconnect", typeof(Button)), (".alertUI.buttonContainer/Dismiss", typeof(Button)),
+		} },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 		// UIManager's alert, with the button it adds.
 		{ "alertPrefab", new (string, Type)[] { ("", typeof(AlertUI)), (".*", null), (".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)) } },

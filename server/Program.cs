@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using GameLift;
 using GameLogic;
 using GameLogic.Base;
 using GameLogic.Interfaces;
@@ -14,7 +15,9 @@ namespace GameServerHost
 	/// GameManager.StartLocalServer configures it, on DotNetGamePlatform over the data copied beside
 	/// the program. It listens on the address and port of its command line and runs until Ctrl+C or
 	/// until its standard input closes, either of which queues the server's Shutdown event. Its error,
-	/// recording and stats services are stand-ins that do nothing.
+	/// recording and stats services are stand-ins that do nothing. Given the backend's address
+	/// (--backend address:port), it plays matchmade games: GameLift's stand-in places them on it, and
+	/// its web service is the backend's; it then ends with its game.
 	/// </summary>
 	public static class Program
 	{
@@ -46,7 +49,7 @@ namespace GameServerHost
 		/// As the client does at boot, the game configuration is read and the match log set first:
 		/// the GameServer's serializers build game states, which read the configuration.
 		/// </summary>
-		public static GameServer Create(string ipAddress, ushort port, ILogger logger, out GameServer.StartupConfig config)
+		public static GameServer Create(string ipAddress, ushort port, ILogger logger, out GameServer.StartupConfig config, string backend = null)
 		{
 			var platform = new DotNetGamePlatform();
 			Game.LoadGameConfiguration(platform);
@@ -63,6 +66,12 @@ namespace GameServerHost
 			config.startPort = port;
 			config.endPort = port;
 			config.matchType = MatchType.Online;
+			if (backend != null)
+			{
+				platform.gameServer.webserviceUrl = "http://" + backend;
+				config.gameLiftManager = new GameLiftManager(platform.gameServer.webserviceUrl, logger);
+				config.timeoutPunishmentManager = new TimeoutPunishmentManager();
+			}
 			return platform.gameServer;
 		}
 
@@ -77,13 +86,13 @@ namespace GameServerHost
 
 		public static int Main(string[] args)
 		{
-			if (args.Length != 2)
+			if (args.Length != 2 && (args.Length != 4 || args[2] != "--backend"))
 			{
-				Console.Error.WriteLine("usage: Server <address> <port>");
+				Console.Error.WriteLine("usage: Server <address> <port> [--backend <address>:<port>]");
 				return 2;
 			}
 			GameServer.StartupConfig config;
-			var gameServer = Create(args[0], ushort.Parse(args[1]), new ConsoleLogger(), out config);
+			var gameServer = Create(args[0], ushort.Parse(args[1]), new ConsoleLogger(), out config, args.Length == 4 ? args[3] : null);
 			NetLib.Context.Initialize(config.logger);
 
 			Console.CancelKeyPress += (sender, e) => {
@@ -98,6 +107,7 @@ namespace GameServerHost
 			stdin.Start();
 
 			gameServer.Start(config, ServerConfig());
+			(config.gameLiftManager as GameLiftManager)?.Terminate();
 			return 0;
 		}
 	}

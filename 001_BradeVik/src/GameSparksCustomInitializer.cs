@@ -14,5 +14,7 @@ public class GameSparksCustomInitializer : MonoBehaviour
     void Awake()
     {
         Instance = this;
+        // The web service is where the ServerSettings resource points it, on this machine.
+        AWS.serviceUrl = Resources.Load<ServerSettings>("ServerSettings").webServiceUrl;
     }
 }

@@ -6,6 +6,12 @@ namespace GameLogic
 {
     public class AWS
     {
+        /// <summary>
+        /// The web service's address when a setting names one (the client's ServerSettings resource):
+        /// it stands in for every environment's host.
+        /// </summary>
+        public static string serviceUrl;
+
         public static string CreateUrl(Env env, string path)
         {
             string url = null;
@@ -27,6 +33,10 @@ namespace GameLogic
                 case Env.Prod:
                     url = "https://api-prod.example/prod-1-57/";
                 break;
+            }
+
+            if (serviceUrl != null) {
+                url = serviceUrl;
             }
 
             // An Env value without a case leaves url null, and concatenating null yields just

@@ -106,6 +106,38 @@ namespace Backend
 		}
 
 		/// <summary>
+		/// The player whose session the token is, when that player is the one named.
+		/// </summary>
+		public Player SignedIn(string authToken, string playerId)
+		{
+			lock (gate)
+			{
+				Session session;
+				return authToken != null && sessions.TryGetValue(authToken, out session) && session.player.profile.playerId == playerId ? session.player : null;
+			}
+		}
+
+		public Profile GetProfile(string playerId)
+		{
+			lock (gate)
+			{
+				Player player;
+				return players.TryGetValue(playerId, out player) ? player.profile : null;
+			}
+		}
+
+		/// <summary>
+		/// A ScriptMessage with the code and data, pushed to every session of the player.
+		/// </summary>
+		public void PushScriptMessage(Player player, string extCode, JObject data)
+		{
+			lock (gate)
+			{
+				Push(player, Message("ScriptMessage", new JObject { { "extCode", extCode }, { "data", data } }));
+			}
+		}
+
+		/// <summary>
 		/// The messages pushed to the session since its last call; when there are none yet, the call waits for one, up
 		/// to PollMilliseconds.
 		/// </summary>

@@ -1,7 +1,8 @@
 // The backend stand-in: the game's online services, which can't be had here, as one program on this machine. It serves
 // HTTP on the address and port of its command line, with JSON bodies, and keeps what it is told in memory for its run.
-// Today it is the game's backend on GameSparks (GameSparksService): the client's SDK stand-in (stubs/Plugins/GameSparks.cs)
-// posts each request to /gs/<request class> and long-polls /gs/messages for what the backend pushes to its session.
+// It is the game's backend on GameSparks (GameSparksService): the client's SDK stand-in (stubs/Plugins/GameSparks.cs)
+// posts each request to /gs/<request class> and long-polls /gs/messages for what the backend pushes to its session; and
+// the matchmaking web service with GameLift's part towards the game servers (MatchmakingService).
 using System;
 using System.IO;
 using System.Net;
@@ -23,6 +24,12 @@ namespace Backend
 		readonly HttpListener listener = new HttpListener();
 
 		public readonly GameSparksService gameSparks = new GameSparksService();
+		public readonly MatchmakingService matchmaking;
+
+		public BackendServer()
+		{
+			matchmaking = new MatchmakingService(gameSparks);
+		}
 
 		public void Start(string address, int port)
 		{
@@ -61,13 +68,19 @@ namespace Backend
 				string token = context.Request.Headers[AuthTokenHeader];
 				string body = new StreamReader(context.Request.InputStream).ReadToEnd();
 				JObject request = body.Length > 0 ? JObject.Parse(body) : new JObject();
-				JObject answer = null;
+				JToken answer = null;
 				if (path == "/gs/messages")
 					answer = await gameSparks.NextMessages(token);
 				else if (path.StartsWith("/gs/"))
 				{
 					answer = gameSparks.Handle(path.Substring("/gs/".Length), token, request);
 					Console.WriteLine("Backend: " + path + " " + request.Value<string>("eventKey") + (answer["error"] != null ? " " + answer["error"].ToString(Formatting.None) : ""));
+				}
+				else
+				{
+					answer = await matchmaking.Handle(path, name => context.Request.Headers[name], request);
+					if (path != "/gamelift/poll")
+						Console.WriteLine("Backend: " + path + (answer == null ? " refused" : ""));
 				}
 				context.Response.StatusCode = answer != null ? 200 : 404;
 				byte[] bytes = Encoding.UTF8.GetBytes(answer != null ? answer.ToString(Formatting.None) : "{}");

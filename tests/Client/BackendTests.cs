@@ -27,6 +27,7 @@ namespace Tests.Client
             var backend = new BackendServer();
             backend.Start("127.0.0.1", port);
             Resources.Load<GameSparksSettings>("GameSparksSettings").port = port;
+            Resources.Load<ServerSettings>("ServerSettings").webServiceUrl = "http://127.0.0.1:" + port;
             return backend;
         }
 
