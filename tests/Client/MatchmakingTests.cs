@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Backend;
@@ -12,6 +13,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using GameServer = GameLogic.GameServer;
 using Logger = GameLogic.Tests.Logger;
+using Object = UnityEngine.Object;
 
 namespace Tests.Client
 {
@@ -20,65 +22,99 @@ namespace Tests.Client
     /// its tickets on a GameServer started as the server program starts it with --backend (GameLift's stand-in
     /// registering it with the backend), on 127.0.0.1 and free ports.
     /// </summary>
-    public class MatchmakingTests
+    public class MatchmakingTests : IDisposable
     {
+        BackendServer backend = BackendTests.Start();
+        GameServer gameServer;
+        GameServer.StartupConfig config;
+        Thread serverThread;
+        GameManager gameManager;
+        UIMenuManager menu;
+
+        public MatchmakingTests()
+        {
+            ushort port = (ushort)ServerClientTests.FreePort();
+            gameServer = GameServerHost.Program.Create("127.0.0.1", port, new Logger(), out config, "127.0.0.1:" + Resources.Load<GameSparksSettings>("GameSparksSettings").port);
+            serverThread = new Thread(() => gameServer.Start(config, GameServerHost.Program.ServerConfig()));
+            serverThread.Start();
+            Host.Open(new string[0]);
+            menu = MenuTests.BootToMenu();
+            gameManager = GameManager.GMInstance;
+            Game.gameConfiguration.gameParams.playLocalMatch = false;
+        }
+
+        public void Dispose()
+        {
+            Engine.Shutdown();
+            gameServer.QueueEvent(GameServer.ServerEvent.Type.Shutdown);
+            Assert.True(serverThread.Join(10000));
+            ((GameLiftManager)config.gameLiftManager).Terminate();
+            backend.Stop();
+        }
+
         static void Tap(KeyCode key)
         {
             Engine.QueueKeyDown(key);
             Engine.QueueKeyUp(key);
         }
 
-        [Fact]
-        public void AnUnrankedTicketGoesThroughRoleSelectAndFindMatchIntoAMatchOnTheServerWithThePickedRole()
+        // Play, then the button of the Online set, by keys; the party is ready once its region pings answer.
+        void Online(string button)
         {
-            BackendServer backend = BackendTests.Start();
-            ushort port = (ushort)ServerClientTests.FreePort();
-            GameServer.StartupConfig config;
-            GameServer gameServer = GameServerHost.Program.Create("127.0.0.1", port, new Logger(), out config, "127.0.0.1:" + Resources.Load<GameSparksSettings>("GameSparksSettings").port);
-            var serverThread = new Thread(() => gameServer.Start(config, GameServerHost.Program.ServerConfig()));
-            serverThread.Start();
-            Host.Open(new string[0]);
-            try
+            MenuTests.Tap(KeyCode.Return, () => menu.MenuStateString == UIManager.Online && MenuTests.Selected() == "Quick Play" && UIManager.Instance.CanInteract);
+            for (int i = 0; i < 4 && MenuTests.Selected() != button; i++)
             {
-                HostTests.RunToMainMenu();
-                GameManager gameManager = GameManager.GMInstance;
-                Game.gameConfiguration.gameParams.playLocalMatch = false;
-                UIMenuManager menu = UIManager.Instance.navMenu.GetComponent<UIMenuManager>();
-                menu.RouteMenu("Btn_1");
-                QuickMatchTests.Run(30, () => UIManager.Instance.CanInteract);
-                menu.RouteMenu("Btn_1");
-
-                // The party is ready (its region pings answered), and role select opens: Right, then Accept picks queen.
-                QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
-                Tap(KeyCode.RightArrow);
-                QuickMatchTests.Run(2);
-                Tap(KeyCode.Return);
-                QuickMatchTests.Run(60, () => Object.FindObjectOfType<FindMatchUI>() != null);
-
-                // The ticket is placed on the server, whose game reserves the player; the client joins it.
-                QuickMatchTests.Run(600, () => gameManager.currentClient != null);
-                Assert.Equal(MatchType.Unranked, gameServer.matchData.matchType);
-                ReservedPlayer reserved = Assert.Single(gameServer.game.reservedPlayers);
-                Assert.Equal(gameManager.platformClient.GetAccount().playerId, reserved.playerId);
-                Assert.Equal(PreferredRole.Queen, reserved.preferredRole);
-                Assert.True(reserved.partyLeader);
-
-                // The match starts with bots in the free slots, the player as the queen it picked (QuickMatchTests follows
-                // the skin selection on into the level).
-                Game client = gameManager.currentClient.gameLogic;
-                QuickMatchTests.Run(600, () => SceneManager.GetActiveScene().name == GameManager.SceneNameSkinSelect && client.gameState.gameMode == GameState.GameMode.SkinSelection);
-                Assert.Equal(MatchType.Unranked, client.gameState.matchType);
-                Assert.Equal(8, gameServer.game.gameState.NumberOfPlayers());
-                Assert.Equal(Entity.EntityType.Queen, gameServer.game.gameState.GetPlayer(gameManager.currentClient.actorNr, 0).type);
+                string selected = MenuTests.Selected();
+                MenuTests.Tap(KeyCode.DownArrow, () => MenuTests.Selected() != selected);
             }
-            finally
-            {
-                Engine.Shutdown();
-                gameServer.QueueEvent(GameServer.ServerEvent.Type.Shutdown);
-                Assert.True(serverThread.Join(10000));
-                ((GameLiftManager)config.gameLiftManager).Terminate();
-                backend.Stop();
-            }
+            Assert.Equal(button, MenuTests.Selected());
+            Tap(KeyCode.Return);
+        }
+
+        [Fact]
+        public void AnUnrankedTicketGoesThroughRoleSelectAndFindMatchIntoAGameOnTheServerWithThePickedRole()
+        {
+            // Right, then Accept picks the queen.
+            Online("Quick Play");
+            QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
+            Tap(KeyCode.RightArrow);
+            QuickMatchTests.Run(2);
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(60, () => Object.FindObjectOfType<FindMatchUI>() != null);
+
+            // The ticket is placed on the server, whose game reserves the player; the client joins it.
+            QuickMatchTests.Run(600, () => gameManager.currentClient != null);
+            Assert.Equal(MatchType.Unranked, gameServer.matchData.matchType);
+            ReservedPlayer reserved = Assert.Single(gameServer.game.reservedPlayers);
+            Assert.Equal(gameManager.platformClient.GetAccount().playerId, reserved.playerId);
+            Assert.Equal(PreferredRole.Queen, reserved.preferredRole);
+            Assert.True(reserved.partyLeader);
+
+            // The game starts with bots in the free slots, the player as the queen it picked (QuickMatchTests follows
+            // the skin selection on into the level).
+            Game client = gameManager.currentClient.gameLogic;
+            QuickMatchTests.Run(600, () => SceneManager.GetActiveScene().name == GameManager.SceneNameSkinSelect && client.gameState.gameMode == GameState.GameMode.SkinSelection);
+            Assert.Equal(MatchType.Unranked, client.gameState.matchType);
+            Assert.Equal(8, gameServer.game.gameState.NumberOfPlayers());
+            Assert.Equal(Entity.EntityType.Queen, gameServer.game.gameState.GetPlayer(gameManager.currentClient.actorNr, 0).type);
+        }
+
+        [Fact]
+        public void ARankedTicketIsRefusedWhileTheTimeoutTheServerGaveThePlayerRuns()
+        {
+            // The server's punishment for a ranked player who left, as GameServer.ApplyTimeoutPunishment hands it on.
+            string userId = gameManager.platformClient.GetAccount().userId;
+            config.timeoutPunishmentManager.SetTimeout(gameServer, userId);
+            QuickMatchTests.Run(60, () => backend.gameSparks.GetProfile(userId).InRankedTimeout());
+
+            Online("Ranked");
+            QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(120, () => Object.FindObjectOfType<AlertUI>() != null);
+            Assert.Contains("restricted from ranked play", Object.FindObjectOfType<AlertUI>().bodyText.GetText());
+            QuickMatchTests.Run(2);
+            Assert.Null(Object.FindObjectOfType<FindMatchUI>());
+            Assert.Null(Object.FindObjectOfType<RoleSelectUI>());
         }
     }
 }
