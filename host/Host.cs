@@ -156,17 +156,22 @@ public static class Host
 			("", typeof(AlertUI)), (".titleText.*", null), (".bodyText.*", null), (".buttonContainer", null),
 			(".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
 		} },
-		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
+		// With the keyboard, its cancel is a button.
+		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[]
+		{
+			("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null), (".cancelContainer.mouseContainer/Cancel#FirstSelectable", typeof(Button)),
+		} },
 		// The single layout, and a row for each of up to four party members.
 		{ "Assets/Prefabs/UI/RoleSelect.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(RoleSelectUI)) }.Concat(RoleChoices(".roles"))
 			.Concat(Enumerable.Range(0, 4).Select(i => ".partyRows/" + i).SelectMany(row => RoleChoices(row + "/Roles").Concat(new (string, Type)[]
 			{
 				(row, typeof(Animator)), (row + "/Spotlight", typeof(Image)), (row + "/Name/Shadow", typeof(TextMeshProUGUI)), (row + "/Name/Shadow/Top", typeof(TextMeshProUGUI)),
 			}))).ToArray() },
-		// UIManager's ranked reconnect alert, with its two buttons.
+		// UIManager's ranked reconnect alert, an alert with two buttons.
 		{ "reconnectAlertPrefab", new (string, Type)[]
 		{
-			("", typeof(ReconnectAlert)), (".alertUI.*", null), (".alertUI.buttonContainer/Reconnect", typeof(Button)), (".alertUI.buttonContainer/Dismiss", typeof(Button)),
+			("", typeof(ReconnectAlert)), ("", typeof(AlertUI)), (".alertUI=", null), (".*", null), (".titleText.*", null), (".bodyText.*", null),
+			(".buttonContainer/Reconnect", typeof(Button)), (".buttonContainer/Dismiss", typeof(Button)),
 		} },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
@@ -189,6 +194,8 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
+		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { (".cancelContainer.mouseContainer/Cancel", typeof(FindMatchUI), "CancelQuickMatch") } },
+		{ "reconnectAlertPrefab", new[] { (".buttonContainer/Reconnect", typeof(ReconnectAlert), "Reconnect"), (".buttonContainer/Dismiss", typeof(ReconnectAlert), "Dismiss") } },
 	};
 
 	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
@@ -205,7 +212,7 @@ public static class Host
 	private static readonly Dictionary<string, (string, string, string)[]> animationEvents = new Dictionary<string, (string, string, string)[]>
 	{
 		{ "Assets/Prefabs/UI/Main Menu.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Outro", "SetOutroComplete") } },
-		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete") } },
+		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete"), ("", "Active=true", "Focus") } },
 	};
 
 	private static readonly Logger log = new Logger("Host");

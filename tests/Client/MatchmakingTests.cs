@@ -61,13 +61,17 @@ namespace Tests.Client
         // Play, then the button of the Online set, by keys; the party is ready once its region pings answer.
         void Online(string button)
         {
-            MenuTests.Tap(KeyCode.Return, () => menu.MenuStateString == UIManager.Online && MenuTests.Selected() == "Quick Play" && UIManager.Instance.CanInteract);
+            if (menu.MenuStateString != UIManager.Online)
+            {
+                MenuTests.Tap(KeyCode.Return, () => menu.MenuStateString == UIManager.Online && MenuTests.Selected() == "Quick Play" && UIManager.Instance.CanInteract);
+            }
             for (int i = 0; i < 4 && MenuTests.Selected() != button; i++)
             {
                 string selected = MenuTests.Selected();
                 MenuTests.Tap(KeyCode.DownArrow, () => MenuTests.Selected() != selected);
             }
             Assert.Equal(button, MenuTests.Selected());
+            MenuTests.RunUntil(() => UIManager.Instance.CanInteract);
             Tap(KeyCode.Return);
         }
 
@@ -100,8 +104,18 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void ARankedTicketIsRefusedWhileTheTimeoutTheServerGaveThePlayerRuns()
+        public void ARankedTicketSearchesUntilCancelledAndIsRefusedWhileTheTimeoutTheServerGaveThePlayerRuns()
         {
+            // Alone, the ranked ticket searches (a ranked game needs two full teams) until Return on the Cancel button.
+            MatchmakerClient matchmaker = UIManager.Instance.matchFinder.matchmakerClient;
+            Online("Ranked");
+            QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(300, () => matchmaker.state == MatchmakerClient.State.Searching && MenuTests.Selected() == "Cancel");
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(120, () => matchmaker.lastError == MatchmakerClient.Error.Cancelled && UIManager.Instance.OnMainMenu);
+            Assert.Null(gameServer.matchData);
+
             // The server's punishment for a ranked player who left, as GameServer.ApplyTimeoutPunishment hands it on.
             string userId = gameManager.platformClient.GetAccount().userId;
             config.timeoutPunishmentManager.SetTimeout(gameServer, userId);
