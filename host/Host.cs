@@ -31,8 +31,9 @@ public static class Host
 	// its "." steps are serialized fields of the components there ("*": every serialized reference), each set when
 	// empty to a blank of the field's type (a child named after the field, a blank prefab for a field named *Prefab
 	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the object's
-	// own component of its type instead; a number after a list is its element (an array grows to hold it, the
-	// element left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches.
+	// own component of its type instead; a number after a list is its element (an array grows to hold it, an element
+	// that isn't a component left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches,
+	// one ending in "!" leaves it inactive.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("Canvas/Container/Content", null),
@@ -118,6 +119,15 @@ public static class Host
 			("NextGameInCountdownText", typeof(DropShadowText)),
 		}).ToArray() },
 		{ GameManager.SceneNameRoleSelect, matchScene },
+		// The lobby's seats (four a team, eight unassigned) are its buttons; its friends list opens on demand.
+		{ GameManager.SceneNameCustomMatch, matchScene.Concat(new (string, Type)[]
+		{
+			("EventSystem", typeof(EventSystem)), ("EventSystem", typeof(RewiredStandaloneInputModule)), ("CustomMatch", typeof(CustomMatchUI)), ("CustomMatch._friendsList!", null),
+			("CustomMatch.*", null), ("CustomMatch.cancelContainer.*", null), ("CustomMatch.optionsInputContainer.*", null), ("CustomMatch.skinSelectUI.*", null),
+			("CustomMatch.startButton", typeof(Button)), ("CustomMatch._options.botButton", typeof(DropShadowText)), ("CustomMatch._options.playerButton", typeof(DropShadowText)),
+			("CustomMatch._mapSelect.mapToggles.0", null),
+		}).Concat(new[] { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) }.SelectMany(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i))
+			.SelectMany(slot => new (string, Type)[] { (slot, typeof(ButtonUI)), (slot + ".button=", null), (slot + ".*", null) })).ToArray() },
 		{ GameManager.SceneNameSkinSelect, matchScene.Concat(new (string, Type)[]
 		{
 			("SkinSelection", typeof(SkinSelectUI)),
@@ -196,6 +206,11 @@ public static class Host
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { (".cancelContainer.mouseContainer/Cancel", typeof(FindMatchUI), "CancelQuickMatch") } },
 		{ "reconnectAlertPrefab", new[] { (".buttonContainer/Reconnect", typeof(ReconnectAlert), "Reconnect"), (".buttonContainer/Dismiss", typeof(ReconnectAlert), "Dismiss") } },
+		{ GameManager.SceneNameCustomMatch, new[]
+		{
+			("CustomMatch.startButton", typeof(CustomMatchUI), "StartSkinSelectClicked"), ("CustomMatch._options.botButton", typeof(CustomMatchUI), "AddBot"),
+			("CustomMatch._options.playerButton", typeof(CustomMatchUI), "AddPlayer"),
+		} },
 	};
 
 	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
@@ -204,6 +219,11 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new[] { (".confirmButton", ".cancelButton") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", "Decline") } },
+		// The lobby's rows: a blue seat, an unassigned one, a gold one; the start button right of the gold queen's seat.
+		{ GameManager.SceneNameCustomMatch, Enumerable.Range(0, 4).SelectMany(i => new[]
+		{
+			("CustomMatch.blueSlots." + i, "CustomMatch.unselectedSlots." + i), ("CustomMatch.unselectedSlots." + i, "CustomMatch.goldSlots." + i),
+		}).Append(("CustomMatch.goldSlots.0", "CustomMatch.startButton")).ToArray() },
 	};
 
 	// The events that the prefabs' and scenes' animation clips send, by prefab path or scene name: the Animator's part
@@ -348,6 +368,8 @@ public static class Host
 	// object it reaches.
 	private static GameObject AddPart(GameObject root, string path, Type script)
 	{
+		bool inactive = path.EndsWith("!");
+		path = path.TrimEnd('!');
 		string tag = path.Contains('#') ? path.Substring(path.IndexOf('#') + 1) : null;
 		path = tag != null ? path.Remove(path.IndexOf('#')) : path;
 		GameObject go = root;
@@ -374,14 +396,19 @@ public static class Host
 				{
 					if (owner is Array && ((Array)owner).Length <= index)
 					{
-						ownerField.SetValue(ownerScript, owner = Array.CreateInstance(owner.GetType().GetElementType(), index + 1));
+						Array grown = Array.CreateInstance(owner.GetType().GetElementType(), index + 1);
+						((Array)owner).CopyTo(grown, 0);
+						ownerField.SetValue(ownerScript, owner = grown);
 					}
 					IList list = (IList)owner;
+					Type elementType = owner is Array ? owner.GetType().GetElementType() : list.GetType().GetGenericArguments()[0];
 					while (list.Count <= index)
 					{
-						GameObject element = new GameObject(names[i - 1] + list.Count);
-						element.transform.SetParent(go.transform, false);
-						list.Add(element.AddComponent(list.GetType().GetGenericArguments()[0]));
+						list.Add(NewElement(go, names[i - 1] + list.Count, elementType));
+					}
+					if (list[index] == null && typeof(Component).IsAssignableFrom(elementType))
+					{
+						list[index] = NewElement(go, names[i - 1] + index, elementType);
 					}
 					owner = list[index];
 				}
@@ -412,7 +439,18 @@ public static class Host
 		{
 			go.tag = tag;
 		}
+		if (inactive)
+		{
+			go.SetActive(false);
+		}
 		return go;
+	}
+
+	private static Component NewElement(GameObject go, string name, Type type)
+	{
+		GameObject element = new GameObject(name);
+		element.transform.SetParent(go.transform, false);
+		return element.AddComponent(type);
 	}
 
 	private static bool IsSerializedReference(FieldInfo field)

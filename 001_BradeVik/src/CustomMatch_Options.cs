@@ -3,7 +3,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The options panel of the selected lobby seat: add or remove a bot, invite or remove a player.
-/// A seat offers only what fits its occupant; the buttons call CustomMatchUI.AddBot and AddPlayer.
+/// A seat offers only what fits its occupant, and the first it offers is selected; the buttons call
+/// CustomMatchUI.AddBot and AddPlayer.
 /// </summary>
 public class CustomMatch_Options : MonoBehaviour
 {
@@ -19,5 +20,6 @@ public class CustomMatch_Options : MonoBehaviour
         playerButton.GetComponentInChildren<DropShadowText>().SetText(occupant == CustomMatchUI_Slot.OccupantTypes.Player ? "Remove Player" : "Invite Player");
         botButton.interactable = occupant == CustomMatchUI_Slot.OccupantTypes.Empty || occupant == CustomMatchUI_Slot.OccupantTypes.Bot;
         playerButton.interactable = occupant == CustomMatchUI_Slot.OccupantTypes.Empty || occupant == CustomMatchUI_Slot.OccupantTypes.Player;
+        (botButton.interactable ? botButton : playerButton).Select();
     }
 }

@@ -9,6 +9,7 @@ using GameLogic.WebService.Model;
 using GameSparks.Core;
 using Tests.NetLib;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 using GameServer = GameLogic.GameServer;
@@ -50,6 +51,11 @@ namespace Tests.Client
             Assert.True(serverThread.Join(10000));
             ((GameLiftManager)config.gameLiftManager).Terminate();
             backend.Stop();
+        }
+
+        static string SelectedObject()
+        {
+            return EventSystem.current.currentSelectedGameObject?.name;
         }
 
         static void Tap(KeyCode key)
@@ -101,6 +107,45 @@ namespace Tests.Client
             Assert.Equal(MatchType.Unranked, client.gameState.matchType);
             Assert.Equal(8, gameServer.game.gameState.NumberOfPlayers());
             Assert.Equal(Entity.EntityType.Queen, gameServer.game.gameState.GetPlayer(gameManager.currentClient.actorNr, 0).type);
+        }
+
+        [Fact]
+        public void ACustomMatchOpensTheLobbyWhereABotTakesTheGoldQueensSeatAndTheMatchStarts()
+        {
+            // No role select: the ticket is placed alone on the server, whose game opens the lobby.
+            Online("Custom Match");
+            QuickMatchTests.Run(900, () => SceneManager.GetActiveScene().name == GameManager.SceneNameCustomMatch && !gameManager.loadingScene && Object.FindObjectOfType<CustomMatchUI>().canInteract
+                && gameManager.currentClient.gameLogic.customMatchLobbyState?.players[0].state == CustomMatchLobbyState.Player.State.Placing);
+            Assert.Equal(MatchType.Custom, gameServer.matchData.matchType);
+            CustomMatchLobbyState lobby = gameServer.game.customMatchLobbyState;
+            CustomMatchLobbyState.Player leader = lobby.players[0];
+
+            // Left takes the blue queen's seat, Return readies; the leader then picks the gold queen's seat (Right, Right)
+            // and its options' Add Bot (J, Return). The lobby's first half second takes no keys.
+            QuickMatchTests.Run(30);
+            Tap(KeyCode.LeftArrow);
+            QuickMatchTests.Run(60, () => leader.team == Team.Color.Blue);
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(60, () => leader.IsReady && SelectedObject() == "blueSlots0");
+            Tap(KeyCode.RightArrow);
+            QuickMatchTests.Run(2);
+            Tap(KeyCode.RightArrow);
+            QuickMatchTests.Run(2);
+            Tap(KeyCode.J);
+            QuickMatchTests.Run(60, () => MenuTests.Selected() == "Add Bot");
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(120, () => lobby.GetPlayer(Team.Color.Red, 0)?.IsBot == true && SelectedObject() == "goldSlots0");
+            Assert.True(lobby.GetPlayer(Team.Color.Red, 0).IsReady);
+
+            // Right to Start, Return: the bot plays the gold queen.
+            Tap(KeyCode.RightArrow);
+            QuickMatchTests.Run(2);
+            Tap(KeyCode.Return);
+            Game client = gameManager.currentClient.gameLogic;
+            QuickMatchTests.Run(600, () => client.gameState.gameMode == GameState.GameMode.SkinSelection);
+            Assert.Equal(2, gameServer.game.gameState.NumberOfPlayers());
+            Assert.True(gameServer.game.gameState.EachTeamHasOneQueen());
+            Assert.Contains(gameServer.game.gameState.players.Take(2), p => p.aiControlled && p.team == Team.Color.Red);
         }
 
         [Fact]
