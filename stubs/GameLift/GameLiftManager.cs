@@ -97,7 +97,8 @@ namespace GameLift
 		}
 
 		/// <summary>
-		/// The handshake's players join with their reserved slots once their player sessions are accepted.
+		/// The handshake's players join with their reserved slots once their player sessions are accepted; a slot
+		/// that is taken no longer waits for its player (GameServer frees the slots whose time runs out).
 		/// </summary>
 		public void ProcessHandshake(GameServer gameServer, GameServer.Actor actor, ConnectionHandshake handshake)
 		{
@@ -105,6 +106,7 @@ namespace GameLift
 			if (Post("/gamelift/acceptplayersessions", new JObject { { "gameSessionId", gameSessionId }, { "playerSessions", playerSessions } }) != null)
 			{
 				var reservedPlayers = handshake.players.Select(p => gameServer.GetReservedPlayer(p.playerId.stringValue)).Where(p => p != null).ToList();
+				reservedPlayers.ForEach(p => p.connectionTimeoutTime = 0);
 				gameServer.QueueEvent(GameServer.ServerEvent.Type.ActorJoined, new GameServer.ActorJoinedServerEvent(actor, reservedPlayers));
 			}
 			else

@@ -42,6 +42,9 @@ namespace Tests.Client
             menu = MenuTests.BootToMenu();
             gameManager = GameManager.GMInstance;
             Game.gameConfiguration.gameParams.playLocalMatch = false;
+            // The party's team is made on the backend, whose answer resets the party, before the menu is pressed.
+            QuickMatchTests.Run(120, () => backend.gameSparks.teams.ContainsKey(gameManager.platformClient.GetAccount().userId + "-group"));
+            QuickMatchTests.Run(10);
         }
 
         public void Dispose()
@@ -107,6 +110,8 @@ namespace Tests.Client
             Assert.Equal(MatchType.Unranked, client.gameState.matchType);
             Assert.Equal(8, gameServer.game.gameState.NumberOfPlayers());
             Assert.Equal(Entity.EntityType.Queen, gameServer.game.gameState.GetPlayer(gameManager.currentClient.actorNr, 0).type);
+            // Taken, the slot no longer waits for its player.
+            Assert.Equal(0f, reserved.connectionTimeoutTime);
         }
 
         [Fact]
