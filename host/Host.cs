@@ -30,10 +30,10 @@ public static class Host
 	// A part is a path and the script it gets (or null). The path's "/" steps are children, made when missing;
 	// its "." steps are serialized fields of the components there ("*": every serialized reference), each set when
 	// empty to a blank of the field's type (a child named after the field, a blank prefab for a field named *Prefab
-	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the object's
-	// own component of its type instead; a number after a list is its element (an array grows to hold it, an element
-	// that isn't a component left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches,
-	// one ending in "!" leaves it inactive.
+	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the nearest
+	// component of its type at or above the object instead (its own, or one made there); a number after a list is its
+	// element (an array grows to hold it, an element that isn't a component left null). A list left blank is empty. A
+	// path ending in "#Tag" tags the object it reaches, one ending in "!" leaves it inactive.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("Canvas/Container/Content", null),
@@ -140,7 +140,7 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new (string, Type)[] { ("", typeof(UIMenuManager)), ("", typeof(CanvasGroup)), (".animator=", null), (".*", null) }
 			.Concat(Enumerable.Range(1, 5).SelectMany(i => new (string, Type)[] { ("Buttons/Btn_" + i, typeof(Button)), ("Buttons/Btn_" + i, typeof(DropShadowText)), ("Buttons/Btn_" + i + ".*", null) }))
-			.Append(("Buttons/Btn_1#FirstSelectable", null)).ToArray() },
+			.Append(("Buttons/Btn_1#FirstSelectable", null)).Append((".rankedTimeoutNotice.uiMenuManager=", null)).Append((".rankedTimeoutNotice.*", null)).ToArray() },
 		{ "Assets/Tiled2Unity/Prefabs/TestScene.prefab", new (string, Type)[] { ("ThreeWaysToWinHive", null) } },
 		{ "Assets/Prefabs/UI/PostMatchPoints.prefab", new (string, Type)[]
 		{
@@ -469,7 +469,12 @@ public static class Host
 		}
 		else if ((value == null || value.Equals(null)) && own)
 		{
-			value = go.GetComponent(field.FieldType) ?? go.AddComponent(field.FieldType);
+			Component nearest = null;
+			for (Transform t = go.transform; nearest == null && t != null; t = t.parent)
+			{
+				nearest = t.gameObject.GetComponent(field.FieldType);
+			}
+			value = nearest ?? go.AddComponent(field.FieldType);
 			field.SetValue(script, value);
 		}
 		else if (value == null && typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(GameObject) && !typeof(Component).IsAssignableFrom(field.FieldType))
