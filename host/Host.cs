@@ -30,8 +30,8 @@ public static class Host
 	// its "." steps are serialized fields of the components there ("*": every serialized reference), each set when
 	// empty to a blank of the field's type (a child named after the field, a blank prefab for a field named *Prefab
 	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the object's
-	// own component of its type instead; a number after a list is its element (an array grows to hold it, the
-	// element left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches.
+	// own component of its type instead; a number after a list is its element (an array grows to hold it; an empty
+	// element is a blank of a component's type, an asset's left null). A list left blank is empty. A path ending in "#Tag" tags the object it reaches.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("Canvas/Container/Content", null),
@@ -110,6 +110,16 @@ public static class Host
 			("SkinSelection", typeof(SkinSelectUI)),
 			("SkinSelection.*", null),
 		}).ToArray() },
+		// One button per tutorial level (the configuration has one), each with the Animator that plays its completion; the
+		// selection is a screen (UIView) whose start selects its first button.
+		{ GameManager.SceneNameTutorial, new (string, Type)[]
+		{
+			("EventSystem", typeof(EventSystem)),
+			("EventSystem", typeof(RewiredStandaloneInputModule)),
+			("TutorialSelection", typeof(TutorialSelection)),
+			("TutorialSelection", typeof(UIView)),
+			("TutorialSelection.levelButtons.0#FirstSelectable", typeof(Animator)),
+		} },
 	};
 
 	// The parts of blank prefabs, by the path they are loaded by, that the code reaches into at once.
@@ -118,7 +128,9 @@ public static class Host
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new (string, Type)[] { ("", typeof(UIMenuManager)), ("", typeof(CanvasGroup)), (".animator=", null), (".*", null) }
 			.Concat(Enumerable.Range(1, 5).SelectMany(i => new (string, Type)[] { ("Buttons/Btn_" + i, typeof(Button)), ("Buttons/Btn_" + i, typeof(DropShadowText)), ("Buttons/Btn_" + i + ".*", null) }))
 			.Append(("Buttons/Btn_1#FirstSelectable", null)).ToArray() },
-		{ "Assets/Tiled2Unity/Prefabs/TestScene.prefab", new (string, Type)[] { ("ThreeWaysToWinHive", null) } },
+		{ "Assets/Tiled2Unity/Prefabs/TestScene.prefab", new (string, Type)[] { ("ThreeWaysToWinHive", null), ("Controller", null) } },
+		// The controller diagram of a tutorial level, with one child per role.
+		{ "Assets/Prefabs/Tutorial/Controller.prefab", new (string, Type)[] { ("", typeof(TutorialControllerPlacement)), ("Runner", null), ("Warrior", null), ("Queen", null) } },
 		{ "Assets/Prefabs/UI/PostMatchPoints.prefab", new (string, Type)[]
 		{
 			("", typeof(MatchScoreUI)), ("", typeof(Animator)), (".*", null), (".baseSnapshot", typeof(Animator)), (".baseSnapshot.*", null),
@@ -346,11 +358,14 @@ public static class Host
 						ownerField.SetValue(ownerScript, owner = Array.CreateInstance(owner.GetType().GetElementType(), index + 1));
 					}
 					IList list = (IList)owner;
+					Type elementType = owner is Array ? owner.GetType().GetElementType() : list.GetType().GetGenericArguments()[0];
 					while (list.Count <= index)
 					{
-						GameObject element = new GameObject(names[i - 1] + list.Count);
-						element.transform.SetParent(go.transform, false);
-						list.Add(element.AddComponent(list.GetType().GetGenericArguments()[0]));
+						list.Add(AddElement(go, names[i - 1] + list.Count, elementType));
+					}
+					if (list[index] == null && typeof(Component).IsAssignableFrom(elementType))
+					{
+						list[index] = AddElement(go, names[i - 1] + index, elementType);
 					}
 					owner = list[index];
 				}
@@ -382,6 +397,14 @@ public static class Host
 			go.tag = tag;
 		}
 		return go;
+	}
+
+	// A blank element of a list of components: a child of the list's object, with the component.
+	private static Component AddElement(GameObject go, string name, Type elementType)
+	{
+		GameObject element = new GameObject(name);
+		element.transform.SetParent(go.transform, false);
+		return element.AddComponent(elementType);
 	}
 
 	private static bool IsSerializedReference(FieldInfo field)
