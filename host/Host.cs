@@ -43,7 +43,24 @@ public static class Host
 		("MatchManager.warriorPrefab", null),
 		("MatchManager.queenPrefab", null),
 		("MatchManager.rankedWarningForReconnectAlertPrefab.bodyText.*", null),
+		// The pause menu's and the post match's buttons answer keys; the exit from the pause menu stops the level's sounds.
+		("EventSystem", typeof(EventSystem)),
+		("EventSystem", typeof(RewiredStandaloneInputModule)),
+		("SoundManager", typeof(AudioSource)),
+		("SoundManager", typeof(SoundManager)),
+		("SoundManager.outputAudioMixerGroup", null),
+		// The players' views, with the bubble that plays their alerts and emotes; the list that Tab shows.
+		("MatchManager.runnerPrefab", typeof(PlayerVisuals)),
+		("MatchManager.runnerPrefab.emote.animator=", null),
+		("MatchManager.warriorPrefab", typeof(PlayerVisuals)),
+		("MatchManager.warriorPrefab.emote.animator=", null),
+		("MatchManager.queenPrefab", typeof(PlayerVisuals)),
+		("MatchManager.queenPrefab.emote.animator=", null),
+		("MatchManager.inMatchPingScreen.pingText", null),
 	};
+
+	// The marker of a snail, gate or base view that flashes on an alert.
+	private static readonly (string, Type)[] alertMarker = { ("Alert", typeof(Alert)), ("Alert.animator=", null) };
 
 	// A character slot of the skin selection, which the scene's SkinSelectUI holds as a prefab; its animator controllers
 	// are indexed by skin (the last is 4).
@@ -165,6 +182,17 @@ public static class Host
 		{
 			("", typeof(PartyInvitationPrompt)), ("", typeof(UIView)), (".*", null), ("Accept#FirstSelectable", typeof(Button)), ("Decline", typeof(Button)),
 		} },
+		{ "Assets/Prefabs/TransformGate.prefab", alertMarker },
+		{ "Assets/Prefabs/Snail.prefab", alertMarker },
+		{ "BaseAlert", alertMarker },
+		// The chat volume's slider sits in its container, the mute toggle in one of its own; the last volume slider is the chat's.
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new (string, Type)[]
+		{
+			("", typeof(PauseMenu)), ("", typeof(CanvasGroup)), (".volumeControl.chatVolumeSlider=chatVolumeContainer/chatVolumeSlider", null), (".volumeControl.*", null),
+			(".chatVolumeContainer=volumeControl/chatVolumeContainer", null), (".lastVolumeSlider=volumeControl/chatVolumeContainer/chatVolumeSlider", null),
+			(".sfxVolumeSlider=volumeControl/sfxVolumeSlider", null), (".muteSelfToggle=muteSelf/muteSelfToggle", null), (".*", null),
+			(".rankedMatchQuitAlert.animator=", null), (".tipKeyboard.*", null),
+		} },
 		// Its regions' buttons follow the container's first child.
 		{ "Assets/Prefabs/UI/RegionSelect.prefab", new (string, Type)[]
 		{
@@ -202,6 +230,12 @@ public static class Host
 			("Voice/connectToVoiceToggle", typeof(VoiceOptions), "ConnectToChatChanged"), ("Voice/pushToTalkToggle", typeof(VoiceOptions), "PushToTalkChanged"),
 			("Voice/inGameOverlayToggle", typeof(VoiceOptions), "InGameOverlayChanged"),
 		} },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[]
+		{
+			(".volumeControl.masterVolumeSlider", typeof(VolumeControl), "AdjustVolumeMaster"), (".volumeControl.musicVolumeSlider", typeof(VolumeControl), "AdjustVolumeMusic"),
+			(".volumeControl.sfxVolumeSlider", typeof(VolumeControl), "AdjustVolumeSFX"), (".volumeControl.chatVolumeSlider", typeof(VolumeControl), "AdjustChatVolume"),
+			(".muteSelfToggle", typeof(PauseMenu), "OnMuteSelfChanged"), (".exitMatchButton", typeof(PauseMenu), "ExitMatchClicked"),
+		} },
 	};
 
 	// The navigation that the prefabs' layouts give selectables side by side, which the input module can't work out
@@ -210,6 +244,8 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new[] { (".confirmButton", ".cancelButton") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", "Decline") } },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".muteSelfToggle", ".exitMatchButton") } },
+		{ GameManager.SceneNamePostMatch, new[] { ("PostMatch.rematchSelectableKeyboard", "PostMatch.shuffleSelectableKeyboard"), ("PostMatch.rematchSelectableController", "PostMatch.shuffleSelectableController") } },
 	};
 
 	// The navigation that the prefabs' layouts give selectables one above another, by prefab path or scene name: columns
@@ -221,6 +257,7 @@ public static class Host
 			new[] { "Settings/resolutionDropdown", "Settings/fullScreenToggle", "Settings/alwaysShowNamesToggle", "Settings/MasterVolume/SliderContainer/Slider", "Settings/MusicVolume/SliderContainer/Slider", "Settings/SFXVolume/SliderContainer/Slider" },
 			new[] { "Voice/connectToVoiceToggle", "Voice/pushToTalkToggle", "Voice/chatVolumeSlider", "Voice/inGameOverlayToggle" },
 		} },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { new[] { ".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider", ".muteSelfToggle" } } },
 	};
 
 	// The events that the prefabs' and scenes' animation clips send, by prefab path or scene name: the Animator's part

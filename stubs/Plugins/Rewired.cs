@@ -461,6 +461,10 @@ namespace Rewired.Integration.UnityUI
 	// isn't, as the main menu does while the developer console is open) nothing moves and nothing is pressed. The
 	// actions are those the client's scenes set: its input data has no UIHorizontal, UIVertical or UISubmit. The
 	// client cancels through its own actions, so the module sends no cancel.
+	// It reads the keys before the game's scripts in a frame (the engine leaves the order of scripts without one
+	// open), so a button pressed by a key answers before the game takes the same key as its input: a post match's
+	// vote reaches the server before the key that pressed it readies the player.
+	[DefaultExecutionOrder( -100 )]
 	public class RewiredStandaloneInputModule : MonoBehaviour
 	{
 		[SerializeField] private bool useAllRewiredGamePlayers;
