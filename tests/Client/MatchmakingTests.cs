@@ -137,7 +137,9 @@ namespace Tests.Client
             Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
             Tap(KeyCode.J);
+            // The options open (the lobby's seats wait meanwhile) with Add Bot selected.
             QuickMatchTests.Run(60, () => MenuTests.Selected() == "Add Bot");
+            QuickMatchTests.Run(30);
             Tap(KeyCode.Return);
             QuickMatchTests.Run(120, () => lobby.GetPlayer(Team.Color.Red, 0)?.IsBot == true && SelectedObject() == "goldSlots0");
             Assert.True(lobby.GetPlayer(Team.Color.Red, 0).IsReady);
