@@ -261,6 +261,7 @@ public static class Host
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { (".cancelContainer.mouseContainer/Cancel", typeof(FindMatchUI), "CancelQuickMatch") } },
+		{ "Assets/Prefabs/UI/RegionSelect.prefab", new[] { (".regionsContainer/Cancel", typeof(RegionSelect), "Cancel") } },
 		{ "reconnectAlertPrefab", new[] { (".buttonContainer/Reconnect", typeof(ReconnectAlert), "Reconnect"), (".buttonContainer/Dismiss", typeof(ReconnectAlert), "Dismiss") } },
 		{ GameManager.SceneNameCustomMatch, new[]
 		{
