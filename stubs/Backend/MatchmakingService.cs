@@ -404,9 +404,7 @@ namespace Backend
 			servers.Remove(server.id);
 			if (server.session != null)
 			{
-				server.session.active = false;
-				server.session.backfill = false;
-				server.session.players.ForEach(p => p.status = Completed);
+				sessions.Remove(server.session.id);
 				tickets.RemoveAll(t => t.session == server.session);
 			}
 			Matchmake();
