@@ -15,6 +15,7 @@ using System.Threading;
 using BradeVik.KillerQueenX;
 using GameLogic;
 using Rewired.Integration.UnityUI;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -33,7 +34,7 @@ public static class Host
 	// own component of its type instead, and one ending in "=a/b" to the component (or the object) at that path below
 	// the object; a number after a list is its element (an array grows to hold it, the elements up to it that are
 	// empty get blanks named after the list, or, with "=a/b", the one at that path). A list left blank is empty. A
-	// path ending in "#Tag" tags the object it reaches.
+	// path ending in "#Tag" tags the object it reaches, one ending in "!" leaves it inactive. A ".." step is the parent.
 	private static readonly (string, Type)[] matchScene =
 	{
 		("Canvas/Container/Content", null),
@@ -70,6 +71,17 @@ public static class Host
 		(".blueControllers.4", null), (".goldControllers.4", null), (".arrowsContainer/RightArrow", typeof(Image)), (".arrowsContainer/LeftArrow", typeof(Image)),
 	};
 
+	// The three choices of a role select layout, under the container at the path, as RoleSelectionControl finds them.
+	private static IEnumerable<(string, Type)> RoleChoices(string container)
+	{
+		return new[] { "Worker", "Either", "Queen" }.Select(role => container + "/" + role).SelectMany(role => new (string, Type)[]
+		{
+			(role, typeof(Role)), (role, typeof(Animator)), (role, typeof(Button)), (role + "/Selected/Icon/Highlight", typeof(Image)),
+			(role + "/Selected/NameControllerContainer/Controller", typeof(ControllerUI)), (role + "/Selected/NameControllerContainer/Controller.*", null),
+			(role + "/Selected/NameControllerContainer/Name", null), (role + "/Unselected", null), (role + "/Spotlight", null),
+		}).Append((container, typeof(CanvasGroup)));
+	}
+
 	// The objects the code looks up in each scene, by name or as a singleton, with the scripts it names there.
 	private static readonly Dictionary<string, (string, Type)[]> scenes = new Dictionary<string, (string, Type)[]>
 	{
@@ -78,6 +90,7 @@ public static class Host
 			("LoadingBar", typeof(LoadingBarScript)),
 			("LoadingBar.sliderBar", null),
 			("LoadingBar.minorText", null),
+			("GameSparksCustomInitializer", typeof(GameSparksCustomInitializer)),
 		} },
 		{ GameManager.SceneNameMainMenu, new (string, Type)[]
 		{
@@ -124,11 +137,30 @@ public static class Host
 			("NextGameInCountdownText", typeof(DropShadowText)),
 		}).ToArray() },
 		{ GameManager.SceneNameRoleSelect, matchScene },
+		// The lobby's seats (four a team, eight unassigned) are its buttons; its friends list opens on demand.
+		{ GameManager.SceneNameCustomMatch, matchScene.Concat(new (string, Type)[]
+		{
+			("EventSystem", typeof(EventSystem)), ("EventSystem", typeof(RewiredStandaloneInputModule)), ("CustomMatch", typeof(CustomMatchUI)), ("CustomMatch._friendsList!", null),
+			("CustomMatch.*", null), ("CustomMatch.cancelContainer.*", null), ("CustomMatch.optionsInputContainer.*", null), ("CustomMatch.skinSelectUI.*", null),
+			("CustomMatch.startButton", typeof(Button)), ("CustomMatch._options.botButton", typeof(DropShadowText)), ("CustomMatch._options.playerButton", typeof(DropShadowText)),
+			("CustomMatch._mapSelect.mapToggles.0", null),
+		}).Concat(new[] { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) }.SelectMany(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i))
+			.SelectMany(slot => new (string, Type)[] { (slot, typeof(ButtonUI)), (slot + ".button=", null), (slot + ".*", null) })).ToArray() },
 		{ GameManager.SceneNameSkinSelect, matchScene.Concat(new (string, Type)[]
 		{
 			("SkinSelection", typeof(SkinSelectUI)),
 			("SkinSelection.*", null),
 		}).ToArray() },
+		// One button per tutorial level (the configuration has one), each with the Animator that plays its completion; the
+		// selection is a screen (UIView) whose start selects its first button.
+		{ GameManager.SceneNameTutorial, new (string, Type)[]
+		{
+			("EventSystem", typeof(EventSystem)),
+			("EventSystem", typeof(RewiredStandaloneInputModule)),
+			("TutorialSelection", typeof(TutorialSelection)),
+			("TutorialSelection", typeof(UIView)),
+			("TutorialSelection.levelButtons.0#FirstSelectable", typeof(Animator)),
+		} },
 	};
 
 	// The parts of blank prefabs, by the path they are loaded by, that the code reaches into at once.
@@ -136,8 +168,10 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new (string, Type)[] { ("", typeof(UIMenuManager)), ("", typeof(CanvasGroup)), (".animator=", null), (".*", null) }
 			.Concat(Enumerable.Range(1, 5).SelectMany(i => new (string, Type)[] { ("Buttons/Btn_" + i, typeof(Button)), ("Buttons/Btn_" + i, typeof(DropShadowText)), ("Buttons/Btn_" + i + ".*", null) }))
-			.Append(("Buttons/Btn_1#FirstSelectable", null)).ToArray() },
-		{ "Assets/Tiled2Unity/Prefabs/TestScene.prefab", new (string, Type)[] { ("ThreeWaysToWinHive", null) } },
+			.Append(("Buttons/Btn_1#FirstSelectable", null)).Append((".rankedTimeoutNotice.uiMenuManager=..", null)).Append((".rankedTimeoutNotice.*", null)).ToArray() },
+		{ "Assets/Tiled2Unity/Prefabs/TestScene.prefab", new (string, Type)[] { ("ThreeWaysToWinHive", null), ("Controller", null) } },
+		// The controller diagram of a tutorial level, with one child per role.
+		{ "Assets/Prefabs/Tutorial/Controller.prefab", new (string, Type)[] { ("", typeof(TutorialControllerPlacement)), ("Runner", null), ("Warrior", null), ("Queen", null) } },
 		{ "Assets/Prefabs/UI/PostMatchPoints.prefab", new (string, Type)[]
 		{
 			("", typeof(MatchScoreUI)), ("", typeof(Animator)), (".*", null), (".baseSnapshot", typeof(Animator)), (".baseSnapshot.*", null),
@@ -162,7 +196,23 @@ public static class Host
 			("", typeof(AlertUI)), (".titleText.*", null), (".bodyText.*", null), (".buttonContainer", null),
 			(".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
 		} },
-		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null) } },
+		// With the keyboard, its cancel is a button.
+		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[]
+		{
+			("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null), (".cancelContainer.mouseContainer/Cancel#FirstSelectable", typeof(Button)),
+		} },
+		// The single layout, and a row for each of up to four party members.
+		{ "Assets/Prefabs/UI/RoleSelect.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(RoleSelectUI)) }.Concat(RoleChoices(".roles"))
+			.Concat(Enumerable.Range(0, 4).Select(i => ".partyRows/" + i).SelectMany(row => RoleChoices(row + "/Roles").Concat(new (string, Type)[]
+			{
+				(row, typeof(Animator)), (row + "/Spotlight", typeof(Image)), (row + "/Name/Shadow", typeof(TextMeshProUGUI)), (row + "/Name/Shadow/Top", typeof(TextMeshProUGUI)),
+			}))).ToArray() },
+		// UIManager's ranked reconnect alert, an alert with two buttons.
+		{ "reconnectAlertPrefab", new (string, Type)[]
+		{
+			("", typeof(ReconnectAlert)), ("", typeof(AlertUI)), (".alertUI=", null), (".*", null), (".titleText.*", null), (".bodyText.*", null),
+			(".buttonContainer/Reconnect", typeof(Button)), (".buttonContainer/Dismiss", typeof(Button)),
+		} },
 		{ "Assets/Prefabs/UI/SpectatePause.prefab", new (string, Type)[] { ("", typeof(Spectate_PauseMenu)) } },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
@@ -211,6 +261,14 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
+		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { (".cancelContainer.mouseContainer/Cancel", typeof(FindMatchUI), "CancelQuickMatch") } },
+		{ "Assets/Prefabs/UI/RegionSelect.prefab", new[] { (".regionsContainer/Cancel", typeof(RegionSelect), "Cancel") } },
+		{ "reconnectAlertPrefab", new[] { (".buttonContainer/Reconnect", typeof(ReconnectAlert), "Reconnect"), (".buttonContainer/Dismiss", typeof(ReconnectAlert), "Dismiss") } },
+		{ GameManager.SceneNameCustomMatch, new[]
+		{
+			("CustomMatch.startButton", typeof(CustomMatchUI), "StartSkinSelectClicked"), ("CustomMatch._options.botButton", typeof(CustomMatchUI), "AddBot"),
+			("CustomMatch._options.playerButton", typeof(CustomMatchUI), "AddPlayer"),
+		} },
 		{ "Assets/Prefabs/UI/Options.prefab", new[]
 		{
 			("Settings/fullScreenToggle", typeof(Options), "SetFullScreen"), ("Settings/alwaysShowNamesToggle", typeof(Options), "ShowPlayerNamesChanged"),
@@ -233,6 +291,11 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/GenericPrompt.prefab", new[] { (".confirmButton", ".cancelButton") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", "Decline") } },
+		// The lobby's rows: a blue seat, an unassigned one, a gold one; the start button right of the gold queen's seat.
+		{ GameManager.SceneNameCustomMatch, Enumerable.Range(0, 4).SelectMany(i => new[]
+		{
+			("CustomMatch.blueSlots." + i, "CustomMatch.unselectedSlots." + i), ("CustomMatch.unselectedSlots." + i, "CustomMatch.goldSlots." + i),
+		}).Append(("CustomMatch.goldSlots.0", "CustomMatch.startButton")).ToArray() },
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".muteSelfToggle", ".exitMatchButton") } },
 		{ GameManager.SceneNamePostMatch, new[] { ("PostMatch.rematchSelectableKeyboard", "PostMatch.shuffleSelectableKeyboard"), ("PostMatch.rematchSelectableController", "PostMatch.shuffleSelectableController") } },
 	};
@@ -255,7 +318,7 @@ public static class Host
 	private static readonly Dictionary<string, (string, string, string)[]> animationEvents = new Dictionary<string, (string, string, string)[]>
 	{
 		{ "Assets/Prefabs/UI/Main Menu.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Outro", "SetOutroComplete") } },
-		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete") } },
+		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete"), ("", "Active=true", "Focus") } },
 		{ "Assets/Prefabs/UI/Options.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Intro", "IntroCancelContainer"), ("", "Outro", "SetOutroComplete"), ("", "Outro", "OutroCancelContainer") } },
 	};
 
@@ -396,6 +459,8 @@ public static class Host
 	// object it reaches.
 	private static GameObject AddPart(GameObject root, string path, Type script)
 	{
+		bool inactive = path.EndsWith("!");
+		path = path.TrimEnd('!');
 		string tag = path.Contains('#') ? path.Substring(path.IndexOf('#') + 1) : null;
 		path = tag != null ? path.Remove(path.IndexOf('#')) : path;
 		string target = path.Contains('=') ? path.Substring(path.IndexOf('=') + 1) : null;
@@ -403,6 +468,11 @@ public static class Host
 		GameObject go = root;
 		foreach (string step in path.Split('/'))
 		{
+			if (step == "..")
+			{
+				go = go.transform.parent.gameObject;
+				continue;
+			}
 			string[] names = step.Split('.');
 			if (names[0] != "")
 			{
@@ -469,6 +539,10 @@ public static class Host
 		if (tag != null)
 		{
 			go.tag = tag;
+		}
+		if (inactive)
+		{
+			go.SetActive(false);
 		}
 		return go;
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using GameLift;
 using GameLogic;
 using GameLogic.Base;
 using GameLogic.Interfaces;
@@ -14,8 +15,11 @@ namespace GameServerHost
 	/// GameManager.StartLocalServer configures it, on DotNetGamePlatform over the data copied beside
 	/// the program. It listens on the address and port of its command line and runs until Ctrl+C or
 	/// until its standard input closes, either of which queues the server's Shutdown event. Its error
-	/// service is a stand-in that does nothing; so are its recording and stats services, unless the
-	/// command line names the backend (--backend address:port), whose services they then use.
+	/// service is a stand-in that does nothing. Given the backend's address (--backend address:port),
+	/// it plays matchmade games: GameLift's stand-in places them on it, its web service is the
+	/// backend's, a match's result goes to its players' profiles there and the match is recorded
+	/// into its store; it then ends with its game. Without it, its recording and stats services do
+	/// nothing too.
 	/// </summary>
 	public static class Program
 	{
@@ -47,7 +51,7 @@ namespace GameServerHost
 		/// As the client does at boot, the game configuration is read and the match log set first:
 		/// the GameServer's serializers build game states, which read the configuration.
 		/// </summary>
-		public static GameServer Create(string ipAddress, ushort port, ILogger logger, out GameServer.StartupConfig config)
+		public static GameServer Create(string ipAddress, ushort port, ILogger logger, out GameServer.StartupConfig config, string backend = null)
 		{
 			var platform = new DotNetGamePlatform();
 			Game.LoadGameConfiguration(platform);
@@ -64,22 +68,19 @@ namespace GameServerHost
 			config.startPort = port;
 			config.endPort = port;
 			config.matchType = MatchType.Online;
+			if (backend != null)
+			{
+				platform.gameServer.webserviceUrl = "http://" + backend;
+				config.gameLiftManager = new GameLiftManager(platform.gameServer.webserviceUrl, logger);
+				config.timeoutPunishmentManager = new TimeoutPunishmentManager();
+				// The backend's GameSparks is the dev environment's, at the backend's address.
+				platform.backendServices = true;
+				platform.gameServer.gamesparksEnv = GameSparksHelper.LoadConfig(platform, "dev", logger);
+				platform.gameServer.gamesparksEnv.address = backend;
+				config.playerStatsUpdater = new PlayerStatsUpdater(logger);
+				config.spectateManager = new ServerSpectateManager(logger, platform.gameServer.webserviceUrl);
+			}
 			return platform.gameServer;
-		}
-
-		/// <summary>
-		/// The backend's services for a matchmade server: the match's result updates its players'
-		/// profiles on the backend's GameSparks (the dev environment, at the backend's address), and
-		/// matches are recorded and uploaded as the backend's web service and recordings store say.
-		/// </summary>
-		public static void UseBackend(GameServer gameServer, GameServer.StartupConfig config, string backend)
-		{
-			var platform = (DotNetGamePlatform)config.platform;
-			platform.backendServices = true;
-			gameServer.gamesparksEnv = GameSparksHelper.LoadConfig(platform, "dev", config.logger);
-			gameServer.gamesparksEnv.address = backend;
-			config.playerStatsUpdater = new PlayerStatsUpdater(config.logger);
-			config.spectateManager = new ServerSpectateManager(config.logger, "http://" + backend);
 		}
 
 		public static NetLib.ServerConfig ServerConfig()
@@ -99,11 +100,7 @@ namespace GameServerHost
 				return 2;
 			}
 			GameServer.StartupConfig config;
-			var gameServer = Create(args[0], ushort.Parse(args[1]), new ConsoleLogger(), out config);
-			if (args.Length == 4)
-			{
-				UseBackend(gameServer, config, args[3]);
-			}
+			var gameServer = Create(args[0], ushort.Parse(args[1]), new ConsoleLogger(), out config, args.Length == 4 ? args[3] : null);
 			NetLib.Context.Initialize(config.logger);
 
 			Console.CancelKeyPress += (sender, e) => {
@@ -118,6 +115,7 @@ namespace GameServerHost
 			stdin.Start();
 
 			gameServer.Start(config, ServerConfig());
+			(config.gameLiftManager as GameLiftManager)?.Terminate();
 			return 0;
 		}
 	}

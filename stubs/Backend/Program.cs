@@ -1,9 +1,10 @@
 // The backend stand-in: the game's online services, which can't be had here, as one program on this machine. It serves
 // HTTP on the address and port of its command line, with JSON bodies, and keeps what it is told in memory for its run.
-// Today it is the game's backend on GameSparks (GameSparksService): the client's SDK stand-in (stubs/Plugins/GameSparks.cs)
+// It is the game's backend on GameSparks (GameSparksService): the client's SDK stand-in (stubs/Plugins/GameSparks.cs)
 // posts each request to /gs/<request class> and long-polls /gs/messages for what the backend pushes to its session, and the
-// game server's REST calls (GameSparksHelper) post to /rs/<credential>/<secret>/<request class>; and the recordings store
-// (RecordingStore), with the web service's /recordmatch and /spectaterandom.
+// game server's REST calls (GameSparksHelper) post to /rs/<credential>/<secret>/<request class>; the matchmaking web
+// service with GameLift's part towards the game servers (MatchmakingService); and the recordings store (RecordingStore),
+// with the web service's /recordmatch and /spectaterandom.
 using System;
 using System.IO;
 using System.Linq;
@@ -12,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GameLogic;
+using GameLogic.WebService.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -28,6 +30,12 @@ namespace Backend
 
 		public readonly GameSparksService gameSparks = new GameSparksService();
 		public readonly RecordingStore recordings = new RecordingStore();
+		public readonly MatchmakingService matchmaking;
+
+		public BackendServer()
+		{
+			matchmaking = new MatchmakingService(gameSparks);
+		}
 
 		public void Start(string address, int port)
 		{
@@ -73,19 +81,26 @@ namespace Backend
 					return;
 				}
 				JObject request = body.Length > 0 ? JObject.Parse(Encoding.UTF8.GetString(body.ToArray())) : new JObject();
-				JObject answer = null;
+				JToken answer = null;
 				if (path == "/gs/messages")
 					answer = await gameSparks.NextMessages(token);
-				else if (path.StartsWith("/gs/"))
-					answer = gameSparks.Handle(path.Substring("/gs/".Length), token, request);
-				else if (path.StartsWith("/rs/"))
-					answer = gameSparks.HandleServer(path.Substring(path.LastIndexOf('/') + 1), request);
-				else if (path == "/recordmatch")
-					answer = recordings.RecordMatch(request);
-				else if (path == "/spectaterandom")
-					answer = recordings.SpectateRandom(context.Request.Url.GetLeftPart(UriPartial.Authority) + "/");
-				if (answer != null && path != "/gs/messages")
+				else if (path.StartsWith("/gs/") || path.StartsWith("/rs/"))
+				{
+					answer = path.StartsWith("/gs/") ? gameSparks.Handle(path.Substring("/gs/".Length), token, request) : gameSparks.HandleServer(path.Substring(path.LastIndexOf('/') + 1), request);
 					Console.WriteLine("Backend: " + path + " " + request.Value<string>("eventKey") + (answer["error"] != null ? " " + answer["error"].ToString(Formatting.None) : ""));
+				}
+				else
+				{
+					if (path == "/recordmatch")
+						answer = recordings.RecordMatch(request);
+					else if (path == "/spectaterandom")
+						// For a signed-in player, as the web service's other paths are.
+						answer = gameSparks.SignedIn(context.Request.Headers[Auth.gameSparksAuthTokenHeader], context.Request.Headers[Auth.gameSparksPlayerIdHeader]) != null ? recordings.SpectateRandom(context.Request.Url.GetLeftPart(UriPartial.Authority) + "/") : null;
+					else
+						answer = await matchmaking.Handle(path, name => context.Request.Headers[name], request);
+					if (path != "/gamelift/poll")
+						Console.WriteLine("Backend: " + path + (answer == null ? " refused" : ""));
+				}
 				Write(context, answer != null ? 200 : 404, "application/json", Encoding.UTF8.GetBytes(answer != null ? answer.ToString(Formatting.None) : "{}"));
 			}
 			catch (Exception e)

@@ -64,7 +64,7 @@ namespace Tests.Server
 		/// <summary>
 		/// One connection to the server: what arrives is kept by channel, as the client reads it.
 		/// </summary>
-		class Remote
+		internal class Remote
 		{
 			public Client client = new Client(Program.ServerConfig(), "0.0.0.0", Constants.PROTOCOL_ID, clock.Elapsed.TotalSeconds);
 			public int actorNr = -1;
@@ -109,7 +109,8 @@ namespace Tests.Server
 				client.SendMessage(channel, stream.ToArray(), (int)stream.Length * 8);
 			}
 
-			public void SendHandshake(string nickname, int playerCount, string version)
+			// With the player sessions the matchmaker gave them, when it did.
+			public void SendHandshake(string nickname, int playerCount, string version, IList<string> playerSessionIds = null)
 			{
 				var handshake = new ConnectionHandshake();
 				handshake.nickname.stringValue = nickname;
@@ -118,16 +119,16 @@ namespace Tests.Server
 				{
 					var player = new ConnectionHandshake.Player();
 					player.playerId.stringValue = nickname + "-" + i;
-					player.playerSessionId.stringValue = "";
+					player.playerSessionId.stringValue = playerSessionIds != null ? playerSessionIds[i] : "";
 					handshake.players.Add(player);
 				}
 				Send(NetChannel.HandshakeChannelReliable, writer => Assert.True(handshake.Serialize(writer)));
 			}
 		}
 
-		static void Pump(Func<bool> done, params Remote[] remotes)
+		internal static void Pump(Func<bool> done, params Remote[] remotes)
 		{
-			for (var start = clock.Elapsed; !done() && clock.Elapsed - start < TimeSpan.FromSeconds(10); Thread.Sleep(2))
+			for (var start = clock.Elapsed; !done() && clock.Elapsed - start < TimeSpan.FromSeconds(30); Thread.Sleep(2))
 			{
 				foreach (var remote in remotes)
 					remote.Service();

@@ -1,98 +1,161 @@
 using System.Collections.Generic;
-using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
-using BackendServer = Backend.BackendServer;
+using BradeVik.KillerQueenX;
+using GameLift;
 using GameLogic;
-using GameLogic.Stats;
+using GameLogic.Base;
+using GameLogic.ServerCommands;
+using GameLogic.Utility;
+using GameLogic.WebService.Model;
 using GameServerHost;
+using NetLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Tests.Client;
 using Tests.NetLib;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
+using BackendServer = Backend.BackendServer;
 using Logger = GameLogic.Tests.Logger;
+using MatchType = GameLogic.MatchType;
+using Object = UnityEngine.Object;
+using Player = GameLogic.WebService.Model.Player;
 using PlayerStats = GameLogic.WebService.Model.UpdatePlayerStats.PlayerStats;
+using Remote = Tests.Server.GameServerTests.Remote;
+using Version = GameLogic.Utility.Version;
 
 namespace Tests.Server
 {
 	/// <summary>
-	/// A GameServer started as the server program starts it given the backend (--backend), on 127.0.0.1 and free ports,
-	/// with the backend stand-in: the stats of a match's end, and its recording.
+	/// A ranked match on a GameServer started as the server program starts it with --backend, on 127.0.0.1 and free ports,
+	/// placed by the backend stand-in's matchmaking between two accounts of four players each (NetLib clients that speak
+	/// to it as the game client does), and the client, booted in the host and signed in on the same backend.
 	/// </summary>
 	public class StatsAndRecordingTests
 	{
-		static void WaitFor(System.Func<bool> done)
+		static readonly HttpClient http = new HttpClient();
+
+		// A web service call as the client makes it, for the signed-in account; null when it is refused.
+		static T WebService<T>(string path, JObject account, object body)
 		{
-			for (var clock = Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 10000; Thread.Sleep(10)) {}
-			Assert.True(done());
+			var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + Resources.Load<GameSparks.Core.GameSparksSettings>("GameSparksSettings").port + path);
+			request.Content = new StringContent(JsonConvert.SerializeObject(body));
+			request.Headers.Add(Auth.gameSparksAuthTokenHeader, account.Value<string>("authToken"));
+			request.Headers.Add(Auth.gameSparksPlayerIdHeader, account.Value<string>("userId"));
+			HttpResponseMessage response = http.Send(request);
+			return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<T>(response.Content.ReadAsStringAsync().Result) : default(T);
 		}
 
-		static string SignIn(string deviceId)
+		static List<Player> Players(JObject account)
 		{
-			return BackendTests.Post("DeviceAuthenticationRequest", null, new JObject { { "deviceId", deviceId }, { "displayName", deviceId } }).Value<string>("userId");
+			return Enumerable.Range(0, 4).Select(i => new Player(account.Value<string>("userId") + "-" + i, null, PreferredRole.Either, i == 0, null)).ToList();
 		}
 
-		static PlayerMatchStats Stats(string playerId, Team.Color team, int kills, int deaths)
+		static Profile Copy(Profile profile)
 		{
-			return new PlayerMatchStats { playerId = playerId, nickname = playerId, team = team, kills = kills, deaths = deaths };
+			return JsonConvert.DeserializeObject<Profile>(JsonConvert.SerializeObject(profile));
+		}
+
+		static void Spectate(System.Func<bool> done)
+		{
+			MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Spectate" && UIManager.Instance.CanInteract);
+			Engine.QueueKeyDown(KeyCode.Return);
+			Engine.QueueKeyUp(KeyCode.Return);
+			QuickMatchTests.Run(1200, done);
 		}
 
 		[Fact]
-		public void ARankedResultGoesThroughTheServersUpdaterToTheBackendsProfilesAsProfileUpdaterComputesItAndAFailedUpdateEndsTheServer()
+		public void ARankedMatchThatATeamLeavesSavesTheRatingsProfileUpdaterComputesAndItsRecordingWhichSpectateFetchesAndPlays()
 		{
 			BackendServer backend = BackendTests.Start();
+			ushort port = (ushort)ServerClientTests.FreePort();
 			GameServer.StartupConfig config;
-			GameServer gameServer = Program.Create("127.0.0.1", (ushort)ServerClientTests.FreePort(), new Logger(), out config);
-			Program.UseBackend(gameServer, config, "127.0.0.1:" + UnityEngine.Resources.Load<GameSparks.Core.GameSparksSettings>("GameSparksSettings").port);
+			GameServer gameServer = Program.Create("127.0.0.1", port, new Logger(), out config, "127.0.0.1:" + Resources.Load<GameSparks.Core.GameSparksSettings>("GameSparksSettings").port);
 			var serverThread = new Thread(() => gameServer.Start(config, Program.ServerConfig()));
 			serverThread.Start();
+			if (Directory.Exists(SpectateManager.recordingsDirectory))
+			{
+				Directory.Delete(SpectateManager.recordingsDirectory, true);
+			}
+			Host.Open(new string[0]);
+			var remotes = new List<Remote>();
 			try
 			{
-				string winner = SignIn("winner");
-				string loser = SignIn("loser");
-				List<Profile> before = new[] { winner, loser }.Select(id => JsonConvert.DeserializeObject<Profile>(JsonConvert.SerializeObject(backend.gameSparks.players[id].profile))).ToList();
+				// With no recording in the store, Spectate tells so and returns to the main menu.
+				MenuTests.BootToMenu();
+				Spectate(() => Object.FindObjectOfType<AlertUI>() != null && SceneManager.GetActiveScene().name == GameManager.SceneNameMainMenu);
+				Assert.Equal("No recordings available at this time.  Please try again later", Object.FindObjectOfType<AlertUI>().bodyText.GetText());
+				MenuTests.Tap(KeyCode.Return, () => Object.FindObjectOfType<AlertUI>() == null && UIManager.Instance.OnMainMenu);
 
-				// A match of three games that Blue won: the winner's account played with two inputs, a bot beside the loser.
-				var tracker = new Tracker();
-				tracker.matchType = MatchType.Ranked;
-				tracker.gameWinners.AddRange(new[] { Team.Color.Blue, Team.Color.Red, Team.Color.Blue });
-				tracker.playerMatchStats.AddRange(new[] { Stats(winner + "-0", Team.Color.Blue, 3, 1), Stats(winner + "-1", Team.Color.Blue, 2, 0), Stats(loser + "-0", Team.Color.Red, 4, 5), Stats("", Team.Color.Red, 1, 1) });
+				// Two accounts queue for a ranked match and are placed on the server, one team each; they join it with the
+				// player sessions of their connections.
+				JObject[] accounts = new[] { "blue", "gold" }.Select(name => BackendTests.Post("DeviceAuthenticationRequest", null, new JObject { { "deviceId", name }, { "displayName", name } })).ToArray();
+				string[] tickets = accounts.Select(account => WebService<GetMatchmakingStatus.Response>("/getmatch", account, new GetMatchmakingStatus.Request { createTicket = true, matchType = MatchType.Ranked, version = new ClientVersion().major, players = Players(account) }).ticketId).ToArray();
+				for (int i = 0; i < accounts.Length; i++)
+				{
+					GetMatchmakingStatus.Response placed = null;
+					MenuTests.RunUntil(() => (placed = WebService<GetMatchmakingStatus.Response>("/getmatch", accounts[i], new GetMatchmakingStatus.Request { ticketId = tickets[i], version = new ClientVersion().major, players = Players(accounts[i]) })) != null, 300);
+					var remote = new Remote(placed.connection.port);
+					remotes.Add(remote);
+					GameServerTests.Pump(() => remote.actorNr >= 0, remote);
+					remote.SendHandshake(accounts[i].Value<string>("userId"), 4, Version.GetVersion(DotNetGamePlatform.Instance), placed.connection.players.Select(p => p.playerSessionId).ToList());
+				}
+				Remote[] all = remotes.ToArray();
+				Assert.Equal(MatchType.Ranked, gameServer.matchData.matchType);
 
-				// As MatchGameMode.TransitionToPostMatch hands the match's end on: the server's game goes to its post match
-				// once the backend has saved the profiles.
-				Assert.True(config.platform.CanUpdatePlayerStats());
-				config.platform.UpdatePlayerStats(tracker);
-				WaitFor(() => gameServer.game.gameState.gameMode == GameState.GameMode.PostMatch);
+				// The backend's web service says to record it; the server records from the level after skin selection.
+				GameServerTests.Pump(() => gameServer.game.gameState.gameMode == GameState.GameMode.NextLevel && gameServer.game.spectateRecorder.isRecording, all);
+				int level = gameServer.game.gameState.levelId;
+				List<Profile> before = accounts.Select(account => Copy(backend.gameSparks.GetProfile(account.Value<string>("userId")))).ToList();
 
+				// The gold team leaves the match: blue wins it, the match's stats go to the backend, then its recording.
+				all[1].Send(NetChannel.StateChannelUnreliable, writer => new ServerCommandSerializer().Serialize(writer, new List<ServerCommand> { new ServerCommand(ServerCommand.Type.LeaveMatch, null) }));
+				GameServerTests.Pump(() => backend.recordings.recordings.Values.Any(r => r.data != null), all);
 				var stats = new List<PlayerStats>
 				{
-					new PlayerStats { externalPlayerId = winner, playerCount = 2, winner = true, kills = 5, deaths = 1 },
-					new PlayerStats { externalPlayerId = loser, playerCount = 1, kills = 4, deaths = 5 },
+					new PlayerStats { externalPlayerId = before[0].playerId, playerCount = 4, winner = true },
+					new PlayerStats { externalPlayerId = before[1].playerId, playerCount = 4, dropped = true },
 				};
 				ProfileUpdater.Update(stats, before, MatchType.Ranked, new Logger());
 				foreach (Profile expected in before)
 				{
-					Profile held = backend.gameSparks.players[expected.playerId].profile;
-					Assert.Equal(JsonConvert.SerializeObject(expected.rankedRankingData), JsonConvert.SerializeObject(held.rankedRankingData));
-					Assert.Equal(JsonConvert.SerializeObject(expected.rankedRecord), JsonConvert.SerializeObject(held.rankedRecord));
-					Assert.Equal(expected.stats.kills, held.stats.kills);
-					Assert.Equal(held.rankedRankingData.rating, gameServer.game.statTracker.profiles.Single(p => p.playerId == held.playerId).rankedRankingData.rating);
+					Profile saved = backend.gameSparks.GetProfile(expected.playerId);
+					Assert.Equal(JsonConvert.SerializeObject(expected.rankedRankingData), JsonConvert.SerializeObject(saved.rankedRankingData));
+					Assert.Equal(JsonConvert.SerializeObject(expected.rankedRecord), JsonConvert.SerializeObject(saved.rankedRecord));
 				}
-				Assert.True(backend.gameSparks.players[winner].profile.rankedRankingData.rating > 1500);
-				Assert.True(backend.gameSparks.players[loser].profile.rankedRankingData.rating < 1500);
-				Assert.Equal(1, backend.gameSparks.players[loser].profile.rankedRecord.loss);
+				Assert.True(before[0].rankedRankingData.rating > 1500 && before[1].rankedRankingData.rating < 1500);
+				Assert.Equal(new[] { 1, 0 }, before.Select(p => p.rankedRecord.win));
+				Assert.Equal(GameState.GameMode.PostMatch, gameServer.game.gameState.gameMode);
+				Dictionary<string, string> metadata = backend.recordings.recordings.Values.Single(r => r.data != null).metadata;
+				Assert.Equal(accounts.SelectMany(Players).Select(p => p.playerId).OrderBy(id => id), Enumerable.Range(0, 8).Select(i => S3Utility.GetS3MetadataValue(metadata, "id", i)).OrderBy(id => id));
 
-				// With the backend gone the update fails, and the server ends the match.
+				// Spectate fetches the recording from the store and plays it back: the recorded level loads, with the spectate
+				// pause menu.
+				Spectate(() => GameManager.GMInstance.isPlayingSpectateRecording && SceneManager.GetActiveScene().name == GameManager.SceneNameTiledScene && !GameManager.GMInstance.loadingScene);
+				Assert.Equal(level, GameManager.GMInstance.currentClient.gameLogic.gameState.levelId);
+				Assert.Single(Directory.GetFiles(SpectateManager.recordingsDirectory));
+
+				// With the backend gone, a match's update fails, and the server ends the match for everyone.
 				backend.Stop();
-				config.platform.UpdatePlayerStats(tracker);
+				config.platform.UpdatePlayerStats(gameServer.game.statTracker);
+				GameServerTests.Pump(() => all[0].errors.Contains((byte)NetChannelError.FailedToUpdateRankedStats), all[0]);
 				Assert.True(serverThread.Join(10000));
 			}
 			finally
 			{
-				backend.Stop();
+				Engine.Shutdown();
 				gameServer.QueueEvent(GameServer.ServerEvent.Type.Shutdown);
 				serverThread.Join(10000);
+				((GameLiftManager)config.gameLiftManager).Terminate();
+				backend.Stop();
+				foreach (Remote remote in remotes)
+				{
+					remote.client.Destroy();
+				}
 			}
 		}
 	}
