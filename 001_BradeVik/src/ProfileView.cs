@@ -5,7 +5,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The "Profile" screen UIManager pushes for a player: name, league and ranked record. While one
-/// of its leaderboard rows is selected, the row is highlighted. UIManager and LeaderboardData name
+/// of its leaderboard rows is selected, the row is highlighted; back returns to the main menu, as
+/// the Options page closes on it. UIManager and LeaderboardData name
 /// it Profile, which elsewhere is the game's own GameLogic.Profile.
 /// </summary>
 public class ProfileView : UIView
@@ -33,6 +34,18 @@ public class ProfileView : UIView
         recordText.SetText(profile.rankedRecord.win + " - " + profile.rankedRecord.loss);
         leagueImage.sprite = LeagueSpriteUtility.GetSmallSpriteForLeague(profile.currentLeague);
         base.UpdateUI();
+    }
+
+    public override void HandleInput()
+    {
+        foreach (InputManager.PlayerMap player in GameManager.GMInstance.inputManager.ActivePlayers())
+        {
+            if (GameManager.GMInstance.inputManager.GetButtonDown(player, RewiredConsts.Action.UIBack))
+            {
+                uiManager.PopToFront();
+                return;
+            }
+        }
     }
 
     public void ToggleLeaderboardsDataSelected(bool selected, Button button)

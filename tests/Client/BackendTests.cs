@@ -91,6 +91,9 @@ namespace Tests.Client
                 QuickMatchTests.Run(120, () => Find<ProfileView>() != null);
                 Assert.Equal(player.profile.playerId, Find<ProfileView>().profile.playerId);
                 Assert.Equal(3, Find<ProfileView>().profile.rankedRecord.win);
+                QuickMatchTests.Run(60, () => UIManager.Instance.CanInteract);
+                Tap(KeyCode.Backspace);
+                QuickMatchTests.Run(60, () => Find<ProfileView>() == null && UIManager.Instance.OnMainMenu);
 
                 // The same player signing in on another machine: this client is told, and goes offline.
                 Post("DeviceAuthenticationRequest", null, new JObject { { "deviceId", player.deviceId } });
