@@ -213,7 +213,11 @@ public static class Host
 			("", typeof(ReconnectAlert)), ("", typeof(AlertUI)), (".alertUI=", null), (".*", null), (".titleText.*", null), (".bodyText.*", null),
 			(".buttonContainer/Reconnect", typeof(Button)), (".buttonContainer/Dismiss", typeof(Button)),
 		} },
-		{ "Assets/Prefabs/UI/SpectatePause.prefab", new (string, Type)[] { ("", typeof(Spectate_PauseMenu)) } },
+		// Its buttons one above another; the first is selected when it first shows, and stays selected after Resume.
+		{ "Assets/Prefabs/UI/SpectatePause.prefab", new (string, Type)[]
+		{
+			("", typeof(Spectate_PauseMenu)), ("", typeof(UIView)), ("Resume#FirstSelectable", typeof(Button)), ("NextMatch", typeof(Button)), ("Quit", typeof(Button)),
+		} },
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
@@ -264,6 +268,10 @@ public static class Host
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { (".cancelContainer.mouseContainer/Cancel", typeof(FindMatchUI), "CancelQuickMatch") } },
 		{ "Assets/Prefabs/UI/RegionSelect.prefab", new[] { (".regionsContainer/Cancel", typeof(RegionSelect), "Cancel") } },
 		{ "reconnectAlertPrefab", new[] { (".buttonContainer/Reconnect", typeof(ReconnectAlert), "Reconnect"), (".buttonContainer/Dismiss", typeof(ReconnectAlert), "Dismiss") } },
+		{ "Assets/Prefabs/UI/SpectatePause.prefab", new[]
+		{
+			("Resume", typeof(Spectate_PauseMenu), "ResumeClicked"), ("NextMatch", typeof(Spectate_PauseMenu), "NextMatchClicked"), ("Quit", typeof(Spectate_PauseMenu), "QuitClicked"),
+		} },
 		{ GameManager.SceneNameCustomMatch, new[]
 		{
 			("CustomMatch.startButton", typeof(CustomMatchUI), "StartSkinSelectClicked"), ("CustomMatch._options.botButton", typeof(CustomMatchUI), "AddBot"),
@@ -309,6 +317,7 @@ public static class Host
 			new[] { "Settings/resolutionDropdown", "Settings/fullScreenToggle", "Settings/alwaysShowNamesToggle", "Settings/MasterVolume/SliderContainer/Slider", "Settings/MusicVolume/SliderContainer/Slider", "Settings/SFXVolume/SliderContainer/Slider" },
 			new[] { "Voice/connectToVoiceToggle", "Voice/pushToTalkToggle", "Voice/chatVolumeSlider", "Voice/inGameOverlayToggle" },
 		} },
+		{ "Assets/Prefabs/UI/SpectatePause.prefab", new[] { new[] { "Resume", "NextMatch", "Quit" } } },
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { new[] { ".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider", ".muteSelfToggle" } } },
 	};
 

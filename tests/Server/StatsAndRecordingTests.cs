@@ -110,6 +110,9 @@ namespace Tests.Server
 				// The backend's web service says to record it; the server records from the level after skin selection.
 				GameServerTests.Pump(() => gameServer.game.gameState.gameMode == GameState.GameMode.NextLevel && gameServer.game.spectateRecorder.isRecording, all);
 				int level = gameServer.game.gameState.levelId;
+				// Three seconds of the level are recorded, time enough to pause the playback.
+				var recording = System.Diagnostics.Stopwatch.StartNew();
+				GameServerTests.Pump(() => recording.Elapsed.TotalSeconds > 3, all);
 				List<Profile> before = accounts.Select(account => Copy(backend.gameSparks.GetProfile(account.Value<string>("userId")))).ToList();
 
 				// The gold team leaves the match: blue wins it, the match's stats go to the backend, then its recording.
@@ -138,6 +141,14 @@ namespace Tests.Server
 				Spectate(() => GameManager.GMInstance.isPlayingSpectateRecording && SceneManager.GetActiveScene().name == GameManager.SceneNameTiledScene && !GameManager.GMInstance.loadingScene);
 				Assert.Equal(level, GameManager.GMInstance.currentClient.gameLogic.gameState.levelId);
 				Assert.Single(Directory.GetFiles(SpectateManager.recordingsDirectory));
+
+				// Escape pauses the playback with the spectate pause menu, Resume selected; its Quit, below Next Match, returns to
+				// the main menu.
+				MenuTests.Tap(KeyCode.Escape, () => MenuTests.Selected() == "Resume");
+				MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "NextMatch");
+				MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Quit");
+				MenuTests.Tap(KeyCode.Return, () => SceneManager.GetActiveScene().name == GameManager.SceneNameMainMenu && !GameManager.GMInstance.loadingScene);
+				Assert.False(GameManager.GMInstance.inMatch);
 
 				// With the backend gone, a match's update fails, and the server ends the match for everyone.
 				backend.Stop();
