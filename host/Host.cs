@@ -229,12 +229,14 @@ public static class Host
 		{ "Assets/Prefabs/Snail.prefab", alertMarker },
 		{ "BaseAlert", alertMarker },
 		// The chat volume's slider sits in its container, the mute toggle in one of its own; the last volume slider is the chat's.
+		// The ranked match's quit alert is a screen with Confirm and Cancel side by side.
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new (string, Type)[]
 		{
 			("", typeof(PauseMenu)), ("", typeof(CanvasGroup)), (".volumeControl.chatVolumeSlider=chatVolumeContainer/chatVolumeSlider", null), (".volumeControl.*", null),
 			(".chatVolumeContainer=volumeControl/chatVolumeContainer", null), (".lastVolumeSlider=volumeControl/chatVolumeContainer/chatVolumeSlider", null),
 			(".sfxVolumeSlider=volumeControl/sfxVolumeSlider", null), (".muteSelfToggle=muteSelf/muteSelfToggle", null), (".*", null),
-			(".rankedMatchQuitAlert.animator=", null), (".tipKeyboard.*", null),
+			(".rankedMatchQuitAlert.animator=", null), (".rankedMatchQuitAlert.pauseMenu=..", null), (".rankedMatchQuitAlert", typeof(UIView)),
+			(".rankedMatchQuitAlert/Confirm#FirstSelectable", typeof(Button)), (".rankedMatchQuitAlert/Cancel", typeof(Button)), (".tipKeyboard.*", null),
 		} },
 		// Its regions' buttons follow the container's first child.
 		{ "Assets/Prefabs/UI/RegionSelect.prefab", new (string, Type)[]
@@ -290,6 +292,7 @@ public static class Host
 			(".volumeControl.masterVolumeSlider", typeof(VolumeControl), "AdjustVolumeMaster"), (".volumeControl.musicVolumeSlider", typeof(VolumeControl), "AdjustVolumeMusic"),
 			(".volumeControl.sfxVolumeSlider", typeof(VolumeControl), "AdjustVolumeSFX"), (".volumeControl.chatVolumeSlider", typeof(VolumeControl), "AdjustChatVolume"),
 			(".muteSelfToggle", typeof(PauseMenu), "OnMuteSelfChanged"), (".exitMatchButton", typeof(PauseMenu), "ExitMatchClicked"),
+			(".rankedMatchQuitAlert/Confirm", typeof(RankedMatchQuitAlert), "Confirm"), (".rankedMatchQuitAlert/Cancel", typeof(RankedMatchQuitAlert), "Cancel"),
 		} },
 	};
 
@@ -304,7 +307,7 @@ public static class Host
 		{
 			("CustomMatch.blueSlots." + i, "CustomMatch.unselectedSlots." + i), ("CustomMatch.unselectedSlots." + i, "CustomMatch.goldSlots." + i),
 		}).Append(("CustomMatch.goldSlots.0", "CustomMatch.startButton")).ToArray() },
-		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".muteSelfToggle", ".exitMatchButton") } },
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".muteSelfToggle", ".exitMatchButton"), (".rankedMatchQuitAlert/Confirm", ".rankedMatchQuitAlert/Cancel") } },
 		{ GameManager.SceneNamePostMatch, new[] { ("PostMatch.rematchSelectableKeyboard", "PostMatch.shuffleSelectableKeyboard"), ("PostMatch.rematchSelectableController", "PostMatch.shuffleSelectableController") } },
 	};
 
@@ -328,6 +331,8 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/Main Menu.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Outro", "SetOutroComplete") } },
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete"), ("", "Active=true", "Focus") } },
+		// The ranked match's quit alert selects its first button as it shows.
+		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".rankedMatchQuitAlert", "Intro", "FindFirstSelectable") } },
 		{ "Assets/Prefabs/UI/Options.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Intro", "IntroCancelContainer"), ("", "Outro", "SetOutroComplete"), ("", "Outro", "OutroCancelContainer") } },
 	};
 

@@ -1,12 +1,15 @@
 using UnityEngine;
 
 /// <summary>
-/// The pause menu's warning before leaving a ranked match.
+/// The pause menu's warning before leaving a ranked match. Confirming leaves through the pause
+/// menu; cancelling closes the warning.
 /// </summary>
 public class RankedMatchQuitAlert : MonoBehaviour
 {
     [SerializeField]
     private Animator animator;
+    [SerializeField]
+    private PauseMenu pauseMenu;
 
     public void Show()
     {
@@ -20,6 +23,16 @@ public class RankedMatchQuitAlert : MonoBehaviour
     public void ResetTriggers()
     {
         animator.ResetTrigger("Intro");
+        gameObject.SetActive(false);
+    }
+
+    public void Confirm()
+    {
+        pauseMenu.ExitMatch();
+    }
+
+    public void Cancel()
+    {
         gameObject.SetActive(false);
     }
 }
