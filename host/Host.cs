@@ -196,10 +196,10 @@ public static class Host
 			("", typeof(AlertUI)), (".titleText.*", null), (".bodyText.*", null), (".buttonContainer", null),
 			(".cancelButtonPrefab", typeof(Button)), (".cancelButtonPrefab", typeof(DropShadowText)),
 		} },
-		// With the keyboard, its cancel is a button.
+		// With the keyboard, its cancel is a button; FindMatchUI's animator is the screen's.
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new (string, Type)[]
 		{
-			("", typeof(UIView)), ("", typeof(FindMatchUI)), (".*", null), (".statusText.*", null), (".cancelContainer.*", null), (".cancelContainer.mouseContainer/Cancel#FirstSelectable", typeof(Button)),
+			("", typeof(UIView)), ("", typeof(FindMatchUI)), (".animator=", null), (".*", null), (".statusText.*", null), (".cancelContainer.*", null), (".cancelContainer.mouseContainer/Cancel#FirstSelectable", typeof(Button)),
 		} },
 		// The single layout, and a row for each of up to four party members.
 		{ "Assets/Prefabs/UI/RoleSelect.prefab", new (string, Type)[] { ("", typeof(UIView)), ("", typeof(RoleSelectUI)) }.Concat(RoleChoices(".roles"))
@@ -333,6 +333,8 @@ public static class Host
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { ("", "Swap", "SetNewButtons"), ("", "Swap", "FullSwapComplete"), ("", "Active=false", "CloseComplete"), ("", "Active=true", "Focus") } },
 		// The ranked match's quit alert selects its first button as it shows.
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { (".rankedMatchQuitAlert", "Intro", "FindFirstSelectable") } },
+		// The find match screen's own clips: its Intro and Outro end as UIView waits for, its status's SwapText sets the new text.
+		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Outro", "SetOutroComplete"), ("", "SwapText", "SetText") } },
 		{ "Assets/Prefabs/UI/Options.prefab", new[] { ("", "Intro", "SetIntroComplete"), ("", "Intro", "IntroCancelContainer"), ("", "Outro", "SetOutroComplete"), ("", "Outro", "OutroCancelContainer") } },
 	};
 

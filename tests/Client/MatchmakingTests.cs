@@ -95,7 +95,15 @@ namespace Tests.Client
             Tap(KeyCode.Return);
             QuickMatchTests.Run(60, () => Object.FindObjectOfType<FindMatchUI>() != null);
 
-            // The ticket is placed on the server, whose game reserves the player; the client joins it.
+            // The ticket is placed on the server, whose game reserves the player; the client joins it. The find match screen's
+            // status follows the matchmaker's state: Placing once it hears of the placement (which it leaves out when the
+            // placement comes before the ticket's id).
+            FindMatchUI findMatch = Object.FindObjectOfType<FindMatchUI>();
+            MatchmakerClient matchmaker = UIManager.Instance.matchFinder.matchmakerClient;
+            Assert.Equal("Finding Quick Match", findMatch.statusText.GetText());
+            QuickMatchTests.Run(600, () => matchmaker.state == MatchmakerClient.State.Placing || matchmaker.state == MatchmakerClient.State.Completed);
+            QuickMatchTests.Run(2);
+            Assert.Equal(matchmaker.state == MatchmakerClient.State.Placing ? "Placing" : "Finding Quick Match", findMatch.statusText.GetText());
             QuickMatchTests.Run(600, () => gameManager.currentClient != null);
             Assert.Equal(MatchType.Unranked, gameServer.matchData.matchType);
             ReservedPlayer reserved = Assert.Single(gameServer.game.reservedPlayers);
