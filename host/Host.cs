@@ -9,6 +9,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -32,7 +33,8 @@ public static class Host
 	// empty to a blank of the field's type (a child named after the field, a blank prefab for a field named *Prefab
 	// or that the prefabs table names, a blank asset for an asset); a field step ending in "=" is set to the object's
 	// own component of its type instead, and one ending in "=a/b" to the component (or the object) at that path below
-	// the object; a number after a list is its element (an array grows to hold it, the elements up to it that are
+	// the object; a field of a plain type (a bool, a number) ending in "=value" is set to the value the data give it
+	// (".m_IsOn=true"); a number after a list is its element (an array grows to hold it, the elements up to it that are
 	// empty get blanks named after the list, or, with "=a/b", the one at that path). A list left blank is empty. A
 	// path ending in "#Tag" tags the object it reaches, one ending in "!" leaves it inactive. A ".." step is the parent.
 	private static readonly (string, Type)[] matchScene =
@@ -137,13 +139,14 @@ public static class Host
 			("NextGameInCountdownText", typeof(DropShadowText)),
 		}).ToArray() },
 		{ GameManager.SceneNameRoleSelect, matchScene },
-		// The lobby's seats (four a team, eight unassigned) are its buttons; its friends list opens on demand.
+		// The lobby's seats (four a team, eight unassigned) are its buttons; its friends list opens on demand; its settings
+		// button, below the start button, opens the map select, whose map toggle is on, as the lobby's maps start in the pool.
 		{ GameManager.SceneNameCustomMatch, matchScene.Concat(new (string, Type)[]
 		{
 			("EventSystem", typeof(EventSystem)), ("EventSystem", typeof(RewiredStandaloneInputModule)), ("CustomMatch", typeof(CustomMatchUI)), ("CustomMatch._friendsList!", null),
 			("CustomMatch.*", null), ("CustomMatch.cancelContainer.*", null), ("CustomMatch.optionsInputContainer.*", null), ("CustomMatch.skinSelectUI.*", null),
-			("CustomMatch.startButton", typeof(Button)), ("CustomMatch._options.botButton", typeof(DropShadowText)), ("CustomMatch._options.playerButton", typeof(DropShadowText)),
-			("CustomMatch._mapSelect.mapToggles.0", null),
+			("CustomMatch.startButton", typeof(Button)), ("CustomMatch.settingsButton", typeof(Button)), ("CustomMatch._options.botButton", typeof(DropShadowText)), ("CustomMatch._options.playerButton", typeof(DropShadowText)),
+			("CustomMatch._mapSelect.mapToggles.0", null), ("CustomMatch._mapSelect.mapToggles.0.m_IsOn=true", null),
 		}).Concat(new[] { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) }.SelectMany(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i))
 			.SelectMany(slot => new (string, Type)[] { (slot, typeof(ButtonUI)), (slot + ".button=", null), (slot + ".*", null) })).ToArray() },
 		{ GameManager.SceneNameSkinSelect, matchScene.Concat(new (string, Type)[]
@@ -262,7 +265,8 @@ public static class Host
 
 	// The listeners that the prefabs and scenes give their selectables in the Inspector, by prefab path or scene name:
 	// the selectable's part, the script called (the nearest of its type at or above the part) and its method. A Button
-	// calls it when clicked, a Toggle or a Slider when its value changes (with the value, when the method takes one).
+	// calls it when clicked, a Toggle or a Slider when its value changes (with the value, when the method takes one);
+	// a method written with an argument ("ToggleMap(0)") is called with that argument, which the data fix.
 	private static readonly Dictionary<string, (string, Type, string)[]> listeners = new Dictionary<string, (string, Type, string)[]>
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
@@ -277,7 +281,8 @@ public static class Host
 		{ GameManager.SceneNameCustomMatch, new[]
 		{
 			("CustomMatch.startButton", typeof(CustomMatchUI), "StartSkinSelectClicked"), ("CustomMatch._options.botButton", typeof(CustomMatchUI), "AddBot"),
-			("CustomMatch._options.playerButton", typeof(CustomMatchUI), "AddPlayer"),
+			("CustomMatch._options.playerButton", typeof(CustomMatchUI), "AddPlayer"), ("CustomMatch.settingsButton", typeof(CustomMatchUI), "ToggleMapSelect"),
+			("CustomMatch._mapSelect.mapToggles.0", typeof(CustomMatch_MapSelect), "ToggleMap(0)"),
 		} },
 		{ "Assets/Prefabs/UI/Options.prefab", new[]
 		{
@@ -321,6 +326,7 @@ public static class Host
 			new[] { "Voice/connectToVoiceToggle", "Voice/pushToTalkToggle", "Voice/chatVolumeSlider", "Voice/inGameOverlayToggle" },
 		} },
 		{ "Assets/Prefabs/UI/SpectatePause.prefab", new[] { new[] { "Resume", "NextMatch", "Quit" } } },
+		{ GameManager.SceneNameCustomMatch, new[] { new[] { "CustomMatch.startButton", "CustomMatch.settingsButton" } } },
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { new[] { ".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider", ".muteSelfToggle" } } },
 	};
 
@@ -448,7 +454,10 @@ public static class Host
 			}
 			Selectable selectable = go.GetComponent<Selectable>();
 			UnityEventBase unityEvent = selectable is Button ? ((Button)selectable).onClick : selectable is Toggle ? ((Toggle)selectable).onValueChanged : ((Slider)selectable).onValueChanged;
-			Engine.AddPersistentListener(unityEvent, target, method);
+			string argument = method.Contains('(') ? method.Substring(method.IndexOf('(') + 1).TrimEnd(')') : null;
+			string name = argument != null ? method.Remove(method.IndexOf('(')) : method;
+			Type argumentType = argument != null ? target.GetType().GetMethod(name).GetParameters()[0].ParameterType : null;
+			Engine.AddPersistentListener(unityEvent, target, name, argument != null ? Convert.ChangeType(argument, argumentType, CultureInfo.InvariantCulture) : null);
 		}
 		IEnumerable<(string, string, bool)> links = neighbours.GetValueOrDefault(prefabOrScene, new (string, string)[0]).Select(pair => (pair.Item1, pair.Item2, false))
 			.Concat(columns.GetValueOrDefault(prefabOrScene, new string[0][]).SelectMany(column => column.Skip(1).Select((lower, i) => (column[i], lower, true))));
@@ -536,7 +545,11 @@ public static class Host
 					{
 						foreach (FieldInfo field in Fields(component.GetType()))
 						{
-							if (field.Name == names[i].TrimEnd('=') || names[i] == "*" && IsSerializedReference(field))
+							if (field.Name == names[i].TrimEnd('=') && names[i].EndsWith("=") && field.FieldType.IsPrimitive)
+							{
+								field.SetValue(component, Convert.ChangeType(target, field.FieldType, CultureInfo.InvariantCulture));
+							}
+							else if (field.Name == names[i].TrimEnd('=') || names[i] == "*" && IsSerializedReference(field))
 							{
 								owner = SetBlank(go, component, field, !names[i].EndsWith("=") ? null : target != "" ? AddPart(go, target, null) : go);
 								ownerScript = component;

@@ -1,13 +1,15 @@
 using System.Collections.Generic;
 using GameLogic;
+using GameLogic.ServerCommands;
 using BradeVik.KillerQueenX;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// The custom match's map pool: one toggle per lobby level, in the lobby's level order; the toggles
-/// show the pool the server holds.
+/// The custom match's map pool: one toggle per lobby level, in the lobby's level order. Toggling a
+/// map asks the server to add it to or drop it from the pool; the toggles show the pool the server
+/// holds.
 /// </summary>
 public class CustomMatch_MapSelect : MonoBehaviour
 {
@@ -57,5 +59,21 @@ public class CustomMatch_MapSelect : MonoBehaviour
         {
             mapToggles[i].isOn = levels[i].active;
         }
+    }
+
+    /// <summary>
+    /// Called by the toggle of the map at index.
+    /// </summary>
+    public void ToggleMap(int index)
+    {
+        List<CustomMatchLobbyState.Level> levels = LobbyLevels();
+        if (levels == null || index < 0 || index >= levels.Count)
+        {
+            return;
+        }
+        CustomMatchLobbyControlSetLevelActive command = new CustomMatchLobbyControlSetLevelActive();
+        command.levelId = levels[index].levelId;
+        command.active = !levels[index].active;
+        GameManager.GMInstance.currentClient.networkManager.SendCommand(command.Pack(), SendCommandFlags.Reliable);
     }
 }

@@ -2,7 +2,8 @@
 // class): Engine.OpenScene opens the first scene, Engine.SceneBuilder creates a scene's objects when it
 // loads, Engine.RunFrame runs one frame, Engine.QueueKeyDown/QueueKeyUp feed Input, Engine.Shutdown quits.
 // What the scene and prefab data hold beyond objects and fields, the host adds as it builds them:
-// Engine.AddPersistentListener, an event's listener from the Inspector (a method of a target object), and
+// Engine.AddPersistentListener, an event's listener from the Inspector (a method of a target object, with the
+// event's argument or one that the data fix), and
 // Engine.AddAnimationEvent, an event that an Animator's clip sends (a method called by name on the scripts of
 // the Animator's GameObject, a frame after the trigger or bool parameter that starts the clip is set).
 // Messages go to MonoBehaviours by reflection in the engine's order: Awake and OnEnable on creation, Start
@@ -65,10 +66,11 @@ namespace UnityEngine
 		}
 
 		// A listener that the scene or prefab data give an event (a Button's onClick, a Toggle's or a Slider's
-		// onValueChanged): the target's method, which takes no argument or the event's. Given twice, it is kept once.
-		public static void AddPersistentListener( UnityEventBase unityEvent, Object target, string methodName )
+		// onValueChanged): the target's method, which takes no argument, the event's, or the argument given (an int,
+		// a float, a string or a bool the data fix for the call). Given twice, it is kept once.
+		public static void AddPersistentListener( UnityEventBase unityEvent, Object target, string methodName, object argument = null )
 		{
-			PersistentCall call = new PersistentCall { target = target, methodName = methodName };
+			PersistentCall call = new PersistentCall { target = target, methodName = methodName, argument = argument };
 			if ( Object.IsNull( target ) || call.Method( unityEvent.ArgumentType ) == null )
 			{
 				throw new ArgumentException( "No target with a method " + methodName + " for the event" );

@@ -20,17 +20,20 @@ namespace UnityEngine.Events
 	public delegate void UnityAction<T0, T1>( T0 arg0, T1 arg1 );
 
 	// A listener that the scene or prefab data give an event: a method of a target object, called with the event's
-	// argument when it takes one. It is copied with the object that holds the event, its target mapped to the copy.
+	// argument when it takes one, or with the argument the data fix for it. It is copied with the object that holds
+	// the event, its target mapped to the copy.
 	[Serializable]
 	internal sealed class PersistentCall
 	{
 		internal Object target;
 		internal string methodName;
+		internal object argument;
 
 		internal MethodInfo Method( Type argumentType )
 		{
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 			Type type = target.GetType();
+			argumentType = argument != null ? argument.GetType() : argumentType;
 			return ( argumentType != null ? type.GetMethod( methodName, flags, null, new[] { argumentType }, null ) : null )
 				?? type.GetMethod( methodName, flags, null, Type.EmptyTypes, null );
 		}
@@ -51,7 +54,7 @@ namespace UnityEngine.Events
 				if ( !Object.IsNull( call.target ) )
 				{
 					MethodInfo method = call.Method( ArgumentType );
-					method.Invoke( call.target, method.GetParameters().Length == 0 ? null : new[] { argument } );
+					method.Invoke( call.target, method.GetParameters().Length == 0 ? null : new[] { call.argument ?? argument } );
 				}
 			}
 		}

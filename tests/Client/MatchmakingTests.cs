@@ -152,6 +152,26 @@ namespace Tests.Client
             QuickMatchTests.Run(120, () => lobby.GetPlayer(Team.Color.Red, 0)?.IsBot == true && SelectedObject() == "goldSlots0");
             Assert.True(lobby.GetPlayer(Team.Color.Red, 0).IsReady);
 
+            // Right to Start, Down to Settings, Return: the map select opens with the map's toggle selected, the map still in
+            // the pool. Return takes the map out of the server's pool, Return again (once the client's lobby shows it) puts it
+            // back, and Back closes the map select.
+            CustomMatchLobbyState.Level map = Assert.Single(lobby.levels);
+            Func<bool> shown = () => gameManager.currentClient.gameLogic.customMatchLobbyState.levels[0].active == map.active;
+            Tap(KeyCode.RightArrow);
+            QuickMatchTests.Run(2);
+            Tap(KeyCode.DownArrow);
+            QuickMatchTests.Run(2);
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(60, () => SelectedObject() == "mapToggles0");
+            QuickMatchTests.Run(30);
+            Assert.True(map.active && shown());
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(60, () => !map.active && shown());
+            Tap(KeyCode.Return);
+            QuickMatchTests.Run(60, () => map.active && shown());
+            Tap(KeyCode.Backspace);
+            QuickMatchTests.Run(60, () => SelectedObject() == "goldSlots0");
+
             // Right to Start, Return: the bot plays the gold queen.
             Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
