@@ -457,8 +457,9 @@ namespace Rewired.Integration.UnityUI
 	// The UI input module on the EventSystem's GameObject: each frame, the Rewired players it uses move the selection
 	// along the selected Selectable's navigation links with their horizontal and vertical actions, one step a press
 	// (Left and Right step a Slider by a tenth of its range when it has no link that way), and their submit action
-	// clicks a Button or flips a Toggle; from a selectable that isn't interactable (or sits under a CanvasGroup that
-	// isn't, as the main menu does while the developer console is open) nothing moves and nothing is pressed. The
+	// clicks a Button or flips a Toggle, when it is interactable: one that isn't can be moved away from, as the
+	// engine's navigation allows, but not pressed; under a CanvasGroup that isn't interactable (as the main menu is
+	// while the developer console is open) nothing moves and nothing is pressed. The
 	// actions are those the client's scenes set: its input data has no UIHorizontal, UIVertical or UISubmit. The
 	// client cancels through its own actions, so the module sends no cancel.
 	// It reads the keys before the game's scripts in a frame (the engine leaves the order of scripts without one
@@ -489,7 +490,7 @@ namespace Rewired.Integration.UnityUI
 		{
 			GameObject selected = GetComponent<EventSystem>().currentSelectedGameObject;
 			Selectable selectable = selected != null && selected.activeInHierarchy ? selected.GetComponent<Selectable>() : null;
-			if ( selectable == null || !selectable.enabled || !selectable.IsInteractable() )
+			if ( selectable == null || !selectable.enabled || !InInteractableGroups( selectable ) )
 			{
 				return;
 			}
@@ -502,12 +503,26 @@ namespace Rewired.Integration.UnityUI
 					Move( selectable, horizontal, vertical );
 					return;
 				}
-				if ( player.GetButtonDown( ActionId( submitButton ) ) )
+				if ( player.GetButtonDown( ActionId( submitButton ) ) && selectable.IsInteractable() )
 				{
 					Submit( selectable );
 					return;
 				}
 			}
+		}
+
+		// Under no CanvasGroup that isn't interactable.
+		private static bool InInteractableGroups( Selectable selectable )
+		{
+			for ( Transform t = selectable.transform; t != null; t = t.parent )
+			{
+				CanvasGroup group = t.GetComponent<CanvasGroup>();
+				if ( group != null && !group.interactable )
+				{
+					return false;
+				}
+			}
+			return true;
 		}
 
 		private static int ActionId( string actionName )
@@ -526,7 +541,7 @@ namespace Rewired.Integration.UnityUI
 		{
 			Navigation navigation = selectable.navigation;
 			Selectable next = vertical > 0 ? navigation.selectOnUp : vertical < 0 ? navigation.selectOnDown : horizontal > 0 ? navigation.selectOnRight : navigation.selectOnLeft;
-			if ( next == null && vertical == 0 && selectable is Slider slider )
+			if ( next == null && vertical == 0 && selectable is Slider slider && slider.IsInteractable() )
 			{
 				slider.value += horizontal * ( slider.maxValue - slider.minValue ) * 0.1f;
 			}
