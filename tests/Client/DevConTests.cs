@@ -15,9 +15,7 @@ namespace Tests.Client
         {
             foreach (char c in text)
             {
-                KeyCode key = c == '\n' ? KeyCode.Return : (KeyCode)c;
-                Engine.QueueKeyDown(key);
-                Engine.QueueKeyUp(key);
+                MenuTests.Tap(c == '\n' ? KeyCode.Return : (KeyCode)c);
             }
             for (int frame = 0; frame < 2 * text.Length + 2; frame++)
             {

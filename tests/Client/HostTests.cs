@@ -22,8 +22,7 @@ namespace Tests.Client
             {
                 if (frame % 30 == 29)
                 {
-                    Engine.QueueKeyDown(KeyCode.Return);
-                    Engine.QueueKeyUp(KeyCode.Return);
+                    MenuTests.Tap(KeyCode.Return);
                 }
                 Host.RunFrame();
             }

@@ -61,12 +61,6 @@ namespace Tests.Client
             return EventSystem.current.currentSelectedGameObject?.name;
         }
 
-        static void Tap(KeyCode key)
-        {
-            Engine.QueueKeyDown(key);
-            Engine.QueueKeyUp(key);
-        }
-
         // Play, then the button of the Online set, by keys; the party is ready once its region pings answer.
         void Online(string button)
         {
@@ -81,7 +75,7 @@ namespace Tests.Client
             }
             Assert.Equal(button, MenuTests.Selected());
             MenuTests.RunUntil(() => UIManager.Instance.CanInteract);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
         }
 
         [Fact]
@@ -90,9 +84,9 @@ namespace Tests.Client
             // Right, then Accept picks the queen.
             Online("Quick Play");
             QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
-            Tap(KeyCode.RightArrow);
+            MenuTests.Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(60, () => Object.FindObjectOfType<FindMatchUI>() != null);
 
             // The ticket is placed on the server, whose game reserves the player; the client joins it. The find match screen's
@@ -136,19 +130,19 @@ namespace Tests.Client
             // Left takes the blue queen's seat, Return readies; the leader then picks the gold queen's seat (Right, Right)
             // and its options' Add Bot (J, Return). The lobby's first half second takes no keys.
             QuickMatchTests.Run(30);
-            Tap(KeyCode.LeftArrow);
+            MenuTests.Tap(KeyCode.LeftArrow);
             QuickMatchTests.Run(60, () => leader.team == Team.Color.Blue);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(60, () => leader.IsReady && SelectedObject() == "blueSlots0");
-            Tap(KeyCode.RightArrow);
+            MenuTests.Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
-            Tap(KeyCode.RightArrow);
+            MenuTests.Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
-            Tap(KeyCode.J);
+            MenuTests.Tap(KeyCode.J);
             // The options open (the lobby's seats wait meanwhile) with Add Bot selected.
             QuickMatchTests.Run(60, () => MenuTests.Selected() == "Add Bot");
             QuickMatchTests.Run(30);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(120, () => lobby.GetPlayer(Team.Color.Red, 0)?.IsBot == true && SelectedObject() == "goldSlots0");
             Assert.True(lobby.GetPlayer(Team.Color.Red, 0).IsReady);
 
@@ -157,25 +151,25 @@ namespace Tests.Client
             // back, and Back closes the map select.
             CustomMatchLobbyState.Level map = Assert.Single(lobby.levels);
             Func<bool> shown = () => gameManager.currentClient.gameLogic.customMatchLobbyState.levels[0].active == map.active;
-            Tap(KeyCode.RightArrow);
+            MenuTests.Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
-            Tap(KeyCode.DownArrow);
+            MenuTests.Tap(KeyCode.DownArrow);
             QuickMatchTests.Run(2);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(60, () => SelectedObject() == "mapToggles0");
             QuickMatchTests.Run(30);
             Assert.True(map.active && shown());
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(60, () => !map.active && shown());
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(60, () => map.active && shown());
-            Tap(KeyCode.Backspace);
+            MenuTests.Tap(KeyCode.Backspace);
             QuickMatchTests.Run(60, () => SelectedObject() == "goldSlots0");
 
             // Right to Start, Return: the bot plays the gold queen.
-            Tap(KeyCode.RightArrow);
+            MenuTests.Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             Game client = gameManager.currentClient.gameLogic;
             QuickMatchTests.Run(600, () => client.gameState.gameMode == GameState.GameMode.SkinSelection);
             Assert.Equal(2, gameServer.game.gameState.NumberOfPlayers());
@@ -190,9 +184,9 @@ namespace Tests.Client
             MatchmakerClient matchmaker = UIManager.Instance.matchFinder.matchmakerClient;
             Online("Ranked");
             QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(300, () => matchmaker.state == MatchmakerClient.State.Searching && MenuTests.Selected() == "Cancel");
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(120, () => matchmaker.lastError == MatchmakerClient.Error.Cancelled && UIManager.Instance.OnMainMenu);
             Assert.Null(gameServer.matchData);
 
@@ -203,7 +197,7 @@ namespace Tests.Client
 
             Online("Ranked");
             QuickMatchTests.Run(300, () => Object.FindObjectOfType<RoleSelectUI>() != null && UIManager.Instance.CanInteract);
-            Tap(KeyCode.Return);
+            MenuTests.Tap(KeyCode.Return);
             QuickMatchTests.Run(120, () => Object.FindObjectOfType<AlertUI>() != null);
             Assert.Contains("restricted from ranked play", Object.FindObjectOfType<AlertUI>().bodyText.GetText());
             QuickMatchTests.Run(2);

@@ -31,11 +31,17 @@ namespace Tests.Client
             Assert.True(done());
         }
 
-        // A tap of the key, then frames until the menus have answered it.
-        internal static void Tap(KeyCode key, Func<bool> answered)
+        // A tap of the key, which the next frame reads.
+        internal static void Tap(KeyCode key)
         {
             Engine.QueueKeyDown(key);
             Engine.QueueKeyUp(key);
+        }
+
+        // A tap of the key, then frames until the menus have answered it.
+        internal static void Tap(KeyCode key, Func<bool> answered)
+        {
+            Tap(key);
             RunUntil(answered);
         }
 

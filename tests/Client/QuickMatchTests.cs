@@ -57,8 +57,7 @@ namespace Tests.Client
                 Game.gameConfiguration.gameParams.playLocalMatch = false;
                 Game.gameConfiguration.gameParams.playLegacyQuickmatch = true;
                 MenuTests.Tap(KeyCode.Return, () => menu.MenuStateString == UIManager.Online && MenuTests.Selected() == "Quick Play");
-                Engine.QueueKeyDown(KeyCode.Return);
-                Engine.QueueKeyUp(KeyCode.Return);
+                MenuTests.Tap(KeyCode.Return);
 
                 // The handshake makes the client the actor that the server reserved its party's leader for.
                 Run(300, () => gameManager.currentClient != null);

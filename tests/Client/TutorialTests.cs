@@ -63,8 +63,7 @@ namespace Tests.Client
                     float hole = client.gameState.entities.Where(e => e.inUse && e.isBerryDeposit && e.teamColor == Team.Color.Blue && !e.isOccupied).Select(e => e.pos.x).DefaultIfEmpty().Max();
                     foreach (char key in runner != null ? Keys(runner, hole) : "")
                     {
-                        Engine.QueueKeyDown((KeyCode)key);
-                        Engine.QueueKeyUp((KeyCode)key);
+                        MenuTests.Tap((KeyCode)key);
                     }
                     Host.RunFrame();
                     Host.RunFrame();

@@ -63,8 +63,7 @@ namespace Tests.Server
 		static void Spectate(System.Func<bool> done)
 		{
 			MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Spectate" && UIManager.Instance.CanInteract);
-			Engine.QueueKeyDown(KeyCode.Return);
-			Engine.QueueKeyUp(KeyCode.Return);
+			MenuTests.Tap(KeyCode.Return);
 			QuickMatchTests.Run(1200, done);
 		}
 
