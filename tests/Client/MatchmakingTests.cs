@@ -8,12 +8,12 @@ using GameLogic;
 using GameLogic.WebService.Model;
 using GameSparks.Core;
 using Tests.NetLib;
+using Tests.Server;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 using GameServer = GameLogic.GameServer;
-using Logger = GameLogic.Tests.Logger;
 using Object = UnityEngine.Object;
 
 namespace Tests.Client
@@ -34,10 +34,7 @@ namespace Tests.Client
 
         public MatchmakingTests()
         {
-            ushort port = (ushort)ServerClientTests.FreePort();
-            gameServer = GameServerHost.Program.Create("127.0.0.1", port, new Logger(), out config, "127.0.0.1:" + Resources.Load<GameSparksSettings>("GameSparksSettings").port);
-            serverThread = new Thread(() => gameServer.Start(config, GameServerHost.Program.ServerConfig()));
-            serverThread.Start();
+            serverThread = GameServerTests.Start((ushort)ServerClientTests.FreePort(), out gameServer, out config, "127.0.0.1:" + Resources.Load<GameSparksSettings>("GameSparksSettings").port);
             Host.Open(new string[0]);
             menu = MenuTests.BootToMenu();
             gameManager = GameManager.GMInstance;

@@ -42,7 +42,7 @@ namespace Tests.Client
         {
             ushort port = (ushort)ServerClientTests.FreePort();
             GameServer gameServer;
-            Thread serverThread = GameServerTests.Start(port, out gameServer);
+            Thread serverThread = GameServerTests.Start(port, out gameServer, out _);
             Backend.BackendServer backend = BackendTests.Start();
             Host.Open(new string[0]);
             try

@@ -38,17 +38,18 @@ namespace Tests.Server
 		{
 			Assert.True(Context.Initialize(new Logger()));
 			port = (ushort)ServerClientTests.FreePort();
-			serverThread = Start(port, out gameServer);
+			serverThread = Start(port, out gameServer, out _);
 		}
 
 		/// <summary>
-		/// Starts a GameServer as StartLocalServer does, on its own thread, at 127.0.0.1 and the port.
+		/// Starts a GameServer as StartLocalServer does, on its own thread, at 127.0.0.1 and the port; with a
+		/// backend's address, as the server program does with --backend.
 		/// </summary>
-		internal static Thread Start(ushort port, out GameServer gameServer)
+		internal static Thread Start(ushort port, out GameServer gameServer, out GameServer.StartupConfig config, string backend = null)
 		{
-			GameServer.StartupConfig config;
-			GameServer server = gameServer = Program.Create("127.0.0.1", port, new Logger(), out config);
-			var thread = new Thread(() => server.Start(config, Program.ServerConfig()));
+			GameServer server = gameServer = Program.Create("127.0.0.1", port, new Logger(), out config, backend);
+			GameServer.StartupConfig startupConfig = config;
+			var thread = new Thread(() => server.Start(startupConfig, Program.ServerConfig()));
 			thread.Start();
 			return thread;
 		}

@@ -10,7 +10,6 @@ using GameLogic.Base;
 using GameLogic.ServerCommands;
 using GameLogic.Utility;
 using GameLogic.WebService.Model;
-using GameServerHost;
 using NetLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -71,11 +70,9 @@ namespace Tests.Server
 		public void ARankedMatchThatATeamLeavesSavesTheRatingsProfileUpdaterComputesAndItsRecordingWhichSpectateFetchesAndPlays()
 		{
 			BackendServer backend = BackendTests.Start();
-			ushort port = (ushort)ServerClientTests.FreePort();
+			GameServer gameServer;
 			GameServer.StartupConfig config;
-			GameServer gameServer = Program.Create("127.0.0.1", port, new Logger(), out config, "127.0.0.1:" + Resources.Load<GameSparks.Core.GameSparksSettings>("GameSparksSettings").port);
-			var serverThread = new Thread(() => gameServer.Start(config, Program.ServerConfig()));
-			serverThread.Start();
+			Thread serverThread = GameServerTests.Start((ushort)ServerClientTests.FreePort(), out gameServer, out config, "127.0.0.1:" + Resources.Load<GameSparks.Core.GameSparksSettings>("GameSparksSettings").port);
 			if (Directory.Exists(SpectateManager.recordingsDirectory))
 			{
 				Directory.Delete(SpectateManager.recordingsDirectory, true);
