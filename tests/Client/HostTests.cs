@@ -55,16 +55,11 @@ namespace Tests.Client
         [Fact]
         public void StartedInTiledSceneTheClientFollowsTheLocalMatchAndTheBotsMove()
         {
-            Host.Open(new[] { "TiledScene", "--level", "2" });
+            // The level loads through the Loading scene into a new TiledScene, whose MatchManager builds the view, and the
+            // bots spawn when the game's countdown ends.
+            GameManager gameManager = InMatchTests.StartMatch();
             try
             {
-                GameManager gameManager = GameManager.GMInstance;
-                // The level loads through the Loading scene into a new TiledScene, whose MatchManager builds the view,
-                // and the bots spawn when the game's countdown ends.
-                for (int frame = 0; frame < 900 && (MatchManager.Instance == null || !MatchManager.Instance.gameObject.activeSelf || Bots(gameManager.currentClient.gameLogic).Count() < 7); frame++)
-                {
-                    Host.RunFrame();
-                }
                 Game client = gameManager.currentClient.gameLogic;
                 Game server = gameManager.localSim.game;
                 Assert.True(gameManager.isLocalMatch);

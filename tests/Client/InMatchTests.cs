@@ -16,7 +16,7 @@ namespace Tests.Client
     public class InMatchTests
     {
         // Opens a local match on level 2 and runs it until its view is built and the bots have spawned.
-        private static GameManager StartMatch()
+        internal static GameManager StartMatch()
         {
             Host.Open(new[] { "TiledScene", "--level", "2" });
             GameManager gameManager = GameManager.GMInstance;
