@@ -35,7 +35,8 @@ namespace GameLogic
                 break;
             }
 
-            if (serviceUrl != null) {
+            if (serviceUrl != null)
+            {
                 url = serviceUrl;
             }
 
