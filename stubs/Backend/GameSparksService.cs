@@ -62,7 +62,8 @@ namespace Backend
 		public readonly Dictionary<string, Player> players = new Dictionary<string, Player>();
 		public readonly Dictionary<string, Team> teams = new Dictionary<string, Team>();
 
-		static string NewId()
+		// The ids the backend mints: sessions', challenges', and the matchmaker's and store's.
+		public static string NewId()
 		{
 			return Guid.NewGuid().ToString("N");
 		}
@@ -206,7 +207,7 @@ namespace Backend
 			player.profile.status = Profile.Status.Online;
 			var session = new Session { player = player };
 			sessions[session.token] = session;
-			Push(player, Message("ScriptMessage", new JObject { { "extCode", "authMessage" }, { "data", new JObject { { "sessionId", session.id } } } }));
+			PushScriptMessage(player, "authMessage", new JObject { { "sessionId", session.id } });
 			return new JObject
 			{
 				{ "authToken", session.token },

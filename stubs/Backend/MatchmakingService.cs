@@ -33,7 +33,7 @@ namespace Backend
 
 		class Server
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public string ipAddress;
 			public ushort port;
 			public Session session;
@@ -41,7 +41,7 @@ namespace Backend
 
 		class Session
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public Server server;
 			public MatchType matchType;
 			public List<PlayerSession> players = new List<PlayerSession>();
@@ -56,7 +56,7 @@ namespace Backend
 
 		class PlayerSession
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public Player player;
 			public string team;
 			// RESERVED until the server accepts it, ACTIVE then, COMPLETED once the player has left.
@@ -65,7 +65,7 @@ namespace Backend
 
 		class Ticket
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public GameSparksService.Player owner;
 			public MatchType matchType;
 			public List<Player> players;
@@ -85,11 +85,6 @@ namespace Backend
 		public MatchmakingService(GameSparksService gameSparks)
 		{
 			this.gameSparks = gameSparks;
-		}
-
-		static string NewId()
-		{
-			return Guid.NewGuid().ToString("N");
 		}
 
 		/// <summary>

@@ -40,7 +40,7 @@ namespace Backend
 				string id = null;
 				if (request.Value<int>("playerCount") > 0)
 				{
-					id = Folder + Guid.NewGuid().ToString("N");
+					id = Folder + GameSparksService.NewId();
 					recordings[id] = new Recording();
 				}
 				return new JObject { { "shouldRecord", id != null }, { "recordingId", id } };
