@@ -118,7 +118,7 @@ namespace Backend
 						Session live = LiveRankedSession(userId);
 						var reconnect = new CheckForReconnect.Response { status = live != null ? CheckForReconnect.Status.GameAvailable : CheckForReconnect.Status.GameUnavalble };
 						if (live != null)
-							reconnect.connection = Connection(live, Reserve(live, live.players.Where(p => Owner(p.player) == userId)));
+							reconnect.connection = Connection(live, Reserve(live.players.Where(p => Owner(p.player) == userId)));
 						return JObject.FromObject(reconnect);
 					case "/addtocustommatch":
 						Session custom = sessions.Values.FirstOrDefault(s => s.matchType == MatchType.Custom && s.active && s.players.Any(p => Owner(p.player) == userId && p.status != Completed));
@@ -197,7 +197,7 @@ namespace Backend
 					return null;
 				ticket.fetched |= ticket.owner == caller;
 				answer.status = GetMatchmakingStatus.Status.HasMatch;
-				answer.connection = Connection(ticket.session, Reserve(ticket.session, ticket.session.players.Where(p => request.players.Any(r => r.playerId == p.player.playerId))));
+				answer.connection = Connection(ticket.session, Reserve(ticket.session.players.Where(p => request.players.Any(r => r.playerId == p.player.playerId))));
 			}
 			else
 			{
@@ -263,7 +263,7 @@ namespace Backend
 				session.version++;
 			}
 			else
-				Reserve(session, session.players.Where(p => ticket.players.Any(t => t.playerId == p.player.playerId)));
+				Reserve(session.players.Where(p => ticket.players.Any(t => t.playerId == p.player.playerId)));
 			ticket.session = session;
 			ticket.version = session.version;
 			ticket.status = Placing;
@@ -277,7 +277,7 @@ namespace Backend
 			return added;
 		}
 
-		List<PlayerSession> Reserve(Session session, IEnumerable<PlayerSession> players)
+		List<PlayerSession> Reserve(IEnumerable<PlayerSession> players)
 		{
 			var reserved = players.ToList();
 			reserved.ForEach(p => p.status = "RESERVED");
