@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using GameLogic;
 using GameLogic.Base;
@@ -107,13 +108,14 @@ namespace Backend
 					case "/getmatch":
 						return GetMatch(caller, request.ToObject<GetMatchmakingStatus.Request>());
 					case "/cancelmatch":
-						Ticket ticket = tickets.FirstOrDefault(t => t.owner == caller && t.id == request.Value<string>("ticketId"));
+						string ticketId = request.ToObject<CancelMatchmaking.Request>().ticketId;
+						Ticket ticket = tickets.FirstOrDefault(t => t.owner == caller && t.id == ticketId);
 						if (ticket == null)
 							return null;
 						ticket.fetched = true;
 						if (ticket.status == Searching)
 							tickets.Remove(ticket);
-						return new JObject { { "status", 200 } };
+						return JObject.FromObject(new CancelMatchmaking.Response { status = HttpStatusCode.OK });
 					case "/checkForReconnect":
 						Session live = LiveRankedSession(userId);
 						var reconnect = new CheckForReconnect.Response { status = live != null ? CheckForReconnect.Status.GameAvailable : CheckForReconnect.Status.GameUnavalble };
@@ -124,7 +126,7 @@ namespace Backend
 						Session custom = sessions.Values.FirstOrDefault(s => s.matchType == MatchType.Custom && s.active && s.players.Any(p => Owner(p.player) == userId && p.status != Completed));
 						if (custom == null)
 							return null;
-						custom.addedUsers.Add(request.Value<string>("userId"));
+						custom.addedUsers.Add(request.ToObject<AddToCustomMatch.Request>().userId);
 						return new JObject();
 				}
 				var find = request.ToObject<FindMatch.Request>();
@@ -307,7 +309,7 @@ namespace Backend
 
 		void Push(Ticket ticket)
 		{
-			gameSparks.PushScriptMessage(ticket.owner, "matchmakingTicketStatusUpdate", new JObject { { "ticketId", ticket.id }, { "status", ticket.status } });
+			gameSparks.PushScriptMessage(ticket.owner, "matchmakingTicketStatusUpdate", JObject.FromObject(new MatchmakingTicketStatusUpdate { ticketId = ticket.id, status = ticket.status }));
 		}
 
 		Connection Connection(Session session, List<PlayerSession> players)

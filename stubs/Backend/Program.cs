@@ -91,7 +91,7 @@ namespace Backend
 				}
 				else
 				{
-					if (path == "/recordmatch")
+					if (path == ServerSpectateManager.RecordMatchPath)
 						answer = recordings.RecordMatch(request);
 					else if (path == "/spectaterandom")
 						// For a signed-in player, as the web service's other paths are.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GameLogic;
 using GameLogic.Utility;
+using GameLogic.WebService.Model;
 using Newtonsoft.Json.Linq;
 
 namespace Backend
@@ -37,13 +38,14 @@ namespace Backend
 		{
 			lock (gate)
 			{
-				string id = null;
-				if (request.Value<int>("playerCount") > 0)
+				var response = new RecordMatch.Response();
+				response.shouldRecord = request.ToObject<RecordMatch.Request>().playerCount > 0;
+				if (response.shouldRecord)
 				{
-					id = Folder + GameSparksService.NewId();
-					recordings[id] = new Recording();
+					response.recordingId = Folder + GameSparksService.NewId();
+					recordings[response.recordingId] = new Recording();
 				}
-				return new JObject { { "shouldRecord", id != null }, { "recordingId", id } };
+				return JObject.FromObject(response);
 			}
 		}
 
@@ -56,7 +58,7 @@ namespace Backend
 			{
 				List<string> uploaded = recordings.Where(r => r.Value.data != null).Select(r => r.Key).ToList();
 				string url = uploaded.Count > 0 ? baseUrl + SpectateRecorder.PathWithExtension(uploaded[random.Next(uploaded.Count)]) : null;
-				return new JObject { { "s3url", url } };
+				return JObject.FromObject(new SpectateRandom.Response { s3url = url });
 			}
 		}
 
