@@ -503,7 +503,7 @@ namespace Rewired.Integration.UnityUI
 					Move( selectable, horizontal, vertical );
 					return;
 				}
-				if ( player.GetButtonDown( ActionId( submitButton ) ) && selectable.IsInteractable() )
+				if ( player.GetButtonDown( ActionId( submitButton ) ) && selectable.interactable )
 				{
 					Submit( selectable );
 					return;
@@ -541,7 +541,7 @@ namespace Rewired.Integration.UnityUI
 		{
 			Navigation navigation = selectable.navigation;
 			Selectable next = vertical > 0 ? navigation.selectOnUp : vertical < 0 ? navigation.selectOnDown : horizontal > 0 ? navigation.selectOnRight : navigation.selectOnLeft;
-			if ( next == null && vertical == 0 && selectable is Slider slider && slider.IsInteractable() )
+			if ( next == null && vertical == 0 && selectable is Slider slider && slider.interactable )
 			{
 				slider.value += horizontal * ( slider.maxValue - slider.minValue ) * 0.1f;
 			}

@@ -290,20 +290,6 @@ namespace UnityEngine.UI
 			set { m_Interactable = value; }
 		}
 
-		// Interactable, and under no CanvasGroup that isn't.
-		public bool IsInteractable()
-		{
-			for ( Transform t = transform; m_Interactable && t != null; t = t.parent )
-			{
-				CanvasGroup group = t.GetComponent<CanvasGroup>();
-				if ( group != null && !group.interactable )
-				{
-					return false;
-				}
-			}
-			return m_Interactable;
-		}
-
 		public virtual void Select()
 		{
 			if ( EventSystem.current != null )
