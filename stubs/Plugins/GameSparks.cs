@@ -367,6 +367,7 @@ namespace GameSparks.Core
 	public abstract class GSTypedRequest<TRequest, TResponse> where TRequest : GSTypedRequest<TRequest, TResponse> where TResponse : GSTypedResponse, new()
 	{
 		public IDictionary<string, object> JSONData { get; } = new Dictionary<string, object>();
+		private int timeoutMillis = GS.DefaultTimeoutMillis;
 
 		protected TRequest Set( string name, object value )
 		{
@@ -384,8 +385,6 @@ namespace GameSparks.Core
 			timeoutMillis = (int)maxResponseTime;
 			return (TRequest)this;
 		}
-
-		private int timeoutMillis = GS.DefaultTimeoutMillis;
 
 		// The one callback gets the response, error or not.
 		public void Send( Action<TResponse> callback )
