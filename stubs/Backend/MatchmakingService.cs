@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using GameLogic;
 using GameLogic.Base;
@@ -33,7 +34,7 @@ namespace Backend
 
 		class Server
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public string ipAddress;
 			public ushort port;
 			public Session session;
@@ -41,7 +42,7 @@ namespace Backend
 
 		class Session
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public Server server;
 			public MatchType matchType;
 			public List<PlayerSession> players = new List<PlayerSession>();
@@ -56,7 +57,7 @@ namespace Backend
 
 		class PlayerSession
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public Player player;
 			public string team;
 			// RESERVED until the server accepts it, ACTIVE then, COMPLETED once the player has left.
@@ -65,7 +66,7 @@ namespace Backend
 
 		class Ticket
 		{
-			public string id = NewId();
+			public string id = GameSparksService.NewId();
 			public GameSparksService.Player owner;
 			public MatchType matchType;
 			public List<Player> players;
@@ -85,11 +86,6 @@ namespace Backend
 		public MatchmakingService(GameSparksService gameSparks)
 		{
 			this.gameSparks = gameSparks;
-		}
-
-		static string NewId()
-		{
-			return Guid.NewGuid().ToString("N");
 		}
 
 		/// <summary>
@@ -112,24 +108,25 @@ namespace Backend
 					case "/getmatch":
 						return GetMatch(caller, request.ToObject<GetMatchmakingStatus.Request>());
 					case "/cancelmatch":
-						Ticket ticket = tickets.FirstOrDefault(t => t.owner == caller && t.id == request.Value<string>("ticketId"));
+						string ticketId = request.ToObject<CancelMatchmaking.Request>().ticketId;
+						Ticket ticket = tickets.FirstOrDefault(t => t.owner == caller && t.id == ticketId);
 						if (ticket == null)
 							return null;
 						ticket.fetched = true;
 						if (ticket.status == Searching)
 							tickets.Remove(ticket);
-						return new JObject { { "status", 200 } };
+						return JObject.FromObject(new CancelMatchmaking.Response { status = HttpStatusCode.OK });
 					case "/checkForReconnect":
 						Session live = LiveRankedSession(userId);
 						var reconnect = new CheckForReconnect.Response { status = live != null ? CheckForReconnect.Status.GameAvailable : CheckForReconnect.Status.GameUnavalble };
 						if (live != null)
-							reconnect.connection = Connection(live, Reserve(live, live.players.Where(p => Owner(p.player) == userId)));
+							reconnect.connection = Connection(live, Reserve(live.players.Where(p => Owner(p.player) == userId)));
 						return JObject.FromObject(reconnect);
 					case "/addtocustommatch":
 						Session custom = sessions.Values.FirstOrDefault(s => s.matchType == MatchType.Custom && s.active && s.players.Any(p => Owner(p.player) == userId && p.status != Completed));
 						if (custom == null)
 							return null;
-						custom.addedUsers.Add(request.Value<string>("userId"));
+						custom.addedUsers.Add(request.ToObject<AddToCustomMatch.Request>().userId);
 						return new JObject();
 				}
 				var find = request.ToObject<FindMatch.Request>();
@@ -202,7 +199,7 @@ namespace Backend
 					return null;
 				ticket.fetched |= ticket.owner == caller;
 				answer.status = GetMatchmakingStatus.Status.HasMatch;
-				answer.connection = Connection(ticket.session, Reserve(ticket.session, ticket.session.players.Where(p => request.players.Any(r => r.playerId == p.player.playerId))));
+				answer.connection = Connection(ticket.session, Reserve(ticket.session.players.Where(p => request.players.Any(r => r.playerId == p.player.playerId))));
 			}
 			else
 			{
@@ -268,7 +265,7 @@ namespace Backend
 				session.version++;
 			}
 			else
-				Reserve(session, session.players.Where(p => ticket.players.Any(t => t.playerId == p.player.playerId)));
+				Reserve(session.players.Where(p => ticket.players.Any(t => t.playerId == p.player.playerId)));
 			ticket.session = session;
 			ticket.version = session.version;
 			ticket.status = Placing;
@@ -282,7 +279,7 @@ namespace Backend
 			return added;
 		}
 
-		List<PlayerSession> Reserve(Session session, IEnumerable<PlayerSession> players)
+		List<PlayerSession> Reserve(IEnumerable<PlayerSession> players)
 		{
 			var reserved = players.ToList();
 			reserved.ForEach(p => p.status = "RESERVED");
@@ -312,7 +309,7 @@ namespace Backend
 
 		void Push(Ticket ticket)
 		{
-			gameSparks.PushScriptMessage(ticket.owner, "matchmakingTicketStatusUpdate", new JObject { { "ticketId", ticket.id }, { "status", ticket.status } });
+			gameSparks.PushScriptMessage(ticket.owner, "matchmakingTicketStatusUpdate", JObject.FromObject(new MatchmakingTicketStatusUpdate { ticketId = ticket.id, status = ticket.status }));
 		}
 
 		Connection Connection(Session session, List<PlayerSession> players)
