@@ -3,8 +3,11 @@
 // with GameManager in it; builds each scene the game loads, and the blank prefabs the code reaches into, from the
 // tables below; and runs frames of 1/60 s until the game quits or --frames N have run (without a limit, in real
 // time). Its command line is the process's own, which GameManager.ParseCommandLine reads; --level N is the
-// direct launch level the editor keeps in PlayerPrefs for a start in TiledScene. Keys typed on the console reach
-// the game as keyboard taps. Scene loads and the match's progress and end are printed through the game's logger.
+// direct launch level the editor keeps in PlayerPrefs for a start in TiledScene. GameManager's usePlatformClient cvar is
+// set as the scenes' Inspector sets it: on for the game's own start (SteamClient), off in the PostMatch scene and, with
+// --test-accounts, for the testers' client (TestClient, whose accounts are TestData.json's, else TestData.json.sample's,
+// in the working directory; --account-name picks one). Keys typed on the console reach the game as keyboard taps.
+// Scene loads and the match's progress and end are printed through the game's logger.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -224,6 +227,20 @@ public static class Host
 		{ "Assets/Prefabs/UI/PostMatch/PlayerStats.prefab", new (string, Type)[] { ("", typeof(PlayerStatsUI)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Notification.prefab", new (string, Type)[] { ("", typeof(Notification)), (".*", null) } },
 		{ "Assets/Prefabs/UI/Profile.prefab", new (string, Type)[] { ("", typeof(ProfileView)), (".*", null) } },
+		// The friends list: in its layout, the online friends' toggle above their cells, then the offline friends'; beside it
+		// the submenu of the friend pressed, hidden until then, its options Invite and Remove (for a friend online) and Profile.
+		{ "Assets/Prefabs/UI/FriendsList.prefab", new (string, Type)[]
+		{
+			("", typeof(FriendsList)), (".scrollRect=List", typeof(VerticalLayoutGroup)), (".onlineButton=List/OnlineToggle", typeof(ButtonUI)), (".onlineLayoutGroup=List/Online", null),
+			(".offlineButton=List/OfflineToggle", typeof(ButtonUI)), (".offlineLayoutGroup=List/Offline", null), (".submenu=Submenu!", null), (".*", null), (".nameText.*", null),
+			("List/OnlineToggle._toggle=", null), ("List/OnlineToggle.friendsList=../..", null), ("List/OnlineToggle.content=../Online", null), ("List/OnlineToggle.*", null),
+			("List/OfflineToggle._toggle=", null), ("List/OfflineToggle.friendsList=../..", null), ("List/OfflineToggle.content=../Offline", null), ("List/OfflineToggle.*", null),
+			("Submenu.friendsList=..", null), ("Submenu.inviteButton=OnlineOptions/Invite", null), ("Submenu.removeButton=OnlineOptions/Remove", null),
+			("Submenu.onlineOptions=OnlineOptions", null), ("Submenu.profileButton=OfflineOptions/Profile", null), ("Submenu.offlineOptions=OfflineOptions", null),
+			("Submenu.submenuRect=", null), ("Submenu.canvasGroup=", null),
+		} },
+		// A friend's cell in the list, a button.
+		{ "friendCell", new (string, Type)[] { ("", typeof(FriendListCell)), (".button=", null), (".*", null), (".nameText.*", null), (".playerCountSprites.4", null) } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new (string, Type)[]
 		{
 			("", typeof(PartyInvitationPrompt)), ("", typeof(UIView)), (".*", null), ("Accept#FirstSelectable", typeof(Button)), ("Decline", typeof(Button)),
@@ -271,6 +288,11 @@ public static class Host
 	{
 		{ "Assets/Prefabs/UI/NavMenu.prefab", new[] { (".quitButton", typeof(UIMenuManager), "ApplicationQuit") } },
 		{ "Assets/Prefabs/UI/PartyInvitationPrompt.prefab", new[] { ("Accept", typeof(PartyInvitationPrompt), "Accept"), ("Decline", typeof(PartyInvitationPrompt), "Decline") } },
+		{ "Assets/Prefabs/UI/FriendsList.prefab", new[]
+		{
+			("Submenu/OnlineOptions/Invite", typeof(FriendsList_Submenu), "Invite"), ("Submenu/OnlineOptions/Remove", typeof(FriendsList_Submenu), "RemoveFromParty"),
+			("Submenu/OfflineOptions/Profile", typeof(FriendsList_Submenu), "ViewProfile"),
+		} },
 		{ "Assets/Prefabs/UI/FindMatch.prefab", new[] { (".cancelContainer.mouseContainer/Cancel", typeof(FindMatchUI), "CancelQuickMatch") } },
 		{ "Assets/Prefabs/UI/RegionSelect.prefab", new[] { (".regionsContainer/Cancel", typeof(RegionSelect), "Cancel") } },
 		{ "reconnectAlertPrefab", new[] { (".buttonContainer/Reconnect", typeof(ReconnectAlert), "Reconnect"), (".buttonContainer/Dismiss", typeof(ReconnectAlert), "Dismiss") } },
@@ -346,6 +368,7 @@ public static class Host
 
 	private static readonly Logger log = new Logger("Host");
 	private static bool prefabsBuilt;
+	private static bool testAccounts;
 	private static string report;
 	private static string selection;
 
@@ -375,6 +398,7 @@ public static class Host
 	{
 		string sceneName = args.Length > 0 && !args[0].StartsWith("-") ? args[0] : GameManager.SceneNameLaunchLogic;
 		int frames = -1;
+		testAccounts = args.Contains("--test-accounts");
 		for (int i = 0; i + 1 < args.Length; i++)
 		{
 			if (args[i] == "--frames")
@@ -408,7 +432,9 @@ public static class Host
 		// GameManager lives in the scene the game starts in, and wakes first there.
 		if (GameManager.GMInstance == null)
 		{
-			new GameObject("GameManager").AddComponent<GameManager>();
+			// Its Inspector's cvars, before it wakes: the platform's client for the game's own start, the test client in the
+			// PostMatch scene and for test accounts.
+			new GameObject("GameManager").AddComponent<GameManager>().cvars.usePlatformClient = scene.name != GameManager.SceneNamePostMatch && !testAccounts;
 		}
 		if (!prefabsBuilt)
 		{

@@ -407,7 +407,7 @@ public class GameManager : MonoBehaviour
 
   private IPlatformClient CreatePlatformClient()
   {
-    var client = new SteamClient(steamManagerPrefab);
+    GameSparksBasePlatformClient client = cvars.usePlatformClient ? new SteamClient(steamManagerPrefab) : new TestClient();
     client.Init();
     return client;
   }
@@ -1647,6 +1647,7 @@ public class GameManager : MonoBehaviour
       {
         testAccount = new TestAccount();
         testAccount.username = playerStats.nickname;
+        testAccount.userId = playerStats.playerId;
         profile.playerId = playerStats.playerId;
         profileCache.AddProfileToCache(profile);
         testActorNr = playerStats.actorNr;

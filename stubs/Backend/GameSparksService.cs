@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using GameLogic;
 using Glicko2;
@@ -10,7 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace Backend
 {
 	/// <summary>
-	/// The game's backend on GameSparks, as the client's code uses it: device sign-in, the players' profiles and statuses,
+	/// The game's backend on GameSparks, as the client's code uses it: device sign-in, testers' accounts (a user name and
+	/// password, registered once, whose player id follows from the user name), the players' profiles and statuses,
 	/// party teams, challenges (invitations), team chat, and the messages pushed to each signed-in session; and as the
 	/// game server's REST calls use it: profiles by player id, and the stats of a match's end saved to them. A request is
 	/// named by its SDK class (LogEventRequest by its eventKey); the answer is the response's JSON, or {"error": {...}}
@@ -21,6 +24,8 @@ namespace Backend
 		public class Player
 		{
 			public string deviceId;
+			public string userName;
+			public string password;
 			public Profile profile;
 		}
 
@@ -74,6 +79,10 @@ namespace Backend
 			{
 				if (requestClass == "DeviceAuthenticationRequest")
 					return SignIn(request);
+				if (requestClass == "AuthenticationRequest")
+					return Authenticate(request);
+				if (requestClass == "RegistrationRequest")
+					return Register(request);
 				Session session;
 				if (authToken == null || !sessions.TryGetValue(authToken, out session))
 					return Error("authentication", "NOTAUTHORIZED");
@@ -187,8 +196,7 @@ namespace Backend
 		}
 
 		/// <summary>
-		/// Finds or makes the player of the request's device. Every session of the player hears of the new one (the new
-		/// session first of its own), so a client signed in before knows that the account signed in elsewhere.
+		/// Finds or makes the player of the request's device.
 		/// </summary>
 		JObject SignIn(JObject request)
 		{
@@ -196,14 +204,65 @@ namespace Backend
 			Player player = players.Values.FirstOrDefault(p => p.deviceId == deviceId);
 			bool newPlayer = player == null;
 			if (newPlayer)
-			{
-				// A new player's ratings are Glicko-2's starting ones.
-				var calculator = new RatingCalculator();
-				player = new Player { deviceId = deviceId, profile = new Profile { playerId = NewId(), displayName = request.Value<string>("displayName") } };
-				player.profile.rankedRankingData = new Profile.RankingData(new Rating(calculator));
-				player.profile.unrankedRankingData = new Profile.RankingData(new Rating(calculator));
-				players[player.profile.playerId] = player;
-			}
+				player = AddPlayer(NewId(), request.Value<string>("displayName"));
+			player.deviceId = deviceId;
+			return Open(player, newPlayer, request);
+		}
+
+		/// <summary>
+		/// Signs in the player registered with the user name, when the password is that player's.
+		/// </summary>
+		JObject Authenticate(JObject request)
+		{
+			Player player = players.Values.FirstOrDefault(p => p.userName != null && p.userName == request.Value<string>("userName"));
+			if (player == null || player.password != request.Value<string>("password"))
+				return Error("DETAILS", "UNRECOGNISED");
+			return Open(player, false, request);
+		}
+
+		/// <summary>
+		/// A new player of the user name, password and display name, signed in. Its player id is the user name's hash, so
+		/// an account registered again on another run of the backend has the same id.
+		/// </summary>
+		JObject Register(JObject request)
+		{
+			string userName = request.Value<string>("userName");
+			if (players.Values.Any(p => p.userName == userName))
+				return Error("USERNAME", "TAKEN");
+			Player player = AddPlayer(PlayerId(userName), request.Value<string>("displayName"));
+			player.userName = userName;
+			player.password = request.Value<string>("password");
+			return Open(player, true, request);
+		}
+
+		static string PlayerId(string userName)
+		{
+			return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(userName))).ToLowerInvariant();
+		}
+
+		// A new player's ratings are Glicko-2's starting ones.
+		Player AddPlayer(string playerId, string displayName)
+		{
+			var calculator = new RatingCalculator();
+			var player = new Player { profile = new Profile { playerId = playerId, displayName = displayName } };
+			player.profile.rankedRankingData = new Profile.RankingData(new Rating(calculator));
+			player.profile.unrankedRankingData = new Profile.RankingData(new Rating(calculator));
+			players[playerId] = player;
+			return player;
+		}
+
+		/// <summary>
+		/// A new session of the player, whose profile takes the avatar URL and ranked MMR of the request's script data where
+		/// it sends them. Every session of the player hears of the new one (the new session first of its own), so a client
+		/// signed in before knows that the account signed in elsewhere.
+		/// </summary>
+		JObject Open(Player player, bool newPlayer, JObject request)
+		{
+			JToken scriptData = request["scriptData"];
+			if (scriptData?["avatarUrl"]?.Type == JTokenType.String)
+				player.profile.avatarUrl = scriptData.Value<string>("avatarUrl");
+			if (scriptData?["rankedMMR"] != null)
+				player.profile.rankedRankingData.rating = scriptData.Value<double>("rankedMMR");
 			player.profile.status = Profile.Status.Online;
 			var session = new Session { player = player };
 			sessions[session.token] = session;

@@ -541,6 +541,7 @@ namespace Rewired.Integration.UnityUI
 		{
 			Navigation navigation = selectable.navigation;
 			Selectable next = vertical > 0 ? navigation.selectOnUp : vertical < 0 ? navigation.selectOnDown : horizontal > 0 ? navigation.selectOnRight : navigation.selectOnLeft;
+			next = next == null && vertical != 0 ? InLayoutOrder( selectable, -vertical ) : next;
 			if ( next == null && vertical == 0 && selectable is Slider slider && slider.interactable )
 			{
 				slider.value += horizontal * ( slider.maxValue - slider.minValue ) * 0.1f;
@@ -549,6 +550,20 @@ namespace Rewired.Integration.UnityUI
 			{
 				next.Select();
 			}
+		}
+
+		// Without a link, up and down in a vertical layout group reach the selectable before or after in its order (the groups
+		// nested in it included), as the engine's automatic navigation does by the positions the layout gives them.
+		private static Selectable InLayoutOrder( Selectable selectable, int step )
+		{
+			Transform group = null;
+			for ( Transform t = selectable.transform.parent; t != null; t = t.parent )
+			{
+				group = t.GetComponent<VerticalLayoutGroup>() != null ? t : group;
+			}
+			List<GameObject> order = group != null ? group.gameObject.GetComponentsInChildren<Selectable>().Select( s => s.gameObject ).Distinct().ToList() : new List<GameObject>();
+			int index = order.IndexOf( selectable.gameObject ) + step;
+			return index >= 0 && index < order.Count ? order[index].GetComponent<Selectable>() : null;
 		}
 
 		private static void Submit( Selectable selectable )

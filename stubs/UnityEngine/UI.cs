@@ -240,7 +240,8 @@ namespace UnityEngine.UI
 	{
 	}
 
-	// The input module follows the links whatever the mode: there is no layout to navigate by.
+	// The input module follows the links whatever the mode: there is no layout to navigate by, only the order of a vertical
+	// layout group's selectables where a link is missing.
 	public struct Navigation
 	{
 		public enum Mode

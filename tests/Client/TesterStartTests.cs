@@ -1,0 +1,90 @@
+using System.Linq;
+using Backend;
+using BradeVik.KillerQueenX;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests.Client
+{
+    /// <summary>
+    /// The testers' starts: the PostMatch scene, which shows the made-up match of the PostMatchMockData resource, and the
+    /// test accounts of TestData.json.sample (the host's --test-accounts), whose friends are the other sample accounts.
+    /// </summary>
+    public class TesterStartTests
+    {
+        [Fact]
+        public void ThePostMatchStartShowsTheMockMatchWhoseVotesTheServerCounts()
+        {
+            Host.Open(new[] { GameManager.SceneNamePostMatch });
+            try
+            {
+                GameManager gameManager = GameManager.GMInstance;
+                MenuTests.RunUntil(() => MenuTests.Selected() == "rematchSelectableKeyboard", 600);
+
+                // The mock's players with their stats, each in their team's column; the account holder's client is the party leader's.
+                PlayerStatsUI[] cards = Object.FindObjectsOfType(typeof(PlayerStatsUI)).Cast<PlayerStatsUI>().ToArray();
+                Assert.Equal(new[] { "gamma-test-1", "beta-test-1" }, cards.Where(c => c.transform.parent.name == "BlueTeam").Select(c => c.nameText.GetText()));
+                Assert.Equal(new[] { "alpha-test-1", "delta-test-1" }, cards.Where(c => c.transform.parent.name == "GoldTeam").Select(c => c.nameText.GetText()));
+                Assert.Equal(7, cards.Single(c => c.nameText.GetText() == "gamma-test-1").killsCount);
+                Assert.Equal("Blue Wins", GameObject.Find("WinnerText").GetComponent<DropShadowText>().GetText());
+
+                // Shuffle, right of Rematch, votes: one of the four.
+                MenuTests.Tap(KeyCode.D, () => MenuTests.Selected() == "shuffleSelectableKeyboard");
+                MenuTests.Tap(KeyCode.Return, () => gameManager.currentClient.clientState.shuffleCount == 1);
+                Assert.Equal("1/4", GameObject.Find("PostMatch").transform.Find("shuffleCountText").GetComponent<DropShadowText>().GetText());
+            }
+            finally
+            {
+                Engine.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void ATestAccountInvitesAnotherFromTheFriendsListAndItsPartyGrowsToTwo()
+        {
+            BackendServer backend = BackendTests.Start();
+            // The other sample account, registered as its own TestClient registers it, plays through the backend's HTTP API.
+            JObject friend = BackendTests.Post("RegistrationRequest", null, new JObject { { "userName", "alpha-test-1" }, { "password", "alpha-password" }, { "displayName", "alpha-test-1" } });
+            string token = friend.Value<string>("authToken");
+            Host.Open(new[] { "--test-accounts" });
+            try
+            {
+                HostTests.RunToMainMenu();
+                GameManager gameManager = GameManager.GMInstance;
+                Account account = gameManager.platformClient.GetAccount();
+                Assert.Equal("gamma-test-1", account.displayName);
+                QuickMatchTests.Run(120, () => UIManager.Instance.CanInteract && MenuTests.Selected() == "Play" && backend.gameSparks.teams.ContainsKey(account.userId + "-group"));
+
+                // F lists the account's friends of the sample file, alpha-test-1 online as the backend holds it; its cell's submenu
+                // invites it.
+                MenuTests.Tap(KeyCode.F);
+                QuickMatchTests.Run(60, () => MenuTests.Selected() == "OnlineToggle");
+                MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "alpha-test-1");
+                MenuTests.Tap(KeyCode.Return, () => MenuTests.Selected() == "Invite");
+                MenuTests.Tap(KeyCode.Return, () => gameManager.partyManager.GetActiveParty().isRemoteParty);
+                JObject invitation = null;
+                for (int i = 0; i < 5 && invitation == null; i++)
+                {
+                    invitation = BackendTests.Post("messages", token, new JObject())["messages"].Cast<JObject>().FirstOrDefault(m => m.Value<string>("@class") == ".ChallengeIssuedMessage");
+                }
+                Assert.Equal(account.userId, invitation["challenge"]["challenger"].Value<string>("id"));
+
+                // The friend accepts and tells the team, as its PartyManager does; the leader's party has both.
+                string challengeId = invitation["challenge"].Value<string>("challengeId");
+                string teamId = BackendTests.Post("AcceptChallengeRequest", token, new JObject { { "challengeInstanceId", challengeId } })["scriptData"].Value<string>("teamId");
+                var joined = new JObject { { "messageType", "JOINED_TEAM" }, { "displayName", "alpha-test-1" }, { "challengeId", challengeId }, { "inputIds", new JArray(0) }, { "role", 1 } };
+                BackendTests.Post("SendTeamChatMessageRequest", token, new JObject { { "teamId", teamId }, { "message", joined.ToString() } });
+                QuickMatchTests.Run(120, () => gameManager.partyManager.GetActiveParty().partyCount == 2);
+                Assert.True(gameManager.partyManager.isPartyLeader);
+                Assert.Equal(friend.Value<string>("userId"), gameManager.partyManager.GetActiveParty().partyMembers[1].userId);
+            }
+            finally
+            {
+                Engine.Shutdown();
+                backend.Stop();
+            }
+        }
+    }
+}
