@@ -18,17 +18,20 @@ namespace Backend
 	/// GameLift stand-in in stubs/GameLift calls it). A game server registers its address and port and polls for the
 	/// game session placed on it, telling the version of the session's match data it has. A ticket (/getmatch) searches
 	/// until it is placed: on a session of its match type that asks for backfill and has room in a team, or else on a
-	/// new session of an idle server, a ranked ticket only with others that fill two teams of four. Its owner hears its
-	/// status as the matchmakingTicketStatusUpdate script message: PLACING, then COMPLETED once the server has activated
-	/// the session and has the match data that holds its players (repeated on each of the server's polls until the
-	/// connection is fetched). A connection is the server's address, a connect token minted as MatchFinder.FindMatch
-	/// mints it, and a player session for each player, which the server accepts on the player's handshake.
+	/// new session of an idle server, a ranked ticket only with others that fill two teams of four; or until its request
+	/// times out, unplaced after RequestTimeoutSeconds. Its owner hears its status as the matchmakingTicketStatusUpdate
+	/// script message: PLACING, then COMPLETED once the server has activated the session and has the match data that
+	/// holds its players (repeated on each of the server's polls until the connection is fetched); or TIMED_OUT. A
+	/// connection is the server's address, a connect token minted as MatchFinder.FindMatch mints it, and a player session
+	/// for each player, which the server accepts on the player's handshake.
 	/// </summary>
 	public class MatchmakingService
 	{
-		const string Searching = "SEARCHING", Placing = "PLACING", Completed = "COMPLETED";
+		const string Searching = "SEARCHING", Placing = "PLACING", Completed = "COMPLETED", TimedOut = "TIMED_OUT";
 		const int TeamSize = 4;
 		const int RankedTimeoutMinutes = 10;
+		// The request timeout that the matchmaking configuration gives a ticket: one still searching then has timed out.
+		const int RequestTimeoutSeconds = 120;
 		static readonly string[] Teams = { "blue", "gold" };
 		static readonly int majorVersion = int.Parse(GameLogic.Utility.Version.GetVersion(DotNetGamePlatform.Instance).Split('.')[0]);
 
@@ -190,6 +193,7 @@ namespace Backend
 					if (live != null && request.matchType == MatchType.Ranked)
 						Place(live, null, ticket);
 					Matchmake();
+					_ = TimeOut(ticket);
 				}
 			}
 			else if (request.ticketId != null)
@@ -245,6 +249,18 @@ namespace Backend
 							team.Value.ForEach(t => Place(session, team.Key, t));
 					}
 				}
+			}
+		}
+
+		async Task TimeOut(Ticket ticket)
+		{
+			await Task.Delay(TimeSpan.FromSeconds(RequestTimeoutSeconds));
+			lock (gate)
+			{
+				if (ticket.status != Searching || !tickets.Contains(ticket))
+					return;
+				ticket.status = TimedOut;
+				Push(ticket);
 			}
 		}
 
