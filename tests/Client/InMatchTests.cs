@@ -89,6 +89,15 @@ namespace Tests.Client
                 Host.RunFrame();
                 Assert.Empty(server.gameState.clientCommands);
 
+                // 4, once the team's alert has cooled down, is the alert to defend the blue base: blue's base view shows it,
+                // gold's doesn't.
+                Animator[] bases = matchManager.currentGameState.entities.Where(e => e.inUse && e.entityType == Entity.EntityType.BaseAlert).OrderBy(e => e.teamColor != Team.Color.Blue)
+                    .Select(e => matchManager.gameObjects[e.id].gameObject.GetComponentInChildren<Alert>().GetComponent<Animator>()).ToArray();
+                Assert.Equal(2, bases.Length);
+                MenuTests.RunUntil(() => server.gameState.teams.All(t => server.gameState.totalTime >= t.lastAlertTime + Game.gameConfiguration.gameParams.alertDuration), 300);
+                MenuTests.Tap(KeyCode.Alpha4, () => Triggers(bases[0]).Contains("Alert"));
+                Assert.DoesNotContain("Alert", Triggers(bases[1]));
+
                 // Tab shows the human players with their pings, and hides them.
                 InMatchPingScreen pingScreen = matchManager.inMatchPingScreen;
                 MenuTests.Tap(KeyCode.Tab, () => pingScreen.gameObject.activeSelf);
