@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BradeVik.KillerQueenX;
 using GameLogic;
@@ -348,6 +349,9 @@ public static class Host
 	private static bool prefabsBuilt;
 	private static string report;
 	private static string selection;
+	private static string position;
+	private static Dictionary<Graphic, string> shown = new Dictionary<Graphic, string>();
+	private static HashSet<UIView> screens = new HashSet<UIView>();
 
 	public static int Main(string[] args)
 	{
@@ -389,6 +393,9 @@ public static class Host
 		prefabsBuilt = false;
 		report = null;
 		selection = null;
+		position = null;
+		shown.Clear();
+		screens.Clear();
 		Engine.SceneBuilder = Build;
 		SceneManager.sceneLoaded -= SceneLoaded;
 		SceneManager.sceneLoaded += SceneLoaded;
@@ -400,6 +407,8 @@ public static class Host
 	{
 		Engine.RunFrame(FrameTime);
 		ReportMatch();
+		ReportPlayer();
+		ReportScreens();
 		ReportSelection();
 	}
 
@@ -663,6 +672,64 @@ public static class Host
 			report = line;
 			log.Info(line);
 		}
+	}
+
+	// A line when the player this client controls (its first input's) moves to another whole unit, or takes or loses a
+	// berry: where it is, and whether it holds one.
+	private static void ReportPlayer()
+	{
+		GameManager gameManager = GameManager.GMInstance;
+		Entity player = gameManager != null && gameManager.currentClient != null ? gameManager.currentClient.gameLogic.gameState.GetEntityByActorNr(gameManager.currentClient.actorNr, 0) : null;
+		string line = player != null ? "player at " + (int)System.Math.Round(player.pos.x) + ", " + (int)System.Math.Round(player.pos.y) + (player.isHoldingBerry ? " with a berry" : "") : null;
+		if (line != position && line != null)
+		{
+			log.Info(line);
+		}
+		position = line;
+	}
+
+	// A line when a screen (a UIView: the menus' screens, alerts and prompts) opens or what it shows changes: the texts
+	// the game filled in it and the sprites it set (their shadow copies once), named by the part below the screen that
+	// holds them, but not its buttons' labels, which the selection shows, nor a change of numbers alone (a clock, a
+	// count); its name alone when it opens showing nothing else.
+	private static void ReportScreens()
+	{
+		Dictionary<Graphic, string> now = new Dictionary<Graphic, string>();
+		foreach (Graphic graphic in UnityEngine.Object.FindObjectsOfType(typeof(Graphic)))
+		{
+			string value = graphic is TMP_Text ? ((TMP_Text)graphic).text : (graphic as Image)?.sprite?.name;
+			if (!string.IsNullOrEmpty(value) && graphic.GetComponentInParent<UIView>() != null && graphic.GetComponentInParent<Selectable>() == null)
+			{
+				now[graphic] = value.Replace('\n', ' ');
+			}
+		}
+		HashSet<UIView> open = new HashSet<UIView>((UIView[])UnityEngine.Object.FindObjectsOfType(typeof(UIView)));
+		foreach (UIView view in open)
+		{
+			List<Graphic> changed = now.Keys.Where(g => g.GetComponentInParent<UIView>() == view && (!shown.ContainsKey(g) || Regex.Replace(shown[g], "[0-9]", "") != Regex.Replace(now[g], "[0-9]", ""))).ToList();
+			if (changed.Count == 0 && screens.Contains(view))
+			{
+				continue;
+			}
+			Transform common = changed.Count > 0 && changed[0].transform != view.transform ? changed[0].transform.parent : view.transform;
+			while (changed.Any(g => !Below(g.transform, common)))
+			{
+				common = common.parent;
+			}
+			string label = common.name;
+			for (Transform t = common; t != view.transform; t = t.parent)
+			{
+				label = t.parent.name + "/" + label;
+			}
+			log.Info("shows " + label.Replace("(Clone)", "") + (changed.Count > 0 ? ": " + string.Join(" | ", changed.Select(g => now[g]).Distinct()) : ""));
+		}
+		shown = now;
+		screens = open;
+	}
+
+	private static bool Below(Transform transform, Transform above)
+	{
+		return transform != null && (transform == above || Below(transform.parent, above));
 	}
 
 	// A line when the menus' selection moves or its label changes: the label of the selected button (its name when it
