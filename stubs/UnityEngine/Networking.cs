@@ -12,7 +12,9 @@ namespace UnityEngine
 	// One HTTP exchange: the request runs on the thread pool; its results are read once it is done.
 	internal sealed class WebExchange
 	{
-		private static readonly HttpClient client = new HttpClient();
+		// A connection idle for 10 s is not used again: HttpListener (the backend stand-in's) closes one idle for 15 s,
+		// and a request sent on it as it closes fails.
+		private static readonly HttpClient client = new HttpClient( new SocketsHttpHandler { PooledConnectionIdleTimeout = TimeSpan.FromSeconds( 10 ) } );
 		private readonly CancellationTokenSource cancel = new CancellationTokenSource();
 		private readonly Task task;
 		internal byte[] body = new byte[0];
