@@ -135,12 +135,12 @@ public static class Host
 			("PostMatch", typeof(TeamScoreUI)),
 			("PostMatch.*", null),
 			("PostMatch.cancelContainer.*", null),
-			("BlueTeam", null),
-			("GoldTeam", null),
-			("RankedTeam", null),
-			("WinnerText", typeof(DropShadowText)),
-			("NextGameInText", typeof(DropShadowText)),
-			("NextGameInCountdownText", typeof(DropShadowText)),
+			("PostMatch/BlueTeam", null),
+			("PostMatch/GoldTeam", null),
+			("PostMatch/RankedTeam", null),
+			("PostMatch/WinnerText", typeof(DropShadowText)),
+			("PostMatch/NextGameInText", typeof(DropShadowText)),
+			("PostMatch/NextGameInCountdownText", typeof(DropShadowText)),
 		}).ToArray() },
 		{ GameManager.SceneNameRoleSelect, matchScene },
 		// The lobby's seats (four a team, eight unassigned) are its buttons; its friends list opens on demand; its settings
@@ -374,7 +374,7 @@ public static class Host
 	private static string selection;
 	private static string position;
 	private static Dictionary<Graphic, string> shown = new Dictionary<Graphic, string>();
-	private static HashSet<UIView> screens = new HashSet<UIView>();
+	private static HashSet<Component> screens = new HashSet<Component>();
 
 	public static int Main(string[] args)
 	{
@@ -714,25 +714,26 @@ public static class Host
 		position = line;
 	}
 
-	// A line when a screen (a UIView: the menus' screens, alerts and prompts) opens or what it shows changes: the texts
-	// the game filled in it and the sprites it set (their shadow copies once), named by the part below the screen that
-	// holds them, but not its buttons' labels, which the selection shows, nor a change of numbers alone (a clock, a
-	// count); its name alone when it opens showing nothing else.
+	// A line when a screen (a UIView: the menus' screens, alerts and prompts; or the post match) opens or what it shows changes: the texts
+	// the game filled in it and the sprites it set (not their shadow copies), named by the part below the screen that
+	// holds them, but not its buttons' labels, which the selection shows, nor a change of numbers alone in words or of a
+	// lone number (a clock, a countdown), though a count's (a vote's "1/4"); its name alone when it opens showing nothing else.
 	private static void ReportScreens()
 	{
 		Dictionary<Graphic, string> now = new Dictionary<Graphic, string>();
 		foreach (Graphic graphic in UnityEngine.Object.FindObjectsOfType(typeof(Graphic)))
 		{
 			string value = graphic is TMP_Text ? ((TMP_Text)graphic).text : (graphic as Image)?.sprite?.name;
-			if (!string.IsNullOrEmpty(value) && graphic.GetComponentInParent<UIView>() != null && graphic.GetComponentInParent<Selectable>() == null)
+			if (!string.IsNullOrEmpty(value) && !graphic.name.EndsWith("Shadow") && ScreenOf(graphic) != null && graphic.GetComponentInParent<Selectable>() == null)
 			{
 				now[graphic] = value.Replace('\n', ' ');
 			}
 		}
-		HashSet<UIView> open = new HashSet<UIView>((UIView[])UnityEngine.Object.FindObjectsOfType(typeof(UIView)));
-		foreach (UIView view in open)
+		HashSet<Component> open = new HashSet<Component>(UnityEngine.Object.FindObjectsOfType(typeof(UIView)).Concat(UnityEngine.Object.FindObjectsOfType(typeof(TeamScoreUI))).Cast<Component>());
+		foreach (Component view in open)
 		{
-			List<Graphic> changed = now.Keys.Where(g => g.GetComponentInParent<UIView>() == view && (!shown.ContainsKey(g) || Regex.Replace(shown[g], "[0-9]", "") != Regex.Replace(now[g], "[0-9]", ""))).ToList();
+			List<Graphic> changed = now.Keys.Where(g => ScreenOf(g) == view && (!shown.ContainsKey(g) || Regex.Replace(shown[g], "[0-9]", "") != Regex.Replace(now[g], "[0-9]", "")
+				|| shown[g] != now[g] && !Regex.IsMatch(now[g], "[A-Za-z]|^[0-9]+$"))).ToList();
 			if (changed.Count == 0 && screens.Contains(view))
 			{
 				continue;
@@ -747,10 +748,16 @@ public static class Host
 			{
 				label = t.parent.name + "/" + label;
 			}
-			log.Info("shows " + label.Replace("(Clone)", "") + (changed.Count > 0 ? ": " + string.Join(" | ", changed.Select(g => now[g]).Distinct()) : ""));
+			log.Info("shows " + label.Replace("(Clone)", "") + (changed.Count > 0 ? ": " + string.Join(" | ", changed.Select(g => now[g])) : ""));
 		}
 		shown = now;
 		screens = open;
+	}
+
+	// The screen a part is on: its UIView, or the post match's score screen, which has none.
+	private static Component ScreenOf(Component part)
+	{
+		return (Component)part.GetComponentInParent<UIView>() ?? part.GetComponentInParent<TeamScoreUI>();
 	}
 
 	private static bool Below(Transform transform, Transform above)
