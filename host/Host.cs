@@ -724,7 +724,7 @@ public static class Host
 		foreach (Graphic graphic in UnityEngine.Object.FindObjectsOfType(typeof(Graphic)))
 		{
 			string value = graphic is TMP_Text ? ((TMP_Text)graphic).text : (graphic as Image)?.sprite?.name;
-			if (!string.IsNullOrEmpty(value) && !graphic.name.EndsWith("Shadow") && ScreenOf(graphic) != null && graphic.GetComponentInParent<Selectable>() == null)
+			if (!string.IsNullOrEmpty(value) && !graphic.name.EndsWith("shadow", StringComparison.OrdinalIgnoreCase) && ScreenOf(graphic) != null && graphic.GetComponentInParent<Selectable>() == null)
 			{
 				now[graphic] = value.Replace('\n', ' ');
 			}
