@@ -3,11 +3,11 @@
 // with GameManager in it; builds each scene the game loads, and the blank prefabs the code reaches into, from the
 // tables below; and runs frames of 1/60 s until the game quits or --frames N have run (without a limit, in real
 // time). Its command line is the process's own, which GameManager.ParseCommandLine reads; --level N is the
-// direct launch level the editor keeps in PlayerPrefs for a start in TiledScene. GameManager's usePlatformClient cvar is
-// set as the scenes' Inspector sets it: on for the game's own start (SteamClient), off in the PostMatch scene and, with
-// --test-accounts, for the testers' client (TestClient, whose accounts are TestData.json's, else TestData.json.sample's,
-// in the working directory; --account-name picks one). Keys typed on the console reach the game as keyboard taps.
-// Scene loads and the match's progress and end are printed through the game's logger.
+// direct launch level the editor keeps in PlayerPrefs for a start in TiledScene. GameManager's usePlatformClient
+// cvar is set as the scenes' Inspector sets it: on for the game's own start (SteamClient), off in the PostMatch
+// scene and, with --test-accounts, for the testers' client (TestClient, whose accounts are TestData.json's, else
+// TestData.json.sample's, in the working directory; --account-name picks one). Keys typed on the console reach
+// the game as keyboard taps. Scene loads and the match's progress and end are printed through the game's logger.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -714,10 +714,11 @@ public static class Host
 		position = line;
 	}
 
-	// A line when a screen (a UIView: the menus' screens, alerts and prompts; or the post match) opens or what it shows changes: the texts
-	// the game filled in it and the sprites it set (not their shadow copies), named by the part below the screen that
-	// holds them, but not its buttons' labels, which the selection shows, nor a change of numbers alone in words or of a
-	// lone number (a clock, a countdown), though a count's (a vote's "1/4"); its name alone when it opens showing nothing else.
+	// A line when a screen (a UIView: the menus' screens, alerts and prompts; or the post match) opens or what it
+	// shows changes: the texts the game filled in it and the sprites it set (not their shadow copies), named by the
+	// part below the screen that holds them, but not its buttons' labels, which the selection shows, nor a change of
+	// numbers alone in words or of a lone number (a clock, a countdown), though a count's (a vote's "1/4"); its name
+	// alone when it opens showing nothing else.
 	private static void ReportScreens()
 	{
 		Dictionary<Graphic, string> now = new Dictionary<Graphic, string>();
