@@ -3,6 +3,7 @@ using Backend;
 using BradeVik.KillerQueenX;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -34,6 +35,9 @@ namespace Tests.Client
                 MenuTests.Tap(KeyCode.D, () => MenuTests.Selected() == "shuffleSelectableKeyboard");
                 MenuTests.Tap(KeyCode.Return, () => gameManager.currentClient.clientState.shuffleCount == 1);
                 Assert.Equal("1/4", GameObject.Find("PostMatch").transform.Find("shuffleCountText").GetComponent<DropShadowText>().GetText());
+
+                // The shuffle goes on to role select, with the account holder's party.
+                MenuTests.RunUntil(() => SceneManager.GetActiveScene().name == GameManager.SceneNameRoleSelect, 1200);
             }
             finally
             {
