@@ -740,7 +740,7 @@ public static class Host
 				continue;
 			}
 			Transform common = changed.Count > 0 && changed[0].transform != view.transform ? changed[0].transform.parent : view.transform;
-			while (changed.Any(g => !Below(g.transform, common)))
+			while (changed.Any(g => !g.transform.IsChildOf(common)))
 			{
 				common = common.parent;
 			}
@@ -759,11 +759,6 @@ public static class Host
 	private static Component ScreenOf(Component part)
 	{
 		return (Component)part.GetComponentInParent<UIView>() ?? part.GetComponentInParent<TeamScoreUI>();
-	}
-
-	private static bool Below(Transform transform, Transform above)
-	{
-		return transform != null && (transform == above || Below(transform.parent, above));
 	}
 
 	// A line when the menus' selection moves or its label changes: the label of the selected button (its name when it

@@ -204,8 +204,10 @@ namespace Backend
 			Player player = players.Values.FirstOrDefault(p => p.deviceId == deviceId);
 			bool newPlayer = player == null;
 			if (newPlayer)
+			{
 				player = AddPlayer(NewId(), request.Value<string>("displayName"));
-			player.deviceId = deviceId;
+				player.deviceId = deviceId;
+			}
 			return Open(player, newPlayer, request);
 		}
 

@@ -483,7 +483,7 @@ namespace UnityEngine
 			}
 		}
 
-		internal bool IsChildOf( Transform other )
+		public bool IsChildOf( Transform other )
 		{
 			for ( Transform t = this; t != null; t = t.parentTransform )
 			{
