@@ -349,6 +349,8 @@ public static class Host
 			new[] { "Voice/connectToVoiceToggle", "Voice/pushToTalkToggle", "Voice/chatVolumeSlider", "Voice/inGameOverlayToggle" },
 		} },
 		{ "Assets/Prefabs/UI/SpectatePause.prefab", new[] { new[] { "Resume", "NextMatch", "Quit" } } },
+		// A friend's options: Invite, or Remove, above Profile.
+		{ "Assets/Prefabs/UI/FriendsList.prefab", new[] { new[] { "Submenu/OnlineOptions/Invite", "Submenu/OfflineOptions/Profile" }, new[] { "Submenu/OnlineOptions/Remove", "Submenu/OfflineOptions/Profile" } } },
 		{ GameManager.SceneNameCustomMatch, new[] { new[] { "CustomMatch.startButton", "CustomMatch.settingsButton" } } },
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { new[] { ".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider", ".muteSelfToggle" } } },
 	};

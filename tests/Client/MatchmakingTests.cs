@@ -76,7 +76,7 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void AnUnrankedTicketGoesThroughRoleSelectAndFindMatchIntoAGameOnTheServerWithThePickedRole()
+        public void AnUnrankedTicketGoesThroughRoleSelectAndFindMatchIntoAGameOnTheServerWithThePickedRoleWhereIdlingDisconnects()
         {
             // Right, then Accept picks the queen.
             Online("Quick Play");
@@ -111,6 +111,14 @@ namespace Tests.Client
             Assert.Equal(Entity.EntityType.Queen, gameServer.game.gameState.GetPlayer(gameManager.currentClient.actorNr, 0).type);
             // Taken, the slot no longer waits for its player.
             Assert.Equal(0f, reserved.connectionTimeoutTime);
+
+            // In the match, a player who moves and then presses nothing for kickAfterIdleSeconds (shortened from the
+            // configuration's 120) is disconnected with the server's reason: the client shows it, on the main menu.
+            QuickMatchTests.Run(1800, () => SceneManager.GetActiveScene().name == GameManager.SceneNameTiledScene && client.gameState.gameMode == GameState.GameMode.Match);
+            Game.gameConfiguration.gameParams.kickAfterIdleSeconds = 2f;
+            MenuTests.Tap(KeyCode.RightArrow);
+            QuickMatchTests.Run(600, () => Object.FindObjectOfType<AlertUI>() != null && SceneManager.GetActiveScene().name == GameManager.SceneNameMainMenu);
+            Assert.Equal("You have been disconnected due to inactivity.", Object.FindObjectOfType<AlertUI>().bodyText.GetText());
         }
 
         [Fact]

@@ -67,6 +67,9 @@ namespace Tests.Client
                 QuickMatchTests.Run(60, () => MenuTests.Selected() == "OnlineToggle");
                 MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "alpha-test-1");
                 MenuTests.Tap(KeyCode.Return, () => MenuTests.Selected() == "Invite");
+                // Profile is below Invite.
+                MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Profile");
+                MenuTests.Tap(KeyCode.W, () => MenuTests.Selected() == "Invite");
                 MenuTests.Tap(KeyCode.Return, () => gameManager.partyManager.GetActiveParty().isRemoteParty);
                 JObject invitation = null;
                 for (int i = 0; i < 5 && invitation == null; i++)

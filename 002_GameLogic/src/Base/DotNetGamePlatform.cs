@@ -8,8 +8,9 @@ namespace GameLogic.Base
 	/// <summary>
 	/// The platform of a plain .NET program (the tests, a server of its own): resources are files
 	/// under dataDir in Unity's Resources layout, and the server's services go to the GameServer it
-	/// is handed, as that server's own queued events. Its stats and recording services are the
-	/// GameServer's, which it uses only with backendServices set (a server given the backend).
+	/// is handed, as that server's own queued events; an actor's disconnect with an error, which the
+	/// game's tick asks for on the server's thread, is sent at once. Its stats and recording services
+	/// are the GameServer's, which it uses only with backendServices set (a server given the backend).
 	/// </summary>
 	public class DotNetGamePlatform : IPlatform
 	{
@@ -90,7 +91,7 @@ namespace GameLogic.Base
 
 		public void DisconnectActorWithError( int actorNr, NetChannelError error )
 		{
-			gameServer?.QueueEvent( GameServer.ServerEvent.Type.RemoveActorWithError, gameServer.GetActor( actorNr ) );
+			gameServer?.SendErrorCode( gameServer.GetActor( actorNr ), error );
 		}
 
 		public void RankedPlayerDisconnect( ReservedPlayer reservedPlayer )
