@@ -351,7 +351,9 @@ public static class Host
 		{ "Assets/Prefabs/UI/SpectatePause.prefab", new[] { new[] { "Resume", "NextMatch", "Quit" } } },
 		// A friend's options: Invite, or Remove, above Profile.
 		{ "Assets/Prefabs/UI/FriendsList.prefab", new[] { new[] { "Submenu/OnlineOptions/Invite", "Submenu/OfflineOptions/Profile" }, new[] { "Submenu/OnlineOptions/Remove", "Submenu/OfflineOptions/Profile" } } },
-		{ GameManager.SceneNameCustomMatch, new[] { new[] { "CustomMatch.startButton", "CustomMatch.settingsButton" } } },
+		// The lobby's start button above its settings button; each team's seats, the queen's first, and the unassigned seats.
+		{ GameManager.SceneNameCustomMatch, new[] { new[] { "CustomMatch.startButton", "CustomMatch.settingsButton" } }.Concat(new[] { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) }
+			.Select(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i).ToArray())).ToArray() },
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { new[] { ".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider", ".muteSelfToggle" } } },
 	};
 

@@ -122,7 +122,7 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void ACustomMatchOpensTheLobbyWhereABotTakesTheGoldQueensSeatAndTheMatchStarts()
+        public void ACustomMatchOpensTheLobbyWhereBotsTakeTheGoldQueensSeatAndAWorkersSeatAndTheMatchStarts()
         {
             // No role select: the ticket is placed alone on the server, whose game opens the lobby.
             Online("Custom Match");
@@ -151,6 +151,17 @@ namespace Tests.Client
             QuickMatchTests.Run(120, () => lobby.GetPlayer(Team.Color.Red, 0)?.IsBot == true && SelectedObject() == "goldSlots0");
             Assert.True(lobby.GetPlayer(Team.Color.Red, 0).IsReady);
 
+            // Down selects the gold worker's seat below, where J, Return add a bot too; Up goes back to the queen's seat.
+            MenuTests.Tap(KeyCode.DownArrow);
+            QuickMatchTests.Run(60, () => SelectedObject() == "goldSlots1");
+            MenuTests.Tap(KeyCode.J);
+            QuickMatchTests.Run(60, () => MenuTests.Selected() == "Add Bot");
+            QuickMatchTests.Run(30);
+            MenuTests.Tap(KeyCode.Return);
+            QuickMatchTests.Run(120, () => lobby.GetPlayer(Team.Color.Red, 1)?.IsBot == true && SelectedObject() == "goldSlots1");
+            MenuTests.Tap(KeyCode.UpArrow);
+            QuickMatchTests.Run(60, () => SelectedObject() == "goldSlots0");
+
             // Right to Start, Down to Settings, Return: the map select opens with the map's toggle selected, the map still in
             // the pool. Return takes the map out of the server's pool, Return again (once the client's lobby shows it) puts it
             // back, and Back closes the map select.
@@ -171,15 +182,16 @@ namespace Tests.Client
             MenuTests.Tap(KeyCode.Backspace);
             QuickMatchTests.Run(60, () => SelectedObject() == "goldSlots0");
 
-            // Right to Start, Return: the bot plays the gold queen.
+            // Right to Start, Return: the bots play the gold queen and a gold worker.
             MenuTests.Tap(KeyCode.RightArrow);
             QuickMatchTests.Run(2);
             MenuTests.Tap(KeyCode.Return);
             Game client = gameManager.currentClient.gameLogic;
             QuickMatchTests.Run(600, () => client.gameState.gameMode == GameState.GameMode.SkinSelection);
-            Assert.Equal(2, gameServer.game.gameState.NumberOfPlayers());
+            Assert.Equal(3, gameServer.game.gameState.NumberOfPlayers());
             Assert.True(gameServer.game.gameState.EachTeamHasOneQueen());
-            Assert.Contains(gameServer.game.gameState.players.Take(2), p => p.aiControlled && p.team == Team.Color.Red);
+            Assert.Contains(gameServer.game.gameState.players.Take(3), p => p.aiControlled && p.team == Team.Color.Red && p.type == Entity.EntityType.Queen);
+            Assert.Contains(gameServer.game.gameState.players.Take(3), p => p.aiControlled && p.team == Team.Color.Red && p.type == Entity.EntityType.Runner);
         }
 
         [Fact]
