@@ -66,6 +66,9 @@ public static class Host
 		("MatchManager.inMatchPingScreen.pingText", null),
 	};
 
+	// The custom lobby's seats, by the CustomMatchUI field that holds them: four a team (the queen's first), eight unassigned.
+	private static readonly (string, int)[] lobbySeats = { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) };
+
 	// The marker of a snail, gate or base view that flashes on an alert.
 	private static readonly (string, Type)[] alertMarker = { ("Alert", typeof(Alert)), ("Alert.animator=", null) };
 
@@ -151,7 +154,7 @@ public static class Host
 			("CustomMatch.*", null), ("CustomMatch.cancelContainer.*", null), ("CustomMatch.optionsInputContainer.*", null), ("CustomMatch.skinSelectUI.*", null),
 			("CustomMatch.startButton", typeof(Button)), ("CustomMatch.settingsButton", typeof(Button)), ("CustomMatch._options.botButton", typeof(DropShadowText)), ("CustomMatch._options.playerButton", typeof(DropShadowText)),
 			("CustomMatch._mapSelect.mapToggles.0", null), ("CustomMatch._mapSelect.mapToggles.0.m_IsOn=true", null),
-		}).Concat(new[] { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) }.SelectMany(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i))
+		}).Concat(lobbySeats.SelectMany(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i))
 			.SelectMany(slot => new (string, Type)[] { (slot, typeof(ButtonUI)), (slot + ".button=", null), (slot + ".*", null) })).ToArray() },
 		{ GameManager.SceneNameSkinSelect, matchScene.Concat(new (string, Type)[]
 		{
@@ -352,8 +355,7 @@ public static class Host
 		// A friend's options: Invite, or Remove, above Profile.
 		{ "Assets/Prefabs/UI/FriendsList.prefab", new[] { new[] { "Submenu/OnlineOptions/Invite", "Submenu/OfflineOptions/Profile" }, new[] { "Submenu/OnlineOptions/Remove", "Submenu/OfflineOptions/Profile" } } },
 		// The lobby's start button above its settings button; each team's seats, the queen's first, and the unassigned seats.
-		{ GameManager.SceneNameCustomMatch, new[] { new[] { "CustomMatch.startButton", "CustomMatch.settingsButton" } }.Concat(new[] { ("blueSlots", 4), ("goldSlots", 4), ("unselectedSlots", 8) }
-			.Select(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i).ToArray())).ToArray() },
+		{ GameManager.SceneNameCustomMatch, new[] { new[] { "CustomMatch.startButton", "CustomMatch.settingsButton" } }.Concat(lobbySeats.Select(column => Enumerable.Range(0, column.Item2).Select(i => "CustomMatch." + column.Item1 + "." + i).ToArray())).ToArray() },
 		{ "Assets/Prefabs/UI/PauseMenu.prefab", new[] { new[] { ".volumeControl.masterVolumeSlider", ".volumeControl.musicVolumeSlider", ".volumeControl.sfxVolumeSlider", ".volumeControl.chatVolumeSlider", ".muteSelfToggle" } } },
 	};
 
