@@ -102,9 +102,8 @@ public class Berry : MonoBehaviour
 
 	private void Update()
 	{
-		// Reads entityState directly, so it throws if entityStateForVisuals is null, before the
-		// null check below.
-		trailEffect.active = entityState.entityStateForVisuals.isThrownBerry;
+		// The trail is off on frames where entityStateForVisuals is null.
+		trailEffect.active = entity != null && entity.isThrownBerry;
 
 		if (entity != null)
 		{
