@@ -115,7 +115,17 @@ namespace UnityEngine
 
 	public class Material : Object
 	{
-		private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+		private readonly Dictionary<string, float> floats;
+
+		public Material()
+		{
+			floats = new Dictionary<string, float>();
+		}
+
+		public Material( Material source )
+		{
+			floats = new Dictionary<string, float>( source.floats );
+		}
 
 		public void SetFloat( string name, float value )
 		{

@@ -23,7 +23,7 @@ namespace BradeVik.KillerQueenX
 
         public void PushValues(Image img)
         {
-            var matInstance = img.material;
+            var matInstance = new Material(img.material);
             // These names must match the material's shader properties. Lightness goes to _Value.
             matInstance.SetFloat("_Hue", Hue);
             matInstance.SetFloat("_Saturation", Saturation);
