@@ -202,8 +202,8 @@ namespace BradeVik.KillerQueenX
                 Relationship discordRelationship = discordUtility.relationshipManager.GetAt((UInt32)i);
                 ids.Add(discordRelationship.User.Id.ToString());
             }
-            // With no Discord friends no profile request is sent, and successCallback is not
-            // called on that path.
+            // With no Discord friends no profile request is sent, and successCallback is
+            // called directly on that path.
             if (ids.Count > 0)
             {
                 FetchProfiles("discordIds", ids, false, profile => {
@@ -213,7 +213,11 @@ namespace BradeVik.KillerQueenX
                     if (successCallback != null) successCallback(friends);
                 }, errorCallback);
             }
-            else FriendListUpdated(new FriendListUpdatedEventArgs(friends));
+            else
+            {
+                FriendListUpdated(new FriendListUpdatedEventArgs(friends));
+                if (successCallback != null) successCallback(friends);
+            }
         }
         public override void Update()
         {
