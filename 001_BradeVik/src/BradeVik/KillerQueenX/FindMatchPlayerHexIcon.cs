@@ -66,7 +66,7 @@ namespace BradeVik.KillerQueenX
         {
             // Compares against the member assigned most recently. An icon that was never assigned
             // a member has a null partyMember here.
-            if (userId == partyMember.userId)
+            if (partyMember != null && userId == partyMember.userId)
             {
                 if (speaking)
                     outterHexImage.color = speakingHighlightColor;
