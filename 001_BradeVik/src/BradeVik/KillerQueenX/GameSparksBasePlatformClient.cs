@@ -61,8 +61,8 @@ namespace BradeVik.KillerQueenX
         }
 
         /// <summary>
-        /// The first session id seen is kept; a later auth message with a different id means
-        /// another machine logged in, so this client disconnects.
+        /// The first session id seen since the last login start or disconnect is kept; a later auth
+        /// message with a different id means another machine logged in, so this client disconnects.
         /// </summary>
         private void GameSparksScriptListener(ScriptMessage message)
         {
@@ -102,6 +102,7 @@ namespace BradeVik.KillerQueenX
         /// </summary>
         protected void UpdateAuthStatus(AuthStatus authStatus)
         {
+            if (authStatus != AuthStatus.Authed) sessionId = null;
             this.authStatus = authStatus;
             OnAuthStatusUpdated(authStatus);
             switch (this.authStatus)
@@ -424,8 +425,8 @@ namespace BradeVik.KillerQueenX
         }
 
         /// <summary>
-        /// Backwards removal keeps indices valid; the second pass adds a blank account for each new
-        /// id without setting its userId.
+        /// Backwards removal keeps indices valid; the second pass adds an account for each new
+        /// id with its userId set.
         /// </summary>
         private void UpdateFriends(GSEnumerable<ListGameFriendsResponse._Player> updatedFriends)
         {
@@ -451,6 +452,7 @@ namespace BradeVik.KillerQueenX
                 if (friend == null)
                 {
                     friend = new Account();
+                    friend.userId = player.Id;
                     friends.Add(friend);
                 }
             }
