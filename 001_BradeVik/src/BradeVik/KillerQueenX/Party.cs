@@ -110,8 +110,8 @@ namespace BradeVik.KillerQueenX {
             for (int idx = 1; idx < inputIds.Count; idx++) {
                 PartyMember member = new PartyMember();
                 member.userId = userId;
-                // Only the first member's display name is sanitized; the others keep the raw name.
-                member.displayName = displayName;
+                // Every member shares the first member's sanitized display name.
+                member.displayName = player.displayName;
                 member.inputId = inputIds[idx];
                 partyMembers.Add(member);
             }
