@@ -895,9 +895,12 @@ namespace BradeVik.KillerQueenX
             if(userId != challenged.Id)
             {
               var friend = platformClient.FriendByUserId(challenged.Id);
-              UpdateFriendPartyStatus(friend, Status.Online);
+              if(friend != null)
+              {
+                UpdateFriendPartyStatus(friend, Status.Online);
 
-              DisplayInviteExpiredPartyNotification(friend.profile.displayName);
+                DisplayInviteExpiredPartyNotification(friend.profile.displayName);
+              }
             }
           }
         }
