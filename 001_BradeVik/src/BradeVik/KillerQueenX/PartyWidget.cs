@@ -117,6 +117,8 @@ namespace BradeVik.KillerQueenX
 			{
 				Party party = partyManager.GetActiveParty();
 				PartyMember pm = hexIcon.partyMember;
+				if (pm == null)
+					return;
 				// Only the signed-in user's own input 0 counts as local player 1. Clicking it
 				// opens the profile, but only when a single screen is on the stack.
 				bool isLocalPlayer1 = pm.userId == platformClient.GetAccount().userId && (int)pm.inputId == 0;
