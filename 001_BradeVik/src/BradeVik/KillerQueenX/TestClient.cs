@@ -79,6 +79,14 @@ namespace BradeVik.KillerQueenX
                     }
                 }, errorCallback);
             }
+            else
+            {
+                FriendListUpdated(new FriendListUpdatedEventArgs(friends));
+                if (successCallback != null)
+                {
+                    successCallback(friends);
+                }
+            }
         }
 
         public void SetAccount(TestData.TestAccount account)
@@ -178,6 +186,7 @@ namespace BradeVik.KillerQueenX
                                 .Send(success =>
                                 {
                                     Debug.Log("--- REGISTER SUCCESS ----");
+                                    account = testAccount;
                                     Profile profile = CreateProfileFromGSData(success.ScriptData);
                                     SuccessfulLogin(success.AuthToken, Account.Type.Test, profile);
                                     loginSuccess = true;
@@ -229,6 +238,10 @@ namespace BradeVik.KillerQueenX
                     System.IO.Directory.CreateDirectory(saveSlotPath);
                 }
                 System.IO.File.WriteAllBytes(saveSlotPath + fileName, saveData);
+                if (onSuccess != null)
+                {
+                    onSuccess();
+                }
             }
             catch (Exception ex)
             {
