@@ -123,8 +123,7 @@ namespace BradeVik.KillerQueenX
                                 }
                                 else
                                 {
-                                    menuState = "Online";
-                                    SetMenuState(menuState);
+                                    SetMenuState("Online");
                                     SoundManager.PlaySFX(GameManager.GMInstance.assetSystem.LoadAudioEvent(AudioEventConfig.Instance.menuSelect));
                                 }
                                 break;
