@@ -146,13 +146,9 @@ namespace BradeVik.KillerQueenX
             }
             else
             {
-                RectTransform rt = GetComponent<RectTransform>();
-                // Without an animator, the panel is placed one width off-screen to the left and
-                // slid right into view. PlayOutro and PlayIntro both use this same fallback.
-                Vector2 startPos = new Vector2(-rt.rect.width, rt.anchoredPosition.y);
-                rt.anchoredPosition = startPos;
-
-                tweenMenuRight(onComplete);
+                // Without an animator, the panel is slid left from its current position by one
+                // width, out of view. PlayIntro uses the reverse of this fallback.
+                tweenMenuLeft(onComplete);
             }
             yield return null;
         }
