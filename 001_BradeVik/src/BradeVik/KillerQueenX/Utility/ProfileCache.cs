@@ -106,20 +106,26 @@ namespace BradeVik.KillerQueenX.Utility
 				{
 					AddProfileToCache(newProfile);
 					profiles.Add(newProfile);
-					// Only ids that come back in a profile are removed from the in-flight set.
+					// An id that comes back in a profile leaves the in-flight set at once; the rest
+					// leave it when the request ends, whether it succeeds or fails.
 					inProgressRequests.Remove(newProfile.playerId);
 				}, delegate (List<Profile> _)
 				{
+					foreach (var id in idsToFetch) inProgressRequests.Remove(id);
 					successCallback?.Invoke(profiles);
                     OnProfileCacheUpdated?.Invoke();
-                }, errorCallback);
+                }, () =>
+				{
+					foreach (var id in idsToFetch) inProgressRequests.Remove(id);
+					errorCallback?.Invoke();
+				});
 			}
 			else
 			{
 				if (successCallback != null)
 				{
-					// Waits while any of these ids is still in flight; cache[id] below assumes
-					// each one was stored by the other request.
+					// Waits while any of these ids is still in flight; an id the other request
+					// did not return is left out.
 					yield return new WaitWhile(() =>
 					{
 						var stillInProgress = false;
@@ -135,7 +141,8 @@ namespace BradeVik.KillerQueenX.Utility
 					});
 					foreach (var id in idsToFetch)
 					{
-						profiles.Add(cache[id]);
+						Profile cached;
+						if (cache.TryGetValue(id, out cached)) profiles.Add(cached);
 					}
 					successCallback.Invoke(profiles);
 				}
