@@ -263,7 +263,8 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
         DropPlayersFromPartyNotInMatch(customMatchState);
         ProcessPendingInvites(game, customMatchState);
 
-        CheckButtonsClickable(customMatchState.players);
+        if (customMatchState != null)
+            CheckButtonsClickable(customMatchState.players);
 
         cancelContainer.ToggleInputType(ReInput.controllers.GetLastActiveControllerType());
         optionsInputContainer.ToggleInputType(ReInput.controllers.GetLastActiveControllerType());
@@ -594,7 +595,7 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
     /// </summary>
     void Update()
     {
-        if(GameManager.GMInstance.loadingScene && animator.GetBool("SkinSelect"))
+        if(!playingOutro && GameManager.GMInstance.loadingScene && animator.GetBool("SkinSelect"))
         {
             StartCoroutine(PlayOutro());
         }
