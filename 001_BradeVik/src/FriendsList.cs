@@ -81,6 +81,8 @@ public class FriendsList : UIView
         this.controller = controller;
         avatarManager = new AvatarManager(gameManager.avatarCache);
 
+        partyManager.OnFriendPartyStatusChanged -= OnFriendPartyStatusChanged;
+        partyManager.OnPartyUpdated -= OnPartyUpdated;
         partyManager.OnFriendPartyStatusChanged += OnFriendPartyStatusChanged;
         partyManager.OnPartyUpdated += OnPartyUpdated;
 
@@ -92,12 +94,13 @@ public class FriendsList : UIView
         nameText.SetText(platformClient.GetAccount().displayName);
         avatarManager.GetAvatar(myProfile, avatarImage, ()=> CheckHasImage());
 
-        // On a repeat Init the old cells are destroyed and the layouts are forced to settle, so
-        // stale rows do not linger in the layout for a frame.
+        // On a repeat Init the old cells are detached and destroyed and the layouts are forced to
+        // settle, so stale rows neither linger in the layout nor count as rows for a frame.
         if (cells != null)
         {
             for (int i = 0; i < cells.Count; i++)
             {
+                cells[i].transform.SetParent(null, false);
                 Destroy(cells[i].gameObject);
             }
 
@@ -109,7 +112,9 @@ public class FriendsList : UIView
         // Runs once now for the current sprite, and again from the avatar callback when an
         // asynchronous load finishes.
         CheckHasImage();
+        Rewired.ReInput.controllers.RemoveLastActiveControllerChangedDelegate(UpdateControllerType);
         Rewired.ReInput.controllers.AddLastActiveControllerChangedDelegate(UpdateControllerType);
+        platformClient.OnAuthStatusUpdated -= AuthStatusChanged;
         platformClient.OnAuthStatusUpdated += AuthStatusChanged;
     }
 
@@ -151,12 +156,13 @@ public class FriendsList : UIView
 
     /// <summary>
     /// Rebuilds every row on any auth change. Destroy is deferred to the end of the frame, so the
-    /// old cells still count as children while ListFriends counts them.
+    /// old cells are detached first and ListFriends counts only the new rows.
     /// </summary>
     public void AuthStatusChanged(AuthStatus status)
     {
         for (int i = 0; i < cells.Count; i++)
         {
+            cells[i].transform.SetParent(null, false);
             Destroy(cells[i].gameObject);
         }
         ListFriends(platformClient.GetFriends());
