@@ -934,11 +934,11 @@ public class GameManager : MonoBehaviour
     isLocalMatch = false;
     SetInMatch(true);
 
-    AddMasterClient();
-
-    // Set after AddMasterClient, so the master client is built with the previous network manager
-    // and this setter's nickname copy applies to the remote manager.
+    // Set before AddMasterClient, so the master client is built with the remote network manager
+    // and this setter's nickname copy applies to it.
     networkManager = remoteNetworkManager;
+
+    AddMasterClient();
   }
 
   public bool AcceptingPlayerInvites()
@@ -1093,6 +1093,7 @@ public class GameManager : MonoBehaviour
       while (!nextScene.IsValid())
       {
         yield return null;
+        nextScene = SceneManager.GetSceneByName(sceneName);
       }
 
       while (!asyncLoadLevel.isDone)
