@@ -268,7 +268,8 @@ public static class Host
 			("", typeof(RegionSelect)), (".*", null), (".regionsContainer/Cancel", typeof(Button)), (".inviteButtonPrefab", typeof(Button)), (".inviteButtonPrefab", typeof(DropShadowText)),
 		} },
 		// Its tabs' contents are Settings, Voice, Controls and Credits; the volume sliders (Master as Music and SFX are)
-		// belong to its VolumeControl, the chat volume's to VoiceOptions too; the Controls tab shows the keyboard map.
+		// belong to its VolumeControl, the chat volume's to VoiceOptions too; the Controls tab shows the keyboard map,
+		// a slot for each of its 23 bindings.
 		{ "Assets/Prefabs/UI/Options.prefab", new (string, Type)[]
 		{
 			("", typeof(UIView)), ("", typeof(Options)), ("", typeof(VolumeControl)), (".uiView=", null),
@@ -281,7 +282,7 @@ public static class Host
 			(".chatVolumeSlider=Voice/chatVolumeSlider", null), (".credits=Credits", null), ("Credits.content", null), ("Controls.*", null), (".*", null), (".cancelContainer.*", null),
 		}
 			.Concat(Enumerable.Range(0, 4).Select(i => (".tabText." + i + ".*", (Type)null)))
-			.Concat(Enumerable.Range(0, 16).SelectMany(i => new (string, Type)[] { ("Controls.keyboardMap.controls." + i + ".*", null), ("Controls.keyboardMap.controls." + i + ".actionText.*", null) })).ToArray() },
+			.Concat(Enumerable.Range(0, 23).SelectMany(i => new (string, Type)[] { ("Controls.keyboardMap.controls." + i + ".*", null), ("Controls.keyboardMap.controls." + i + ".actionText.*", null) })).ToArray() },
 	};
 
 	// The listeners that the prefabs and scenes give their selectables in the Inspector, by prefab path or scene name:

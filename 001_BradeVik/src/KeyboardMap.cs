@@ -16,12 +16,16 @@ public class KeyboardMap : LayoutMap
     [SerializeField] private Sprite _medButton;
     [SerializeField] private Sprite _extButton;
 
+    private int controlsIndex;
+
     public override void SetInputs(Player player)
     {
         for (int i = 0; i < controls.Length; i++)
         {
             controls[i].gameObject.SetActive(false);
         }
+
+        controlsIndex = 0;
 
         for (int i = 0; i < ReInput.mapping.ActionCategories.Count; i++)
         {
@@ -41,7 +45,6 @@ public class KeyboardMap : LayoutMap
     {
         // Only keyboard 0 is read, and each action shows only its first bound key.
         var keyboardMaps = player.controllers.maps.GetMaps(ControllerType.Keyboard, 0);
-        var controlsIndex = 0;
         for (int i = 0; i < keyboardMaps.Count; i++)
         {
             var actions = ReInput.mapping.UserAssignableActionsInCategory(categoryID, true);
