@@ -64,8 +64,9 @@ public class LeaderboardData : MonoBehaviour, ISelectHandler, IDeselectHandler
         mostPlayedImage.sprite = sprite;
         // Rows start deselected so a reused row does not keep an old highlight.
         GetComponent<ButtonUI>().OnDeselect(null);
-        // Each call adds another listener, so calling SetData again on the same row makes one
-        // click open the profile more than once.
+        // The listener is removed before it is added, so calling SetData again on the same row
+        // still makes one click open the profile once.
+        button.onClick.RemoveListener(ShowProfile);
         button.onClick.AddListener(ShowProfile);
     }
 

@@ -69,6 +69,11 @@ namespace UnityEngine.Events
 			listeners.Add( call );
 		}
 
+		public void RemoveListener( UnityAction call )
+		{
+			listeners.Remove( call );
+		}
+
 		// The listeners the code added; the persistent ones stay.
 		public void RemoveAllListeners()
 		{
