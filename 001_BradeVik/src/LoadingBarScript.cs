@@ -125,6 +125,11 @@ public class LoadingBarScript : MonoBehaviour
         eventCompletionStatus[LoadingEventManager.LoadEvent.VoiceSetupComplete] = false;
     }
 
+    private void OnDestroy()
+    {
+        Destroy();
+    }
+
     private void Destroy()
     {
         gameManager.loadingEventManager.OnLoadEvent -= OnLoadEvent;
