@@ -459,7 +459,7 @@ public class MatchManager : MonoBehaviour
 
             // Scenery prefabs are parented under named children of TiledMap, so the level prefab
             // must contain those paths.
-            if (level.id == GameLogic.Level.GetLevelByShortHand("snailTemple").id)
+            if (level != null && level.id == GameLogic.Level.GetLevelByShortHand("snailTemple").id)
             {
                 GameObject temple = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("SmokeAnimation", "Assets/Prefabs/BGElements/SmokeAnimation.prefab"));
                 GameObject unity = GameObject.Find("TiledMap/BGElements/smokeAnimation/TileObject");
@@ -468,7 +468,7 @@ public class MatchManager : MonoBehaviour
                 temple.transform.localPosition = Vector3.zero;
                 temple.transform.localScale = new Vector3(22, 22, 22);
             }
-            if (level.id == GameLogic.Level.GetLevelByShortHand("star").id)
+            if (level != null && level.id == GameLogic.Level.GetLevelByShortHand("star").id)
             {
                 GameObject HutLights = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("HutLights", "Assets/Prefabs/BGElements/HutLights.prefab"));
                 GameObject unity = GameObject.Find("TiledMap/Trees2");
@@ -483,7 +483,7 @@ public class MatchManager : MonoBehaviour
                 StarController.transform.SetParent(starz.transform, false);
                 StarController.transform.localPosition = Vector3.zero;
             }
-            if (level.id == 101 || level.id == 102 || level.id == 108)
+            if (level != null && (level.id == 101 || level.id == 102 || level.id == 108))
             {
                 GameObject Controller = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("Controller", "Assets/Prefabs/Tutorial/Controller.prefab"));
                 GameObject unity = GameObject.Find("TiledMap/Controller");
