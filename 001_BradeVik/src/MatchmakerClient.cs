@@ -476,9 +476,18 @@ public class MatchmakerClient
         using ( WWW www = new WWW( AWS.CreateUrl(GameSparksCustomInitializer.Instance.environment, AWS.getMatch), body, headers ) ) {
             
             yield return www;
-            GetMatchmakingStatus.Response response = JsonConvert.DeserializeObject<GetMatchmakingStatus.Response>(System.Text.Encoding.UTF8.GetString(www.bytes));
         
             if ( string.IsNullOrEmpty( www.error ) ) {
+                GetMatchmakingStatus.Response response = JsonConvert.DeserializeObject<GetMatchmakingStatus.Response>(System.Text.Encoding.UTF8.GetString(www.bytes));
+
+                if ( response == null || response.connection == null ) {
+                    Debug.Log("---- WEB SERVICE UNEXPECTED RESPONSE: " + www.text);
+
+                    Reset( Error.WebServiceError );
+
+                    yield break;
+                }
+
                 Debug.Log("tl:dr We'd like to connect to the GameLift server: " + response.connection.playerSessionId + "@" + response.connection.ipAddress + ":" + response.connection.port );
 
                 this.connection = response.connection;
