@@ -327,19 +327,19 @@ public class Options : MonoBehaviour
 				}
 
 				int newTab = -1;
-                // Tab order is Settings, Voice, Controls, Credits, so with voice disabled a step
-                // of two skips Voice. From Settings (0) right goes to Controls (2), and from
-                // Credits (3) left goes to Settings (3 - 2 = 1 is Voice, so only Controls to
-                // Settings works cleanly).
-                var tabOffset = GameManager.GMInstance.cvars.voiceEnabled ? 1 : 2;
+                // Tab order is Settings, Voice, Controls, Credits. With voice disabled, a step
+                // that lands on Voice moves one further in the same direction.
+                var voiceEnabled = GameManager.GMInstance.cvars.voiceEnabled;
                 if (inputManager.GetButtonDown(mapping, RewiredConsts.Action.PageTabRight))
                 {
-                    newTab = (int)activeTab + tabOffset;
+                    newTab = (int)activeTab + 1;
+                    if (!voiceEnabled && newTab == (int)Tab.Voice) newTab++;
                 }
 
                 if (inputManager.GetButtonDown(mapping, RewiredConsts.Action.PageTabLeft))
                 {
-                    newTab = (int)activeTab - tabOffset;
+                    newTab = (int)activeTab - 1;
+                    if (!voiceEnabled && newTab == (int)Tab.Voice) newTab--;
                 }
 
                 // Steps that land outside 0 to 3 are dropped rather than wrapped, so pressing
