@@ -274,8 +274,8 @@ public class SoundManager : MonoBehaviour
 	{
 		
 		float input;
-		// This reads the master level whatever key is passed in.
-		audioMixer.GetFloat(MIXER_MASTER_VOLUME_KEY, out input);
+		// This reads the level for the key passed in.
+		audioMixer.GetFloat(key, out input);
 
 
 		return input;
