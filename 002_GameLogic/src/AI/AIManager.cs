@@ -394,11 +394,12 @@ namespace GameLogic.AI
 
                 // Attack right
                 case 7:
-                    direction.x = -1;
+                    direction.x = 1;
                     break;
 
                 // Attack left
                 case 8:
+                    direction.x = -1;
                     break;
 
                 // Down
@@ -576,7 +577,7 @@ namespace GameLogic.AI
             {
                 return 1;
             }
-            if (goal == GoalType.MoveGate && entity.isHoldingBerry)
+            if (goal == GoalType.MoveGate && entity != null && entity.isHoldingBerry)
             {
                 return 1;
             }
