@@ -778,6 +778,7 @@ namespace GameLogic.AI
           var rect = GameLogic.Math.Rect.RectDimCenter(offset, node.location + new Vector2(0f, offset.y * 0.5f));
           if (tile.Value.Intersects(rect))
           {
+            edgeNodes.Remove(node);
             RemoveNode(i);
             break;
           }
