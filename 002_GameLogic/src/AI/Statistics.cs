@@ -345,7 +345,8 @@ namespace GameLogic.AI
                             NumberEntity temp = surroundingRunner[Color.Red][i];
                             if ((temp.pos - pos).magnitude < threshold)
                             {
-                                // Writes the entry back unchanged; value is not incremented here.
+                                // Increments the count and writes the entry back.
+                                temp.value += 1;
                                 surroundingRunner[Color.Red][i] = temp;
                             }
                         }
@@ -366,6 +367,7 @@ namespace GameLogic.AI
                             NumberEntity temp = surroundingRunner[Color.Blue][i];
                             if ((temp.pos - pos).magnitude < threshold)
                             {
+                                temp.value += 1;
                                 surroundingRunner[Color.Blue][i] = temp;
                             }
                         }
@@ -677,10 +679,9 @@ namespace GameLogic.AI
                     continue;
                 }
                 visited.Add(node.GetKey(), true);
-                // Reads the cell directly under the node without a bounds check, so a node in the
-                // bottom row (y == 0) indexes y - 1 == -1. Callers must keep start cells above row
-                // 0, or the walls must fill that row so it is never reached as a free cell.
-                bool hasBlockBelow = staticMap[(int)node.location.x, (int)node.location.y - 1];
+                // Reads the cell directly under the node. A node in the bottom row (y == 0) has
+                // no cell below, so nothing holds it up.
+                bool hasBlockBelow = (int)node.location.y > 0 && staticMap[(int)node.location.x, (int)node.location.y - 1];
                 foreach (Vector2 act in allowedActions)
                 {
                     // With no wall underneath, only moves with negative y (downward) are expanded,
