@@ -87,7 +87,7 @@ namespace GameLogic.Animation
 			// Only warriors with a lance keep their wings idle or flapping while falling; every
 			// other body state hides the wings with none.
 			if (bodyData.animationState == Game.animationStates.jump || (entity.isWarrior && entity.mainAttackType == Attack.Type.Lance && (bodyData.animationState == Game.animationStates.fall || bodyData.animationState == Game.animationStates.fallLong))) {
-				if (!CheckWingFlap(entity, wingData)) {
+				if (!CheckWingFlap(entity, wingData) && !(bodyData.animationState == Game.animationStates.jump && wingData.animationState == Game.animationStates.flap)) {
 					AnimatorHelper.TransitionToNewState(wingData, Game.animationStates.idle);
 				}
 			}
