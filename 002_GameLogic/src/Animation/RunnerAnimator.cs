@@ -110,6 +110,12 @@ namespace GameLogic.Animation
                         checkAssert = CheckIdle(entity, bodyData, currentInputCommand) || CheckRun(entity, bodyData, game);
                     }
                 }
+                else if (animationStateType == states.deposit)
+                {
+                    checkAssert = CheckFall(entity, bodyData)
+                        || CheckIdle(entity, bodyData, currentInputCommand)
+                        || CheckRun(entity, bodyData, game);
+                }
                 else if (animationStateType == states.idle)
                 {
                     checkAssert = CheckRun(entity, bodyData, game)
