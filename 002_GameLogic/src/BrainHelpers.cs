@@ -223,10 +223,9 @@ namespace GameLogic {
             var dashY = 0.0f;
 
             if (dashParams.directional) {
-                // Only positive analog values take this path. A purely left or down stick falls
-                // through to the digital buttons, and upward analog input is zeroed so the dash
-                // never aims up.
-                if (currentInputCommand.leftAnalogX > 0.0 || currentInputCommand.leftAnalogY > 0.0) {
+                // Any nonzero analog value takes this path. A centred stick falls through to the
+                // digital buttons, and upward analog input is zeroed so the dash never aims up.
+                if (currentInputCommand.leftAnalogX != 0.0 || currentInputCommand.leftAnalogY != 0.0) {
                     dashX = currentInputCommand.leftAnalogX;
                     dashY = currentInputCommand.leftAnalogY;
                     if (dashY > 0) dashY = 0.0f;
