@@ -463,7 +463,14 @@ namespace GameLogic
         /// </summary>
         ~DEBUGGameRecorder()
         {
-            if( isRecording == true ) StopRecording();
+            try
+            {
+                if( isRecording == true ) StopRecording();
+            }
+            catch( Exception )
+            {
+                // the underlying streams may already be finalized; nothing more can be written
+            }
         }
         #endregion
     }
