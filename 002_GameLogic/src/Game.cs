@@ -247,7 +247,7 @@ namespace GameLogic {
                 }
              	case MapJSONSerializer.EntityType.SpawnLocationRunner:
                 // Do nothing
-                break;
+                continue;
             }
 
             dynamicEntity.pos = new Vector2(entity.positionX, entity.positionY);
@@ -2875,7 +2875,7 @@ namespace GameLogic {
       var redTeamCount = gameState.NumberOfPlayersOnTeam(Team.Red);
       var expectedCountPerTeam = gameState.NumberOfPlayers () / 2;
 
-      var teamEvenCounts = new[] { expectedCountPerTeam - blueTeamCount, expectedCountPerTeam - redTeamCount };
+      var teamEvenCounts = new[] { expectedCountPerTeam - redTeamCount, expectedCountPerTeam - blueTeamCount };
       var teamAssignments = new[] { Team.Red, Team.Blue };
 
       var count = playersToList.Count;
@@ -3023,6 +3023,9 @@ namespace GameLogic {
       if (player == null) {
         AssignPlayers(actorNr, new[] { inputID });
         player = gameState.GetPlayer(actorNr, inputID);
+        if (player == null) {
+          return null;
+        }
       } else {
         team = player.team;
       }
