@@ -193,7 +193,7 @@ namespace GameLogic {
 			if( response != null )
 			{
 				var gsResponse = JsonConvert.DeserializeObject<GSPlayerStatsResponse>( response );
-				profiles = gsResponse.scriptData.profiles;
+				profiles = gsResponse?.scriptData?.profiles;
 			}
 
 			return profiles;
@@ -215,7 +215,7 @@ namespace GameLogic {
 			if( response != null )
 			{
 				var gsResponse = JsonConvert.DeserializeObject<GSPlayerStatsResponse>( response );
-				updatedProfiles = gsResponse.scriptData.profiles;
+				updatedProfiles = gsResponse?.scriptData?.profiles;
 			}
 			return updatedProfiles;
 		}
