@@ -1023,6 +1023,7 @@ namespace GameLogic
             gameState.serverTimeForSnailLook = serverTimeForSnailLook;
            
             gameState.resetDelay = resetDelay;
+            gameState.resetDuration = resetDuration;
             
             // Copies the reference; both states then share the same Level object.
             gameState.lastRandomLevel = lastRandomLevel;
