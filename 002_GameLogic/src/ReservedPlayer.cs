@@ -37,6 +37,7 @@ namespace GameLogic
 
         public void SetActorNrInputId(int actorNr, int inputId)
         {
+            this.actorNr = actorNr;
             this.inputId = inputId;
             // This form uses the actor number in place of the user ID and leaves userId unchanged.
             this.playerId = ConstructID(actorNr, inputId);
