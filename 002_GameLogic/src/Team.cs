@@ -142,6 +142,7 @@ namespace GameLogic
                 team.berryDepositIDs.Add(this.berryDepositIDs[i]);
             }
             team.lastAlertTime = this.lastAlertTime;
+            team.basePos = this.basePos;
         }
 
         public override string ToString()
