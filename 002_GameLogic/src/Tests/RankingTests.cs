@@ -47,7 +47,7 @@ namespace GameLogic.Tests
 
             for (int iteration = 0; iteration < gamesToSimulate; iteration++)
             {
-                 var loopLimited = players.OrderByDescending(p => p.calculation.newRating.GetRating());
+                 var loopLimited = players.OrderByDescending(p => p.calculation.newRating.GetRating()).ToList();
 
                 // We always expect players to be more than 4
                 int MatchSize = 8;
