@@ -434,6 +434,7 @@ namespace GameLogic
                 traceContext.cellsAdded.cellIndices[traceContext.cellsAdded.count++] = traceContext.traceRectCellsAdded.cellIndices[cellIndex];
             }
 
+            List<Entity> tracedWarps = new List<Entity>();
             for (int cellIndex = 0; cellIndex < traceContext.traceRectCellsAdded.count; ++cellIndex)
             {
                 Cell cell = cells[traceContext.traceRectCellsAdded.cellIndices[cellIndex]];
@@ -443,8 +444,9 @@ namespace GameLogic
                     Entity testEntity = game.gameState.GetEntityByEntityID(entityID);
                     if (testEntity != null)
                     {
-                        if (testEntity.isWarp)
+                        if (testEntity.isWarp && !tracedWarps.Contains(testEntity))
                         {
+                            tracedWarps.Add(testEntity);
                             Entity relatedWarp = game.GetRelatedWarp(testEntity);
                             var warpTraversal = new Simulation.WarpTraversal(testEntity, relatedWarp);
                             Vector2 rectCenter = rect.center;
