@@ -72,7 +72,7 @@ namespace GameLogic.zzzAIOld
                 // If the entity already stands between the popped node and the one after it on the
                 // x axis, the popped node lies behind it. That node is skipped, so the entity does
                 // not turn back for it.
-                if(blackboard.paths[entity.inputID].Count >= 1)
+                if(blackboard.paths[entity.inputID]?.Count >= 1)
                 {
                     PathfinderNode next = this.NextAIDestination(entity);
                     if(
@@ -197,12 +197,9 @@ namespace GameLogic.zzzAIOld
                     break;
                 case State.BlockSnail:
                     break;
-                // For other states an empty input command is processed first, so the entity still
-                // gets a simulated tick before the path-following command below.
+                // Other states go straight on to the path-following command below.
                 default:
                     {
-                        InputCommand inputCommand = CreateInputCommand(game, dT, entity.inputID);
-                        ProcessInputCommand(game, inputCommand);
                         break;
                     }
             }
@@ -342,7 +339,7 @@ namespace GameLogic.zzzAIOld
             {
                 // This branch is also reached when the path is empty but present. The Clear runs
                 // on the blackboard list directly.
-                blackboard.paths[entity.inputID].Clear();
+                blackboard.paths[entity.inputID]?.Clear();
                 blackboard.currentDestinations[entity.inputID] = null;
             }
 
@@ -558,17 +555,17 @@ namespace GameLogic.zzzAIOld
         InputCommand ProcessJumpNode(Entity entity, PathfinderNode currentDestination, PathfinderNode prevDestination, PathfinderNode nextDestination, Game game, float dT)
         {
             InputCommand inputCommand = CreateInputCommand(game, dT, entity.inputID);
-            var destX = System.Math.Abs(nextDestination.pos.x - entity.pos.x);
+            var destX = nextDestination != null ? System.Math.Abs(nextDestination.pos.x - entity.pos.x) : 0f;
             // While rising from a jump, the entity holds jump until it is more than 1 above the
             // target and within 1 unit of it in x. This makes the arc as tall as needed.
-            if (entity.didJump && entity.dP.y >= 0f)
+            if (nextDestination != null && entity.didJump && entity.dP.y >= 0f)
             {
                 if (entity.pos.y <= nextDestination.pos.y + 1f || destX >= 1f)
                 {
                     inputCommand.action = true;
                 }
             }
-            else if (entity.isGrounded)
+            else if (nextDestination != null && entity.isGrounded)
             {
                 Vector2 posDif = nextDestination.pos - entity.pos;
                 // Arc height at the horizontal gap plus a 0.5 margin. This must cover the vertical
@@ -586,7 +583,7 @@ namespace GameLogic.zzzAIOld
                     inputCommand.action = true; // roughly far enough that we should be able to make it to the node, and we are going fast enough. Maybe redundant with a block above?
             }
 
-            if (entity.isGrounded)
+            if (nextDestination != null && entity.isGrounded)
             {
                 if (nextDestination.pos.x > entity.pos.x)
                 {
