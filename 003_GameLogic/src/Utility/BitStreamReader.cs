@@ -102,7 +102,7 @@ namespace GameLogic.Utility
 				ret.bitOffset = readPosInCurrentByte;
 				// The stream has already moved past the byte currently being consumed, so one is
 				// subtracted to point at that byte.
-				if( ret.position > 0 )
+				if( ret.position > 0 && ret.bitOffset > 0 )
 				{
 					ret.position--;
 				}
@@ -155,7 +155,7 @@ namespace GameLogic.Utility
 		
 		public bool SerializeByte( ref byte data, int bitCount )
 		{
-			if( WouldReadPastEnd( bitCount ) )
+			if( WouldReadBitsPastEnd( bitCount ) )
 			{
 				return false;
 			}
@@ -275,7 +275,7 @@ namespace GameLogic.Utility
 		
 		public bool SerializeBool( ref bool data )
 		{
-			if( WouldReadPastEnd( 1 ) )
+			if( WouldReadBitsPastEnd( 1 ) )
 			{
 				return false;
 			}
@@ -336,10 +336,12 @@ namespace GameLogic.Utility
 		
 		public void Seek( long position, int bitOffset )
 		{
-			// Seeking resets the bit counters, so the end-of-stream check counts from the seek
-			// point rather than from the start of the stream.
-			Initialize();
+			// The bit counter is set to the seek point, so the end-of-stream check still counts
+			// from the start of the stream.
+			readPosInCurrentByte = 0;
+			currentReadByte = 0;
 			stream.Seek( position, SeekOrigin.Begin );
+			numBitsRead = position * 8;
 			// The bit offset is reached by reading and discarding that many bits.
 			if( bitOffset > 0 )
 			{
@@ -358,6 +360,13 @@ namespace GameLogic.Utility
 			// Bits counted here include the whole of every byte fetched, so a partly consumed byte
 			// counts as fully read.
 			return this.numBitsRead + bits > this.numBits;
+		}
+		
+		private bool WouldReadBitsPastEnd( int bits )
+		{
+			// Only the bits of the current byte that were actually consumed are counted.
+			long bitsConsumed = this.numBitsRead - ( this.readPosInCurrentByte > 0 ? 8 - this.readPosInCurrentByte : 0 );
+			return bitsConsumed + bits > this.numBits;
 		}
 		
 		private void ReadNextByte()
