@@ -312,8 +312,17 @@ namespace GameLogic.Utility
 		{
 			Initialize();
 			stream.Seek( position, SeekOrigin.Begin );
-			// The new offset is set but the pending byte stays empty, so bits already in that byte
-			// are overwritten when it is flushed.
+			// The bits already below the offset in that byte are loaded into the pending byte so
+			// they are kept when it is written.
+			if( bitOffset > 0 )
+			{
+				int existing = stream.ReadByte();
+				if( existing >= 0 )
+				{
+					currentWriteByte = ( byte )( existing & ( ( 1 << bitOffset ) - 1 ) );
+				}
+				stream.Seek( position, SeekOrigin.Begin );
+			}
 			bitsWritten = bitOffset;
 		}
 		
