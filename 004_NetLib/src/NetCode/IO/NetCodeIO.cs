@@ -302,7 +302,7 @@ namespace NetCode.IO
 		}
 
 		/// <summary>
-		/// Native netcode server pointer; unlike the client, Destroy does not set it to null.
+		/// Native netcode server pointer; like the client, Destroy sets it to null.
 		/// </summary>
 		Native.netcode_server* server_ = null;
 		Native.netcode_server_config serverConfig = new NetCode.IO.Native.netcode_server_config();
@@ -471,6 +471,7 @@ namespace NetCode.IO
 			// use that handle as their context.
 			CheckCreated();
 			Native.netcode_server_destroy(server_);
+			server_ = null;
 			gcHandle.Free();
 			listener = null;
 		}
