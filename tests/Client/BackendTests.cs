@@ -98,6 +98,16 @@ namespace Tests.Client
             QuickMatchTests.Run(120, () => !GS.Authenticated);
             Assert.Equal(AuthStatus.NotAuthed, client.authStatus);
             Assert.Contains(Object.FindObjectsOfType(typeof(Notification)).Cast<Notification>(), n => n.data.title == "Login Error");
+
+            // Signed in again by the OK of the prompt that Profile now opens, this client keeps its new session.
+            MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Spectate");
+            MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Profile");
+            MenuTests.Tap(KeyCode.Return, () => MenuTests.Selected() == "OK");
+            MenuTests.Tap(KeyCode.Return);
+            QuickMatchTests.Run(120, () => client.authStatus == AuthStatus.Authed);
+            QuickMatchTests.Run(120);
+            Assert.True(GS.Authenticated);
+            Assert.Equal(AuthStatus.Authed, client.authStatus);
         }
 
         [Fact]

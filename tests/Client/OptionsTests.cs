@@ -39,10 +39,12 @@ namespace Tests.Client
                 MenuTests.Tap(KeyCode.Return, () => MenuTests.Selected() == "resolutionDropdown" && UIManager.Instance.CanInteract);
                 Options options = UnityEngine.Object.FindObjectOfType<Options>();
 
-                // E and Q step through the tabs; the Controls tab shows the keyboard's bindings.
+                // E and Q step through the tabs; the Controls tab shows the keyboard's bindings of each category.
                 MenuTests.Tap(KeyCode.E, () => options.contentGameObjects[1].activeSelf && MenuTests.Selected() == "connectToVoiceToggle");
                 MenuTests.Tap(KeyCode.E, () => options.contentGameObjects[2].activeSelf && !options.contentGameObjects[1].activeSelf);
-                Assert.Contains(options.contentGameObjects[2].GetComponentsInChildren<KeyboardMap_Control>(), c => c.actionText.GetText() == "Dive" && c.inputText.text == "L");
+                KeyboardMap_Control[] bindings = options.contentGameObjects[2].GetComponentsInChildren<KeyboardMap_Control>();
+                Assert.Contains(bindings, c => c.actionText.GetText() == "Attack / Dash" && c.inputText.text == "J");
+                Assert.Contains(bindings, c => c.actionText.GetText() == "Dive" && c.inputText.text == "L");
                 MenuTests.Tap(KeyCode.Q, () => options.contentGameObjects[1].activeSelf);
                 MenuTests.Tap(KeyCode.Q, () => options.contentGameObjects[0].activeSelf && MenuTests.Selected() == "resolutionDropdown");
 

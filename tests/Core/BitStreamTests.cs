@@ -79,6 +79,23 @@ namespace Tests.Core
 			Assert.True(reader.SerializeInt(ref read, 12));
 			Assert.Equal(7, read);
 			Assert.False(reader.SerializeInt(ref read, 8));
+			// A seek back into the stream leaves its end where it was.
+			reader.Seek(1, 0);
+			Assert.False(reader.SerializeInt(ref read, 12));
+
+			// The bits of the last byte are read up to its end, and no further.
+			byte three = 5;
+			bool flag = true;
+			writer.SerializeByte(ref three, 3);
+			writer.SerializeBool(ref flag);
+			reader = new BitStreamReader(writer.GetFullStream());
+			three = 0;
+			flag = false;
+			Assert.True(reader.SerializeByte(ref three, 3));
+			Assert.True(reader.SerializeBool(ref flag));
+			Assert.Equal(5, three);
+			Assert.True(flag);
+			Assert.False(reader.SerializeByte(ref three, 5));
 			byte[] tooLong = null;
 			Assert.False(new BitStreamReader(new byte[] { 200, 0, 0, 0, 1 }).SerializeString(ref tooLong));
 		}

@@ -4,6 +4,7 @@ using System.Linq;
 using GameLogic;
 using GameLogic.Base;
 using GameLogic.Tests;
+using GameLogic.WebService.Model;
 using Xunit;
 
 // Game keeps its configuration, attacks and brain parameters in statics, so tests that build a
@@ -33,6 +34,30 @@ namespace Tests.GameLogic
                 Console.SetOut(console);
             }
             Assert.Matches(@"Ran [1-9]\d* tests\. \d+ succeeded and 0 failed\.", output.ToString());
+        }
+
+        [Fact]
+        public void AShuffleLeavesAPartyOnItsTeamAndFillsBothTeamsEvenly()
+        {
+            // A party of two on blue, as the post match's shuffle finds it, and six players on their own.
+            var game = new Game(new Logger(), DotNetGamePlatform.Instance, new PassthroughStringSanitizer());
+            var roster = new TestSuite.ReservedPlayerTest();
+            roster.StartActor(game, Team.Color.Blue);
+            roster.AddReservedPlayer(true, PreferredRole.Either);
+            roster.AddReservedPlayer(true, PreferredRole.Either);
+            for (int i = 0; i < 6; i++)
+            {
+                roster.StartActor(game, i < 2 ? Team.Color.Blue : Team.Color.Red);
+                roster.AddReservedPlayer(false, PreferredRole.Either);
+            }
+            roster.End(game);
+
+            game.ShuffleTeams();
+
+            Assert.Equal(Team.Color.Blue, game.gameState.GetPlayer(1, 0).team);
+            Assert.Equal(Team.Color.Blue, game.gameState.GetPlayer(1, 1).team);
+            Assert.Equal(4, game.gameState.NumberOfPlayersOnTeam(Team.Color.Blue));
+            Assert.Equal(4, game.gameState.NumberOfPlayersOnTeam(Team.Color.Red));
         }
 
         [Fact]
