@@ -133,20 +133,20 @@ namespace GameLogic.Utility
 			
 			// Whole bytes are copied straight from the stream; only the trailing partial byte goes
 			// through the bit path. For example, 20 bits gives 2 whole bytes and then 4 bits.
-			int numMemes = bitCount / 8;
-			if( numMemes > 0 )
+			int numWholeBytes = bitCount / 8;
+			if( numWholeBytes > 0 )
 			{
-				stream.Read( bytes, 0, numMemes );
-				numBitsRead += numMemes * 8;
-				bitCountToGo -= numMemes * 8;
+				stream.Read( bytes, 0, numWholeBytes );
+				numBitsRead += numWholeBytes * 8;
+				bitCountToGo -= numWholeBytes * 8;
 			}
 			
-			for( int i = numMemes; bitCountToGo > 0; i++ )
+			for( int i = numWholeBytes; bitCountToGo > 0; i++ )
 			{
 				int numBits = bitCountToGo >= 8 ? 8 : bitCountToGo;
-				byte bitz = 0;
-				SerializeByte( ref bitz, numBits );
-				bytes[ i ] = bitz;
+				byte partialByte = 0;
+				SerializeByte( ref partialByte, numBits );
+				bytes[ i ] = partialByte;
 				bitCountToGo -= numBits;
 			}
 			
@@ -372,9 +372,8 @@ namespace GameLogic.Utility
 		private void ReadNextByte()
 		{
 			int i = stream.ReadByte();
-			int j = 8;
 			currentReadByte = ( byte )i;
-			this.numBitsRead += j;
+			this.numBitsRead += 8;
 		}
 		
 		private void AdvanceReadPosition( int i )

@@ -97,21 +97,21 @@ namespace GameLogic.Utility
 				SerializeByte( ref temp, 8 - bitsWritten );
 			}
 			
-			int numMemes = bitCount / 8;
-			if( numMemes > 0 )
+			int numWholeBytes = bitCount / 8;
+			if( numWholeBytes > 0 )
 			{
 				// Whole bytes are written from the start of the array; only the trailing partial
 				// byte goes through the bit path.
-				stream.Write( byteArray, 0, numMemes );
-				bitCountToGo -= numMemes * 8;
+				stream.Write( byteArray, 0, numWholeBytes );
+				bitCountToGo -= numWholeBytes * 8;
 			}
 			
-			for( int i = numMemes; bitCountToGo > 0; i++ )
+			for( int i = numWholeBytes; bitCountToGo > 0; i++ )
 			{
 				int numBits = bitCountToGo >= 8 ? 8 : bitCountToGo;
-				byte bitz = byteArray[ i ];
-				SerializeByte( ref bitz, numBits );
-				byteArray[ i ] = bitz;
+				byte partialByte = byteArray[ i ];
+				SerializeByte( ref partialByte, numBits );
+				byteArray[ i ] = partialByte;
 				bitCountToGo -= numBits;
 			}
 			
@@ -170,15 +170,15 @@ namespace GameLogic.Utility
 		
 		public bool SerializeInt( ref int data, int bitCount = 32 )
 		{
-			int deString = data;
+			int value = data;
 			unsafe
 			{
 				// The value is copied into the shared buffer in the platform byte order, which is
 				// also what BitConverter uses on the reading side.
-				fixed( byte* byteey = managedByteArray )
+				fixed( byte* bufferPtr = managedByteArray )
 				{
-					int* yeteey = ( int* )byteey;
-					*yeteey = deString;
+					int* valuePtr = ( int* )bufferPtr;
+					*valuePtr = value;
 				}
 			}
 			
@@ -189,13 +189,13 @@ namespace GameLogic.Utility
 		
 		public bool SerializeUInt( ref uint data, int bitCount = 32 )
 		{
-			uint deString = data;
+			uint value = data;
 			unsafe
 			{
-				fixed( byte* byteey = managedByteArray )
+				fixed( byte* bufferPtr = managedByteArray )
 				{
-					int* yeteey = ( int* )byteey;
-					*yeteey = *( ( int* )&deString );
+					int* valuePtr = ( int* )bufferPtr;
+					*valuePtr = *( ( int* )&value );
 				}
 			}
 			
@@ -206,13 +206,13 @@ namespace GameLogic.Utility
 		
 		public bool SerializeInt32( ref int data, int bitCount = 32 )
 		{
-			int deString = data;
+			int value = data;
 			unsafe
 			{
-				fixed( byte* byteey = managedByteArray )
+				fixed( byte* bufferPtr = managedByteArray )
 				{
-					int* yeteey = ( int* )byteey;
-					*yeteey = deString;
+					int* valuePtr = ( int* )bufferPtr;
+					*valuePtr = value;
 				}
 			}
 			
@@ -223,13 +223,13 @@ namespace GameLogic.Utility
 		
 		public bool SerializeUInt32( ref uint data, int bitCount = 32 )
 		{
-			uint deString = data;
+			uint value = data;
 			unsafe
 			{
-				fixed( byte* byteey = managedByteArray )
+				fixed( byte* bufferPtr = managedByteArray )
 				{
-					int* yeteey = ( int* )byteey;
-					*yeteey = *( ( int* )&deString );
+					int* valuePtr = ( int* )bufferPtr;
+					*valuePtr = *( ( int* )&value );
 				}
 			}
 			
@@ -240,13 +240,13 @@ namespace GameLogic.Utility
 		
 		public bool SerializeUInt16( ref ushort data, int bitCount = 16 )
 		{
-			ushort deString = data;
+			ushort value = data;
 			unsafe
 			{
-				fixed( byte* byteey = managedByteArray )
+				fixed( byte* bufferPtr = managedByteArray )
 				{
-					ushort* yeteey = ( ushort* )byteey;
-					*yeteey = deString;
+					ushort* valuePtr = ( ushort* )bufferPtr;
+					*valuePtr = value;
 				}
 			}
 			
@@ -257,13 +257,13 @@ namespace GameLogic.Utility
 		
 		public bool SerializeFloat( ref float data, int bitCount = 32 )
 		{
-			float floal = data;
+			float value = data;
 			unsafe
 			{
-				fixed( byte* byteey = managedByteArray )
+				fixed( byte* bufferPtr = managedByteArray )
 				{
-					int* yeteey = ( int* )byteey;
-					*yeteey = *( ( int* ) &floal );
+					int* valuePtr = ( int* )bufferPtr;
+					*valuePtr = *( ( int* ) &value );
 				}
 			}
 			
@@ -275,8 +275,8 @@ namespace GameLogic.Utility
 		
 		public bool SerializeBool( ref bool data )
 		{
-			byte golb = data ? ( byte )1 : ( byte )0;
-			SerializeByte( ref golb, 1 );
+			byte bitValue = data ? ( byte )1 : ( byte )0;
+			SerializeByte( ref bitValue, 1 );
 			return true;
 		}
 		
@@ -288,14 +288,14 @@ namespace GameLogic.Utility
 				return false;
 			}
 			
-			int line = byteArray.Length;
+			int length = byteArray.Length;
 			
-			if( ! SerializeInt( ref line, 32 ) )
+			if( ! SerializeInt( ref length, 32 ) )
 			{
 				return false;
 			}
 			
-			if( ! SerializeByteArray( byteArray, line * 8 ) )
+			if( ! SerializeByteArray( byteArray, length * 8 ) )
 			{
 				return false;
 			}
