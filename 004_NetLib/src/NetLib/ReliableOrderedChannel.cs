@@ -14,7 +14,7 @@ namespace NetLib
         private ushort[] sentPacketMessageIds;
         private ushort messageSendId;
         private ushort messageReceiveId;
-        private ushort oldestAckedMessageId;
+        private ushort oldestUnackedMessageId;
 
         private MessageFactory messageFactory;
 
@@ -207,7 +207,7 @@ namespace NetLib
             this.sentPacketBuffer.Reset();
             this.messageSendId = 0;
             this.messageReceiveId = 0;
-            this.oldestAckedMessageId = 0;
+            this.oldestUnackedMessageId = 0;
         }
 
         public bool CanSendMessage()
@@ -224,7 +224,7 @@ namespace NetLib
 
         bool HasMessageToSend()
         {
-            return this.oldestAckedMessageId == this.messageSendId ? false : true;
+            return this.oldestUnackedMessageId == this.messageSendId ? false : true;
         }
 
         int GetMessagesToSend(ushort[] messageIds, ref int numMessageIds, int availableBits)
@@ -245,7 +245,7 @@ namespace NetLib
                     break;
                 }
 
-                ushort messageId = (ushort)(this.oldestAckedMessageId + i);
+                ushort messageId = (ushort)(this.oldestUnackedMessageId + i);
                 MessageSendBufferEntry messageSendBufferEntry = this.messageSendBuffer.Find(messageId);
 
                 if (messageSendBufferEntry != null &&
@@ -301,9 +301,9 @@ namespace NetLib
             }
         }
 
-        // first time called: Sets oldestAckedMessageId to the oldest message id still in the send buffer
-        // subsequent calls: If oldestAckedMessageId is still in the send buffer, exit. Otherwise increment
-        // and check the next oldestAckedMessageId and loop until we find one that is still in the send buffer.
+        // first time called: Sets oldestUnackedMessageId to the oldest message id still in the send buffer
+        // subsequent calls: If oldestUnackedMessageId is still in the send buffer, exit. Otherwise increment
+        // and check the next oldestUnackedMessageId and loop until we find one that is still in the send buffer.
         void UpdateOldestUnackedMessageId()
         {
             // GetSequence gives the bound of the buffer, so the loop always stops even when every
@@ -312,13 +312,13 @@ namespace NetLib
 
             while (true)
             {
-                if (this.oldestAckedMessageId == stopMessageID ||
-                    this.messageSendBuffer.Find(this.oldestAckedMessageId) != null)
+                if (this.oldestUnackedMessageId == stopMessageID ||
+                    this.messageSendBuffer.Find(this.oldestUnackedMessageId) != null)
                 {
                     break;
                 }
 
-                this.oldestAckedMessageId++;
+                this.oldestUnackedMessageId++;
             }
         }
 
