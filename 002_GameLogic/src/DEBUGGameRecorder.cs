@@ -161,8 +161,8 @@ namespace GameLogic
         {
             // A 1-bit marker of 1 means an input block follows; Play reads the marker to tell this
             // apart from a snapshot.
-            int zero = 1;
-            stateBitStreamWriter.SerializeInt( ref zero, 1 );
+            int inputFramesMarker = 1;
+            stateBitStreamWriter.SerializeInt( ref inputFramesMarker, 1 );
 
             int inputFrameCount = inputFrames.Count;
             stateBitStreamWriter.SerializeInt( ref inputFrameCount, 32 );
@@ -191,8 +191,8 @@ namespace GameLogic
         void WriteSnapshot( Game game )
         {
             // A 1-bit marker of 0 means a full state snapshot follows.
-            int one = 0;
-            stateBitStreamWriter.SerializeInt( ref one, 1 );
+            int snapshotMarker = 0;
+            stateBitStreamWriter.SerializeInt( ref snapshotMarker, 1 );
             // Passing a null baseline writes the whole state rather than a delta.
             gameStateSerializer.DeltaCompressGameState( stateBitStreamWriter, Game.ServerActorNr, game, null, game.gameState, true );
         }

@@ -2598,7 +2598,7 @@ namespace GameLogic {
     internal void AssignQueenOnTeamFromPlayers(Team.Color team, List<Player> players) {
       if (players.Count > 0) {
         var queens = new List<Player>();
-        var peoplesPlayers = new List<Player>();
+        var eitherPlayers = new List<Player>();
 
         for (var idx = 0; idx < players.Count; ++idx) {
           var player = players [idx];
@@ -2612,7 +2612,7 @@ namespace GameLogic {
           if (player.preferredRole == WebService.Model.PreferredRole.Queen) {
             queens.Add(player);
           } else if (player.preferredRole == WebService.Model.PreferredRole.Either) {
-            peoplesPlayers.Add(player);
+            eitherPlayers.Add(player);
           }
         }
 
@@ -2621,9 +2621,9 @@ namespace GameLogic {
         if (queens.Count == 0) {
           logger.Debug("No queens on the " + team.ToString () + " team.");
 
-          if (peoplesPlayers.Count > 0) {
-            var idx = random.Next(peoplesPlayers.Count);
-            selectedQueen = peoplesPlayers[idx];
+          if (eitherPlayers.Count > 0) {
+            var idx = random.Next(eitherPlayers.Count);
+            selectedQueen = eitherPlayers[idx];
 
             logger.Debug("Assigned preferred either " + selectedQueen.nickname + " as the queen");
           } else {

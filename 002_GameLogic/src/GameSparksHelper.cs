@@ -129,17 +129,17 @@ namespace GameLogic {
                 var request = new HttpRequestMessage(HttpMethod.Post, uriBase);
                 request.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
                 request.Headers.Add("Accept","application/json");
-                var response2 = client.SendAsync(request).Result;
+                var httpResponse = client.SendAsync(request).Result;
 
-                if ( response2.IsSuccessStatusCode )
+                if ( httpResponse.IsSuccessStatusCode )
                 {
-                    var success = response2.Content;
-                    response = success.ReadAsStringAsync().Result;
+                    var content = httpResponse.Content;
+                    response = content.ReadAsStringAsync().Result;
                 }
                 else
                 {
                     // This logs the content object, not the response text.
-                    logger.Debug("---- GS ERROR: " + response2.Content);
+                    logger.Debug("---- GS ERROR: " + httpResponse.Content);
                 }
             }
 			return response;

@@ -370,10 +370,10 @@ namespace GameLogic.AI
     }
 
     /// <summary>
-    /// Despite its name, this returns the g1-to-g2 links that should be removed. For each node in
-    /// g1, its shortest link into g2 is kept, and all other links between the groups are returned.
+    /// Returns the g1-to-g2 links that should be removed. For each node in g1, its shortest link
+    /// into g2 is kept, and all other links between the groups are returned.
     /// </summary>
-    List<GraphNode[]> IsConnectedToAnotherGroup(List<GraphNode> g1, List<GraphNode> g2)
+    List<GraphNode[]> GetLinksToRemoveBetweenGroups(List<GraphNode> g1, List<GraphNode> g2)
     {
       var pairs = new List<GraphNode[]>();
       var shortestPairs = new List<GraphNode[]>();
@@ -670,19 +670,18 @@ namespace GameLogic.AI
 
     void AddLinkIfNoCollision(Dictionary<uint, GameLogic.Math.Rect> solidTiles, GraphNode node, GraphNode otherNode)
     {
-      // Despite its name, this flag is true when a tile is hit. The link is added only when no
-      // tile is crossed.
-      bool noCollision = false;
+      // The link is added only when no tile is crossed.
+      bool hasCollision = false;
       foreach (var tile in solidTiles)
       {
         GameLogic.Math.Rect rect = tile.Value;
         if (CheckLineRectCollision(node.location, otherNode.location, rect))
         {
-          noCollision = true;
+          hasCollision = true;
           break;
         }
       }
-      if (!noCollision)
+      if (!hasCollision)
       {
         node.AddLink(otherNode);
       }
@@ -757,7 +756,7 @@ namespace GameLogic.AI
             continue;
           }
 
-          var linksToRemove = IsConnectedToAnotherGroup(group1.Value, group2.Value);
+          var linksToRemove = GetLinksToRemoveBetweenGroups(group1.Value, group2.Value);
           foreach (var pair in linksToRemove)
           {
             pair[0].RemoveLink(pair[1]);

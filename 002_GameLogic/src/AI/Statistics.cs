@@ -253,17 +253,17 @@ namespace GameLogic.AI
                         bool hasSpeedTransform = false;
                         bool hasSheildTransform = false;
                         bool hasWarriorTransform = false;
-                        foreach (Upgrade tipe in gate.upgrades)
+                        foreach (Upgrade upgrade in gate.upgrades)
                         {
-                            if (tipe.type == Upgrade.Type.Speed)
+                            if (upgrade.type == Upgrade.Type.Speed)
                             {
                                 hasSpeedTransform = true;
                             }
-                            if (tipe.type == Upgrade.Type.Shield)
+                            if (upgrade.type == Upgrade.Type.Shield)
                             {
                                 hasSheildTransform = true;
                             }
-                            if (tipe.type == Upgrade.Type.Lance || tipe.type == Upgrade.Type.Sword || tipe.type == Upgrade.Type.Laser || tipe.type == Upgrade.Type.MorningStar || tipe.type == Upgrade.Type.PhysicalMorningStar)
+                            if (upgrade.type == Upgrade.Type.Lance || upgrade.type == Upgrade.Type.Sword || upgrade.type == Upgrade.Type.Laser || upgrade.type == Upgrade.Type.MorningStar || upgrade.type == Upgrade.Type.PhysicalMorningStar)
                             {
                                 hasWarriorTransform = true;
                             }
@@ -996,7 +996,7 @@ namespace GameLogic.AI
 
         public float cost;
         public float heuristic;
-        public float gScore;
+        public float fScore;
 
         /// <summary>
         /// Must be called before use, since there is no initialising constructor. parent must
@@ -1017,9 +1017,8 @@ namespace GameLogic.AI
             this.canFly = canFly;
             cost = CalculateCost();
             heuristic = CalculateHeuristic(screenBounds);
-            // Named gScore, but it holds cost plus heuristic (the usual f score), and CompareTo
-            // orders by it.
-            gScore = cost + heuristic;
+            // Cost plus heuristic, which CompareTo orders by.
+            fScore = cost + heuristic;
         }
 
         public List<GraphNode> GetPath()
@@ -1034,7 +1033,7 @@ namespace GameLogic.AI
 
         public int CompareTo(AStarNode obj)
         {
-            return gScore.CompareTo(obj.gScore);
+            return fScore.CompareTo(obj.fScore);
         }
         private float CalculateCost()
         {

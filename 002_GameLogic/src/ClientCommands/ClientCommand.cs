@@ -103,23 +103,23 @@ namespace GameLogic.ClientCommands {
 
       case Type.TutorialLevelComplete:
         if (bs.IsWriting()) {
-          TutorialLevelCompleteCommand rcc = (TutorialLevelCompleteCommand)command;
-          rcc.Serialize(bs);
+          TutorialLevelCompleteCommand tlcc = (TutorialLevelCompleteCommand)command;
+          tlcc.Serialize(bs);
         } else {
-          TutorialLevelCompleteCommand rcc = new TutorialLevelCompleteCommand();
-          rcc.Serialize(bs);
-          command = rcc;
+          TutorialLevelCompleteCommand tlcc = new TutorialLevelCompleteCommand();
+          tlcc.Serialize(bs);
+          command = tlcc;
         }
         break;
 
       case Type.PostMatchCommunicationCommand:
         if (bs.IsWriting()) {
-          PostMatchCommunicationCommand rcc = (PostMatchCommunicationCommand)command;
-          rcc.Serialize(bs);
+          PostMatchCommunicationCommand pmcc = (PostMatchCommunicationCommand)command;
+          pmcc.Serialize(bs);
         } else {
-          PostMatchCommunicationCommand rcc = new PostMatchCommunicationCommand();
-          rcc.Serialize(bs);
-          command = rcc;
+          PostMatchCommunicationCommand pmcc = new PostMatchCommunicationCommand();
+          pmcc.Serialize(bs);
+          command = pmcc;
         }
         break;
       }

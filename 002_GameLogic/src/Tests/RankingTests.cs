@@ -47,13 +47,13 @@ namespace GameLogic.Tests
 
             for (int iteration = 0; iteration < gamesToSimulate; iteration++)
             {
-                 var loopLimited = players.OrderByDescending(p => p.calculation.newRating.GetRating()).ToList();
+                 var playersByRating = players.OrderByDescending(p => p.calculation.newRating.GetRating()).ToList();
 
                 // We always expect players to be more than 4
                 int MatchSize = 8;
-                for (int bigIndex = 0; bigIndex < loopLimited.Count(); bigIndex += MatchSize)
+                for (int bigIndex = 0; bigIndex < playersByRating.Count(); bigIndex += MatchSize)
                 {
-                    List<TestRankPlayer> playersForMatch = loopLimited.ToList().GetRange(bigIndex, MatchSize);
+                    List<TestRankPlayer> playersForMatch = playersByRating.ToList().GetRange(bigIndex, MatchSize);
 
                     List<TestRankPlayer> teamA = new List<TestRankPlayer>();
                     List<TestRankPlayer> teamB = new List<TestRankPlayer>();
@@ -164,7 +164,7 @@ namespace GameLogic.Tests
 
             for (int iteration = 0; iteration < gamesToSimulate; iteration++)
             {
-                var loopLimited = players.OrderByDescending(p => p.calculation.newRating.GetRating());
+                var playersByRating = players.OrderByDescending(p => p.calculation.newRating.GetRating());
 
                 List<TestRankPlayer> teamA = new List<TestRankPlayer>();
                 List<TestRankPlayer> teamB = new List<TestRankPlayer>();
@@ -177,11 +177,11 @@ namespace GameLogic.Tests
                 for (int i = 0; i < 5; i++)
                 {
                     if (i == 0 || i == 4)
-                        construction.Add(loopLimited.ElementAt(index++)); 
+                        construction.Add(playersByRating.ElementAt(index++)); 
                     else
                     {
-                        construction.Add(loopLimited.ElementAt(index++));
-                        construction.Add(loopLimited.ElementAt(index++));
+                        construction.Add(playersByRating.ElementAt(index++));
+                        construction.Add(playersByRating.ElementAt(index++));
                     }
 
                     var tAlternate = construction;
@@ -258,7 +258,7 @@ namespace GameLogic.Tests
                 List<GameLogic.Ranking.PlayerCalculation> teamA = new List<GameLogic.Ranking.PlayerCalculation>();
                 List<GameLogic.Ranking.PlayerCalculation> teamB = new List<GameLogic.Ranking.PlayerCalculation>();
 
-                var loopLimited = players.OrderByDescending(p => p.newRating.GetRating());
+                var playersByRating = players.OrderByDescending(p => p.newRating.GetRating());
 
                 var construction = teamA;
                 var alternate = teamB;
@@ -268,11 +268,11 @@ namespace GameLogic.Tests
                 for (int i = 0; i < 5; i++)
                 {
                     if (i == 0 || i == 4)
-                        construction.Add(loopLimited.ElementAt(index++)); 
+                        construction.Add(playersByRating.ElementAt(index++)); 
                     else
                     {
-                        construction.Add(loopLimited.ElementAt(index++));
-                        construction.Add(loopLimited.ElementAt(index++));
+                        construction.Add(playersByRating.ElementAt(index++));
+                        construction.Add(playersByRating.ElementAt(index++));
                     }
                     
                     var tAlternate = construction;

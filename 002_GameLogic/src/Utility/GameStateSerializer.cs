@@ -1580,10 +1580,10 @@ namespace GameLogic.Utility
                             DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromTotalMatchCount, &toTotalMatchCount, force);
 
 
-                            int fromRematchCountdown = from.levelBreak;
-                            int toRematchCountdown = to.levelBreak;
+                            int fromLevelBreak = from.levelBreak;
+                            int toLevelBreak = to.levelBreak;
 
-                            DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromRematchCountdown, &toRematchCountdown, force);
+                            DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLevelBreak, &toLevelBreak, force);
 
                             if (!force && from.inMatch == to.inMatch)
                             {
@@ -3462,11 +3462,11 @@ namespace GameLogic.Utility
                             to.totalMatchCount = toTotalMatchCount;
 
 
-                            int fromRematchCountdown = from.levelBreak;
-                            int toRematchCountdown = to.levelBreak;
+                            int fromLevelBreak = from.levelBreak;
+                            int toLevelBreak = to.levelBreak;
 
-                            DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromRematchCountdown, &toRematchCountdown, force);
-                            to.levelBreak = toRematchCountdown;
+                            DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLevelBreak, &toLevelBreak, force);
+                            to.levelBreak = toLevelBreak;
 
 
                             bool fromInMatch = from.inMatch;

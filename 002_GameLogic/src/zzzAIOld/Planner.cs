@@ -552,9 +552,9 @@ namespace GameLogic.zzzAIOld
         }
 
         /// <summary>
-        /// This counts the opponent's open slots, whatever the name says.
+        /// Whether the opponent's team has open slots.
         /// </summary>
-        bool OpponentTeamHasClosedBerryDepositSlots(Entity entity)
+        bool OpponentTeamHasOpenBerryDepositSlots(Entity entity)
         {
             return blackboard.openBerryDepositIDs[entity.teamColor.OtherTeamIndex()].Count > 0;
         }

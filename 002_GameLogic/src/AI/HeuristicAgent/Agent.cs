@@ -576,7 +576,7 @@ namespace GameLogic.AI.HeuristicAgent
                     {
                         nextNode = path.nodes[i + 1];
                     }
-                    var geFlag = false;
+                    var reachedNode = false;
                     if (entity.isRunner)
                     {
                         if (nextNode != null && node.entityID != uint.MaxValue && nextNode.entityID != uint.MaxValue &&
@@ -587,14 +587,14 @@ namespace GameLogic.AI.HeuristicAgent
                             // once the runner is past the first node.
                             if (Math.Abs(destDir.y) < epsilon && Vector2.Dot(destDir, dist) < 0)
                             {
-                                geFlag = true;
+                                reachedNode = true;
                             }
                         }
                         else
                         {
                             if (entity.isGrounded)
                             {
-                                geFlag = d < epsilon ||
+                                reachedNode = d < epsilon ||
                                          node.entityID != uint.MaxValue &&
                                          !(Math.Sign(loc.x - currentPos.x) == Math.Sign(loc.x - prevLoc.x));
                             }
@@ -604,9 +604,9 @@ namespace GameLogic.AI.HeuristicAgent
                     {
                         // Flyers have reached a node when they are close to it or have crossed
                         // past it between decisions.
-                        geFlag = d < epsilon || Vector2.Dot(node.location - currentPos, node.location - prevLoc) < 0;
+                        reachedNode = d < epsilon || Vector2.Dot(node.location - currentPos, node.location - prevLoc) < 0;
                     }
-                    if (geFlag)
+                    if (reachedNode)
                     {
                         path.nodes.RemoveAt(0);
                         i--;
