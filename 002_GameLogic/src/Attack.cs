@@ -308,8 +308,7 @@ namespace GameLogic
 
         public Vector2 Origin(Entity entity)
         {
-            Vector2 origin_ = entity.pos + Offset(entity);
-            return origin_;
+            return entity.pos + Offset(entity);
         }
 
         public float Radius(Game game, Entity entity)
@@ -414,8 +413,7 @@ namespace GameLogic
 
         public Vector2 WeaponPoint(Entity entity)
         {
-            Vector2 weaponPoint_ = WeaponPointOffset(entity) + entity.pos;
-            return weaponPoint_;
+            return WeaponPointOffset(entity) + entity.pos;
         }
 
         /// <summary>
@@ -454,8 +452,7 @@ namespace GameLogic
         public float TimeIntoAttack(Game game, Entity entity)
         {
             // Both times come from the entity; the game argument is not used here.
-            float t = entity.attackTime - entity.timeOfAttackStart;
-            return t;
+            return entity.attackTime - entity.timeOfAttackStart;
         }
 
         public float SpeedMultiplierPercentage(Game game, Entity entity)

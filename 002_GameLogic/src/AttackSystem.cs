@@ -263,7 +263,7 @@ namespace GameLogic
             bool hasCommand = false;
 
             // make sure to query a an interval large enough to make the input window.
-            InputCommand? attackCommand = player.GetInputDown(game, InputCommand.Flag.SecondaryAction, (float)Game.gameConfiguration.gameParams.attackWindowInSeconds);
+            InputCommand? attackCommand = player.GetInputDown(game, InputCommand.Flag.SecondaryAction, Game.gameConfiguration.gameParams.attackWindowInSeconds);
             if( attackCommand.HasValue)
             {
                 InputCommand cmd = attackCommand.Value;

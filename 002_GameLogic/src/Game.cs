@@ -2883,7 +2883,7 @@ namespace GameLogic {
         var randomNextPlayerIdx = random.Next (playersToList.Count);
         var player = playersToList[randomNextPlayerIdx];
 
-        var assignmentIdx = (int) playerToAssignIdx % 2;
+        var assignmentIdx = playerToAssignIdx % 2;
         if (teamEvenCounts [assignmentIdx] <= 0) {
           assignmentIdx = (playerToAssignIdx + 1) % 2;
         }

@@ -134,16 +134,13 @@ namespace GameLogic.Utility
             switch(e)
             {
                 case LogEvent.Type.GameStart:
-                    GameStartEvent gse = new GameStartEvent(game);
-                    data = gse;
+                    data = new GameStartEvent(game);
                     break;
                 case LogEvent.Type.GameStop:
-                    GameEndEvent gee = new GameEndEvent(game);
-                    data = gee;
+                    data = new GameEndEvent(game);
                     break;
                 case LogEvent.Type.MatchStop:
-                    MatchEndEvent mee = new MatchEndEvent(game);
-                    data = mee;
+                    data = new MatchEndEvent(game);
                     break;
                 case LogEvent.Type.Death:
                     {
@@ -158,8 +155,7 @@ namespace GameLogic.Utility
                     }
                     break;
                 case LogEvent.Type.Transformation:
-                    TransformationEvent te = new TransformationEvent(game, entityA);
-                    data = te;
+                    data = new TransformationEvent(game, entityA);
                     break;
                 case LogEvent.Type.GateEmpty:
                     GateEvent gteEvent = new GateEvent();
@@ -173,8 +169,7 @@ namespace GameLogic.Utility
                     data = gtrEvent;
                     break;
                 case LogEvent.Type.GateSwitchedTeam:
-                    GateBlessedEvent gbEvent = new GateBlessedEvent(game, entityA, entityB);
-                    data = gbEvent;
+                    data = new GateBlessedEvent(game, entityA, entityB);
                     break;
             }
         }

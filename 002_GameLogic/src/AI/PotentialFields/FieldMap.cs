@@ -73,13 +73,12 @@ namespace GameLogic.AI.PotentialFields
         /// </summary>
         public void AddForce(FieldCell[,] map, ForceType dir, float c, float e, Vector2 loc)
         {
-            var map1 = map;
             {
-                int maxX = map1.GetUpperBound(0), maxY = map1.GetUpperBound(1);
-                for (var x = map1.GetLowerBound(0); x <= maxX; x++)
-                for (var y = map1.GetLowerBound(1); y <= maxY; y++)
+                int maxX = map.GetUpperBound(0), maxY = map.GetUpperBound(1);
+                for (var x = map.GetLowerBound(0); x <= maxX; x++)
+                for (var y = map.GetLowerBound(1); y <= maxY; y++)
                 {
-                    var c1 = map1[x, y];
+                    var c1 = map[x, y];
                     var dir1 = loc - c1.size.center;
                     var dist = dir1.magnitude;
                     dir1.Normalize();
