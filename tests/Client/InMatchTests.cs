@@ -75,7 +75,7 @@ namespace Tests.Client
                 Assert.Same(view.transform, emote.transform.parent);
 
                 // 5 is the top emote: the server sends it back to every client, the player's bubble plays it, and the server's
-                // command doesn't stay queued (as it did while the client's tick threw on it).
+                // command doesn't stay queued.
                 MenuTests.Tap(KeyCode.Alpha5, () => Triggers(emote).Count > 0);
                 Assert.Equal(new[] { NonVerbalCommunication.Emote.Confused.ToString() }, Triggers(emote));
                 Host.RunFrame();
