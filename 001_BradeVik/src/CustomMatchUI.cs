@@ -752,9 +752,9 @@ public class CustomMatchUI : MonoBehaviour, FriendsList.IFriendsListController
     /// </summary>
     void AssignControls()
     {
-        var partyManager = gameManager.currentClient;
+        var matchClient = gameManager.currentClient;
 
-        if (partyManager == null || !partyManager.IsPartyLeader())
+        if (matchClient == null || !matchClient.IsPartyLeader())
             return;
 
         RewiredStandaloneInputModule menu = EventSystem.current.GetComponent<RewiredStandaloneInputModule>();

@@ -24,15 +24,15 @@ public class Dust : AnimationBase
     // Update is called once per frame
     void Update ()
     {
-        Entity entityState = this.entityState.entityStateForVisuals;
-        if (entityState != null)
+        Entity entity = this.entityState.entityStateForVisuals;
+        if (entity != null)
         {
             int shaderIndex = this.LevelShaderIndex();
             // The animator controller is chosen only once, on the first frame that has entity
             // state. This is also when the level's shader index is read.
             if (this.lastAnimatorType == AnimatorType.None)
       {
-                this.lastAnimatorType = entityState.animationData[0].animatorType;
+                this.lastAnimatorType = entity.animationData[0].animatorType;
                 if (shaderIndex == QueensKeepShaderIndex)
                 {
                     animator.runtimeAnimatorController = GameManager.GMInstance.assetSystem.LoadAsset<RuntimeAnimatorController>("QueenKeepDustOverrideController", "Assets/Animations/Dust/QueenKeepDustOverrideController.overrideController" );
@@ -43,10 +43,10 @@ public class Dust : AnimationBase
                 }
             }
 
-            this.UpdateAnimationState(entityState);
+            this.UpdateAnimationState(entity);
             // On Queen's Keep the palette is only applied in the small animation state. Every
             // other level applies it on every frame.
-            if (entityState.animationData[0].animationState == Game.animationStates.small || shaderIndex != QueensKeepShaderIndex)
+            if (entity.animationData[0].animationState == Game.animationStates.small || shaderIndex != QueensKeepShaderIndex)
             {
                 this.colorPalette.SetColorPalette(this.spriteRenderer, shaderIndex);
             }

@@ -279,8 +279,8 @@ public class GameManager : MonoBehaviour
         StartLocalMatch();
         SetInMatch(true);
         DEBUGSendPostMatchData();
-        GameLogic.Level quitBasket = GameLogic.Level.GetLevelById((int)LevelId.postMatch);
-        SendLoadLevelCommand(quitBasket);
+        GameLogic.Level postMatchLevel = GameLogic.Level.GetLevelById((int)LevelId.postMatch);
+        SendLoadLevelCommand(postMatchLevel);
         break;
       case SceneNameMainMenu:
         LoadScene((int)LevelId.mainMenu, SceneNameMainMenu);

@@ -462,36 +462,36 @@ public class MatchManager : MonoBehaviour
             if (level != null && level.id == GameLogic.Level.GetLevelByShortHand("snailTemple").id)
             {
                 GameObject temple = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("SmokeAnimation", "Assets/Prefabs/BGElements/SmokeAnimation.prefab"));
-                GameObject unity = GameObject.Find("TiledMap/BGElements/smokeAnimation/TileObject");
+                GameObject parentObject = GameObject.Find("TiledMap/BGElements/smokeAnimation/TileObject");
 
-                temple.transform.SetParent(unity.transform, false);
+                temple.transform.SetParent(parentObject.transform, false);
                 temple.transform.localPosition = Vector3.zero;
                 temple.transform.localScale = new Vector3(22, 22, 22);
             }
             if (level != null && level.id == GameLogic.Level.GetLevelByShortHand("star").id)
             {
                 GameObject HutLights = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("HutLights", "Assets/Prefabs/BGElements/HutLights.prefab"));
-                GameObject unity = GameObject.Find("TiledMap/Trees2");
+                GameObject parentObject = GameObject.Find("TiledMap/Trees2");
 
-                HutLights.transform.SetParent(unity.transform, false);
+                HutLights.transform.SetParent(parentObject.transform, false);
                 HutLights.transform.localPosition = Vector3.zero;
                 HutLights.transform.localScale = new Vector3(22, 22, 22);
 
                 GameObject StarController = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("StarController", "Assets/Prefabs/BGElements/StarController.prefab"));
-                GameObject starz = GameObject.Find("TiledMap/Stars");
+                GameObject stars = GameObject.Find("TiledMap/Stars");
 
-                StarController.transform.SetParent(starz.transform, false);
+                StarController.transform.SetParent(stars.transform, false);
                 StarController.transform.localPosition = Vector3.zero;
             }
             if (level != null && (level.id == 101 || level.id == 102 || level.id == 108))
             {
                 GameObject Controller = Instantiate(GameManager.GMInstance.assetSystem.LoadAsset<GameObject>("Controller", "Assets/Prefabs/Tutorial/Controller.prefab"));
-                GameObject unity = GameObject.Find("TiledMap/Controller");
+                GameObject parentObject = GameObject.Find("TiledMap/Controller");
                 TutorialControllerPlacement TCP = Controller.GetComponent<TutorialControllerPlacement>();
                 if (level.id == 101) TCP.role = Entity.EntityType.Runner;
                 if (level.id == 102) TCP.role = Entity.EntityType.Warrior;
                 if (level.id == 108) TCP.role = Entity.EntityType.Queen;
-                TCP.transform.SetParent(unity.transform, false);
+                TCP.transform.SetParent(parentObject.transform, false);
                 TCP.transform.localPosition = Vector3.zero;
                 TCP.transform.localScale = new Vector3(22, 22, 22);
             }

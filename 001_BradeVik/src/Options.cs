@@ -399,9 +399,9 @@ public class Options : MonoBehaviour
         }
     }
 
-    private void SetTabActive(Tab intActiveTab)
+    private void SetTabActive(Tab tab)
     {
-        SetTabActive((int)intActiveTab);
+        SetTabActive((int)tab);
     }
 
     private void ToggleTabs(ControllerType type)

@@ -232,9 +232,9 @@ namespace BradeVik.KillerQueenX
 
         public virtual void RotateSprite(Transform transform)
         {
-            Vector3 rotationVector = transform.localScale;
-            rotationVector.y *= -1;
-            transform.localScale = rotationVector;
+            Vector3 scale = transform.localScale;
+            scale.y *= -1;
+            transform.localScale = scale;
         }
 
         /// <summary>

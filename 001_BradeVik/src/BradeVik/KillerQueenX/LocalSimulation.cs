@@ -87,12 +87,12 @@ namespace BradeVik.KillerQueenX
         private void ClearInputQueue()
         {
             // Sender entries are kept with empty lists so later batches reuse them.
-            foreach (List<List<ServerCommand>> statesByClient in this.serverCommandsBySender.Values)
+            foreach (List<List<ServerCommand>> commandSets in this.serverCommandsBySender.Values)
             {
-                foreach (List<ServerCommand> commandSet in statesByClient) {
+                foreach (List<ServerCommand> commandSet in commandSets) {
                     this.serverCommandPool.Free(commandSet);
                 }
-                statesByClient.Clear();
+                commandSets.Clear();
             }
         }
     }

@@ -538,10 +538,10 @@ namespace BradeVik.KillerQueenX {
             if (self != null) {
                 // Replay starts at the first tick after the one the server acknowledged for this
                 // actor.
-                uint beginingSecheduledSimTick = self.simTick + 1;
+                uint beginScheduledSimTick = self.simTick + 1;
 
                 // If we are the leader, then react straight away.
-                if (beginingSecheduledSimTick <= simTick) {
+                if (beginScheduledSimTick <= simTick) {
 
                     uint scheduledSimTick = 0;
                     if (leadCount > 0)
@@ -555,7 +555,7 @@ namespace BradeVik.KillerQueenX {
 
 
                         ClientInputFrame clientInputFrame = new ClientInputFrame();
-                        for (uint schedSimTick = beginingSecheduledSimTick; schedSimTick <= endScheduledSimTick; schedSimTick++) {
+                        for (uint schedSimTick = beginScheduledSimTick; schedSimTick <= endScheduledSimTick; schedSimTick++) {
                             int numParentIterationsToEnable = 3; // HACK: Hard coded for the test where we want increased precision. 
                             // Children are only simulated for the final few replayed ticks. If
                             // endScheduledSimTick is below 3, the subtraction wraps and children

@@ -1086,11 +1086,11 @@ namespace BradeVik.KillerQueenX
           }
           else if (messageType == "MEMBER_STATUS")
           {
-            bool? inMatchb = data.GetBoolean("inMatch");
+            bool? inMatchValue = data.GetBoolean("inMatch");
             bool inMatch = false;
-            if (inMatchb != null)
+            if (inMatchValue != null)
             {
-              inMatch = (bool)inMatchb;
+              inMatch = (bool)inMatchValue;
             }
 
             List<LatencyInfo> latencyInformation = new List<LatencyInfo>();
