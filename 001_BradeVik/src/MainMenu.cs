@@ -8,7 +8,6 @@ public class MainMenu : UIView
     protected override void Start()
     {
         base.Start();
-        bool vSwitchDemo = GameLogic.Game.gameConfiguration.gameParams.switchDemo;
     }
 
     public override void UpdateUI()

@@ -1189,7 +1189,7 @@ public class UIManager : MonoBehaviour {
                 // profile, so members are not asked to join again.
                 foreach ( var member in gameManager.partyManager.GetActiveParty().partyMembers ) {
                     var profile     = gameManager.profileCache.GetProfileFromCache( member.userId );
-                    if( profile.externalIds.discord == request.userId.ToString() ) {
+                    if( profile.externalIds.discord == request.userId ) {
                         shouldDecline   = true;
                         break;
                     }

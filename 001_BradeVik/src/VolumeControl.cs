@@ -27,7 +27,7 @@ public class VolumeControl : MonoBehaviour
         musicVolumeSlider.value = musicVol;
 
         // 50 / 10 gives 5 volume units per slider step.
-        chatStepIncrement = (int)(totalChatVolumeRange / totalChatSliderSteps);
+        chatStepIncrement = totalChatVolumeRange / totalChatSliderSteps;
         // The range must be set before SetChatSlider, since Slider clamps value to min/max.
         chatVolumeSlider.minValue = 0;
         chatVolumeSlider.maxValue = totalChatSliderSteps;
@@ -41,9 +41,8 @@ public class VolumeControl : MonoBehaviour
         // Shifts the voice chat volume from -30..20 onto 0..50; e.g. -5 becomes 25, which sets the
         // slider to 5 of 10.
         int voiceChatVolume = voiceChatManager.volume - -30;
-        int totalVoiceChatRange = 50;
 
-        float value = ((float)voiceChatVolume / totalVoiceChatRange) * totalChatSliderSteps;
+        float value = ((float)voiceChatVolume / totalChatVolumeRange) * totalChatSliderSteps;
         chatVolumeSlider.value = value;
     }
 

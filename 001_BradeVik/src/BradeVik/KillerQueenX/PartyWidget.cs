@@ -121,7 +121,7 @@ namespace BradeVik.KillerQueenX
 					return;
 				// Only the signed-in user's own input 0 counts as local player 1. Clicking it
 				// opens the profile, but only when a single screen is on the stack.
-				bool isLocalPlayer1 = pm.userId == platformClient.GetAccount().userId && (int)pm.inputId == 0;
+				bool isLocalPlayer1 = pm.userId == platformClient.GetAccount().userId && pm.inputId == 0;
 
 				if (isLocalPlayer1)
 				{
@@ -138,7 +138,7 @@ namespace BradeVik.KillerQueenX
 					// removed only in a party that is not remote.
 					if (pm.userId != platformClient.GetAccount().userId)
 						canRemovePlayer = true;
-					else if ((int)pm.inputId != 0 && !party.isRemoteParty)
+					else if (pm.inputId != 0 && !party.isRemoteParty)
 						canRemovePlayer = true;
 
 					if (canRemovePlayer)
