@@ -234,8 +234,8 @@ namespace GameLogic.AI
     }
 
     /// <summary>
-    /// Clears this node's own outgoing links before dropping it. Links that other nodes hold to it
-    /// are not touched here.
+    /// Clears this node's links before dropping it. RemoveLink takes each one off the other node
+    /// too, so no node keeps a link to it.
     /// </summary>
     private void RemoveNode(int index)
     {
