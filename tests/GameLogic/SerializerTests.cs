@@ -18,6 +18,22 @@ namespace Tests.GameLogic
             return new BitStreamReader(writer.GetFullStream());
         }
 
+        // A server and a client on the first playable level, and a baseline that both hold of the server's state.
+        static GameState LoadLevel(out Game server, out Game client)
+        {
+            var platform = DotNetGamePlatform.Instance;
+            server = new Game(new Logger(), platform, new PassthroughStringSanitizer());
+            client = new Game(new Logger(), platform, new PassthroughStringSanitizer(), true);
+            var level = Game.gameConfiguration.levels.First(l => l.playable);
+            server.LoadLevel(level);
+            client.LoadLevel(level);
+
+            var baseline = new GameState();
+            server.gameState.CopyTo(baseline);
+            server.gameState.CopyTo(client.gameState);
+            return baseline;
+        }
+
         [Fact]
         public void InputCommandsCrossTheServerCommandSerializerWithTheirQuantizedValuesAndEveryButton()
         {
@@ -65,17 +81,8 @@ namespace Tests.GameLogic
         [Fact]
         public void GameStateDeltaAgainstABaselineRebuildsTheServerState()
         {
-            var platform = DotNetGamePlatform.Instance;
-            var server = new Game(new Logger(), platform, new PassthroughStringSanitizer());
-            var client = new Game(new Logger(), platform, new PassthroughStringSanitizer(), true);
-            var level = Game.gameConfiguration.levels.First(l => l.playable);
-            server.LoadLevel(level);
-            client.LoadLevel(level);
-
+            GameState baseline = LoadLevel(out Game server, out Game client);
             var state = server.gameState;
-            var baseline = new GameState();
-            state.CopyTo(baseline);
-            state.CopyTo(client.gameState);
 
             var dynamicEntities = state.entities.Skip(state.staticEntityCount).Where(e => e.inUse && !e.noSerialize).ToList();
             Entity moved = dynamicEntities[0], removed = dynamicEntities[1], kept = dynamicEntities[2];
@@ -108,6 +115,32 @@ namespace Tests.GameLogic
             Assert.Equal(state.playerCount, to.playerCount);
             Assert.Equal(new Player.ID(2, 1), to.players[player.playerIndex].id);
             Assert.Equal("Snail Rider", to.players[player.playerIndex].nickname);
+        }
+
+        [Fact]
+        public void AFullSnapshotWritesTheFullSectionsOfWhatTheBaselineLeftUnchanged()
+        {
+            GameState baseline = LoadLevel(out Game server, out Game client);
+            var state = server.gameState;
+            // Only fields of the full sections change; the sections before them match the baseline.
+            Entity carrier = state.entities.Skip(state.staticEntityCount).First(e => e.inUse && !e.noSerialize);
+            carrier.berryCount = 3;
+            state.GetActor(Game.ServerActorNr).processingSimTick = 40;
+            state.blueTeam.berryCount = 5;
+
+            var writer = new BitStreamWriter();
+            new GameStateSerializer().DeltaCompressGameState(writer, 2, server, baseline, state, true);
+            uint end = 0xC0FFEE;
+            writer.SerializeUInt32(ref end, 32);
+            var reader = ReaderOf(writer);
+            new GameStateSerializer().DeltaUncompressGameState(reader, 2, client, baseline, client.gameState, true);
+
+            Assert.Equal(3, client.gameState.entities[carrier.entityIndex].berryCount);
+            Assert.Equal(40u, client.gameState.GetActor(Game.ServerActorNr).processingSimTick);
+            Assert.Equal(5, client.gameState.blueTeam.berryCount);
+            uint read = 0;
+            reader.SerializeUInt32(ref read, 32);
+            Assert.Equal(end, read);
         }
     }
 }

@@ -757,51 +757,51 @@ namespace GameLogic.Utility
 
                             break;
                     }
+                }
 
-                    if (full)
+                if (full)
+                {
+                    bool skip2 = true;
+                    bool exitPartialMatch2 = false;
+                    partialMatch = false;
+
+                    if (!force)
                     {
-                        bool skip2 = true;
-                        bool exitPartialMatch2 = false;
+                        // Check if object is dirty first.
+                        partialMatch = true;
+
+                        switch (tag)
+                        {
+                            case 0: // Full tag
+                                if (partialMatch && !from.processingSimTick.Equals(to.processingSimTick)) { partialMatch = false; }
+                                else
+                                {
+                                }
+                                break;
+                        }
+                    }
+                    else
+                    {
                         partialMatch = false;
+                    }
 
-                        if (!force)
+                    if (partialMatch && !force)
+                    {
+                        stream.SerializeBool(ref skip2);
+                    }
+                    else
+                    {
+                        stream.SerializeBool(ref exitPartialMatch2);
+                        stream.SerializeBool(ref force);
+
+                        switch (tag)
                         {
-                            // Check if object is dirty first.
-                            partialMatch = true;
+                            case 0:
+                                int fromProcessingSimTick = (int)from.processingSimTick;
+                                int toProcessingSimTick = (int)to.processingSimTick;
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (partialMatch && !from.processingSimTick.Equals(to.processingSimTick)) { partialMatch = false; }
-                                    else
-                                    {
-                                    }
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            partialMatch = false;
-                        }
-
-                        if (partialMatch && !force)
-                        {
-                            stream.SerializeBool(ref skip2);
-                        }
-                        else
-                        {
-                            stream.SerializeBool(ref exitPartialMatch2);
-                            stream.SerializeBool(ref force);
-
-                            switch (tag)
-                            {
-                                case 0:
-                                    int fromProcessingSimTick = (int)from.processingSimTick;
-                                    int toProcessingSimTick = (int)to.processingSimTick;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromProcessingSimTick, &toProcessingSimTick, force);
-                                    break;
-                            }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromProcessingSimTick, &toProcessingSimTick, force);
+                                break;
                         }
                     }
                 }
@@ -1258,183 +1258,183 @@ namespace GameLogic.Utility
                             DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&frlPos.y, (int*)&tolPos.y, force);
                             break;
                     }
+                }
 
-                    if (full)
+                if (full)
+                {
+                    bool skip2 = true;
+                    bool exitPartialMatch2 = false;
+                    partialMatch = false;
+
+                    if (!force)
                     {
-                        bool skip2 = true;
-                        bool exitPartialMatch2 = false;
+                        // Check if object is dirty first.
+                        partialMatch = true;
+
+                        switch (tag)
+                        {
+                            case 0: // Full tag
+                                if (partialMatch && !from.inUse.Equals(to.inUse)) { partialMatch = false; }
+                                else if (partialMatch && !from.gateEnteredId.Equals(to.gateEnteredId)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeCanRideSnail.Equals(to.serverTimeCanRideSnail)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeForSnailToFinishEating.Equals(to.serverTimeForSnailToFinishEating)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeToTransform.Equals(to.serverTimeToTransform)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeTillNextDust.Equals(to.serverTimeTillNextDust)) { partialMatch = false; }
+                                else if (partialMatch && !from.selectedUpgradeIndex.Equals(to.selectedUpgradeIndex)) { partialMatch = false; }
+                                else if (partialMatch && !from.interactingEntityId.Equals(to.interactingEntityId)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeToEndBerryDepositInteraction.Equals(to.serverTimeToEndBerryDepositInteraction)) { partialMatch = false; }
+                                else if (partialMatch && !from.warpDirection.Equals(to.warpDirection)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeToRemove.Equals(to.serverTimeToRemove)) { partialMatch = false; }
+                                else if (partialMatch && !from.deathPosition.Equals(to.deathPosition)) { partialMatch = false; }
+                                else if (partialMatch && !from.startSpawnTime.Equals(to.startSpawnTime)) { partialMatch = false; }
+                                else if (partialMatch && !from.triggeredNewAttack.Equals(to.triggeredNewAttack)) { partialMatch = false; }
+                                else if (partialMatch && !from._colliderDirty.Equals(to._colliderDirty)) { partialMatch = false; }
+                                else if (partialMatch && !from.berryCount.Equals(to.berryCount)) { partialMatch = false; }
+                                else if (partialMatch && !from.hitBoxType.Equals(to.hitBoxType)) { partialMatch = false; }
+                                else
+                                {
+
+                                }
+                                break;
+                        }
+                    }
+                    else
+                    {
                         partialMatch = false;
+                    }
 
-                        if (!force)
+                    if (partialMatch && !force)
+                    {
+                        stream.SerializeBool(ref skip2);
+                    }
+                    else
+                    {
+                        stream.SerializeBool(ref exitPartialMatch2);
+                        stream.SerializeBool(ref force);
+
+                        switch (tag)
                         {
-                            // Check if object is dirty first.
-                            partialMatch = true;
+                            case 0: // Full tag
+                                if (!force && from.inUse == to.inUse)
+                                {
+                                    stream.SerializeByte(ref match, 1);
+                                }
+                                else
+                                {
+                                    byte tos = Convert.ToByte(to.inUse);
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (partialMatch && !from.inUse.Equals(to.inUse)) { partialMatch = false; }
-                                    else if (partialMatch && !from.gateEnteredId.Equals(to.gateEnteredId)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeCanRideSnail.Equals(to.serverTimeCanRideSnail)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeForSnailToFinishEating.Equals(to.serverTimeForSnailToFinishEating)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeToTransform.Equals(to.serverTimeToTransform)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeTillNextDust.Equals(to.serverTimeTillNextDust)) { partialMatch = false; }
-                                    else if (partialMatch && !from.selectedUpgradeIndex.Equals(to.selectedUpgradeIndex)) { partialMatch = false; }
-                                    else if (partialMatch && !from.interactingEntityId.Equals(to.interactingEntityId)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeToEndBerryDepositInteraction.Equals(to.serverTimeToEndBerryDepositInteraction)) { partialMatch = false; }
-                                    else if (partialMatch && !from.warpDirection.Equals(to.warpDirection)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeToRemove.Equals(to.serverTimeToRemove)) { partialMatch = false; }
-                                    else if (partialMatch && !from.deathPosition.Equals(to.deathPosition)) { partialMatch = false; }
-                                    else if (partialMatch && !from.startSpawnTime.Equals(to.startSpawnTime)) { partialMatch = false; }
-                                    else if (partialMatch && !from.triggeredNewAttack.Equals(to.triggeredNewAttack)) { partialMatch = false; }
-                                    else if (partialMatch && !from._colliderDirty.Equals(to._colliderDirty)) { partialMatch = false; }
-                                    else if (partialMatch && !from.berryCount.Equals(to.berryCount)) { partialMatch = false; }
-                                    else if (partialMatch && !from.hitBoxType.Equals(to.hitBoxType)) { partialMatch = false; }
-                                    else
-                                    {
-
-                                    }
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            partialMatch = false;
-                        }
-
-                        if (partialMatch && !force)
-                        {
-                            stream.SerializeBool(ref skip2);
-                        }
-                        else
-                        {
-                            stream.SerializeBool(ref exitPartialMatch2);
-                            stream.SerializeBool(ref force);
-
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (!force && from.inUse == to.inUse)
-                                    {
-                                        stream.SerializeByte(ref match, 1);
-                                    }
-                                    else
-                                    {
-                                        byte tos = Convert.ToByte(to.inUse);
-
-                                        stream.SerializeByte(ref noMatch, 1);
-                                        stream.SerializeByte(ref tos, 8);
-                                    }
+                                    stream.SerializeByte(ref noMatch, 1);
+                                    stream.SerializeByte(ref tos, 8);
+                                }
 
 
-                                    int fromGateEnteredId = (int)from.gateEnteredId;
-                                    int toGateEnteredId = (int)to.gateEnteredId;
+                                int fromGateEnteredId = (int)from.gateEnteredId;
+                                int toGateEnteredId = (int)to.gateEnteredId;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromGateEnteredId, &toGateEnteredId, force);
-
-
-                                    float fromServerTimeCanRideSnail = from.serverTimeCanRideSnail;
-                                    float toServerTimeCanRideSnail = to.serverTimeCanRideSnail;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeCanRideSnail, (int*)&toServerTimeCanRideSnail, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromGateEnteredId, &toGateEnteredId, force);
 
 
-                                    float fromServerTimeForSnailToFinishEating = from.serverTimeForSnailToFinishEating;
-                                    float toServerTimeForSnailToFinishEating = to.serverTimeForSnailToFinishEating;
+                                float fromServerTimeCanRideSnail = from.serverTimeCanRideSnail;
+                                float toServerTimeCanRideSnail = to.serverTimeCanRideSnail;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeForSnailToFinishEating, (int*)&toServerTimeForSnailToFinishEating, force);
-
-
-                                    float fromServerTimeToTransform = from.serverTimeToTransform;
-                                    float toServerTimeToTransform = to.serverTimeToTransform;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToTransform, (int*)&toServerTimeToTransform, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeCanRideSnail, (int*)&toServerTimeCanRideSnail, force);
 
 
-                                    float fromServerTimeTillNextDust = from.serverTimeTillNextDust;
-                                    float toServerTimeTillNextDust = to.serverTimeTillNextDust;
+                                float fromServerTimeForSnailToFinishEating = from.serverTimeForSnailToFinishEating;
+                                float toServerTimeForSnailToFinishEating = to.serverTimeForSnailToFinishEating;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeTillNextDust, (int*)&toServerTimeTillNextDust, force);
-
-
-                                    int fromSelectedUpgradeIndex = (int)from.selectedUpgradeIndex;
-                                    int toSelectedUpgradeIndex = (int)to.selectedUpgradeIndex;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromSelectedUpgradeIndex, &toSelectedUpgradeIndex, force);
-
-                                    int fromInteractingEntityId = (int)from.interactingEntityId;
-                                    int toInteractingEntityId = (int)to.interactingEntityId;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromInteractingEntityId, &toInteractingEntityId, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeForSnailToFinishEating, (int*)&toServerTimeForSnailToFinishEating, force);
 
 
-                                    float fromServerTimeToEndBerryDepositInteraction = from.serverTimeToEndBerryDepositInteraction;
-                                    float toServerTimeToEndBerryDepositInteraction = to.serverTimeToEndBerryDepositInteraction;
+                                float fromServerTimeToTransform = from.serverTimeToTransform;
+                                float toServerTimeToTransform = to.serverTimeToTransform;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToEndBerryDepositInteraction, (int*)&toServerTimeToEndBerryDepositInteraction, force);
-
-
-                                    int fromWarpDirection = (int)from.warpDirection;
-                                    int toWarpDirection = (int)to.warpDirection;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromWarpDirection, &toWarpDirection, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToTransform, (int*)&toServerTimeToTransform, force);
 
 
-                                    float fromServerTimeToRemove = from.serverTimeToRemove;
-                                    float toServerTimeToRemove = to.serverTimeToRemove;
+                                float fromServerTimeTillNextDust = from.serverTimeTillNextDust;
+                                float toServerTimeTillNextDust = to.serverTimeTillNextDust;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToRemove, (int*)&toServerTimeToRemove, force);
-
-
-                                    Math.Vector2 fromDeathPosition = from.deathPosition;
-                                    Math.Vector2 toDeathPosition = to.deathPosition;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromDeathPosition.x, (int*)&toDeathPosition.x, force);
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromDeathPosition.y, (int*)&toDeathPosition.y, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeTillNextDust, (int*)&toServerTimeTillNextDust, force);
 
 
-                                    float fromStartSpawnTime = from.startSpawnTime;
-                                    float toStartSpawnTime = to.startSpawnTime;
+                                int fromSelectedUpgradeIndex = (int)from.selectedUpgradeIndex;
+                                int toSelectedUpgradeIndex = (int)to.selectedUpgradeIndex;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromStartSpawnTime, (int*)&toStartSpawnTime, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromSelectedUpgradeIndex, &toSelectedUpgradeIndex, force);
 
-                                    if (!force && from.triggeredNewAttack == to.triggeredNewAttack)
-                                    {
-                                        stream.SerializeByte(ref match, 1);
-                                    }
-                                    else
-                                    {
-                                        byte tos = Convert.ToByte(to.triggeredNewAttack);
+                                int fromInteractingEntityId = (int)from.interactingEntityId;
+                                int toInteractingEntityId = (int)to.interactingEntityId;
 
-                                        stream.SerializeByte(ref noMatch, 1);
-                                        stream.SerializeByte(ref tos, 8);
-                                    }
-
-                                    if (!force && from._colliderDirty == to._colliderDirty)
-                                    {
-                                        stream.SerializeByte(ref match, 1);
-                                    }
-                                    else
-                                    {
-                                        byte tos = Convert.ToByte(to._colliderDirty);
-
-                                        stream.SerializeByte(ref noMatch, 1);
-                                        stream.SerializeByte(ref tos, 8);
-                                    }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromInteractingEntityId, &toInteractingEntityId, force);
 
 
-                                    int fromBerryCount = (int)from.berryCount;
-                                    int toBerryCount = (int)to.berryCount;
+                                float fromServerTimeToEndBerryDepositInteraction = from.serverTimeToEndBerryDepositInteraction;
+                                float toServerTimeToEndBerryDepositInteraction = to.serverTimeToEndBerryDepositInteraction;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromBerryCount, &toBerryCount, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToEndBerryDepositInteraction, (int*)&toServerTimeToEndBerryDepositInteraction, force);
 
 
-                                    int fromHitBoxType = (int)from.hitBoxType;
-                                    int toHitBoxType = (int)to.hitBoxType;
+                                int fromWarpDirection = (int)from.warpDirection;
+                                int toWarpDirection = (int)to.warpDirection;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromHitBoxType, &toHitBoxType, force);
-                                    break;
-                            }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromWarpDirection, &toWarpDirection, force);
+
+
+                                float fromServerTimeToRemove = from.serverTimeToRemove;
+                                float toServerTimeToRemove = to.serverTimeToRemove;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToRemove, (int*)&toServerTimeToRemove, force);
+
+
+                                Math.Vector2 fromDeathPosition = from.deathPosition;
+                                Math.Vector2 toDeathPosition = to.deathPosition;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromDeathPosition.x, (int*)&toDeathPosition.x, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromDeathPosition.y, (int*)&toDeathPosition.y, force);
+
+
+                                float fromStartSpawnTime = from.startSpawnTime;
+                                float toStartSpawnTime = to.startSpawnTime;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromStartSpawnTime, (int*)&toStartSpawnTime, force);
+
+                                if (!force && from.triggeredNewAttack == to.triggeredNewAttack)
+                                {
+                                    stream.SerializeByte(ref match, 1);
+                                }
+                                else
+                                {
+                                    byte tos = Convert.ToByte(to.triggeredNewAttack);
+
+                                    stream.SerializeByte(ref noMatch, 1);
+                                    stream.SerializeByte(ref tos, 8);
+                                }
+
+                                if (!force && from._colliderDirty == to._colliderDirty)
+                                {
+                                    stream.SerializeByte(ref match, 1);
+                                }
+                                else
+                                {
+                                    byte tos = Convert.ToByte(to._colliderDirty);
+
+                                    stream.SerializeByte(ref noMatch, 1);
+                                    stream.SerializeByte(ref tos, 8);
+                                }
+
+
+                                int fromBerryCount = (int)from.berryCount;
+                                int toBerryCount = (int)to.berryCount;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromBerryCount, &toBerryCount, force);
+
+
+                                int fromHitBoxType = (int)from.hitBoxType;
+                                int toHitBoxType = (int)to.hitBoxType;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromHitBoxType, &toHitBoxType, force);
+                                break;
                         }
                     }
                 }
@@ -1610,99 +1610,99 @@ namespace GameLogic.Utility
                             }
                             break;
                     }
+                }
 
-                    if (full)
+                if (full)
+                {
+                    bool skip2 = true;
+                    bool exitPartialMatch2 = false;
+                    partialMatch = false;
+
+                    if (!force)
                     {
-                        bool skip2 = true;
-                        bool exitPartialMatch2 = false;
+                        // Check if object is dirty first.
+                        partialMatch = true;
+
+                        switch (tag)
+                        {
+                            case 0: // Full tag
+                                if (partialMatch && !from.serverTimeToStartGame.Equals(to.serverTimeToStartGame)) { partialMatch = false; }
+                                else if (partialMatch && !from.serverTimeForSnailLook.Equals(to.serverTimeForSnailLook)) { partialMatch = false; }
+                                else if (partialMatch && !from.resetDelay.Equals(to.resetDelay)) { partialMatch = false; }
+                                else if (partialMatch && !from.resetDuration.Equals(to.resetDuration)) { partialMatch = false; }
+                                else if (partialMatch && !from.totalTime.Equals(to.totalTime)) { partialMatch = false; }
+                                else if (partialMatch && !from.lastPacketSize.Equals(to.lastPacketSize)) { partialMatch = false; }
+                                else if (partialMatch && !from.nearWinCondition.Equals(to.nearWinCondition)) { partialMatch = false; }
+                                else
+                                {
+                                }
+                                break;
+                        }
+                    }
+                    else
+                    {
                         partialMatch = false;
+                    }
 
-                        if (!force)
+                    if (partialMatch && !force)
+                    {
+                        stream.SerializeBool(ref skip2);
+                    }
+                    else
+                    {
+                        stream.SerializeBool(ref exitPartialMatch2);
+                        stream.SerializeBool(ref force);
+
+                        switch (tag)
                         {
-                            // Check if object is dirty first.
-                            partialMatch = true;
+                            case 0: // Full tag
+                                float fromServerTimeToStartGame = from.serverTimeToStartGame;
+                                float toServerTimeToStartGame = to.serverTimeToStartGame;
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (partialMatch && !from.serverTimeToStartGame.Equals(to.serverTimeToStartGame)) { partialMatch = false; }
-                                    else if (partialMatch && !from.serverTimeForSnailLook.Equals(to.serverTimeForSnailLook)) { partialMatch = false; }
-                                    else if (partialMatch && !from.resetDelay.Equals(to.resetDelay)) { partialMatch = false; }
-                                    else if (partialMatch && !from.resetDuration.Equals(to.resetDuration)) { partialMatch = false; }
-                                    else if (partialMatch && !from.totalTime.Equals(to.totalTime)) { partialMatch = false; }
-                                    else if (partialMatch && !from.lastPacketSize.Equals(to.lastPacketSize)) { partialMatch = false; }
-                                    else if (partialMatch && !from.nearWinCondition.Equals(to.nearWinCondition)) { partialMatch = false; }
-                                    else
-                                    {
-                                    }
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            partialMatch = false;
-                        }
-
-                        if (partialMatch && !force)
-                        {
-                            stream.SerializeBool(ref skip2);
-                        }
-                        else
-                        {
-                            stream.SerializeBool(ref exitPartialMatch2);
-                            stream.SerializeBool(ref force);
-
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    float fromServerTimeToStartGame = from.serverTimeToStartGame;
-                                    float toServerTimeToStartGame = to.serverTimeToStartGame;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToStartGame, (int*)&toServerTimeToStartGame, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeToStartGame, (int*)&toServerTimeToStartGame, force);
 
 
-                                    float fromServerTimeForSnailLook = from.serverTimeForSnailLook;
-                                    float toServerTimeForSnailLook = to.serverTimeForSnailLook;
+                                float fromServerTimeForSnailLook = from.serverTimeForSnailLook;
+                                float toServerTimeForSnailLook = to.serverTimeForSnailLook;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeForSnailLook, (int*)&toServerTimeForSnailLook, force);
-
-
-                                    float fromResetDelay = from.resetDelay;
-                                    float toResetDelay = to.resetDelay;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromResetDelay, (int*)&toResetDelay, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromServerTimeForSnailLook, (int*)&toServerTimeForSnailLook, force);
 
 
-                                    float fromResetDuration = from.resetDuration;
-                                    float toResetDuration = to.resetDuration;
+                                float fromResetDelay = from.resetDelay;
+                                float toResetDelay = to.resetDelay;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromResetDuration, (int*)&toResetDuration, force);
-
-
-                                    float fromTotalTime = from.totalTime;
-                                    float toTotalTime = to.totalTime;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromTotalTime, (int*)&toTotalTime, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromResetDelay, (int*)&toResetDelay, force);
 
 
-                                    int fromLastPacketSize = from.lastPacketSize;
-                                    int toLastPacketSize = to.lastPacketSize;
+                                float fromResetDuration = from.resetDuration;
+                                float toResetDuration = to.resetDuration;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLastPacketSize, &toLastPacketSize, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromResetDuration, (int*)&toResetDuration, force);
 
-                                    if (!force && from.nearWinCondition == to.nearWinCondition)
-                                    {
-                                        stream.SerializeByte(ref match, 1);
-                                    }
-                                    else
-                                    {
-                                        byte tos = Convert.ToByte(to.nearWinCondition);
 
-                                        stream.SerializeByte(ref noMatch, 1);
-                                        stream.SerializeByte(ref tos, 8);
-                                    }
-                                    break;
-                            }
+                                float fromTotalTime = from.totalTime;
+                                float toTotalTime = to.totalTime;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromTotalTime, (int*)&toTotalTime, force);
+
+
+                                int fromLastPacketSize = from.lastPacketSize;
+                                int toLastPacketSize = to.lastPacketSize;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLastPacketSize, &toLastPacketSize, force);
+
+                                if (!force && from.nearWinCondition == to.nearWinCondition)
+                                {
+                                    stream.SerializeByte(ref match, 1);
+                                }
+                                else
+                                {
+                                    byte tos = Convert.ToByte(to.nearWinCondition);
+
+                                    stream.SerializeByte(ref noMatch, 1);
+                                    stream.SerializeByte(ref tos, 8);
+                                }
+                                break;
                         }
                     }
                 }
@@ -1788,85 +1788,85 @@ namespace GameLogic.Utility
                             DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLastBerryDepositIds, &toLastBerryDepositIds, force);
                             break;
                     }
+                }
 
-                    if (full)
+                if (full)
+                {
+                    bool skip2 = true;
+                    bool exitPartialMatch2 = false;
+                    partialMatch = false;
+
+                    if (!force)
                     {
-                        bool skip2 = true;
-                        bool exitPartialMatch2 = false;
+                        // Check if object is dirty first.
+                        partialMatch = true;
+
+                        switch (tag)
+                        {
+                            case 0: // Full tag
+                                if (partialMatch && !from.berryCount.Equals(to.berryCount)) { partialMatch = false; }
+                                else if (partialMatch && !from.queenKills.Equals(to.queenKills)) { partialMatch = false; }
+                                else if (partialMatch && !from.snailWin.Equals(to.snailWin)) { partialMatch = false; }
+                                else if (partialMatch && !from.basePos.Equals(to.basePos)) { partialMatch = false; }
+                                else if (partialMatch && !from.lastAlertTime.Equals(to.lastAlertTime)) { partialMatch = false; }
+                                else
+                                {
+                                }
+                                break;
+                        }
+                    }
+                    else
+                    {
                         partialMatch = false;
+                    }
 
-                        if (!force)
+                    if (partialMatch && !force)
+                    {
+                        stream.SerializeBool(ref skip2);
+                    }
+                    else
+                    {
+                        stream.SerializeBool(ref exitPartialMatch2);
+                        stream.SerializeBool(ref force);
+
+                        switch (tag)
                         {
-                            // Check if object is dirty first.
-                            partialMatch = true;
+                            case 0: // Full tag
+                                int fromBerryCount = from.berryCount;
+                                int toBerryCount = to.berryCount;
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (partialMatch && !from.berryCount.Equals(to.berryCount)) { partialMatch = false; }
-                                    else if (partialMatch && !from.queenKills.Equals(to.queenKills)) { partialMatch = false; }
-                                    else if (partialMatch && !from.snailWin.Equals(to.snailWin)) { partialMatch = false; }
-                                    else if (partialMatch && !from.basePos.Equals(to.basePos)) { partialMatch = false; }
-                                    else if (partialMatch && !from.lastAlertTime.Equals(to.lastAlertTime)) { partialMatch = false; }
-                                    else
-                                    {
-                                    }
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            partialMatch = false;
-                        }
-
-                        if (partialMatch && !force)
-                        {
-                            stream.SerializeBool(ref skip2);
-                        }
-                        else
-                        {
-                            stream.SerializeBool(ref exitPartialMatch2);
-                            stream.SerializeBool(ref force);
-
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    int fromBerryCount = from.berryCount;
-                                    int toBerryCount = to.berryCount;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromBerryCount, &toBerryCount, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromBerryCount, &toBerryCount, force);
 
 
-                                    int fromQueenKills = from.queenKills;
-                                    int toQueenKills = to.queenKills;
+                                int fromQueenKills = from.queenKills;
+                                int toQueenKills = to.queenKills;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromQueenKills, &toQueenKills, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromQueenKills, &toQueenKills, force);
 
-                                    if (!force && from.snailWin == to.snailWin)
-                                    {
-                                        stream.SerializeByte(ref match, 1);
-                                    }
-                                    else
-                                    {
-                                        byte tos = Convert.ToByte(to.snailWin);
+                                if (!force && from.snailWin == to.snailWin)
+                                {
+                                    stream.SerializeByte(ref match, 1);
+                                }
+                                else
+                                {
+                                    byte tos = Convert.ToByte(to.snailWin);
 
-                                        stream.SerializeByte(ref noMatch, 1);
-                                        stream.SerializeByte(ref tos, 8);
-                                    }
-
-
-                                    Math.Vector2 fromBaseVector = from.basePos;
-                                    Math.Vector2 toBaseVector = to.basePos;
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromBaseVector.x, (int*)&toBaseVector.x, force);
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromBaseVector.y, (int*)&toBaseVector.y, force);
+                                    stream.SerializeByte(ref noMatch, 1);
+                                    stream.SerializeByte(ref tos, 8);
+                                }
 
 
-                                    float fromLastAlertTime = from.lastAlertTime;
-                                    float lastAlertTime = to.lastAlertTime;
+                                Math.Vector2 fromBaseVector = from.basePos;
+                                Math.Vector2 toBaseVector = to.basePos;
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromBaseVector.x, (int*)&toBaseVector.x, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromBaseVector.y, (int*)&toBaseVector.y, force);
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastAlertTime, (int*)&lastAlertTime, force);
-                                    break;
-                            }
+
+                                float fromLastAlertTime = from.lastAlertTime;
+                                float lastAlertTime = to.lastAlertTime;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastAlertTime, (int*)&lastAlertTime, force);
+                                break;
                         }
                     }
                 }
@@ -2001,98 +2001,98 @@ namespace GameLogic.Utility
                             }
                             break;
                     }
+                }
 
-                    if (full)
+                if (full)
+                {
+                    bool skip2 = true;
+                    bool exitPartialMatch2 = false;
+                    partialMatch = false;
+
+                    if (!force)
                     {
-                        bool skip2 = true;
-                        bool exitPartialMatch2 = false;
+                        // Check if object is dirty first.
+                        partialMatch = true;
+
+                        switch (tag)
+                        {
+                            case 0: // Full tag
+                                if (partialMatch && !from.lastInputCommandBufferSimTick.Equals(to.lastInputCommandBufferSimTick)) { partialMatch = false; }
+                                else if (partialMatch && !from.lastInputCommandServerTime.Equals(to.lastInputCommandServerTime)) { partialMatch = false; }
+                                else if (partialMatch && !from.lastActiveInputCommandServerTime.Equals(to.lastActiveInputCommandServerTime)) { partialMatch = false; }
+                                else if (partialMatch && !from.inputCommandBufferCount.Equals(to.inputCommandBufferCount)) { partialMatch = false; }
+                                else if (partialMatch && !from.teamComms.Equals(to.teamComms)) { partialMatch = false; }
+                                else if (partialMatch && !from.inParty.Equals(to.inParty)) { partialMatch = false; }
+                                else if (partialMatch && !from.lastEmoteTime.Equals(to.lastEmoteTime)) { partialMatch = false; }
+                                else
+                                {
+                                }
+                                break;
+                        }
+                    }
+                    else
+                    {
                         partialMatch = false;
+                    }
 
-                        if (!force)
+                    if (partialMatch && !force)
+                    {
+                        stream.SerializeBool(ref skip2);
+                    }
+                    else
+                    {
+                        stream.SerializeBool(ref exitPartialMatch2);
+                        stream.SerializeBool(ref force);
+
+                        switch (tag)
                         {
-                            // Check if object is dirty first.
-                            partialMatch = true;
+                            case 0: // Full tag
+                                int fromLastInputCommandBufferSimTick = (int)from.lastInputCommandBufferSimTick;
+                                int toLastInputCommandBufferSimTick = (int)to.lastInputCommandBufferSimTick;
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (partialMatch && !from.lastInputCommandBufferSimTick.Equals(to.lastInputCommandBufferSimTick)) { partialMatch = false; }
-                                    else if (partialMatch && !from.lastInputCommandServerTime.Equals(to.lastInputCommandServerTime)) { partialMatch = false; }
-                                    else if (partialMatch && !from.lastActiveInputCommandServerTime.Equals(to.lastActiveInputCommandServerTime)) { partialMatch = false; }
-                                    else if (partialMatch && !from.inputCommandBufferCount.Equals(to.inputCommandBufferCount)) { partialMatch = false; }
-                                    else if (partialMatch && !from.teamComms.Equals(to.teamComms)) { partialMatch = false; }
-                                    else if (partialMatch && !from.inParty.Equals(to.inParty)) { partialMatch = false; }
-                                    else if (partialMatch && !from.lastEmoteTime.Equals(to.lastEmoteTime)) { partialMatch = false; }
-                                    else
-                                    {
-                                    }
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            partialMatch = false;
-                        }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLastInputCommandBufferSimTick, &toLastInputCommandBufferSimTick, force);
 
-                        if (partialMatch && !force)
-                        {
-                            stream.SerializeBool(ref skip2);
-                        }
-                        else
-                        {
-                            stream.SerializeBool(ref exitPartialMatch2);
-                            stream.SerializeBool(ref force);
+                                float fromLastInputCommandServerTime = from.lastInputCommandServerTime;
+                                float toLastInputCommandServerTime = to.lastInputCommandServerTime;
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    int fromLastInputCommandBufferSimTick = (int)from.lastInputCommandBufferSimTick;
-                                    int toLastInputCommandBufferSimTick = (int)to.lastInputCommandBufferSimTick;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromLastInputCommandBufferSimTick, &toLastInputCommandBufferSimTick, force);
-
-                                    float fromLastInputCommandServerTime = from.lastInputCommandServerTime;
-                                    float toLastInputCommandServerTime = to.lastInputCommandServerTime;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastInputCommandServerTime, (int*)&toLastInputCommandServerTime, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastInputCommandServerTime, (int*)&toLastInputCommandServerTime, force);
 
 
-                                    float fromLastActiveInputCommandServerTime = from.lastActiveInputCommandServerTime;
-                                    float toLastActiveInputCommandServerTime = to.lastActiveInputCommandServerTime;
+                                float fromLastActiveInputCommandServerTime = from.lastActiveInputCommandServerTime;
+                                float toLastActiveInputCommandServerTime = to.lastActiveInputCommandServerTime;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastActiveInputCommandServerTime, (int*)&toLastActiveInputCommandServerTime, force);
-
-
-                                    int fromInputCommandBufferCount = from.inputCommandBufferCount;
-                                    int toInputCommandBufferCount = to.inputCommandBufferCount;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromInputCommandBufferCount, &toInputCommandBufferCount, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastActiveInputCommandServerTime, (int*)&toLastActiveInputCommandServerTime, force);
 
 
-                                    int fromTeamComms = (int)from.teamComms;
-                                    int toTeamComms = (int)to.teamComms;
+                                int fromInputCommandBufferCount = from.inputCommandBufferCount;
+                                int toInputCommandBufferCount = to.inputCommandBufferCount;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromTeamComms, &toTeamComms, force);
-
-                                    if (!force && from.inParty == to.inParty)
-                                    {
-                                        stream.SerializeByte(ref match, 1);
-                                    }
-                                    else
-                                    {
-                                        byte tos = Convert.ToByte(to.inParty);
-
-                                        stream.SerializeByte(ref noMatch, 1);
-                                        stream.SerializeByte(ref tos, 8);
-                                    }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromInputCommandBufferCount, &toInputCommandBufferCount, force);
 
 
-                                    float fromLastEmoteTime = from.lastEmoteTime;
-                                    float toLastEmoteTime = to.lastEmoteTime;
+                                int fromTeamComms = (int)from.teamComms;
+                                int toTeamComms = (int)to.teamComms;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastEmoteTime, (int*)&toLastEmoteTime, force);
-                                    break;
-                            }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromTeamComms, &toTeamComms, force);
+
+                                if (!force && from.inParty == to.inParty)
+                                {
+                                    stream.SerializeByte(ref match, 1);
+                                }
+                                else
+                                {
+                                    byte tos = Convert.ToByte(to.inParty);
+
+                                    stream.SerializeByte(ref noMatch, 1);
+                                    stream.SerializeByte(ref tos, 8);
+                                }
+
+
+                                float fromLastEmoteTime = from.lastEmoteTime;
+                                float toLastEmoteTime = to.lastEmoteTime;
+
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromLastEmoteTime, (int*)&toLastEmoteTime, force);
+                                break;
                         }
                     }
                 }
@@ -2151,58 +2151,58 @@ namespace GameLogic.Utility
                             DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, &fromupgradeCount, &toUpgradeCount, force);
                             break;
                     }
+                }
 
-                    if (full)
+                if (full)
+                {
+                    bool skip2 = true;
+                    bool exitPartialMatch2 = false;
+                    partialMatch = false;
+
+                    if (!force)
                     {
-                        bool skip2 = true;
-                        bool exitPartialMatch2 = false;
+                        // Check if object is dirty first.
+                        partialMatch = true;
+
+                        switch (tag)
+                        {
+                            case 0: // Full tag
+                                if (partialMatch && !from.timeBlessed.Equals(to.timeBlessed)) { partialMatch = false; }
+                                else if (partialMatch && !from.timeHeld.Equals(to.timeHeld)) { partialMatch = false; }
+                                else
+                                {
+                                }
+                                break;
+                        }
+                    }
+                    else
+                    {
                         partialMatch = false;
+                    }
 
-                        if (!force)
+                    if (partialMatch && !force)
+                    {
+                        stream.SerializeBool(ref skip2);
+                    }
+                    else
+                    {
+                        stream.SerializeBool(ref exitPartialMatch2);
+                        stream.SerializeBool(ref force);
+
+                        switch (tag)
                         {
-                            // Check if object is dirty first.
-                            partialMatch = true;
+                            case 0: // Full tag
+                                float fromTimeBlessed = from.timeBlessed;
+                                float toTimeBlessed = to.timeBlessed;
 
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    if (partialMatch && !from.timeBlessed.Equals(to.timeBlessed)) { partialMatch = false; }
-                                    else if (partialMatch && !from.timeHeld.Equals(to.timeHeld)) { partialMatch = false; }
-                                    else
-                                    {
-                                    }
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            partialMatch = false;
-                        }
-
-                        if (partialMatch && !force)
-                        {
-                            stream.SerializeBool(ref skip2);
-                        }
-                        else
-                        {
-                            stream.SerializeBool(ref exitPartialMatch2);
-                            stream.SerializeBool(ref force);
-
-                            switch (tag)
-                            {
-                                case 0: // Full tag
-                                    float fromTimeBlessed = from.timeBlessed;
-                                    float toTimeBlessed = to.timeBlessed;
-
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromTimeBlessed, (int*)&toTimeBlessed, force);
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromTimeBlessed, (int*)&toTimeBlessed, force);
 
 
-                                    float fromTimeHeld = from.timeHeld;
-                                    float toTimeHeld = to.timeHeld;
+                                float fromTimeHeld = from.timeHeld;
+                                float toTimeHeld = to.timeHeld;
 
-                                    DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromTimeHeld, (int*)&toTimeHeld, force);
-                                    break;
-                            }
+                                DeltaCompress32BitField(stream, DeltaEncodingType.Normal, 32, (int*)&fromTimeHeld, (int*)&toTimeHeld, force);
+                                break;
                         }
                     }
                 }
