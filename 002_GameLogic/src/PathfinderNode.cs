@@ -21,8 +21,9 @@ public class PathfinderNode
     public GraphNode.Type type => graphNode.type;
 
     /// <summary>
-    /// h is the straight-line distance from this node to endNode, and g is the cost so far
-    /// (currentCost) plus this node's own cost, so f = g + h orders nodes in the open set.
+    /// h is the straight-line distance from this node to endNode, halved for a warp node so that
+    /// warps look nearer, and g is the cost so far (currentCost) plus this node's own cost, so
+    /// f = g + h orders nodes in the open set.
     /// </summary>
     public PathfinderNode(GraphNode graphNode, GraphNode endNode, float currentCost)
     {
@@ -36,7 +37,7 @@ public class PathfinderNode
 
         if (graphNode.IsWarpNode)
         {
-            h /= f;
+            h /= 2f;
         }
 
         g = currentCost + graphNode.cost;

@@ -125,10 +125,6 @@ namespace GameLogic.zzzAIOld
             {
                 GraphNode closest = warpNodes[closestEnd.warpConnections[0]];
 
-                // This segment and the one in the branch below both append the warp-to-goal leg,
-                // so the result gains that leg twice before the legs toward the start.
-                FindAStarPath(closestEnd, endGraphNode, result);
-
                 if (waypoint != null)
                 {
                     FindAStarPath(closestEnd, endGraphNode, result);
