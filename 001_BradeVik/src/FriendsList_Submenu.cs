@@ -113,6 +113,7 @@ public class FriendsList_Submenu : MonoBehaviour
                 break;
 
             case GameLogic.Profile.Status.Online:
+                onlineOptions.SetActive(true);
                 inviteButton.gameObject.SetActive(true);
                 removeButton.gameObject.SetActive(false);
                 inviteButton.Select();
@@ -133,6 +134,7 @@ public class FriendsList_Submenu : MonoBehaviour
 
                 if (isActivePlayerInRemoteParty)
                 {
+                    onlineOptions.SetActive(true);
                     removeButton.gameObject.SetActive(true);
                     removeButton.Select();
                 }

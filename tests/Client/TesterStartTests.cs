@@ -45,28 +45,46 @@ namespace Tests.Client
             }
         }
 
+        static JObject RegisterFriend()
+        {
+            return BackendTests.Post("RegistrationRequest", null, new JObject { { "userName", "alpha-test-1" }, { "password", "alpha-password" }, { "displayName", "alpha-test-1" } });
+        }
+
+        // The main menu, once the test account is signed in and its party team made.
+        static Account RunToMainMenu(BackendServer backend)
+        {
+            HostTests.RunToMainMenu();
+            Account account = GameManager.GMInstance.platformClient.GetAccount();
+            QuickMatchTests.Run(120, () => UIManager.Instance.CanInteract && MenuTests.Selected() == "Play" && backend.gameSparks.teams.ContainsKey(account.userId + "-group"));
+            return account;
+        }
+
+        // F lists the friends; S selects the first, alpha-test-1, whose submenu Return opens.
+        static void OpenFriendsSubmenu(string selected)
+        {
+            MenuTests.Tap(KeyCode.F);
+            QuickMatchTests.Run(60, () => MenuTests.Selected() == "OnlineToggle");
+            MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "alpha-test-1");
+            MenuTests.Tap(KeyCode.Return, () => MenuTests.Selected() == selected);
+        }
+
         [Fact]
         public void ATestAccountInvitesAnotherFromTheFriendsListAndItsPartyGrowsToTwo()
         {
             BackendServer backend = BackendTests.Start();
             // The other sample account, registered as its own TestClient registers it, plays through the backend's HTTP API.
-            JObject friend = BackendTests.Post("RegistrationRequest", null, new JObject { { "userName", "alpha-test-1" }, { "password", "alpha-password" }, { "displayName", "alpha-test-1" } });
+            JObject friend = RegisterFriend();
             string token = friend.Value<string>("authToken");
             Host.Open(new[] { "--test-accounts" });
             try
             {
-                HostTests.RunToMainMenu();
+                Account account = RunToMainMenu(backend);
                 GameManager gameManager = GameManager.GMInstance;
-                Account account = gameManager.platformClient.GetAccount();
                 Assert.Equal("gamma-test-1", account.displayName);
-                QuickMatchTests.Run(120, () => UIManager.Instance.CanInteract && MenuTests.Selected() == "Play" && backend.gameSparks.teams.ContainsKey(account.userId + "-group"));
 
                 // F lists the account's friends of the sample file, alpha-test-1 online as the backend holds it; its cell's submenu
                 // invites it.
-                MenuTests.Tap(KeyCode.F);
-                QuickMatchTests.Run(60, () => MenuTests.Selected() == "OnlineToggle");
-                MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "alpha-test-1");
-                MenuTests.Tap(KeyCode.Return, () => MenuTests.Selected() == "Invite");
+                OpenFriendsSubmenu("Invite");
                 // Profile is below Invite.
                 MenuTests.Tap(KeyCode.S, () => MenuTests.Selected() == "Profile");
                 MenuTests.Tap(KeyCode.W, () => MenuTests.Selected() == "Invite");
@@ -86,6 +104,38 @@ namespace Tests.Client
                 QuickMatchTests.Run(120, () => gameManager.partyManager.GetActiveParty().partyCount == 2);
                 Assert.True(gameManager.partyManager.isPartyLeader);
                 Assert.Equal(friend.Value<string>("userId"), gameManager.partyManager.GetActiveParty().partyMembers[1].userId);
+            }
+            finally
+            {
+                Engine.Shutdown();
+                backend.Stop();
+            }
+        }
+
+        [Fact]
+        public void AFriendInAGameWhoDeclinesTheInvitationCanBeInvitedAgainFromTheOpenSubmenu()
+        {
+            BackendServer backend = BackendTests.Start();
+            string token = RegisterFriend().Value<string>("authToken");
+            Host.Open(new[] { "--test-accounts" });
+            try
+            {
+                RunToMainMenu(backend);
+                GameManager gameManager = GameManager.GMInstance;
+                OpenFriendsSubmenu("Invite");
+                MenuTests.Tap(KeyCode.Return, () => gameManager.partyManager.GetActiveParty().isRemoteParty);
+                MenuTests.Tap(KeyCode.Backspace, () => MenuTests.Selected() == "Play");
+
+                // The friend starts a game, as its client tells the backend; the list, opened again, offers only its profile.
+                BackendTests.Post("LogEventRequest", token, new JObject { { "eventKey", "setInGameStatus" }, { "status", (int)global::GameLogic.Profile.Status.InGame } });
+                OpenFriendsSubmenu("Profile");
+                Assert.False(Object.FindObjectOfType<FriendsList_Submenu>().inviteButton.gameObject.activeInHierarchy);
+
+                // The friend declines the invitation: it is online to this party again, and the open submenu offers Invite.
+                JObject invitation = BackendTests.Post("messages", token, new JObject())["messages"].Cast<JObject>().First(m => m.Value<string>("@class") == ".ChallengeIssuedMessage");
+                BackendTests.Post("DeclineChallengeRequest", token, new JObject { { "challengeInstanceId", invitation["challenge"].Value<string>("challengeId") } });
+                QuickMatchTests.Run(120, () => MenuTests.Selected() == "Invite");
+                Assert.True(Object.FindObjectOfType<FriendsList_Submenu>().inviteButton.gameObject.activeInHierarchy);
             }
             finally
             {
