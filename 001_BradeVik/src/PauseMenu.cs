@@ -176,6 +176,22 @@ public class PauseMenu : MonoBehaviour
                     muteNav.selectOnUp = lastEntry;
 					muteSelfToggle.navigation = muteNav;
 				}
+				else
+				{
+					// No teammate matched: the links to the entries destroyed above go back to the
+					// slider and the buttons below it.
+					var lastVolNav = lastVolumeSlider.navigation;
+					lastVolNav.selectOnDown = muteSelfToggle;
+					lastVolumeSlider.navigation = lastVolNav;
+
+					var exitNav = exitMatchButton.navigation;
+					exitNav.selectOnUp = lastVolumeSlider;
+					exitMatchButton.navigation = exitNav;
+
+					var muteNav = muteSelfToggle.navigation;
+					muteNav.selectOnUp = lastVolumeSlider;
+					muteSelfToggle.navigation = muteNav;
+				}
 			}
 		}
 		else
